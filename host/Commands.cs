@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Spark.Host
@@ -140,8 +139,12 @@ namespace Spark.Host
                     continue;
                 sb.Append(' ').Append(m.Name).Append('=').Append(v is float fv ? fv.ToString("0.###", CultureInfo.InvariantCulture) : v.ToString());
             }
-            if (c is Graphic g)
-                sb.Append(" color=").Append(g.color);
+            foreach (string shown in new[] { "text", "color" })
+            {
+                PropertyInfo p = type.GetProperty(shown);
+                if (p != null && p.DeclaringType != type && p.GetIndexParameters().Length == 0)
+                    sb.Append(' ').Append(shown).Append('=').Append(p.GetValue(c));
+            }
             if (c is Behaviour b && !b.enabled)
                 sb.Append(" [disabled]");
             return sb.ToString();

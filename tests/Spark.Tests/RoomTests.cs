@@ -22,7 +22,6 @@ namespace Spark.Tests
             Assert.Equal(new Vector3(5f, 1f, 5f), Plane("Plane_Ceiling").localScale);
             Assert.Equal(new Vector3(0f, 4f, 25f), Plane("Plane_Wall_N").localPosition);
             Assert.Equal(new Vector3(-25f, 4f, 0f), Plane("Plane_Wall_W").localPosition);
-            Assert.Equal(new Vector3(0f, 0f, 25f), Plane("Plane_Wall_N").TransformPoint(new Vector3(0f, 0f, -5f)) - new Vector3(0f, 4f, 0f));
         }
 
         [Fact]

@@ -19,9 +19,5 @@ namespace UnityEngine.InputSystem
             Keyboard.current.ResetState();
             Mouse.current.ResetState();
         }
-
-        public static void ResetAll()
-        {
-        }
     }
 }
