@@ -329,6 +329,8 @@ namespace UnityEngine
 
         internal static Component AddComponent(GameObject go, Type type)
         {
+            if (type == typeof(RectTransform) && !(go.transform is RectTransform))
+                return PromoteToRect(go);
             if (type == typeof(Transform) || type == typeof(RectTransform))
                 return go.GetComponent(type);
             foreach (RequireComponent rc in type.GetCustomAttributes<RequireComponent>(true))
@@ -353,6 +355,29 @@ namespace UnityEngine
                     Wake(b);
             }
             return c;
+        }
+
+        // As in Unity, adding a RectTransform replaces the plain Transform, keeping pose, parent and children.
+        static RectTransform PromoteToRect(GameObject go)
+        {
+            Transform old = go.transform;
+            var rt = new RectTransform { go = go };
+            rt.localPos = old.localPos;
+            rt.localRot = old.localRot;
+            rt.localScl = old.localScl;
+            rt.parentInternal = old.parentInternal;
+            IList<Transform> siblings = Siblings(old);
+            int index = siblings.IndexOf(old);
+            if (index >= 0)
+                siblings[index] = rt;
+            foreach (Transform c in old.children)
+            {
+                c.parentInternal = rt;
+                rt.children.Add(c);
+            }
+            go.components[0] = rt;
+            old.destroyed = true;
+            return rt;
         }
 
         static void Wake(MonoBehaviour mb)
