@@ -169,9 +169,16 @@ namespace UnityEngine.EventSystems
             bool rightDown, bool rightUp, bool middleDown, bool middleUp)
         {
             Vector2 delta = _havePosition ? position - _lastPosition : Vector2.zero;
+            bool first = !_havePosition;
             _lastPosition = position;
             _havePosition = true;
 
+            // The graphics under the pointer are looked up when something happens: a move, a button
+            // change, a wheel turn, or while a button is held.
+            bool active = first || delta.sqrMagnitude > 0f || leftDown || leftUp || rightDown || rightUp ||
+                middleDown || middleUp || scrollDelta.sqrMagnitude > 0f || _held[0] || _held[1] || _held[2];
+            if (!active)
+                return;
             RaycastResult hit = RaycastTop(position);
             GameObject over = hit.gameObject;
 
