@@ -1,0 +1,389 @@
+// Stand-in for the Unity engine: AudioSource, AudioClip, AudioListener and filters (no sound; play state kept).
+using UnityEngine.Audio;
+
+namespace UnityEngine.Audio
+{
+    public class AudioResource : Object
+    {
+    }
+
+    public class AudioMixerGroup : Object
+    {
+        public AudioMixer audioMixer { get; internal set; }
+    }
+
+    public class AudioMixer : Object
+    {
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode
+    {
+        Logarithmic = 0,
+        Linear = 1,
+        Custom = 2
+    }
+
+    public enum AudioVelocityUpdateMode
+    {
+        Auto = 0,
+        Fixed = 1,
+        Dynamic = 2
+    }
+
+    public enum AudioDataLoadState
+    {
+        Unloaded = 0,
+        Loading = 1,
+        Loaded = 2,
+        Failed = 3
+    }
+
+    public sealed class AudioClip : AudioResource
+    {
+        float[] m_Data = new float[0];
+
+        AudioClip()
+        {
+        }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            var clip = new AudioClip
+            {
+                name = name,
+                samples = Mathf.Max(0, lengthSamples),
+                channels = Mathf.Max(1, channels),
+                frequency = Mathf.Max(1, frequency)
+            };
+            clip.m_Data = new float[clip.samples * clip.channels];
+            return clip;
+        }
+
+        public int samples { get; private set; }
+
+        public int channels { get; private set; } = 1;
+
+        public int frequency { get; private set; } = 44100;
+
+        public float length
+        {
+            get { return frequency > 0 ? (float)samples / frequency : 0f; }
+        }
+
+        public bool ambisonic
+        {
+            get { return false; }
+        }
+
+        public bool preloadAudioData
+        {
+            get { return true; }
+        }
+
+        public AudioDataLoadState loadState
+        {
+            get { return AudioDataLoadState.Loaded; }
+        }
+
+        public bool LoadAudioData()
+        {
+            return true;
+        }
+
+        public bool UnloadAudioData()
+        {
+            return true;
+        }
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (data == null)
+                return false;
+            int start = Mathf.Max(0, offsetSamples) * channels;
+            for (int i = 0; i < data.Length && start + i < m_Data.Length; i++)
+                m_Data[start + i] = data[i];
+            return true;
+        }
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null)
+                return false;
+            int start = Mathf.Max(0, offsetSamples) * channels;
+            for (int i = 0; i < data.Length; i++)
+                data[i] = start + i < m_Data.Length ? m_Data[start + i] : 0f;
+            return true;
+        }
+    }
+
+    public class AudioBehaviour : Behaviour
+    {
+    }
+
+    public sealed class AudioSource : AudioBehaviour
+    {
+        bool m_Playing;
+        bool m_Paused;
+        float m_PlayStart;
+        float m_PausedAt;
+        float m_OneShotEnd = float.NegativeInfinity;
+        bool m_SeenActiveAndEnabled;
+        bool m_Activated;
+
+        public AudioResource resource { get; set; }
+
+        public AudioClip clip
+        {
+            get { return resource as AudioClip; }
+            set { resource = value; }
+        }
+
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+
+        public float volume { get; set; } = 1f;
+
+        public float pitch { get; set; } = 1f;
+
+        public bool loop { get; set; }
+
+        public bool mute { get; set; }
+
+        public bool playOnAwake { get; set; } = true;
+
+        public float spatialBlend { get; set; }
+
+        public bool spatialize { get; set; }
+
+        public float dopplerLevel { get; set; } = 1f;
+
+        public float spread { get; set; }
+
+        public float panStereo { get; set; }
+
+        public float reverbZoneMix { get; set; } = 1f;
+
+        public float minDistance { get; set; } = 1f;
+
+        public float maxDistance { get; set; } = 500f;
+
+        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+
+        public int priority { get; set; } = 128;
+
+        public bool bypassEffects { get; set; }
+
+        public bool bypassListenerEffects { get; set; }
+
+        public bool bypassReverbZones { get; set; }
+
+        public bool ignoreListenerVolume { get; set; }
+
+        public bool ignoreListenerPause { get; set; }
+
+        public AudioVelocityUpdateMode velocityUpdateMode { get; set; } = AudioVelocityUpdateMode.Auto;
+
+        public bool isPlaying
+        {
+            get
+            {
+                Sync();
+                return m_Playing || Time.time < m_OneShotEnd;
+            }
+        }
+
+        // The playback position in seconds.
+        public float time
+        {
+            get
+            {
+                Sync();
+                if (m_Paused)
+                    return m_PausedAt;
+                if (!m_Playing)
+                    return 0f;
+                return (Time.time - m_PlayStart) * Mathf.Abs(pitch);
+            }
+            set
+            {
+                float p = Mathf.Max(0f, value);
+                if (m_Paused)
+                    m_PausedAt = p;
+                else
+                    m_PlayStart = Time.time - p / Mathf.Max(0.0001f, Mathf.Abs(pitch));
+            }
+        }
+
+        public int timeSamples
+        {
+            get { return clip != null ? Mathf.RoundToInt(time * clip.frequency) : 0; }
+            set { time = clip != null ? (float)value / clip.frequency : 0f; }
+        }
+
+        public void Play()
+        {
+            Sync();
+            if (!isActiveAndEnabled)
+            {
+                Debug.LogWarning("Can not play a disabled audio source");
+                return;
+            }
+            m_Playing = true;
+            m_Paused = false;
+            m_PlayStart = Time.time;
+        }
+
+        public void Play(ulong delay)
+        {
+            Play();
+        }
+
+        public void PlayDelayed(float delay)
+        {
+            Play();
+            if (m_Playing)
+                m_PlayStart = Time.time + Mathf.Max(0f, delay);
+        }
+
+        public void PlayScheduled(double time)
+        {
+            Play();
+        }
+
+        public void PlayOneShot(AudioClip clip)
+        {
+            PlayOneShot(clip, 1f);
+        }
+
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null || !isActiveAndEnabled)
+                return;
+            float end = Time.time + clip.length / Mathf.Max(0.0001f, Mathf.Abs(pitch));
+            if (end > m_OneShotEnd)
+                m_OneShotEnd = end;
+        }
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
+        {
+            PlayClipAtPoint(clip, position, 1f);
+        }
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
+        {
+            if (clip == null)
+                return;
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            AudioSource s = go.AddComponent<AudioSource>();
+            s.clip = clip;
+            s.spatialBlend = 1f;
+            s.volume = volume;
+            s.Play();
+            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
+        }
+
+        public void Stop()
+        {
+            m_Playing = false;
+            m_Paused = false;
+            m_OneShotEnd = float.NegativeInfinity;
+        }
+
+        public void Pause()
+        {
+            Sync();
+            if (!m_Playing)
+                return;
+            m_PausedAt = (Time.time - m_PlayStart) * Mathf.Abs(pitch);
+            m_Playing = false;
+            m_Paused = true;
+        }
+
+        public void UnPause()
+        {
+            if (!m_Paused)
+                return;
+            m_Paused = false;
+            m_Playing = true;
+            m_PlayStart = Time.time - m_PausedAt / Mathf.Max(0.0001f, Mathf.Abs(pitch));
+        }
+
+        internal override void OnAttach()
+        {
+            // A clone starts fresh (field copies of the original's play state are dropped).
+            m_Playing = false;
+            m_Paused = false;
+            m_OneShotEnd = float.NegativeInfinity;
+            m_SeenActiveAndEnabled = false;
+            m_Activated = false;
+        }
+
+        internal override void OnActiveChanged(bool active)
+        {
+            m_Activated = active;
+            if (active)
+                m_SeenActiveAndEnabled = false;
+            Sync();
+        }
+
+        // Catches up with activation/enabling (playOnAwake starts it; disabling stops it) and with a
+        // non-looping clip running out.
+        void Sync()
+        {
+            bool now = isActiveAndEnabled;
+            if (!now)
+            {
+                m_Playing = false;
+                m_Paused = false;
+                m_OneShotEnd = float.NegativeInfinity;
+            }
+            else if (!m_SeenActiveAndEnabled && m_Activated && playOnAwake && clip != null)
+            {
+                m_Playing = true;
+                m_Paused = false;
+                m_PlayStart = Time.time;
+            }
+            m_SeenActiveAndEnabled = now;
+            if (m_Playing && !loop)
+            {
+                AudioClip c = clip;
+                if (c != null && c.length > 0f && (Time.time - m_PlayStart) * Mathf.Abs(pitch) >= c.length)
+                    m_Playing = false;
+            }
+        }
+    }
+
+    public sealed class AudioListener : AudioBehaviour
+    {
+        public static float volume { get; set; } = 1f;
+
+        public static bool pause { get; set; }
+
+        public AudioVelocityUpdateMode velocityUpdateMode { get; set; } = AudioVelocityUpdateMode.Auto;
+    }
+
+    public sealed class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+
+        public float lowpassResonanceQ { get; set; } = 1f;
+
+        public AnimationCurve customCutoffCurve { get; set; }
+    }
+
+    public sealed class AudioHighPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+
+        public float highpassResonanceQ { get; set; } = 1f;
+    }
+
+    public sealed class AudioDistortionFilter : Behaviour
+    {
+        public float distortionLevel { get; set; } = 0.5f;
+    }
+}
