@@ -1,0 +1,128 @@
+// Stand-in for the Unity engine: collision reports (Collision, ContactPoint, RaycastHit).
+namespace UnityEngine
+{
+    public struct ContactPoint
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal float m_Separation;
+        internal Collider m_ThisCollider;
+        internal Collider m_OtherCollider;
+
+        public Vector3 point
+        {
+            get { return m_Point; }
+        }
+
+        // Points away from the other collider, toward the one receiving the message.
+        public Vector3 normal
+        {
+            get { return m_Normal; }
+        }
+
+        // Negative while the colliders overlap.
+        public float separation
+        {
+            get { return m_Separation; }
+        }
+
+        public Collider thisCollider
+        {
+            get { return m_ThisCollider; }
+        }
+
+        public Collider otherCollider
+        {
+            get { return m_OtherCollider; }
+        }
+    }
+
+    public class Collision
+    {
+        internal Collider m_Collider;
+        internal Vector3 m_RelativeVelocity;
+        internal ContactPoint[] m_Contacts = new ContactPoint[0];
+
+        // The other collider.
+        public Collider collider
+        {
+            get { return m_Collider; }
+        }
+
+        public GameObject gameObject
+        {
+            get { return m_Collider != null ? m_Collider.gameObject : null; }
+        }
+
+        public Transform transform
+        {
+            get { return m_Collider != null ? m_Collider.transform : null; }
+        }
+
+        public Rigidbody rigidbody
+        {
+            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
+        }
+
+        public Vector3 relativeVelocity
+        {
+            get { return m_RelativeVelocity; }
+        }
+
+        public int contactCount
+        {
+            get { return m_Contacts.Length; }
+        }
+
+        public ContactPoint[] contacts
+        {
+            get { return (ContactPoint[])m_Contacts.Clone(); }
+        }
+
+        public ContactPoint GetContact(int index)
+        {
+            return m_Contacts[index];
+        }
+    }
+
+    public struct RaycastHit
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal float m_Distance;
+        internal Collider m_Collider;
+
+        public Collider collider
+        {
+            get { return m_Collider; }
+        }
+
+        public Vector3 point
+        {
+            get { return m_Point; }
+            set { m_Point = value; }
+        }
+
+        public Vector3 normal
+        {
+            get { return m_Normal; }
+            set { m_Normal = value; }
+        }
+
+        public float distance
+        {
+            get { return m_Distance; }
+            set { m_Distance = value; }
+        }
+
+        public Transform transform
+        {
+            get { return m_Collider != null ? m_Collider.transform : null; }
+        }
+
+        public Rigidbody rigidbody
+        {
+            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
+        }
+    }
+}
