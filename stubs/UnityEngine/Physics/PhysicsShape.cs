@@ -557,7 +557,7 @@ namespace UnityEngine
             else
             {
                 Vector3 grown = extents + Vector3.one * sweepRadius;
-                if (!Slab(origin, direction, grown, out float tIn, out _, out Vector3 nIn))
+                if (!Slab(origin, direction, grown, out float tIn, out _, out Vector3 nIn, out _))
                     return false;
                 t = Mathf.Max(0f, tIn);
                 if (sweepRadius > 0f)
