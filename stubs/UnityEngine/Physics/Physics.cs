@@ -258,6 +258,16 @@ namespace UnityEngine
             public Rigidbody body;
         }
 
+        // Forgets contacts, ignored pairs and global settings (for a fresh scene).
+        internal static void ResetState()
+        {
+            _touching = new Dictionary<long, Touch>();
+            Ignored.Clear();
+            _gravity = new Vector3(0f, -9.81f, 0f);
+            queriesHitTriggers = true;
+            queriesHitBackfaces = false;
+        }
+
         // Runs once per fixed step: moves the bodies, then reports trigger and collision contacts.
         internal static void Simulate(float dt)
         {
