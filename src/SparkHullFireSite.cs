@@ -425,7 +425,7 @@ public class SparkHullFireSite : MonoBehaviour
             main.playOnAwake = true;
             main.stopAction = ParticleSystemStopAction.None;
             main.simulationSpace = ParticleSystemSimulationSpace.Local;
-            main.scalingMode = ParticleSystemScalingMode.Hierarchical;
+            main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             main.gravityModifier = 0f;
             if (sootPlume)
             {

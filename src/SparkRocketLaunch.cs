@@ -8,7 +8,8 @@ public enum SparkRocketProfile
     /// <summary>Ballistic drop under gravity, then bend into motor arc toward cruise heading.</summary>
     Mortar,
     Torpedo,
-    Cruise
+    Cruise,
+    DropArc
 }
 
 /// <summary>
