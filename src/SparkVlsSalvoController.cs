@@ -235,11 +235,6 @@ public class SparkVlsSalvoController : MonoBehaviour
     static void SuppressSmallDecoyTargets()
     {
         // 旧訓練標的・ドローン等の小標的を無効化する(スケール参照標的は除く)。
-        GameObject legacyGo = GameObject.Find(PracticeName);
-        // GameObject.Find only returns active objects. Once this practice ship is hidden, later
-        // lookups by PracticeName will not find it, so a new cube gets created.
-        if (legacyGo != null)
-            legacyGo.SetActive(false);
         var targets = Object.FindObjectsByType<SparkGunSightTarget>();
         for (int i = 0; i < targets.Length; i++)
         {
@@ -247,12 +242,12 @@ public class SparkVlsSalvoController : MonoBehaviour
             if (t == null)
                 continue;
             string name = t.gameObject.name;
-            // The two scale reference targets are skipped here on purpose. EnsurePracticeShip
-            // prefers them next, and deactivating them here would hide them from GameObject.Find.
-            if (name == TestTargetCapital || name == TestTargetAquila)
+            // The two scale reference targets and the practice ship are skipped here on purpose.
+            // EnsurePracticeShip looks for them next, and deactivating them would hide them from
+            // GameObject.Find.
+            if (name == TestTargetCapital || name == TestTargetAquila || name == PracticeName)
                 continue;
             if (name.IndexOf("Drone", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                name == PracticeName ||
                 name.IndexOf("Practice", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 t.gameObject.SetActive(false);
         }
