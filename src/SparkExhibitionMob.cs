@@ -347,7 +347,7 @@ public class SparkExhibitionMob : MonoBehaviour
             {
                 // CombatMode.Approach
                 Vector3 toRole = roleAnchor - transform.position;
-                if (toRole.sqrMagnitude > SparkWorldScale.MetersToUnits(40f))
+                if (toRole.magnitude > SparkWorldScale.MetersToUnits(40f))
                     desired = toRole.normalized;
                 else if (dist > maxM * 0.9f)
                     desired = toPlayer.normalized;
