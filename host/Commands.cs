@@ -121,6 +121,9 @@ namespace Spark.Host
             Type type = c.GetType();
             foreach (MemberInfo m in type.GetMembers(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
+                // Reading these would make per-object copies, as in Unity.
+                if (m.Name == "mesh" || m.Name == "material" || m.Name == "materials")
+                    continue;
                 object v;
                 try
                 {

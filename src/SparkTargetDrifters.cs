@@ -30,7 +30,7 @@ public static class SparkTargetDrifters
         Vector3 up = Vector3.up;
 
         float clearUnits = SparkWorldScale.MetersToUnits(ClearSideMeters);
-        if (station != null && SparkHullFireSite.TryMeshWorldBounds(station, out var bounds))
+        if (station != null && SparkHullFit.TryMeshWorldBounds(station, out var bounds))
         {
             origin = bounds.center;
             origin.y = station.position.y;

@@ -102,6 +102,7 @@ namespace UnityEngine
             fixedAccumulator = 0f;
             loading = false;
             Time.Reset();
+            Physics.ResetState();
             InputState.ResetAll();
             PlayerPrefs.Reload();
         }
