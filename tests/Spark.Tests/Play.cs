@@ -1,8 +1,11 @@
-// Test helper: starts a host scene in a fresh player folder, so every test begins like a new page load.
+// Test helper: starts a host scene in a fresh player folder, so every test begins like a new page load, and
+// drives it the way the host's typed commands do.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Spark.Host;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,20 +14,77 @@ namespace Spark.Tests
 {
     public static class Play
     {
+        static readonly List<string> log = new List<string>();
+        static bool hooked;
+
+        // Every log line since the scene started.
+        public static IReadOnlyList<string> Log
+        {
+            get { return log; }
+        }
+
         public static string Start(string scene, string url = "")
         {
             string dir = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Setup.Environment();
             Application.persistentDataPath = dir;
-            Application.absoluteURL = url;
-            Scenes.Start(scene);
+            Restart(scene, url);
             return dir;
         }
 
-        public static void Restart(string scene)
+        // A new page load in the same player folder (saved prefs and layouts stay).
+        public static void Restart(string scene, string url = "")
         {
+            if (!hooked)
+            {
+                Application.logMessageReceived += (c, s, t) => log.Add(c);
+                hooked = true;
+            }
+            log.Clear();
+            Application.absoluteURL = url;
             Scenes.Start(scene);
+        }
+
+        // Typed host commands, one a line.
+        public static void Run(params string[] lines)
+        {
+            var commands = new Commands(TextWriter.Null);
+            foreach (string line in lines)
+                commands.Run(line);
+        }
+
+        public static void Frames(int n)
+        {
+            EngineHost.Frames(n);
+        }
+
+        public static void Tap(Key key)
+        {
+            Keyboard.current.SetKey(key, true);
+            EngineHost.Frame();
+            Keyboard.current.SetKey(key, false);
+            EngineHost.Frame();
+        }
+
+        // Press and release a mouse button at a screen point (pixels, origin bottom-left).
+        public static void Click(Vector2 screen, int button = 0)
+        {
+            Mouse.current.SetPosition(screen);
+            EngineHost.Frame();
+            Mouse.current.SetButton(button, true);
+            EngineHost.Frame();
+            Mouse.current.SetButton(button, false);
+            EngineHost.Frame();
+        }
+
+        // The screen point at the centre of a UI element on an overlay canvas.
+        public static Vector2 ScreenCentre(Component ui)
+        {
+            var rt = (RectTransform)ui.transform;
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            return (corners[0] + corners[2]) * 0.5f;
         }
     }
 }
