@@ -26,8 +26,6 @@ public static class SparkAtomBombController
 
     private static SparkAtomBombFlight _bomb;
     private static float _cooldownUntil;
-    private static AudioClip _boomClip;
-    private static AudioClip _rumbleClip;
 
     /// <summary>
     /// Zeroes the slot at each play start, like SparkAtomRetaliation, so a disabled domain reload
@@ -115,7 +113,8 @@ public static class SparkAtomBombController
 
     /// <summary>
     /// Builds the nuke's flash light, the rising mushroom (cap, ring and stem under one lift
-    /// transform) and the boom and rumble sources on the host. The driver sets every level.
+    /// transform) and the boom and rumble sources on the host (no clip: the game ships no audio
+    /// art). The driver sets every level.
     /// </summary>
     public static void BuildNukeBody(GameObject host, float scale, out Light flash, out Transform lift,
         out AudioSource boom, out AudioSource rumble)
@@ -142,23 +141,16 @@ public static class SparkAtomBombController
         Part(lift, PrimitiveType.Cylinder, "Stem", new Vector3(0f, -1.4f * scale, 0f),
             new Vector3(0.38f, 1.4f, 0.38f) * scale, new Color(0.5f, 0.28f, 0.16f, 1f));
 
-        if (_boomClip == null) _boomClip = NoiseClip("Spark_AtomBoom", 3f, 1.4f);
-        if (_rumbleClip == null) _rumbleClip = NoiseClip("Spark_AtomRumble", 4f, 0f);
-
         boom = host.AddComponent<AudioSource>();
-        boom.clip = _boomClip;
         boom.playOnAwake = false;
         boom.loop = false;
         boom.volume = 1f;
-        boom.Play();
 
         // The rumble starts silent; the driver raises, bends and stops it.
         rumble = host.AddComponent<AudioSource>();
-        rumble.clip = _rumbleClip;
         rumble.playOnAwake = false;
         rumble.loop = true;
         rumble.volume = 0f;
-        rumble.Play();
     }
 
     private static GameObject BuildBomb()
@@ -248,29 +240,6 @@ public static class SparkAtomBombController
             mr.receiveShadows = false;
         }
         return go.transform;
-    }
-
-    /// <summary>
-    /// The game ships no audio art, so boom and rumble are low-passed noise made here: decay 0
-    /// gives an even loop, a positive decay a burst that dies away (1.4 leaves about 1.5% after
-    /// 3 s).
-    /// </summary>
-    private static AudioClip NoiseClip(string name, float seconds, float decay)
-    {
-        const int rate = 22050;
-        int n = Mathf.Max(1, Mathf.RoundToInt(seconds * rate));
-        var data = new float[n];
-        float low = 0f;
-        for (int i = 0; i < n; i++)
-        {
-            // A one-pole low-pass at 0.04 keeps only the deep roar of the white noise.
-            low += (Random.value * 2f - 1f - low) * 0.04f;
-            float env = decay > 0f ? Mathf.Exp(-decay * i / rate) : 1f;
-            data[i] = Mathf.Clamp(low * 6f * env, -1f, 1f);
-        }
-        var clip = AudioClip.Create(name, n, 1, rate, false);
-        clip.SetData(data, 0);
-        return clip;
     }
 }
 
