@@ -40,7 +40,7 @@ public class SparkVlsMissile : MonoBehaviour
     float _wedgeLat, _wedgeVert, _wedgeDepth;
     Vector3 _coneOffset;
     Vector3 _wedgeOffset, _arcFrom;
-    float _wedgeBack, _arcHeight;
+    float _wedgeBack, _arcHeight, _arcS;
 
     Phase _phase;
     float _t0, _cruiseT0, _diveT0;
@@ -198,14 +198,14 @@ public class SparkVlsMissile : MonoBehaviour
         }
         if (_phase == Phase.Cruise)
         {
-            Turn(ArcPoint(pos, impact) + _wedgeOffset - pos, _turnDeg, dt);
+            Turn(ArcPoint(impact, dt) + _wedgeOffset - pos, _turnDeg, dt);
         }
         else
         {
             // The lane offset shrinks to nothing over DiveConvergeSec, so the salvo closes from the
             // wedge onto the impact cone down the last of the arc.
             float b = Mathf.SmoothStep(0f, 1f, (Time.time - _diveT0) / SparkVlsSalvoController.DiveConvergeSec);
-            Turn(ArcPoint(pos, impact) + _wedgeOffset * (1f - b) - pos, _turnDeg * _diveSpeedMul, dt);
+            Turn(ArcPoint(impact, dt) + _wedgeOffset * (1f - b) - pos, _turnDeg * _diveSpeedMul, dt);
         }
         return _dir * _speed;
     }
@@ -221,6 +221,7 @@ public class SparkVlsMissile : MonoBehaviour
         _inherit = Vector3.zero;
         _cruiseT0 = Time.time;
         _arcFrom = pos;
+        _arcS = 0f;
         if (!TargetAlive())
             return;
 
@@ -243,14 +244,17 @@ public class SparkVlsMissile : MonoBehaviour
     }
 
     /// <summary>巡航開始点から着弾点までの弧(2次ベジェ)上、少し先の点。</summary>
-    Vector3 ArcPoint(Vector3 pos, Vector3 end)
+    Vector3 ArcPoint(Vector3 end, float dt)
     {
-        Vector3 chord = end - _arcFrom;
-        float len = Mathf.Max(1f, chord.magnitude);
-        float s = Mathf.Clamp01(Vector3.Dot(pos - _arcFrom, chord) / (len * len) + _speed * ArcLeadSeconds / len);
         // A control point twice the height above the chord's middle puts the arc's top at
         // _arcHeight.
         Vector3 ctrl = (_arcFrom + end) * 0.5f + _up * (2f * _arcHeight);
+        // Progress runs along the arc at the missile's speed (length: the usual Bezier estimate).
+        // It is not read back from the position: on a tall arc over a short, falling chord the
+        // climb projects backwards onto the chord, the point ahead stalls and the missile circles.
+        float len = Mathf.Max(1f, (2f * ((ctrl - _arcFrom).magnitude + (end - ctrl).magnitude) + (end - _arcFrom).magnitude) / 3f);
+        _arcS = Mathf.Clamp01(_arcS + _speed * dt / len);
+        float s = Mathf.Clamp01(_arcS + _speed * ArcLeadSeconds / len);
         float r = 1f - s;
         return r * r * _arcFrom + 2f * r * s * ctrl + s * s * end;
     }
