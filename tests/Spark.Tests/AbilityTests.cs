@@ -1,0 +1,146 @@
+// F16-F19: the spec bar's strike and support abilities, fired by clicking their slots.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Spark.Tests
+{
+    public class AbilityTests
+    {
+        static ShuttleFlightController Ship()
+        {
+            return Object.FindAnyObjectByType<ShuttleFlightController>();
+        }
+
+        static void ClickSlot(string name)
+        {
+            Play.Click(Play.ScreenCentre(GameObject.Find(name).GetComponent<SparkSpecSlot>()));
+        }
+
+        // A hostile box ahead of the ship; the target lock takes it as the nearest hostile in view.
+        static SparkGunSightTarget Bogey(Vector3 at, float hp)
+        {
+            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            box.name = "Bogey";
+            box.transform.position = at;
+            box.transform.localScale = Vector3.one * 10f;
+            var target = box.AddComponent<SparkGunSightTarget>();
+            target.maxHp = hp;
+            target.hp = hp;
+            return target;
+        }
+
+        [Fact]
+        public void DroneSwarmStrikesTheLockedTargetAndLeaves()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget bogey = Bogey(new Vector3(0f, 0f, 200f), 500f);
+            EngineHost.Run(2f);
+            Assert.Equal(bogey.transform, SparkAim.LockedTarget(Ship().transform));
+
+            ClickSlot("Spec_Drone");
+            var swarm = Object.FindAnyObjectByType<SparkDroneSwarmController>();
+            Assert.Same(bogey.transform, swarm.Target);
+            SparkDroneAgent[] drones = Object.FindObjectsByType<SparkDroneAgent>();
+            Assert.Equal(10, drones.Length);
+            float before = Vector3.Distance(drones[0].transform.position, bogey.transform.position);
+
+            // A second click while the swarm is out is refused: still one swarm.
+            EngineHost.Run(5f);
+            ClickSlot("Spec_Drone");
+            Assert.Single(Object.FindObjectsByType<SparkDroneSwarmController>());
+            Assert.True(Vector3.Distance(drones[0].transform.position, bogey.transform.position) < before - 60f);
+
+            // Every drone dives in once (12 each) and the swarm ends with its last drone.
+            EngineHost.Run(13f);
+            Assert.Equal(500f - 10 * 12f, bogey.hp);
+            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>());
+            Assert.Null(Object.FindAnyObjectByType<SparkDroneSwarmController>());
+        }
+
+        [Fact]
+        public void RepairSwarmHealsADamagedHullThenLeaves()
+        {
+            Play.Start("flight");
+            EngineHost.Frames(5);
+            Transform ship = Ship().transform;
+            SparkShipHull hull = ship.GetComponent<SparkShipHull>();
+            hull.ApplyDamageAmount(120f);
+            Assert.True(SparkShipHull.ShipNeedsRepair(ship));
+
+            ClickSlot("Spec_Repair");
+            var swarm = Object.FindAnyObjectByType<SparkRepairSwarmController>();
+            Assert.NotNull(swarm);
+            EngineHost.Run(4f);
+            Assert.Equal(2, ship.GetComponentsInChildren<Transform>().Count(t => t.name.StartsWith("Spark_RepairDrone_")));
+            // A click while the swarm works is refused (the same swarm carries on).
+            ClickSlot("Spec_Repair");
+            Assert.Same(swarm, Object.FindAnyObjectByType<SparkRepairSwarmController>());
+
+            // 15 s of 3 Hp/s once the pods are down, then the drones dock and the swarm is gone.
+            EngineHost.Run(26f);
+            Assert.Equal(225f, hull.Hp, 0);
+            Assert.Null(Object.FindAnyObjectByType<SparkRepairSwarmController>());
+            Assert.DoesNotContain(ship.GetComponentsInChildren<Transform>(), t => t.name.StartsWith("Spark_RepairDrone_"));
+        }
+
+        [Fact]
+        public void VlsSalvoOfTwelveRisesTurnsAndHitsThenTheControllerIsGone()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget bogey = Bogey(new Vector3(150f, 0f, 500f), 500f);
+            EngineHost.Run(2f);
+            Assert.Equal(bogey.transform, SparkAim.LockedTarget(Ship().transform));
+
+            ClickSlot("Spec_Silo");
+            var topY = new Dictionary<SparkVlsMissile, float>();
+            var closest = new Dictionary<SparkVlsMissile, float>();
+            for (int i = 0; i < 600 && Object.FindAnyObjectByType<SparkVlsSalvoController>() != null; i++)
+            {
+                EngineHost.Run(0.1f);
+                foreach (SparkVlsMissile m in Object.FindObjectsByType<SparkVlsMissile>())
+                {
+                    topY[m] = Mathf.Max(topY.TryGetValue(m, out float y) ? y : float.MinValue, m.transform.position.y);
+                    float d = Vector3.Distance(m.transform.position, bogey.transform.position);
+                    closest[m] = Mathf.Min(closest.TryGetValue(m, out float c) ? c : float.MaxValue, d);
+                }
+            }
+            Assert.Equal(12, topY.Count);
+            Assert.All(topY.Values, y => Assert.True(y > 60f));
+            Assert.All(closest.Values, d => Assert.True(d < 40f));
+            Assert.Equal(500f - 12 * 14f, bogey.hp);
+            Assert.Null(Object.FindAnyObjectByType<SparkVlsSalvoController>());
+
+            // A salvo whose target is gone flies on; each missile ends after its life and still
+            // reports, so the controller goes too.
+            EngineHost.Run(10f);
+            ClickSlot("Spec_Silo");
+            EngineHost.Run(3f);
+            Object.Destroy(bogey.gameObject);
+            EngineHost.Run(30f);
+            Assert.Equal(12, Object.FindObjectsByType<SparkVlsMissile>().Length);
+            EngineHost.Run(35f);
+            Assert.Empty(Object.FindObjectsByType<SparkVlsMissile>());
+            Assert.Null(Object.FindAnyObjectByType<SparkVlsSalvoController>());
+        }
+
+        [Fact]
+        public void VlsSalvosWithoutALockReuseOnePracticeShip()
+        {
+            Play.Start("flight");
+            GameObject.Find("Spark_ScaleRefs").SetActive(false);
+            EngineHost.Run(2f);
+            Assert.Null(SparkAim.LockedTarget(Ship().transform));
+
+            ClickSlot("Spec_Silo");
+            EngineHost.Run(12f);
+            ClickSlot("Spec_Silo");
+            Assert.Equal(2, Object.FindObjectsByType<SparkVlsSalvoController>().Length);
+            SparkGunSightTarget[] practice = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsInactive.Include)
+                .Where(t => t.name == "Spark_Vls_PracticeShip").ToArray();
+            Assert.Single(practice);
+            Assert.True(practice[0].gameObject.activeSelf);
+        }
+    }
+}
