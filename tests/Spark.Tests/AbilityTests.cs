@@ -142,5 +142,49 @@ namespace Spark.Tests
             Assert.Single(practice);
             Assert.True(practice[0].gameObject.activeSelf);
         }
+        [Fact]
+        public void AtomBombClimbsDivesDetonatesCoolsAndEachBlastRaisesTheHullTier()
+        {
+            Play.Start("flight");
+            EngineHost.Frames(5);
+            Transform ship = Ship().transform;
+            SparkShipHull hull = ship.GetComponent<SparkShipHull>();
+
+            ClickSlot("Spec_Atom");
+            Assert.Equal(SparkAtomBombController.UiStage.Ascent, SparkAtomBombController.Ui);
+            Assert.False(SparkAtomBombController.TryLaunch(ship));
+            float fill = SparkAtomBombController.UiFillRemaining;
+            EngineHost.Run(1f);
+            Assert.Equal(SparkAtomBombController.UiStage.Ascent, SparkAtomBombController.Ui);
+            Assert.True(SparkAtomBombController.UiFillRemaining < fill);
+            EngineHost.Run(2f);
+            Assert.Equal(SparkAtomBombController.UiStage.Dive, SparkAtomBombController.Ui);
+            fill = SparkAtomBombController.UiFillRemaining;
+            EngineHost.Run(1f);
+            Assert.True(SparkAtomBombController.UiFillRemaining < fill);
+
+            // Timed detonation at the end of the dive, then the counter-strike leaves a Light hull.
+            EngineHost.Run(5f);
+            Assert.Equal(SparkAtomBombController.UiStage.Cooldown, SparkAtomBombController.Ui);
+            Assert.NotNull(GameObject.Find("Spark_AtomNuke"));
+            fill = SparkAtomBombController.UiFillRemaining;
+            EngineHost.Run(3f);
+            Assert.True(SparkAtomBombController.UiFillRemaining < fill);
+            Assert.Equal(300f * 0.75f, hull.Hp);
+            ClickSlot("Spec_Atom");
+            Assert.Equal(SparkAtomBombController.UiStage.Cooldown, SparkAtomBombController.Ui);
+            EngineHost.Run(10f);
+            Assert.Equal(SparkAtomBombController.UiStage.Ready, SparkAtomBombController.Ui);
+
+            // Second launch: a click during the dive blows the bomb at once; the next strike is Medium.
+            ClickSlot("Spec_Atom");
+            EngineHost.Run(3f);
+            Assert.Equal(SparkAtomBombController.UiStage.Dive, SparkAtomBombController.Ui);
+            ClickSlot("Spec_Atom");
+            Assert.Equal(SparkAtomBombController.UiStage.Cooldown, SparkAtomBombController.Ui);
+            Assert.True(SparkAtomBombController.UiFillRemaining > 0.95f);
+            EngineHost.Run(3f);
+            Assert.Equal(300f * 0.5f, hull.Hp);
+        }
     }
 }
