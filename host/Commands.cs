@@ -51,11 +51,15 @@ namespace Spark.Host
                         Mouse.current.AddScroll(F(a[1]));
                         break;
                     case "send":
-                        GameObject target = GameObject.Find(a[1]);
+                        // An object name may hold spaces ("Main Camera"): the longest leading words that name one.
+                        int n = Math.Max(1, a.Length - 2);
+                        while (n > 1 && GameObject.Find(string.Join(" ", a.Skip(1).Take(n))) == null)
+                            n--;
+                        GameObject target = GameObject.Find(string.Join(" ", a.Skip(1).Take(n)));
                         if (target == null)
                             _out.WriteLine("no object " + a[1]);
                         else
-                            target.SendMessage(a[2], a.Length > 3 ? string.Join(" ", a.Skip(3)) : null, SendMessageOptions.RequireReceiver);
+                            target.SendMessage(a[n + 1], a.Length > n + 2 ? string.Join(" ", a.Skip(n + 2)) : null, SendMessageOptions.RequireReceiver);
                         break;
                     case "frames":
                         EngineHost.Frames(int.Parse(a[1], CultureInfo.InvariantCulture));

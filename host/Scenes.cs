@@ -166,6 +166,16 @@ namespace Spark.Host
             cam.AddComponent<SparkHangarRoomCamera>();
             cam.transform.position = new Vector3(0f, 6f, -20f);
 
+            // The build's Resources copy of the kit drone the tour flies (blank art: a ball with its kit parts).
+            GameObject drone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            drone.name = "HangarDrone";
+            drone.AddComponent<Rigidbody>();
+            drone.AddComponent<AudioSource>();
+            drone.AddComponent<Walkyrie_SwitchEngine_01>();
+            new GameObject("Drone_Light").AddComponent<Light>().transform.SetParent(drone.transform, false);
+            EngineHost.MakeAsset(drone);
+            Resources.Add("HangarDrone", drone);
+
             new GameObject("SparkHangarStage").AddComponent<SparkHangarStage>();
             new GameObject("VoidWhale_01");
             new GameObject("SparkHangarShell");

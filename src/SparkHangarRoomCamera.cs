@@ -84,6 +84,7 @@ public class SparkHangarRoomCamera : MonoBehaviour
         _cam.fieldOfView = _fov;
         _cam.nearClipPlane = 0.2f;
         _ready = true;
+        enabled = true;
         ApplyCamera();
     }
 

@@ -1,19 +1,29 @@
 // Stand-in for the Unity engine: Resources (the game ships no Resources art; built-in fonts exist).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public sealed class Resources
     {
-        // Nothing lives in a Resources folder here, so every load misses and the callers' fallbacks run.
+        static readonly Dictionary<string, Object> built = new Dictionary<string, Object>();
+
+        // Stand-in only: an asset the player build holds in a Resources folder (the host puts a placeholder here).
+        public static void Add(string path, Object asset)
+        {
+            built[path] = asset;
+        }
+
+        // Only what was added is found, so other loads miss and the callers' fallbacks run.
         public static T Load<T>(string path) where T : Object
         {
-            return null;
+            Object asset;
+            return path != null && built.TryGetValue(path, out asset) ? asset as T : null;
         }
 
         public static Object Load(string path)
         {
-            return null;
+            return Load<Object>(path);
         }
 
         public static Object Load(string path, Type systemTypeInstance)
