@@ -217,6 +217,10 @@ namespace Spark.Host
             monitor.transform.localScale = new Vector3(0.3f, 1f, 0.2f);
             monitor.AddComponent<CreateWallMonitor>();
 
+            var events = new GameObject("EventSystem");
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            events.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
+
             var canvasGo = new GameObject("Dropdown_Canvas", typeof(RectTransform));
             canvasGo.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             Transform c = canvasGo.transform;
