@@ -39,9 +39,10 @@ public class CreateWallMonitor : MonoBehaviour
         // Raising it slightly along the plane normal keeps the UI from z-fighting with the plane
         // mesh.
         canvasRt.localPosition = new Vector3(0f, NormalPush, 0f);
-        // At 0.01 scale one UI unit is 0.01 local units, so 100 UI units fill one unit, matching
-        // UiPixelsPerUnit.
-        canvasRt.localScale = Vector3.one * NormalPush;
+        // Dividing out the plane's scale makes one UI unit 0.01 world units, so 100 UI units fill
+        // one world unit, matching UiPixelsPerUnit.
+        canvasRt.localScale = new Vector3(NormalPush / Mathf.Abs(transform.localScale.x),
+            NormalPush / Mathf.Abs(transform.localScale.z), NormalPush);
         canvasRt.pivot = new Vector2(0.5f, 0.5f);
         canvasRt.anchorMin = new Vector2(0.5f, 0.5f);
         canvasRt.anchorMax = new Vector2(0.5f, 0.5f);
