@@ -3,8 +3,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 
 /// <summary>
-/// スロットのタップ判定（SparkSpecPanel のルート、raycastTarget の Image と同じオブジェクト）に付く。
-/// EventSystem が届けた左クリックを、そのスロットのパネルの ActivateFromSlot に渡す。
+/// Sits on a spec slot's raycast target (the SparkSpecPanel root, beside its Image) and hands the
+/// left click the EventSystem delivers there to that slot's panel (ActivateFromSlot).
 /// </summary>
 public class SparkSpecSlot : MonoBehaviour, IPointerClickHandler
 {
