@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Resources (the game ships no Resources art; built-in fonts exist).
+// Stand-in for the Unity engine: Resources (holds only the placeholders the host adds for the build's Resources assets; built-in fonts exist).
 using System;
 using System.Collections.Generic;
 
@@ -18,7 +18,7 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object
         {
             Object asset;
-            return path != null && built.TryGetValue(path, out asset) ? asset as T : null;
+            return path != null && built.TryGetValue(path, out asset) && asset != null ? asset as T : null;
         }
 
         public static Object Load(string path)
