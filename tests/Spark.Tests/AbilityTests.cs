@@ -60,6 +60,30 @@ namespace Spark.Tests
         }
 
         [Fact]
+        public void DroneSwarmRetargetsTheNearestWhenItsTargetIsLostElseDetonates()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget near = Bogey(new Vector3(0f, 0f, 120f), 500f);
+            SparkGunSightTarget next = Bogey(new Vector3(40f, 0f, 150f), 500f);
+            EngineHost.Run(2f);
+            ClickSlot("Spec_Drone");
+            var swarm = Object.FindAnyObjectByType<SparkDroneSwarmController>();
+            Assert.Same(near.transform, swarm.Target);
+
+            EngineHost.Run(3f);
+            Object.Destroy(near.gameObject);
+            EngineHost.Frames(2);
+            Assert.Same(next.transform, swarm.Target);
+            Assert.Equal(10, Object.FindObjectsByType<SparkDroneAgent>().Length);
+
+            // Nothing else within 160 m: every drone blows where it is and the swarm ends.
+            Object.Destroy(next.gameObject);
+            EngineHost.Frames(3);
+            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>());
+            Assert.Null(Object.FindAnyObjectByType<SparkDroneSwarmController>());
+        }
+
+        [Fact]
         public void RepairSwarmHealsADamagedHullThenLeaves()
         {
             Play.Start("flight");
