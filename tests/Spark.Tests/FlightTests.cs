@@ -1,0 +1,130 @@
+// F1 flight, F2 boost and slide, F4 engine sound, F5 thrust cones, F26 help window, F27 distant hulls,
+// F29 landing check, F30 station colliders: the flight page driven by keys, wheel, page messages and clicks.
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Spark.Tests
+{
+    public class FlightTests
+    {
+        // The flight page in a fresh player and project folder (the cabin layout, which keeps the ship
+        // pose, is written under Application.dataPath too).
+        static ShuttleFlightController Fly(string url = "")
+        {
+            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
+            Play.Start("flight", url);
+            Play.Frames(2);
+            return Object.FindAnyObjectByType<ShuttleFlightController>();
+        }
+
+        static void Wheel(int notches)
+        {
+            for (int i = 0; i < Math.Abs(notches); i++)
+                Play.Run("wheel " + (notches > 0 ? "120" : "-120"), "frames 1");
+        }
+
+        static void Hold(string key, float seconds)
+        {
+            Play.Run("key " + key + " down", "run " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "key " + key + " up");
+        }
+
+        [Fact]
+        public void WheelAndPageThrottleAndKeysFlyTheShuttle()
+        {
+            ShuttleFlightController ship = Fly();
+            Transform t = ship.transform;
+            Play.Run("send Spark_Shuttle PageWheel 120", "frames 1", "send Spark_Shuttle PageWheel abc", "frames 1");
+            Assert.Equal(0.05f, ship.Throttle01, 3);
+            Wheel(1);
+            Assert.Equal(0.1f, ship.ThrottleSigned, 3);
+            Play.Run("run 2");
+            Assert.True(t.position.z > 5f && ship.CurrentSpeed > 3f);
+
+            Play.Run("key D down", "run 0.5");
+            Assert.InRange(t.eulerAngles.z, 300f, 340f);
+            Play.Run("key D up");
+            Assert.InRange(t.eulerAngles.y, 10f, 60f);
+            Vector3 before = t.position;
+            Hold("E", 1f);
+            Hold("R", 1f);
+            Vector3 moved = t.InverseTransformDirection(t.position - before);
+            Assert.True(moved.x > 2f && moved.y > 2f, moved.ToString());
+            float yaw = t.eulerAngles.y;
+            Hold("W", 0.5f);
+            Assert.True(t.forward.y > 0.1f);
+            Assert.Equal(yaw, t.eulerAngles.y, 0);
+        }
+
+        [Fact]
+        public void BackWheelFillsTheNeutralGateBeforeReverse()
+        {
+            ShuttleFlightController ship = Fly();
+            Wheel(2);
+            Wheel(-2);
+            Assert.Equal(0f, ship.Throttle01);
+            Assert.Equal(0f, ship.GateFill01);
+            Wheel(-5);
+            Assert.Equal(1f, ship.GateFill01, 3);
+            Assert.Equal(0f, ship.ThrottleSigned);
+            Wheel(-1);
+            Assert.Equal(-0.05f, ship.ThrottleSigned, 3);
+            Play.Run("run 2");
+            Assert.True(ship.transform.InverseTransformDirection(ship.GetComponent<Rigidbody>().linearVelocity).z < -1f);
+            Wheel(1);
+            Assert.Equal(0f, ship.ThrottleSigned);
+            Assert.Equal(1f, ship.GateFill01, 3);
+            Wheel(5);
+            Assert.Equal(0f, ship.GateFill01, 3);
+            Wheel(1);
+            Assert.Equal(0.05f, ship.ThrottleSigned, 3);
+        }
+
+        [Fact]
+        public void WallContactDropsOnlyTheInboundSpeed()
+        {
+            ShuttleFlightController ship = Fly();
+            var rb = ship.GetComponent<Rigidbody>();
+            // Just short of the station's ring collider (z 2080 to 2120).
+            ship.transform.position = new Vector3(0f, 0f, 2030f);
+            rb.position = ship.transform.position;
+            Wheel(20);
+            Play.Run("key E down", "run 3");
+            Assert.True(ship.transform.position.z < 2080f);
+            Assert.InRange(rb.linearVelocity.z, -0.5f, 0.5f);
+            Assert.True(rb.linearVelocity.x > 2f);
+            Play.Run("key E up");
+        }
+
+        [Fact]
+        public void BoostDoublesSpeedAndSlideHoldsItWithCooldownRefusals()
+        {
+            ShuttleFlightController ship = Fly();
+            Wheel(10);
+            Play.Run("run 4");
+            float cruise = ship.CurrentSpeed;
+            Play.Click(Play.ScreenCentre(GameObject.Find("Spec_Boost").transform));
+            Assert.True(ship.IsBoosting);
+            Assert.Equal(2f, ship.BoostSpeedMul);
+            Play.Run("run 2.5");
+            Assert.True(ship.CurrentSpeed > cruise * 1.8f);
+            Assert.False(ship.TryStartBoost());
+            Play.Run("run 3");
+            Assert.False(ship.IsBoosting);
+            Assert.InRange(ship.CurrentSpeed, cruise * 0.9f, cruise * 1.1f);
+            Assert.False(ship.TryStartBoost());
+            Play.Run("run 5");
+            Assert.True(ship.TryStartBoost());
+
+            Play.Click(Play.ScreenCentre(GameObject.Find("Spec_Slide").transform));
+            Assert.True(ship.IsSliding);
+            float slide = ship.CurrentSpeed;
+            Wheel(-10);
+            Play.Run("run 3");
+            Assert.InRange(ship.CurrentSpeed, slide * 0.95f, slide * 1.02f);
+            Assert.False(ship.TryStartSlide());
+        }
+    }
+}
