@@ -317,6 +317,7 @@ public class ShuttleCameraRig : MonoBehaviour
                 if (_inspecting) StopInspect(saveLook: true);
                 else StartInspect();
             }
+            if (WasPressed(helmResetKey, KeyCode.H)) ResetHelm();
         }
         // C while inspecting = level the horizon; otherwise snap look to the nose.
         if (_inspecting && WasPressed(noseSnapKey, KeyCode.C)) {
@@ -693,7 +694,7 @@ public class ShuttleCameraRig : MonoBehaviour
                 if (horiz.sqrMagnitude < 1e-6f) horiz = Vector3.forward;
                 horiz.Normalize();
                 Quaternion yawOnly = Quaternion.LookRotation(horiz, Vector3.up);
-                _pilotLookWorld = yawOnly * Quaternion.AngleAxis(pitch, Vector3.right);
+                _pilotLookWorld = yawOnly * Quaternion.AngleAxis(-pitch, Vector3.right);
             }
             else
                 _pilotLookWorld = StabiliseWorldUp(_pilotLookWorld);
@@ -975,7 +976,7 @@ public class ShuttleCameraRig : MonoBehaviour
 
         // Pitch is clamped by cutting the delta, so the full yaw is applied even at the pitch
         // limit.
-        float currentPitch = PitchFromLocal(_inspectLocalRot);
+        float currentPitch = -PitchFromLocal(_inspectLocalRot);
         float nextPitch    = Mathf.Clamp(currentPitch + pitchDelta, inspectMinPitch, inspectMaxPitch);
         pitchDelta         = nextPitch - currentPitch;
 

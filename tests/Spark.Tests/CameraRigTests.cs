@@ -106,8 +106,8 @@ namespace Spark.Tests
         {
             Transform cam = Fly();
             Key("T");
-            Key("G");
             Play.Run("mouse 960 200", "frames 1");
+            Key("G");
             Drag(0, 40, 20);
             Assert.Equal(85f, -Mathf.DeltaAngle(0f, cam.eulerAngles.x), 1);
             Assert.True(cam.forward.z > 0f);
