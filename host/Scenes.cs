@@ -114,8 +114,8 @@ namespace Spark.Host
         }
 
         // The player shuttle as its prefab carries it: rigidbody without gravity, a hull sphere, the flight
-        // controller, weapons with their projectile prefabs and clips, the mounts, the cabin props and the
-        // engine loop.
+        // controller, the engine nozzles, weapons with their projectile prefabs and clips, the mounts, the cabin
+        // props and the engine loop.
         static GameObject BuildShuttle()
         {
             var ship = new GameObject("Spark_Shuttle");
@@ -127,6 +127,8 @@ namespace Spark.Host
             GameObject body = Box(s, "Spaceship_Constellation_Body", Vector3.zero, new Vector3(16f, 6f, 40f));
             UnityEngine.Object.Destroy(body.GetComponent<Collider>());
             Child(s, "Cockpit_Cam_Anchor", new Vector3(0f, 2.5f, 14f));
+            foreach (float x in new[] { -4f, 4f })
+                Child(s, x < 0f ? "Afterburner_Left" : "Afterburner_Right", new Vector3(x, 0f, -20f)).AddComponent<ParticleSystem>();
             GameObject props = Child(s, "_Props", new Vector3(0f, 0f, 12f));
             Child(props.transform, "P_Cockpit_Tech_02", new Vector3(0f, 1f, 3f));
             Child(props.transform, "P_Chair_07", new Vector3(-1f, 0f, 0f));

@@ -126,5 +126,49 @@ namespace Spark.Tests
             Assert.InRange(ship.CurrentSpeed, slide * 0.95f, slide * 1.02f);
             Assert.False(ship.TryStartSlide());
         }
+
+        [Fact]
+        public void EngineSoundFollowsThrottlePausesAtTimeScaleZeroAndKitAmbienceIsMuted()
+        {
+            ShuttleFlightController ship = Fly();
+            AudioSource engine = ship.GetComponent<AudioSource>();
+            Assert.Equal("Spark_Turbine_Loop", engine.clip.name);
+            Assert.True(engine.isPlaying);
+            Assert.Equal(0.08f, engine.volume, 2);
+            Wheel(20);
+            Play.Run("run 1");
+            Assert.True(engine.volume > 0.95f);
+            Time.timeScale = 0f;
+            Play.Frames(1);
+            Assert.False(engine.isPlaying);
+            Time.timeScale = 1f;
+            Play.Frames(1);
+            Assert.True(engine.isPlaying);
+            AudioSource fan = GameObject.Find("Fan_Vent_Ambience").GetComponent<AudioSource>();
+            Assert.True(fan.mute);
+            Assert.False(fan.isPlaying);
+        }
+
+        [Fact]
+        public void ThrustConesGrowWithThrottleAndTurnGreenOnBoost()
+        {
+            ShuttleFlightController ship = Fly();
+            ParticleSystem cone = ship.transform.Find("Afterburner_Left/Spark_ThrustCone").GetComponent<ParticleSystem>();
+            Assert.False(cone.isPlaying);
+            Wheel(10);
+            Play.Run("run 1");
+            Assert.True(cone.isPlaying);
+            Assert.Equal(3.4f, cone.main.startSpeed.constant * cone.main.startLifetime.constant, 1);
+            Wheel(10);
+            Play.Run("run 1");
+            Assert.Equal(5.2f, cone.main.startSpeed.constant * cone.main.startLifetime.constant, 1);
+            Color hot = cone.main.startColor.color;
+            Assert.True(hot.r > 0.9f && hot.b > 0.9f);
+            Assert.True(ship.TryStartBoost());
+            Play.Run("run 1");
+            Assert.Equal(10.4f, cone.main.startSpeed.constant * cone.main.startLifetime.constant, 1);
+            Color boost = cone.main.startColor.color;
+            Assert.True(boost.g > 0.95f && boost.b < 0.6f);
+        }
     }
 }
