@@ -170,5 +170,32 @@ namespace Spark.Tests
             Color boost = cone.main.startColor.color;
             Assert.True(boost.g > 0.95f && boost.b < 0.6f);
         }
+
+        static string HelpTitle()
+        {
+            return GameObject.Find("Spark_PilotHelp_HUD").transform.Find("Panel/Title").GetComponent<UnityEngine.UI.Text>().text;
+        }
+
+        [Fact]
+        public void IOpensTheHelpInThePageLanguageAndBlocksTheThrottle()
+        {
+            ShuttleFlightController ship = Fly("https://spark.test/flight.html?lang=es");
+            Play.Tap(UnityEngine.InputSystem.Key.I);
+            Assert.True(SparkPilotHelp.IsOpen);
+            Assert.Equal("Instrucciones", HelpTitle());
+            Wheel(2);
+            Assert.Equal(0f, ship.Throttle01);
+            Play.Click(new Vector2(10f, 10f));
+            Assert.False(SparkPilotHelp.IsOpen);
+            Assert.Null(GameObject.Find("Spark_PilotHelp_HUD"));
+
+            Play.Run("url https://spark.test/flight.html?lang=fr");
+            Play.Tap(UnityEngine.InputSystem.Key.I);
+            Assert.Equal("Instructions", HelpTitle());
+            Play.Tap(UnityEngine.InputSystem.Key.I);
+            Assert.False(SparkPilotHelp.IsOpen);
+            Wheel(2);
+            Assert.Equal(0.1f, ship.Throttle01, 3);
+        }
     }
 }
