@@ -197,5 +197,30 @@ namespace Spark.Tests
             Wheel(2);
             Assert.Equal(0.1f, ship.Throttle01, 3);
         }
+
+        [Fact]
+        public void DistantHullsAreDrawnUpTo1Point1WithTrueColliders()
+        {
+            ShuttleFlightController ship = Fly();
+            Transform aquila = GameObject.Find("Spark_ScaleRef_Aquila").transform;
+            BoxCollider hull = aquila.Find("Aquila_Hull").GetComponent<BoxCollider>();
+            Assert.Equal(1.1f, aquila.localScale.x, 3);
+            Assert.Equal(60f, hull.bounds.size.x, 1);
+            Vector3 cam = Camera.main.transform.position;
+            aquila.position = cam + Vector3.forward * (475f / 1.4f);
+            Play.Frames(1);
+            Assert.Equal(1.05f, aquila.localScale.x, 2);
+            Assert.Equal(60f, hull.bounds.size.x, 1);
+            aquila.position = cam + Vector3.forward * 80f;
+            Play.Frames(1);
+            Assert.Equal(1f, aquila.localScale.x, 3);
+            Assert.Equal(1f, hull.size.x, 3);
+            Assert.Null(SparkDistantSilhouetteScale.Ensure(ship.gameObject));
+            aquila.position = cam + Vector3.forward * 2000f;
+            Play.Frames(1);
+            aquila.GetComponent<SparkDistantSilhouetteScale>().enabled = false;
+            Assert.Equal(1f, aquila.localScale.x, 3);
+            Assert.Equal(1f, hull.size.x, 3);
+        }
     }
 }
