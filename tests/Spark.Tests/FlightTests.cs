@@ -2,6 +2,7 @@
 // F29 landing check, F30 station colliders: the flight page driven by keys, wheel, page messages and clicks.
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -221,6 +222,45 @@ namespace Spark.Tests
             aquila.GetComponent<SparkDistantSilhouetteScale>().enabled = false;
             Assert.Equal(1f, aquila.localScale.x, 3);
             Assert.Equal(1f, hull.size.x, 3);
+        }
+
+        static void MoveTo(ShuttleFlightController ship, Vector3 position)
+        {
+            ship.transform.position = position;
+            ship.GetComponent<Rigidbody>().position = position;
+        }
+
+        static bool Landed()
+        {
+            return Play.Log.Any(l => l.Contains("Посадка принята"));
+        }
+
+        [Fact]
+        public void OnlyASlowLevelStayInThePadLands()
+        {
+            ShuttleFlightController ship = Fly();
+            Vector3 pad = GameObject.Find("Spark_LandingPad").transform.position;
+            Wheel(10);
+            Play.Run("run 3");
+            MoveTo(ship, pad + Vector3.back * 40f);
+            Play.Run("run 0.5");
+            Assert.True(ship.CurrentSpeed > 6f);
+            Assert.False(Landed());
+
+            MoveTo(ship, pad + Vector3.up * 300f);
+            Wheel(-10);
+            Hold("W", 1f);
+            Play.Run("run 4");
+            Assert.True(Vector3.Angle(ship.transform.up, Vector3.up) > 25f);
+            MoveTo(ship, pad);
+            Play.Run("run 0.5");
+            Assert.True(ship.CurrentSpeed < 6f);
+            Assert.False(Landed());
+
+            Hold("S", 1f);
+            Play.Run("run 0.5");
+            Assert.True(Landed());
+            Assert.Equal(1, Play.Log.Count(l => l.Contains("Посадка принята")));
         }
     }
 }
