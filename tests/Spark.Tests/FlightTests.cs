@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -262,5 +263,51 @@ namespace Spark.Tests
             Assert.True(Landed());
             Assert.Equal(1, Play.Log.Count(l => l.Contains("Посадка принята")));
         }
+
+        static BoxCollider Wall(Transform parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<BoxCollider>();
+        }
+
+        [Fact]
+        public void StationCollidersArePreparedOnceAndScaleRefsAreNoCameraObstacle()
+        {
+            // A new page load starts with the station not yet prepared.
+            typeof(SparkChaseEnvironmentHits).GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
+            Play.Start("flight");
+            Transform station = GameObject.Find("P_Station UNC Ptolemy").transform;
+            BoxCollider cage = Wall(new GameObject("Collisions_For_Shoot").transform, "Collision_Shoot_01");
+            cage.transform.parent.SetParent(station, false);
+            BoxCollider door = Wall(station, "Door_Main");
+            door.gameObject.AddComponent<DoorDoubleSlide>();
+            BoxCollider dock = Wall(station, "Collision_Dock");
+            dock.enabled = false;
+            dock.isTrigger = true;
+            Transform aquila = GameObject.Find("Spark_ScaleRef_Aquila").transform;
+            BoxCollider refWall = Wall(aquila, "Collision_Ref");
+            Play.Frames(2);
+
+            Assert.False(cage.enabled);
+            Assert.True(door.enabled && door.isTrigger);
+            Assert.True(dock.enabled && !dock.isTrigger);
+            Assert.False(refWall.enabled);
+            BoxCollider late = Wall(station, "Collision_Late");
+            late.isTrigger = true;
+            SparkChaseEnvironmentHits.EnsureStationSolidHull();
+            Assert.True(late.isTrigger);
+
+            Assert.True(SparkChaseEnvironmentHits.IsIgnoredCameraObstacle(null));
+            Assert.True(SparkChaseEnvironmentHits.IsIgnoredCameraObstacle(aquila.Find("Aquila_Hull").GetComponent<Collider>()));
+            Assert.True(SparkChaseEnvironmentHits.IsIgnoredCameraObstacle(Wall(new GameObject("Spark_ScaleRef_Extra").transform, "Hull")));
+            Assert.False(SparkChaseEnvironmentHits.IsIgnoredCameraObstacle(station.Find("Collision_Core").GetComponent<Collider>()));
+        }
+    }
+
+    // A kit door script, matched by its type name only.
+    public class DoorDoubleSlide : MonoBehaviour
+    {
     }
 }
