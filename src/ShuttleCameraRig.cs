@@ -678,7 +678,10 @@ public class ShuttleCameraRig : MonoBehaviour
             // Yaw is about world up, applied on the left; pitch is about the camera's own right,
             // applied on the right, so the horizon stays level.
             _pilotLookWorld = Quaternion.AngleAxis(delta.x * pilotLookSensitivity, Vector3.up) * _pilotLookWorld;
-            _pilotLookWorld = _pilotLookWorld * Quaternion.AngleAxis(-delta.y * pilotLookSensitivity, Vector3.right);
+            // The pitch step is cut at the limits (up-positive here, so -max..-min), so the look
+            // never passes straight up or down.
+            float up = Mathf.Asin(Mathf.Clamp((_pilotLookWorld * Vector3.forward).y, -1f, 1f)) * Mathf.Rad2Deg;
+            _pilotLookWorld = _pilotLookWorld * Quaternion.AngleAxis(up - Mathf.Clamp(up + delta.y * pilotLookSensitivity, -pilotMaxPitch, -pilotMinPitch), Vector3.right);
 
             Vector3 f = _pilotLookWorld * Vector3.forward;
             float pitch = Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;

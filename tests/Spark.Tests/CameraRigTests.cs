@@ -123,6 +123,9 @@ namespace Spark.Tests
             Assert.Equal(89f, -Mathf.DeltaAngle(0f, cam.eulerAngles.x), 1);
             Drag(0, 5, 3);
             Assert.Equal(89f, -Mathf.DeltaAngle(0f, cam.eulerAngles.x), 1);
+            Drag(0, 40, 1);
+            Assert.Equal(89f, -Mathf.DeltaAngle(0f, cam.eulerAngles.x), 1);
+            Assert.Equal(0f, Mathf.DeltaAngle(0f, cam.eulerAngles.y), 1);
         }
     }
 }
