@@ -168,6 +168,16 @@ namespace Spark.Host
             cam.AddComponent<SparkHangarRoomCamera>();
             cam.transform.position = new Vector3(0f, 6f, -20f);
 
+            // The build's Resources copy of the kit drone the tour flies (blank art: a ball with its kit parts).
+            GameObject drone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            drone.name = "HangarDrone";
+            drone.AddComponent<Rigidbody>();
+            drone.AddComponent<AudioSource>();
+            drone.AddComponent<Walkyrie_SwitchEngine_01>();
+            new GameObject("Drone_Light").AddComponent<Light>().transform.SetParent(drone.transform, false);
+            EngineHost.MakeAsset(drone);
+            Resources.Add("HangarDrone", drone);
+
             new GameObject("SparkHangarStage").AddComponent<SparkHangarStage>();
             new GameObject("VoidWhale_01");
             new GameObject("SparkHangarShell");
@@ -208,6 +218,10 @@ namespace Spark.Host
             monitor.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
             monitor.transform.localScale = new Vector3(0.3f, 1f, 0.2f);
             monitor.AddComponent<CreateWallMonitor>();
+
+            var events = new GameObject("EventSystem");
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            events.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
 
             var canvasGo = new GameObject("Dropdown_Canvas", typeof(RectTransform));
             canvasGo.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
