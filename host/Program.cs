@@ -36,6 +36,7 @@ namespace Spark.Host
         {
             string root = RepoRoot();
             Application.persistentDataPath = Env("SPARK_PERSISTENT_DIR", Path.Combine(Directory.GetCurrentDirectory(), ".spark-player"));
+            Application.dataPath = Path.Combine(Application.persistentDataPath, "Spark_Data");
             if (System.Environment.GetEnvironmentVariable("SPARK_WEB_ROOT") == null)
                 System.Environment.SetEnvironmentVariable("SPARK_WEB_ROOT", Path.Combine(AppContext.BaseDirectory, "web"));
             if (root != null)

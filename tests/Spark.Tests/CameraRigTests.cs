@@ -15,7 +15,6 @@ namespace Spark.Tests
         // The flight page in a fresh player and project folder; returns the camera.
         static Transform Fly()
         {
-            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
             Play.Start("flight");
             Play.Frames(2);
             ship = Object.FindAnyObjectByType<ShuttleFlightController>().transform;

@@ -12,11 +12,9 @@ namespace Spark.Tests
 {
     public class FlightTests
     {
-        // The flight page in a fresh player and project folder (the cabin layout, which keeps the ship
-        // pose, is written under Application.dataPath too).
+        // The flight page in a fresh player and project folder.
         static ShuttleFlightController Fly(string url = "")
         {
-            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
             Play.Start("flight", url);
             Play.Frames(2);
             return Object.FindAnyObjectByType<ShuttleFlightController>();
@@ -274,9 +272,6 @@ namespace Spark.Tests
         [Fact]
         public void StationCollidersArePreparedOnceAndScaleRefsAreNoCameraObstacle()
         {
-            // A new page load starts with the station not yet prepared.
-            typeof(SparkChaseEnvironmentHits).GetField("_done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
             Play.Start("flight");
             Transform station = GameObject.Find("P_Station UNC Ptolemy").transform;
             BoxCollider cage = Wall(new GameObject("Collisions_For_Shoot").transform, "Collision_Shoot_01");

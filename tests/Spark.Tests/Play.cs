@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Spark.Host;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -29,13 +30,16 @@ namespace Spark.Tests
             Directory.CreateDirectory(dir);
             Setup.Environment();
             Application.persistentDataPath = dir;
+            Application.dataPath = Path.Combine(dir, "Spark_Data");
             Restart(scene, url);
             return dir;
         }
 
-        // A new page load in the same player folder (saved prefs and layouts stay).
+        // A new page load in the same player folder (saved prefs and layouts stay; the game's statics
+        // start over, as in a new player).
         public static void Restart(string scene, string url = "")
         {
+            FreshStatics();
             if (!hooked)
             {
                 Application.logMessageReceived += (c, s, t) => log.Add(c);
@@ -44,6 +48,21 @@ namespace Spark.Tests
             log.Clear();
             Application.absoluteURL = url;
             Scenes.Start(scene);
+        }
+
+        static void FreshStatics()
+        {
+            foreach (Type t in typeof(SparkWorldScale).Assembly.GetTypes())
+            {
+                if (t.ContainsGenericParameters)
+                    continue;
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (!f.IsInitOnly && !f.IsLiteral)
+                        f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                }
+                t.TypeInitializer?.Invoke(null, null);
+            }
         }
 
         // Typed host commands, one a line.
