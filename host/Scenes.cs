@@ -105,6 +105,12 @@ namespace Spark.Host
             capital.transform.position = new Vector3(900f, 0f, 1600f);
             Box(capital.transform, "UscCapital_Hull", Vector3.zero, new Vector3(120f, 60f, 400f));
 
+            // The build's Resources copy of the kit drone both swarms fly (blank art: a capsule).
+            GameObject drone = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            drone.name = "P_Oblivion_Drone_01";
+            EngineHost.MakeAsset(drone);
+            Resources.Add("SPARK/P_Oblivion_Drone_01", drone);
+
             var pad = new GameObject("Spark_LandingPad");
             pad.transform.position = new Vector3(0f, -40f, -300f);
             BoxCollider padZone = pad.AddComponent<BoxCollider>();

@@ -43,14 +43,11 @@ public class SparkDroneSwarmController : MonoBehaviour
         if (target == null) return false;
 
         GameObject prefab = LoadPrefab();
-        // Without the kit drone in Resources a plain capsule stands in as the template.
-        bool fallback = prefab == null;
-        if (fallback) prefab = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+        if (prefab == null) return false;
 
         var go = new GameObject("Spark_DroneSwarm");
         var ctrl = go.AddComponent<SparkDroneSwarmController>();
         ctrl.Begin(ship, target, prefab);
-        if (fallback) Object.DestroyImmediate(prefab);
         return true;
     }
 
