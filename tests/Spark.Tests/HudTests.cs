@@ -72,5 +72,40 @@ namespace Spark.Tests
             Assert.Equal(1f, group.alpha);
             Assert.True(group.blocksRaycasts);
         }
+            static void Drag(Vector2 from, Vector2 to, bool ctrl)
+        {
+            if (ctrl) Play.Run("key LeftCtrl down");
+            Play.Run("mouse " + from.x + " " + from.y, "frames 1", "button left down", "frames 1",
+                "mouse " + to.x + " " + to.y, "frames 2", "button left up", "key LeftCtrl up", "frames 1");
+        }
+
+        [Fact]
+        public void CtrlDragMovesAHudBoxSavesItAndARestartRestoresIt()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            Transform box = GameObject.Find("Spark_HoloThrottle").transform;
+            Vector2 home = box.position;
+            Drag(home, new Vector2(900f, 600f), false);
+            Assert.Equal(home, (Vector2)box.position);
+            Drag(new Vector2(1900f, 20f), new Vector2(900f, 600f), true);   // Ctrl+drag from empty space
+            Assert.Equal(home, (Vector2)box.position);
+            Assert.Equal("", PlayerPrefs.GetString("spark.hud.throttle", ""));
+
+            Drag(home, new Vector2(960f, 810f), true);
+            Assert.Equal(new Vector2(960f, 810f), (Vector2)box.position);
+            Assert.Equal("0,0.5", PlayerPrefs.GetString("spark.hud.throttle"));
+            Assert.False(SparkPilotHud.IsHudDragging());
+
+            Play.Restart("flight");
+            Play.Frames(2);
+            Assert.Equal(new Vector2(960f, 810f), (Vector2)GameObject.Find("Spark_HoloThrottle").transform.position);
+
+            PlayerPrefs.SetString("spark.hud.throttle", "left,top");
+            PlayerPrefs.Save();
+            Play.Restart("flight");
+            Play.Frames(2);
+            Assert.Equal(home, (Vector2)GameObject.Find("Spark_HoloThrottle").transform.position);
+        }
     }
 }
