@@ -166,6 +166,7 @@ public class SparkAquilaDeathFxRunner : MonoBehaviour
         if (_giant)
         {
             FreezeHull(aquila);
+            _baseScale = aquila.localScale;
             _interior = BuildInterior(aquila, hullMeters);
             if (_interior != null && _interior.Length > 0)
             {
