@@ -230,12 +230,12 @@ public class SparkExhibitionMob : MonoBehaviour
         bool saw = CanSeePlayer();
         if (!saw)
         {
-            // A mob that cannot see the player still joins in when an ally within 900 m is already
-            // in combat. This lets aggro spread through a group.
+            // A mob that cannot see the player still joins in when an ally within 900 m is in
+            // combat and sees the player, so allies cannot hold each other in combat once he is gone.
             for (int i = 0; i < All.Count; i++)
             {
                 var other = All[i];
-                if (other == null || other == this || !other._aggro) continue;
+                if (other == null || other == this || !other._aggro || !other.CanSeePlayer()) continue;
                 float assistR = SparkWorldScale.MetersToUnits(900f);
                 if ((other.transform.position - transform.position).sqrMagnitude
                     <= assistR * assistR)
