@@ -127,10 +127,11 @@ namespace Spark.Host
             GameObject body = Box(s, "Spaceship_Constellation_Body", Vector3.zero, new Vector3(16f, 6f, 40f));
             UnityEngine.Object.Destroy(body.GetComponent<Collider>());
             Child(s, "Cockpit_Cam_Anchor", new Vector3(0f, 2.5f, 14f));
-            GameObject props = Child(s, "_Props", new Vector3(0f, 0f, 12f));
-            Child(props.transform, "P_Cockpit_Tech_02", new Vector3(0f, 1f, 3f));
-            Child(props.transform, "P_Chair_07", new Vector3(-1f, 0f, 0f));
-            Child(props.transform, "P_Chair_07", new Vector3(1f, 0f, 0f));
+            // The kit's cabin root: the dash at its home (SparkHoloPlaceable.RescueDash) just ahead of the seat camera.
+            GameObject props = Child(s, "_Props", new Vector3(0f, -3.6f, 50f));
+            Child(props.transform, "P_Cockpit_Tech_02", new Vector3(-0.08f, 5.63f, -33.57f));
+            Child(props.transform, "P_Chair_07", new Vector3(-1.6f, 4.8f, -31.5f));
+            Child(props.transform, "P_Chair_07", new Vector3(1.6f, 4.8f, -31.5f));
 
             Transform weapons = Child(s, "Spark_Weapons", Vector3.zero).transform;
             Child(weapons, "Spark_MG_Left", new Vector3(-6f, 0f, 18f));

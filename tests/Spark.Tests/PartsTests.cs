@@ -1,7 +1,12 @@
 // Parts of the flight page that run beside the pilot: the enemy mobs (F24), cabin fixtures (F25), the hull yard
 // (F28), combat effects and hull measures (F33), the retired parts whose calls still work (F36), the HUD graphics.
+using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace Spark.Tests
@@ -57,6 +62,49 @@ namespace Spark.Tests
             PutPlayer(mob.Home + Vector3.up * SparkWorldScale.MetersToUnits(9000f));
             Play.Run("frames 2");   // beyond every leash: allies no longer hold each other in combat
             Assert.DoesNotContain(mobs, m => m.IsAggro);
+        }
+
+        [Fact]
+        public void CabinFixturesMoveByCtrlDragAndWheelAndComeBackWithTheShipAfterARestart()
+        {
+            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
+            string dir = Play.Start("flight");
+            Play.Frames(3);
+            Play.Tap(Key.T);   // the seat view shows the cabin
+            Play.Run("wheel 120", "run 1");
+            Transform dash = GameObject.Find("P_Cockpit_Tech_02").transform;
+            Vector3 home = dash.localPosition;
+            Vector2 at = Camera.main.WorldToScreenPoint(dash.position);
+
+            Play.Run("key LeftCtrl down", "mouse 1900 1000", "frames 1", "button left down", "frames 1",
+                "mouse 1850 950", "frames 1", "button left up", "frames 1");   // nothing under the pointer
+            Assert.Equal(home, dash.localPosition);
+            Play.Run("mouse " + at.x + " " + at.y, "frames 1", "button left down", "frames 1",
+                "mouse " + (at.x + 100f) + " " + (at.y + 50f), "frames 1", "button left up", "frames 1",
+                "wheel 120", "frames 1", "key LeftCtrl up", "frames 1");
+            Vector3 moved = dash.localPosition;
+            Assert.InRange(moved.x - home.x, 0.3f, 0.45f);
+            Assert.InRange(moved.y - home.y, 0.1f, 0.25f);
+            Assert.InRange(moved.z - home.z, 0.02f, 0.06f);
+            string file = Path.Combine(dir, "spark_cabin_layout.json");
+            SparkCabinPose saved = JsonUtility.FromJson<SparkCabinLayout>(File.ReadAllText(file)).items
+                .Single(p => p.path.EndsWith("P_Cockpit_Tech_02#0"));
+            Assert.Equal(new Vector2(moved.x, moved.y), new Vector2(saved.px, saved.py));   // the drag's end; the wheel push waits for quit
+
+            Play.Run("wheel 120", "frames 1");   // without Ctrl the wheel is the throttle again
+            Assert.Equal(moved, dash.localPosition);
+            Transform ship = Object.FindFirstObjectByType<ShuttleFlightController>().transform;
+            Play.Run("run 1");
+            Vector3 shipAt = ship.position;
+            Assert.True(shipAt.z > 1f);
+            Play.Run("quit");
+
+            Play.Restart("flight");
+            Play.Frames(3);
+            ship = Object.FindFirstObjectByType<ShuttleFlightController>().transform;
+            Assert.True(Vector3.Distance(shipAt, ship.position) < 0.01f);
+            Play.Tap(Key.T);
+            Assert.Equal(moved, GameObject.Find("P_Cockpit_Tech_02").transform.localPosition);
         }
     }
 }
