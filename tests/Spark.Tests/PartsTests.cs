@@ -106,5 +106,36 @@ namespace Spark.Tests
             Play.Tap(Key.T);
             Assert.Equal(moved, GameObject.Find("P_Cockpit_Tech_02").transform.localPosition);
         }
+
+        [Fact]
+        public void HullYardStandsOnceAndClearsTheTempExhibitsWhichRebuildAndGo()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            SparkSmallHullYard yard = Assert.Single(Object.FindObjectsByType<SparkSmallHullYard>(FindObjectsSortMode.None));
+            Assert.Equal(SparkSmallHullYard.RootName, yard.name);
+            Assert.Contains(Play.Log, l => l.Contains("LightFox18 not found"));   // the kit hulls are absent
+
+            SparkFireRange.Ensure();
+            SparkFireExhibit.Ensure();
+            Assert.NotNull(GameObject.Find(SparkFireExhibit.RootName));
+            SparkExplosionExhibit.Ensure();   // takes the fire exhibit's place
+            Play.Frames(1);
+            Assert.Null(GameObject.Find(SparkFireExhibit.RootName));
+            Assert.NotNull(GameObject.Find(SparkFireRange.RootName));
+            Assert.NotNull(GameObject.Find(SparkExplosionExhibit.RootName));
+
+            SparkSmallHullYard.Ensure();
+            Play.Frames(1);
+            Assert.Null(GameObject.Find(SparkFireRange.RootName));
+            Assert.Null(GameObject.Find(SparkExplosionExhibit.RootName));
+            Assert.Same(yard, Assert.Single(Object.FindObjectsByType<SparkSmallHullYard>(FindObjectsSortMode.None)));
+
+            SparkSmallHullYard.DestroyYard();
+            Play.Frames(1);
+            Assert.Null(GameObject.Find(SparkSmallHullYard.RootName));
+            SparkSmallHullYard.Ensure();
+            Assert.NotNull(GameObject.Find(SparkSmallHullYard.RootName));
+        }
     }
 }
