@@ -137,5 +137,60 @@ namespace Spark.Tests
             SparkSmallHullYard.Ensure();
             Assert.NotNull(GameObject.Find(SparkSmallHullYard.RootName));
         }
+
+        [Fact]
+        public void HullMeasuresReadTheMobClassTheHpTableOrTheWorldBounds()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            var mobs = Object.FindObjectsByType<SparkExhibitionMob>(FindObjectsSortMode.None).OrderBy(m => m.ClassIndex).ToArray();
+            Assert.Equal(210f, SparkCombatFx.ResolveHullLengthMeters(mobs[4].transform));
+            Assert.True(SparkCombatFx.IsLargeShipTarget(mobs[SparkCombatCanon.LargeClassFromIndex]));
+            Assert.False(SparkCombatFx.IsLargeShipTarget(mobs[SparkCombatCanon.LargeClassFromIndex - 1]));
+            Assert.True(SparkCombatFx.IsAquilaTarget(GameObject.Find("Launcher_L").transform));
+
+            var parent = new GameObject("Scaled");
+            parent.transform.localScale = Vector3.one * 2f;
+            var hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            hull.transform.SetParent(parent.transform, false);
+            hull.transform.localScale = new Vector3(4f, 2f, 10f);
+            Assert.Equal(20f, SparkCombatFx.EstimateHullSize(parent.transform), 3);
+            Assert.Equal(28f, SparkCombatFx.ResolveHullLengthMeters(hull.transform), 3);
+            var target = hull.AddComponent<SparkGunSightTarget>();
+            target.maxHp = SparkCombatCanon.HullHp[2] + 0.5f;
+            Assert.Equal(110f, SparkCombatFx.ResolveHullLengthMeters(hull.transform));
+            target.maxHp = 1000f;   // no class has it: the bounds again
+            Assert.Equal(28f, SparkCombatFx.ResolveHullLengthMeters(hull.transform), 3);
+            Assert.False(SparkCombatFx.IsLargeShipTarget(hull.transform));
+
+            var bare = new GameObject("ColliderOnly");
+            bare.AddComponent<BoxCollider>().size = new Vector3(3f, 7f, 1f);
+            Assert.Equal(7f, SparkCombatFx.EstimateHullSize(bare.transform), 3);
+            Assert.Equal(10f, SparkCombatFx.EstimateHullSize(new GameObject("Empty").transform));
+            Assert.Equal(10f, SparkCombatFx.EstimateHullSize(null));
+            Assert.Equal(55f, SparkCombatFx.ResolveHullLengthMeters(null));
+        }
+
+        [Fact]
+        public void DeathPlasmaCloudGrowsHoldsFadesAndGoes()
+        {
+            Play.Start("flight");
+            Play.Frames(2);
+            SparkDeathPlasmaCloudDriver cloud = SparkCombatFx.BeginDeathPlasmaCloud(new Vector3(0f, 50f, 500f), 200f);
+            Light light = cloud.GetComponentInChildren<Light>();
+            Assert.Equal(19f * 0.35f, cloud.transform.localScale.x, 3);
+            Assert.Equal(55f * 0.55f, light.intensity, 2);
+            Play.Run("run 3");
+            Assert.Equal(19f, cloud.transform.localScale.x, 3);
+            Assert.Equal(55f, light.intensity, 2);
+            Play.Run("run 3");
+            Assert.True(light.intensity < 55f && cloud.transform.localScale.x > 19f);
+            Play.Run("run 3");
+            Assert.True(cloud == null);
+
+            SparkDeathPlasmaCloudDriver small = SparkCombatFx.BeginDeathPlasmaCloud(Vector3.zero, 0f);   // no size: 40 assumed
+            Play.Run("run 3");
+            Assert.Equal(5f, small.transform.localScale.x, 3);
+        }
     }
 }
