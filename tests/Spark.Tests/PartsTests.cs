@@ -192,5 +192,96 @@ namespace Spark.Tests
             Play.Run("run 3");
             Assert.Equal(5f, small.transform.localScale.x, 3);
         }
+
+        [Fact]
+        public void RetiredOpticsCursorAndSensorPanelsCleanUpAndStayHidden()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            Camera cam = Camera.main;
+            var flight = Object.FindFirstObjectByType<ShuttleFlightController>();
+            new GameObject(SparkSensorOpticsDemo.TargetName);
+            new GameObject("Optics").AddComponent<SparkSensorOpticsDemo>();
+            SparkSensorOpticsDemo.Retire();
+            Play.Frames(1);
+            Assert.Empty(Object.FindObjectsByType<SparkSensorOpticsDemo>(FindObjectsSortMode.None));
+            Assert.Null(GameObject.Find(SparkSensorOpticsDemo.TargetName));
+            Assert.False(SparkSensorOpticsDemo.HideLockChrome);
+
+            SparkLookCursor.Ensure(flight);
+            SparkLookCursor.Ensure(flight);
+            Transform cursor = flight.transform.Find("Spark_Look_Cursor");
+            Assert.Single(flight.GetComponents<SparkLookCursor>());
+            Assert.False(cursor.gameObject.activeSelf);
+            cursor.gameObject.SetActive(true);
+            Play.Frames(1);
+            Assert.False(cursor.gameObject.activeSelf);
+            Assert.Equal(3, cursor.Find("Mark").childCount);
+
+            var oldShip = new GameObject("Spark_Holo_Left");
+            oldShip.transform.SetParent(flight.transform.Find("_Props"), false);
+            var oldCam = new GameObject(SparkSceneSensorPanels.RightName);
+            oldCam.transform.SetParent(cam.transform, false);
+            Assert.True(SparkSceneSensorPanels.IsSceneSensor(oldCam.transform));
+            Assert.False(SparkSceneSensorPanels.IsSceneSensor((Transform)null));
+            SparkSceneSensorPanels.Ensure(cam, flight.transform);
+            Play.Frames(1);
+            Assert.True(oldShip == null && oldCam == null);
+            Assert.NotNull(SparkPilotHud.Instance);
+        }
+
+        [Fact]
+        public void ChaseCameraSitsBehindTheShipOnlyWhileActive()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            var ship = new GameObject("Probe_Ship").transform;
+            ship.position = new Vector3(0f, 500f, 5000f);
+            var camGo = new GameObject("ChaseCam");
+            Camera cam = camGo.AddComponent<Camera>();
+            SparkChaseThirdPerson chase = SparkChaseThirdPerson.Ensure(cam, ship);
+            Assert.Same(chase, SparkChaseThirdPerson.Ensure(cam, ship));
+            chase.Snap(ship, Quaternion.identity);
+            Assert.Equal(Vector3.zero, camGo.transform.position);   // not active yet
+
+            chase.SetChaseActive(true);
+            chase.SetDistance(1000f);   // held to 400
+            Assert.Equal(400f, chase.cameraDistance);
+            chase.SetDistance(70f, true);
+            chase.Snap(ship, Quaternion.identity);
+            Vector3 off = camGo.transform.position - ship.position;
+            Assert.True(off.z < -60f && off.y > 0f);
+            Assert.True(Vector3.Dot(camGo.transform.forward, ship.position - camGo.transform.position) > 0f);
+            Assert.Null(SparkChaseThirdPerson.Ensure(null, ship));
+        }
+
+        [Fact]
+        public void BracketMeshFollowsTheScreenRectangleAndHides()
+        {
+            Play.Start("flight");
+            Play.Frames(2);
+            Camera cam = Camera.main;
+            SparkBraceOverlayDraw.SetBox(cam, new Rect(900f, 500f, 120f, 80f), 10f);
+            var host = GameObject.Find("Spark_BraceWorld");
+            Vector3[] v = host.GetComponent<MeshFilter>().sharedMesh.vertices;
+            Assert.Equal(40, v.Length);
+            Assert.True(host.GetComponent<MeshRenderer>().enabled);
+            Vector3 bl = cam.WorldToScreenPoint(v[0]);   // top-left corner, its vertical arm
+            Assert.Equal(900f, bl.x, 2);
+            Assert.Equal(10f, bl.z, 2);
+            Vector3 pip = cam.WorldToScreenPoint((v[36] + v[38]) * 0.5f);
+            Assert.Equal(960f, pip.x, 2);
+            Assert.Equal(540f, pip.y, 2);
+            Vector3 tickOut = cam.WorldToScreenPoint(v[32]);
+            Assert.Equal(1020f - 16f, tickOut.x, 2);
+
+            SparkBraceOverlayDraw.TickLengths(20f, 10f, out float outer, out float inner);
+            Assert.Equal(8.4f, outer, 3);
+            Assert.Equal(2.8f, inner, 3);
+            SparkBraceOverlayDraw.Hide();
+            Assert.False(host.GetComponent<MeshRenderer>().enabled);
+            SparkBraceOverlayDraw.SetBox(null, new Rect(0f, 0f, 10f, 10f), 1f);
+            Assert.False(host.GetComponent<MeshRenderer>().enabled);
+        }
     }
 }
