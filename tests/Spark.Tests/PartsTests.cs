@@ -7,6 +7,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Spark.Tests
@@ -282,6 +283,105 @@ namespace Spark.Tests
             Assert.False(host.GetComponent<MeshRenderer>().enabled);
             SparkBraceOverlayDraw.SetBox(null, new Rect(0f, 0f, 10f, 10f), 1f);
             Assert.False(host.GetComponent<MeshRenderer>().enabled);
+        }
+
+        [Fact]
+        public void WreckFieldDriftsWithTheShipAndItsScrapTurnsByItsRate()
+        {
+            Play.Start("flight");
+            Play.Frames(2);
+            var ship = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ship.transform.position = new Vector3(0f, 300f, 3000f);
+            var body = ship.AddComponent<Rigidbody>();
+            body.useGravity = false;
+            body.linearVelocity = new Vector3(20f, 0f, 0f);
+            SparkShipBreakup.SpawnWreckField(ship.transform);
+            var field = GameObject.Find("Spark_WreckField");
+            Assert.NotNull(field.GetComponent<SparkWreckField>());
+            var scrap = field.GetComponentInChildren<SparkWreckScrapSpin>();
+            Assert.StartsWith("Spark_HullScrap_", scrap.name);
+            Assert.False(scrap.GetComponent<Collider>().enabled);
+            Vector3 from = field.transform.position;
+            Play.Run("run 1");
+            Assert.InRange(field.transform.position.x - from.x, 6f, 7.5f);
+
+            var spin = new GameObject("Scrap").AddComponent<SparkWreckScrapSpin>();
+            spin.Angular = new Vector3(0f, 45f, 0f);
+            Play.Run("run 1");
+            Assert.Equal(45f, spin.transform.eulerAngles.y, 0);
+            Time.timeScale = 0f;
+            Play.Run("frames 10");
+            Time.timeScale = 1f;
+            Assert.Equal(45f, spin.transform.eulerAngles.y, 0);
+        }
+
+        [Fact]
+        public void HullCrawlerDriverRingsThePrimitiveShipWithAnchorsAndColliders()
+        {
+            Play.Start("flight");
+            Play.Frames(2);
+            var ship = new GameObject("Primitive_Ship");
+            ship.transform.position = new Vector3(0f, 300f, 3000f);
+            var hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Object.DestroyImmediate(hull.GetComponent<Collider>());
+            hull.transform.SetParent(ship.transform, false);
+            hull.transform.localScale = new Vector3(10f, 4f, 30f);
+            SparkMimicHullDriver driver = SparkMimicHullDriver.Spawn(ship.transform, null);
+            Assert.Same(ship.transform, driver.transform.parent);
+            Assert.NotNull(hull.GetComponent<MeshCollider>());   // a hull without colliders gets them
+            Transform anchors = driver.transform.Find("Mimic_Anchors");
+            Assert.Equal(8, anchors.childCount);
+            Assert.Equal(ship.transform.position + Vector3.up * (2f + 30f * 0.5f * 0.15f), anchors.GetChild(0).position);
+            // The crawler itself is kit art (Resources "SPARK/Mimic"), absent here: the calls leave nothing behind.
+            driver.SetCrawlEnabled(true);
+            driver.PlaceAt(Vector3.zero, Vector3.up);
+            driver.SnapNear(ship.transform.position);
+            Play.Frames(3);
+            Assert.Null(driver.GetComponentInChildren<MimicSpace.Mimic>());
+            Assert.Null(SparkMimicHullDriver.Spawn(null, null));
+        }
+
+        static T Draw<T>(float w, float h, Action<T> set) where T : Graphic
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            var go = new GameObject(typeof(T).Name, typeof(RectTransform));
+            go.transform.SetParent(canvas.transform, false);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(w, h);
+            T g = go.AddComponent<T>();
+            set(g);
+            g.SetAllDirty();
+            Play.Frames(1);
+            return g;
+        }
+
+        [Fact]
+        public void HudGraphicsMeshesFollowTheirThickness()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            // Vertex 1 is the inner point of the first outer corner (outline, frame) or of angle 0 (ring).
+            var outline = Draw<SparkRectOutlineGraphic>(100f, 60f, g => g.Thickness = 4f);
+            Assert.Equal(new Vector3(-46f, -26f, 0f), outline.LastMeshVertices[1].position);
+            outline.Thickness = 10f;
+            Play.Frames(1);
+            Assert.Equal(new Vector3(-40f, -20f, 0f), outline.LastMeshVertices[1].position);
+            outline.Thickness = 0f;
+            Play.Frames(1);
+            Assert.Empty(outline.LastMeshVertices);
+
+            var thin = Draw<SparkSightRingGraphic>(80f, 80f, g => g.Thickness = 5f);
+            var thick = Draw<SparkSightRingGraphic>(80f, 80f, g => g.Thickness = 15f);
+            Assert.Equal(new Vector3(40f, 0f, 0f), thin.LastMeshVertices[0].position);
+            Assert.Equal(35f, thin.LastMeshVertices[1].position.x, 3);
+            Assert.Equal(25f, thick.LastMeshVertices[1].position.x, 3);
+            Assert.Equal(96, thick.LastMeshVertices.Length);
+
+            var frame = Draw<SparkSightFrameGraphic>(100f, 100f, g => { g.Thickness = 4f; g.Chamfer = 10f; });
+            Assert.Equal(new Vector3(-50f + 10f + 4f * 0.41421356f, -46f, 0f), frame.LastMeshVertices[1].position);
+            frame.Thickness = 8f;
+            Play.Frames(1);
+            Assert.Equal(-42f, frame.LastMeshVertices[1].position.y, 3);
         }
     }
 }
