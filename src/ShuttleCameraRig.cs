@@ -317,6 +317,7 @@ public class ShuttleCameraRig : MonoBehaviour
                 if (_inspecting) StopInspect(saveLook: true);
                 else StartInspect();
             }
+            if (WasPressed(helmResetKey, KeyCode.H)) ResetHelm();
         }
         // C while inspecting = level the horizon; otherwise snap look to the nose.
         if (_inspecting && WasPressed(noseSnapKey, KeyCode.C)) {
@@ -677,7 +678,10 @@ public class ShuttleCameraRig : MonoBehaviour
             // Yaw is about world up, applied on the left; pitch is about the camera's own right,
             // applied on the right, so the horizon stays level.
             _pilotLookWorld = Quaternion.AngleAxis(delta.x * pilotLookSensitivity, Vector3.up) * _pilotLookWorld;
-            _pilotLookWorld = _pilotLookWorld * Quaternion.AngleAxis(-delta.y * pilotLookSensitivity, Vector3.right);
+            // The pitch step is cut at the limits (up-positive here, so -max..-min), so the look
+            // never passes straight up or down.
+            float up = Mathf.Asin(Mathf.Clamp((_pilotLookWorld * Vector3.forward).y, -1f, 1f)) * Mathf.Rad2Deg;
+            _pilotLookWorld = _pilotLookWorld * Quaternion.AngleAxis(up - Mathf.Clamp(up + delta.y * pilotLookSensitivity, -pilotMaxPitch, -pilotMinPitch), Vector3.right);
 
             Vector3 f = _pilotLookWorld * Vector3.forward;
             float pitch = Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;
@@ -693,7 +697,7 @@ public class ShuttleCameraRig : MonoBehaviour
                 if (horiz.sqrMagnitude < 1e-6f) horiz = Vector3.forward;
                 horiz.Normalize();
                 Quaternion yawOnly = Quaternion.LookRotation(horiz, Vector3.up);
-                _pilotLookWorld = yawOnly * Quaternion.AngleAxis(pitch, Vector3.right);
+                _pilotLookWorld = yawOnly * Quaternion.AngleAxis(-pitch, Vector3.right);
             }
             else
                 _pilotLookWorld = StabiliseWorldUp(_pilotLookWorld);
@@ -975,7 +979,7 @@ public class ShuttleCameraRig : MonoBehaviour
 
         // Pitch is clamped by cutting the delta, so the full yaw is applied even at the pitch
         // limit.
-        float currentPitch = PitchFromLocal(_inspectLocalRot);
+        float currentPitch = -PitchFromLocal(_inspectLocalRot);
         float nextPitch    = Mathf.Clamp(currentPitch + pitchDelta, inspectMinPitch, inspectMaxPitch);
         pitchDelta         = nextPitch - currentPitch;
 

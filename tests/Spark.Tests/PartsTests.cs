@@ -68,7 +68,6 @@ namespace Spark.Tests
         [Fact]
         public void CabinFixturesMoveByCtrlDragAndWheelAndComeBackWithTheShipAfterARestart()
         {
-            Application.dataPath = Path.Combine(Path.GetTempPath(), "spark-tests", Guid.NewGuid().ToString("N"));
             string dir = Play.Start("flight");
             Play.Frames(3);
             Play.Tap(Key.T);   // the seat view shows the cabin
