@@ -66,6 +66,24 @@ namespace Spark.Tests
         }
 
         [Fact]
+        public void AnApproachingMobStopsClosingOnItsFormationPointWithin40Metres()
+        {
+            Play.Start("flight");
+            Play.Frames(3);
+            var mobs = Object.FindObjectsByType<SparkExhibitionMob>(FindObjectsSortMode.None).OrderBy(m => m.ClassIndex).ToArray();
+            Object.Destroy(mobs[0].gameObject);   // five left: the class-3 mob holds the middle slot, its point on its line to the player
+            Play.Run("run 2.6");                  // past the spawn grace, before the first fleet order
+            SparkExhibitionMob mob = mobs[3];
+            Vector3 away = -GameObject.Find("P_Station UNC Ptolemy").transform.forward;
+            mob.transform.rotation = Quaternion.LookRotation(away, Vector3.up);
+            float engage = SparkWorldScale.MetersToUnits(SparkCombatCanon.PreferMinM[3] * 0.55f + SparkCombatCanon.PreferMaxM[3] * 0.45f);
+            PutPlayer(mob.transform.position + away * (engage + SparkWorldScale.MetersToUnits(20f)));
+            Play.Run("run 0.4");
+            Assert.True(mob.IsAggro);
+            Assert.True(Vector3.Angle(away, mob.transform.forward) > 8f);   // 20 m off its point: it sheers off to strafe
+        }
+
+        [Fact]
         public void CabinFixturesMoveByCtrlDragAndWheelAndComeBackWithTheShipAfterARestart()
         {
             string dir = Play.Start("flight");
