@@ -4,11 +4,11 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace Spark.Tests
 {
