@@ -111,6 +111,13 @@ namespace Spark.Host
             EngineHost.MakeAsset(drone);
             Resources.Add("SPARK/P_Oblivion_Drone_01", drone);
 
+            // The build's Resources copy of the kit hull crawler (blank art with its kit scripts).
+            var crawler = new GameObject("Mimic");
+            crawler.AddComponent<MimicSpace.Mimic>();
+            crawler.AddComponent<MimicSpace.Movement>();
+            EngineHost.MakeAsset(crawler);
+            Resources.Add("SPARK/Mimic", crawler);
+
             var pad = new GameObject("Spark_LandingPad");
             pad.transform.position = new Vector3(0f, -40f, -300f);
             BoxCollider padZone = pad.AddComponent<BoxCollider>();

@@ -226,7 +226,6 @@ public class SparkMimicHullDriver : MonoBehaviour
 
     void StickAndOrient(Vector3 near, bool instant)
     {
-        if (_mimic == null) return;
         Vector3 origin = _ship.position;
         Vector3 dir = near - origin;
         if (dir.sqrMagnitude < 0.01f) dir = _ship.up;

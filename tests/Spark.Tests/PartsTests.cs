@@ -333,7 +333,7 @@ namespace Spark.Tests
         }
 
         [Fact]
-        public void HullCrawlerDriverRingsThePrimitiveShipWithAnchorsAndColliders()
+        public void HullCrawlerSticksToThePrimitiveShipAndCrawls()
         {
             Play.Start("flight");
             Play.Frames(2);
@@ -344,17 +344,19 @@ namespace Spark.Tests
             hull.transform.SetParent(ship.transform, false);
             hull.transform.localScale = new Vector3(10f, 4f, 30f);
             SparkMimicHullDriver driver = SparkMimicHullDriver.Spawn(ship.transform, null);
-            Assert.Same(ship.transform, driver.transform.parent);
-            Assert.NotNull(hull.GetComponent<MeshCollider>());   // a hull without colliders gets them
-            Transform anchors = driver.transform.Find("Mimic_Anchors");
-            Assert.Equal(8, anchors.childCount);
-            Assert.Equal(ship.transform.position + Vector3.up * (2f + 30f * 0.5f * 0.15f), anchors.GetChild(0).position);
-            // The crawler itself is kit art (Resources "SPARK/Mimic"), absent here: the calls leave nothing behind.
-            driver.SetCrawlEnabled(true);
-            driver.PlaceAt(Vector3.zero, Vector3.up);
-            driver.SnapNear(ship.transform.position);
-            Play.Frames(3);
-            Assert.Null(driver.GetComponentInChildren<MimicSpace.Mimic>());
+            MeshCollider skin = hull.GetComponent<MeshCollider>();
+            Assert.NotNull(skin);   // a hull without colliders gets them
+            Assert.Equal(8, driver.transform.Find("Mimic_Anchors").childCount);
+            // The crawler starts on the top face, its height (0.45 for a 30 m span) above it.
+            MimicSpace.Mimic bug = driver.GetComponentInChildren<MimicSpace.Mimic>();
+            Assert.Equal(new Vector3(0f, 302.45f, 3000f), bug.transform.position);
+            Assert.Equal(Vector3.up, bug.SurfaceUp);
+            Play.Frames(90);
+            Vector3 p = bug.transform.position;
+            Assert.True(p.x > 0.1f, "crawls toward the side anchor: " + p);
+            Assert.True(Physics.Raycast(p + bug.SurfaceUp * 5f, -bug.SurfaceUp, out RaycastHit hit, 10f));
+            Assert.Same(skin, hit.collider);
+            Assert.InRange(hit.distance, 5.4f, 5.5f);
             Assert.Null(SparkMimicHullDriver.Spawn(null, null));
         }
 
