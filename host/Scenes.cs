@@ -142,8 +142,11 @@ namespace Spark.Host
             Child(weapons, "Spark_Rocket_Right", new Vector3(8f, -1f, 2f));
 
             SparkShipWeapons guns = ship.AddComponent<SparkShipWeapons>();
+            // The kit's shot prefabs travel on their own (a body the weapons give the muzzle velocity).
             guns.gunProjectile = Placeholder("P_Gun_Shot");
+            guns.gunProjectile.AddComponent<Rigidbody>().useGravity = false;
             guns.turretProjectile = Placeholder("P_Turret_Shot");
+            guns.turretProjectile.AddComponent<Rigidbody>().useGravity = false;
             guns.rocketProjectile = Placeholder("P_Rocket");
             guns.wingRocketProjectile = Placeholder("P_Wing_Rocket");
             guns.gunShootClip = Clip("Gun_Shoot");
