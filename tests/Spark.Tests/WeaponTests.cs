@@ -50,5 +50,46 @@ namespace Spark.Tests
             Assert.True(target.hp < afterMouse);
             Assert.Empty(Shots(false));
         }
+    
+
+        [Fact]
+        public void RocketSalvoFliesTorpedoAndDropArcProfilesAndHits()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget target = PlaceTarget("Drone_Target", new Vector3(0f, -40f, 420f), 80f, 500f);
+            Play.Frames(3);
+            Play.Tap(Key.V);
+            SparkRocketLaunch[] rockets = Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None);
+            SparkRocketLaunch torpedo = rockets.Single(r => r.profile == SparkRocketProfile.Torpedo);
+            SparkRocketLaunch[] wings = rockets.Where(r => r.profile == SparkRocketProfile.DropArc).ToArray();
+            Assert.Equal(2, wings.Length);
+            Assert.Empty(Shots(false));
+            SparkRocketLaunch wing = wings[0];
+            Rigidbody wingBody = wing.GetComponent<Rigidbody>();
+            TrailRenderer coast = wing.transform.Find("Spark_CoastTrail").GetComponent<TrailRenderer>();
+            TrailRenderer boost = wing.transform.Find("Spark_BoostTrail").GetComponent<TrailRenderer>();
+            Assert.True(torpedo.transform.Find("Spark_BoostTrail").GetComponent<TrailRenderer>().emitting);
+            Assert.True(Vector3.Angle(torpedo.GetComponent<Rigidbody>().linearVelocity, torpedo.cruiseDir) < 1f);
+
+            // A second V inside the salvo cooldown is refused.
+            Play.Tap(Key.V);
+            Assert.Equal(3, Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None).Length);
+
+            // The drop: falling away under the ship, coasting, nose off the cruise heading.
+            Assert.True(wingBody.linearVelocity.y < -15f);
+            Assert.True(coast.emitting && !boost.emitting);
+            Assert.True(Vector3.Angle(wing.transform.forward, wing.cruiseDir) > 20f);
+            // Then the motor lights and the rocket turns onto its cruise heading at cruise speed.
+            Play.Run("run 0.9");
+            Assert.True(boost.emitting && !coast.emitting);
+            Assert.True(Vector3.Angle(wingBody.linearVelocity, wing.cruiseDir) < 1f);
+            Assert.Equal(240f, wingBody.linearVelocity.magnitude, 0);
+
+            Play.Run("run 2");
+            Assert.Equal(500f - 3 * 14f, target.hp, 1);
+            // Space fires guns and a salvo too.
+            Play.Run("key Space down", "frames 2", "key Space up");
+            Assert.Equal(3, Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None).Length);
+        }
     }
 }
