@@ -1,0 +1,60 @@
+// F8 target lock, F9 locked-target readout, F10 contact marks, F11 ship radar, F12 IFF toggle, F31 target
+// identity: what the pilot picks, sees and reads about targets on the flight page.
+using UnityEngine;
+using Xunit;
+
+namespace Spark.Tests
+{
+    public class TargetingTests
+    {
+        // A shootable hull placed in the scene, as the drifters and scale references are.
+        static SparkGunSightTarget PlaceTarget(string name, Vector3 pos, float size, float hp = 100f)
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = name;
+            go.transform.position = pos;
+            go.transform.localScale = Vector3.one * size;
+            var t = go.AddComponent<SparkGunSightTarget>();
+            t.maxHp = hp;
+            t.hp = hp;
+            return t;
+        }
+
+        static Vector2 OnScreen(Component c)
+        {
+            Vector3 p = Camera.main.WorldToScreenPoint(c.transform.position);
+            return new Vector2(p.x, p.y);
+        }
+
+        [Fact]
+        public void LockPicksByShortRightClickAutoLocksTheNearestHostileInViewAndClearsOnEmptyClick()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(40f, 0f, 300f), 20f);
+            PlaceTarget("Raider_Astern", new Vector3(0f, 0f, -200f), 20f);
+            SparkGunSightTarget hauler = PlaceTarget("Neutral_Hauler", new Vector3(-120f, 30f, 400f), 20f);
+            Play.Frames(2);
+            // Nearest hostile the guns can see: not the nearer one astern, not the neutral.
+            Assert.Same(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+            Assert.False(SparkTargetLock.IsPinned);
+
+            Play.Click(OnScreen(hauler), 1);
+            Assert.Same(hauler.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+            Assert.True(SparkTargetLock.IsPinned);
+
+            // Holding the right button is a look, not a pick.
+            Play.Run("mouse " + OnScreen(raider).x + " " + OnScreen(raider).y, "button right down", "run 0.5", "button right up", "frames 1");
+            Assert.Same(hauler.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+
+            // A click on empty sky drops the pin; the auto lock takes the nearest hostile again.
+            Play.Click(new Vector2(960f, 1000f), 1);
+            Assert.Null(SparkTargetLock.Pinned);
+            Assert.Same(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+
+            // A dead target is dropped.
+            raider.ApplyDamage(1000f);
+            Play.Frames(1);
+            Assert.NotSame(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+        }
+    }
+}
