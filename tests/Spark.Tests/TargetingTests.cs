@@ -1,6 +1,7 @@
 // F8 target lock, F9 locked-target readout, F10 contact marks, F11 ship radar, F12 IFF toggle, F31 target
 // identity: what the pilot picks, sees and reads about targets on the flight page.
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Spark.Tests
@@ -55,6 +56,33 @@ namespace Spark.Tests
             raider.ApplyDamage(1000f);
             Play.Frames(1);
             Assert.NotSame(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+        }
+    
+
+        [Fact]
+        public void LockedTargetReadoutShowsNameRangeLightTimeAndHull()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget raider = PlaceTarget("Spark_Raider", new Vector3(0f, 0f, 500f), 20f, 200f);
+            GameObject beacon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            beacon.name = "Beacon";
+            beacon.transform.position = new Vector3(-150f, 40f, 800f);
+            beacon.transform.localScale = Vector3.one * 20f;
+            beacon.AddComponent<SparkTargetable>();
+            Play.Frames(2);
+            Text label = Hud().GetComponentInChildren<Text>();
+            Assert.Equal("Raider · 700 m · Δt 2.3 µs · Hull 100%", label.text);
+            raider.ApplyDamage(50f);
+            Play.Frames(1);
+            Assert.EndsWith("· Hull 75%", label.text);
+            // A target with no hull reading shows a dash.
+            Play.Click(OnScreen(beacon.transform), 1);
+            Assert.Equal("Beacon · 1.14 km · Δt 3.8 µs · Hull —", label.text);
+        }
+
+        static Transform Hud()
+        {
+            return Object.FindAnyObjectByType<SparkTargetHud>().transform.Find("Spark_Target_HUD");
         }
     }
 }
