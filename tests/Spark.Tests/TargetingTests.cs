@@ -84,5 +84,69 @@ namespace Spark.Tests
         {
             return Object.FindAnyObjectByType<SparkTargetHud>().transform.Find("Spark_Target_HUD");
         }
+    
+
+        // The scene's own hostiles (scale references, drifters) set aside, so only the placed targets count.
+        static void OnlyPlacedTargets()
+        {
+            GameObject.Find("Spark_ScaleRefs").SetActive(false);
+            GameObject.Find("Spark_TargetDrifters").SetActive(false);
+        }
+
+        static Image[] ActiveMarkEdges()
+        {
+            var root = Object.FindAnyObjectByType<SparkContactMarks>().transform.Find("Spark_Contact_Marks");
+            var edges = new System.Collections.Generic.List<Image>();
+            foreach (Transform mark in root)
+                if (mark.gameObject.activeSelf)
+                    edges.Add(mark.GetComponentInChildren<Image>());
+            return edges.ToArray();
+        }
+
+        static Vector2 ScreenOf(SparkGunSightTarget t)
+        {
+            Vector3 p = Camera.main.WorldToScreenPoint(t.GetComponent<SparkTargetable>().AimWorld);
+            return new Vector2(p.x, p.y);
+        }
+
+        [Fact]
+        public void ContactMarksShowTargetsAheadInRangeInIffColourAndTheLockGetsBrackets()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            OnlyPlacedTargets();
+            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(150f, 0f, 500f), 20f);
+            SparkGunSightTarget ally = PlaceTarget("Ally_Tender", new Vector3(-150f, 0f, 500f), 20f);
+            PlaceTarget("Raider_Astern", new Vector3(0f, 0f, -300f), 20f);
+            PlaceTarget("Raider_Far", new Vector3(100f, 0f, 2300f), 20f);
+            Play.Frames(2);
+            MeshRenderer brackets = GameObject.Find("Spark_BraceWorld").GetComponent<MeshRenderer>();
+
+            // The raider is locked (brackets); the ally ahead gets a green mark; astern and far ones none.
+            Assert.Same(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+            Image[] marks = ActiveMarkEdges();
+            Assert.Single(marks);
+            Assert.Equal(new Color(0.55f, 0.95f, 0.35f, 0.85f), marks[0].color);
+            Assert.True(Vector2.Distance(ScreenOf(ally), Play.ScreenCentre(marks[0].transform.parent)) < 2f);
+            Assert.True(brackets.enabled);
+            Vector3[] v = brackets.GetComponent<MeshFilter>().sharedMesh.vertices;
+            Vector3 pip = Camera.main.WorldToScreenPoint((v[36] + v[38]) * 0.5f);
+            Assert.True(Vector2.Distance(ScreenOf(raider), pip) < 2f);
+
+            // Pinning the ally moves the brackets to it; the raider gets a red mark at its place.
+            Play.Click(ScreenOf(ally), 1);
+            marks = ActiveMarkEdges();
+            Assert.Single(marks);
+            Assert.Equal(new Color(1f, 0.22f, 0.18f, 0.9f), marks[0].color);
+            Assert.True(Vector2.Distance(ScreenOf(raider), Play.ScreenCentre(marks[0].transform.parent)) < 2f);
+
+            // With the pin dropped and the last hostile dead, nothing is locked and the brackets go.
+            Play.Click(new Vector2(960f, 1000f), 1);
+            raider.ApplyDamage(1000f);
+            Play.Frames(1);
+            Assert.Null(SparkTargetLock.Current);
+            Assert.False(brackets.enabled);
+            Assert.Single(ActiveMarkEdges());
+        }
     }
 }
