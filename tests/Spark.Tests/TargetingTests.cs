@@ -148,5 +148,56 @@ namespace Spark.Tests
             Assert.False(brackets.enabled);
             Assert.Single(ActiveMarkEdges());
         }
+    
+
+        static Renderer[] ActiveBlips(Transform radar)
+        {
+            var blips = new System.Collections.Generic.List<Renderer>();
+            foreach (Transform part in radar)
+                if (part.name.StartsWith("Holo_Target_") && part.name != "Holo_Target_Lock" && part.gameObject.activeSelf)
+                    blips.Add(part.GetComponent<Renderer>());
+            return blips.ToArray();
+        }
+
+        [Fact]
+        public void ShipRadarShowsTargetsInsideTheBeamAndTheLockByBeamColour()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            OnlyPlacedTargets();
+            PlaceTarget("Raider", new Vector3(100f, 0f, 500f), 20f);
+            PlaceTarget("Ally_Tender", new Vector3(-100f, 0f, 400f), 20f);
+            PlaceTarget("Neutral_Buoy", new Vector3(400f, 0f, 100f), 20f);
+            SparkGunSightTarget wide = PlaceTarget("Raider_Wide", new Vector3(250f, 0f, 250f), 20f);
+            Play.Frames(2);
+            Transform ship = GameObject.Find("Spark_Shuttle").transform;
+            Transform radar = ship.Find("Spark_ShipRadar");
+            Renderer lockBlip = radar.Find("Holo_Target_Lock").GetComponent<Renderer>();
+
+            // The raider is the lock, inside the beam; the ally ahead-left is the only other blip.
+            Assert.Equal("Raider", SparkTargetLock.Current.name);
+            Assert.True(lockBlip.gameObject.activeSelf);
+            Assert.Equal(SparkLockStyle.ChosenColor, lockBlip.material.color);
+            Renderer[] blips = ActiveBlips(radar);
+            Assert.Single(blips);
+            Assert.Equal(SparkIff.MarkerColor(GameObject.Find("Ally_Tender").GetComponent<SparkTargetable>()), blips[0].material.color);
+            Assert.True(blips[0].transform.localPosition.x < 0f && blips[0].transform.localPosition.z > 0f);
+
+            // A lock outside the beam is still shown, greyed; the raider inside it becomes a blip.
+            Play.Click(ScreenOf(wide), 1);
+            Assert.Same(wide.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
+            Assert.NotEqual(SparkLockStyle.ChosenColor, lockBlip.material.color);
+            Assert.Equal(2, ActiveBlips(radar).Length);
+
+            // Only the display's own parts count as under the radar: stray holo decor on the ship is put away.
+            Assert.True(SparkShipRadar.IsUnderShipRadar(lockBlip.transform));
+            Assert.False(SparkShipRadar.IsUnderShipRadar(ship));
+            var stray = new GameObject("Holo_Target_Old");
+            stray.transform.SetParent(ship.Find("_Props"), false);
+            SparkHoloPlaceable.EnsureCabinFurniture(ship);
+            Assert.False(stray.activeSelf);
+            Assert.True(radar.Find("Radar_Part_Disc").gameObject.activeSelf);
+            Assert.True(lockBlip.gameObject.activeSelf);
+        }
     }
 }
