@@ -199,5 +199,41 @@ namespace Spark.Tests
             Assert.True(radar.Find("Radar_Part_Disc").gameObject.activeSelf);
             Assert.True(lockBlip.gameObject.activeSelf);
         }
+    
+
+        [Fact]
+        public void IffButtonMakesEveryTargetHostileAndTheChoiceIsKeptAcrossPageLoads()
+        {
+            string saved = Play.Start("flight");
+            SparkGunSightTarget buoy = PlaceTarget("Neutral_Buoy", new Vector3(0f, 0f, 300f), 20f);
+            Play.Frames(2);
+            var buoyT = buoy.GetComponent<SparkTargetable>();
+            Assert.False(buoyT.CountsAsHostile);
+            Assert.NotSame(buoyT, SparkTargetLock.Current);
+            Text label = GameObject.Find("Iff_AllHostile").GetComponentInChildren<Text>();
+            Assert.Equal("IFF", label.text);
+
+            Play.Click(Play.ScreenCentre(label.transform.parent));
+            Assert.True(SparkIff.AllHostile);
+            Assert.True(buoyT.CountsAsHostile);
+            Assert.Equal("IFF ALL", label.text);
+            Assert.Equal(1, PlayerPrefs.GetInt("spark.iff.allHostile", 0));
+            // The neutral buoy is now the nearest hostile in view: the auto lock takes it.
+            Assert.Same(buoyT, SparkTargetLock.Current);
+
+            // A new player folder starts with the override off; the saved one brings it back.
+            Play.Start("flight");
+            Play.Frames(1);
+            Assert.False(SparkIff.AllHostile);
+            Application.persistentDataPath = saved;
+            Play.Restart("flight");
+            Play.Frames(1);
+            label = GameObject.Find("Iff_AllHostile").GetComponentInChildren<Text>();
+            Assert.True(SparkIff.AllHostile);
+            Assert.Equal("IFF ALL", label.text);
+            Play.Click(Play.ScreenCentre(label.transform.parent));
+            Assert.False(SparkIff.AllHostile);
+            Assert.Equal(0, PlayerPrefs.GetInt("spark.iff.allHostile", 1));
+        }
     }
 }
