@@ -91,5 +91,49 @@ namespace Spark.Tests
             Play.Run("key Space down", "frames 2", "key Space up");
             Assert.Equal(3, Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None).Length);
         }
+    
+
+        static int Missiles()
+        {
+            return Object.FindObjectsByType<GuidedMissile>(FindObjectsSortMode.None).Length;
+        }
+
+        static int OwnRockets()
+        {
+            return Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None).Length;
+        }
+
+        [Fact]
+        public void AquilaSlotLinksTheRocketKeyToTheAquilaLaunchers()
+        {
+            Play.Start("flight");
+            Play.Frames(2);
+            Vector2 slot = Play.ScreenCentre(GameObject.Find("Spec_Aquila").transform);
+            Launcher[] launchers = GameObject.Find("Spark_ScaleRef_Aquila").GetComponentsInChildren<Launcher>();
+            foreach (Launcher l in launchers)
+                l.FireRate = 3f;
+            Play.Click(slot);
+            Assert.True(SparkAquilaWeaponLink.Linked);
+            Assert.All(launchers, l => Assert.False(l.enabled));
+
+            Play.Tap(Key.V);
+            Assert.Equal(2, Missiles());
+            Assert.Equal(0, OwnRockets());
+            // Past the ship's salvo cooldown but inside the launchers' own: nothing leaves.
+            Play.Run("run 1.3");
+            Play.Tap(Key.V);
+            Assert.Equal(2, Missiles());
+            Play.Run("run 2");
+            Play.Tap(Key.V);
+            Assert.Equal(4, Missiles());
+
+            // A second click on the slot unlinks: V fires the shuttle's own rockets again.
+            Play.Click(slot);
+            Assert.False(SparkAquilaWeaponLink.Linked);
+            Play.Run("run 1.3");
+            Play.Tap(Key.V);
+            Assert.Equal(4, Missiles());
+            Assert.Equal(3, OwnRockets());
+        }
     }
 }
