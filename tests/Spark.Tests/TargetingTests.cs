@@ -235,5 +235,59 @@ namespace Spark.Tests
             Assert.False(SparkIff.AllHostile);
             Assert.Equal(0, PlayerPrefs.GetInt("spark.iff.allHostile", 1));
         }
+    
+
+        [Fact]
+        public void TargetsCarryNameKindFactionBoundsAndHull()
+        {
+            Play.Start("flight");
+            SparkGunSightTarget rock = PlaceTarget("Neutral_Asteroid_07", new Vector3(0f, 0f, 200f), 20f, 400f);
+            var fire = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            fire.name = "HullFire_Plume";
+            fire.transform.SetParent(rock.transform, false);
+            fire.transform.localPosition = new Vector3(0f, 3f, 0f);
+            var hauled = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            hauled.name = "Cargo";
+            hauled.transform.SetParent(rock.transform, false);
+            hauled.transform.localPosition = new Vector3(0f, 0f, 1f);
+            var pod = new GameObject("Ally_Loot_Pod").AddComponent<SparkTargetable>();
+            Play.Frames(2);
+
+            SparkTargetable aquila = GameObject.Find("Spark_ScaleRef_Aquila").GetComponent<SparkTargetable>();
+            Assert.Equal("Aquila", aquila.DisplayLabel);
+            Assert.Equal(SparkTargetKind.Ship, aquila.kind);
+            Assert.True(aquila.CountsAsHostile);
+            Assert.Equal(SparkTargetKind.Station, GameObject.Find("Spark_ScaleRef_UscCapital").GetComponent<SparkTargetable>().kind);
+            SparkTargetable drifter = GameObject.Find("Spark_DrifterShip_C1").GetComponent<SparkTargetable>();
+            Assert.Equal("DrifterShip_C1", drifter.DisplayLabel);
+            Assert.Equal(SparkTargetFaction.Enemy, drifter.faction);
+
+            SparkTargetable rockT = rock.GetComponent<SparkTargetable>();
+            Assert.Equal(SparkTargetKind.Asteroid, rockT.kind);
+            Assert.Equal(SparkTargetFaction.Neutral, rockT.faction);
+            Assert.False(rockT.CountsAsHostile);
+            Assert.Equal(SparkTargetKind.Loot, pod.kind);
+            Assert.Equal(SparkTargetFaction.Ally, pod.faction);
+
+            // Bounds hold the hull and its cargo, not the fire on it; the aim point is the hull box centre.
+            Assert.True(rockT.TryGetWorldBounds(out Bounds b));
+            // (Far hulls may be drawn a little larger: measured in the rock's own frame.)
+            Transform rt = rock.transform;
+            Assert.True(Vector3.Distance(rt.TransformPoint(new Vector3(0f, 0f, 0.5f)), b.center) < 0.01f);
+            Assert.True(Vector3.Distance(Vector3.Scale(rt.lossyScale, new Vector3(1f, 1f, 2f)), b.size) < 0.01f);
+            Assert.True(Vector3.Distance(rt.TransformPoint(new Vector3(0f, 0f, 0.5f)), rockT.AimWorld) < 0.01f);
+
+            // Hull: a gun-sight target's hp, none for a bare targetable, the player's hull out of 300.
+            rock.ApplyDamage(100f);
+            Assert.Equal(0.75f, rockT.HullFrac, 3);
+            Assert.Equal(-1f, pod.HullFrac);
+            Transform ship = GameObject.Find("Spark_Shuttle").transform;
+            SparkTargetable body = SparkTargetable.Ensure(ship.Find("Spaceship_Constellation_Body"));
+            ship.GetComponent<SparkShipHull>().ApplyDamageAmount(60f);
+            Assert.True(body.TryGetHull(out float hp, out float max));
+            Assert.Equal(240f, hp);
+            Assert.Equal(300f, max);
+            Assert.Equal(0.8f, body.HullFrac, 3);
+        }
     }
 }
