@@ -135,5 +135,57 @@ namespace Spark.Tests
             Assert.Equal(4, Missiles());
             Assert.Equal(3, OwnRockets());
         }
+    
+
+        [Fact]
+        public void RetiredSightsCleanUpAndRocketSeekHomesWhenCalled()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            GameObject ship = GameObject.Find("Spark_Shuttle");
+
+            // Gun sight: a stray sight removes itself; Ensure strips the leftovers it once built.
+            var leftovers = new[] { new GameObject("Spark_GunSight_HUD"), new GameObject("Spark_GunSight_Dummy") };
+            SparkGunSight sight = ship.AddComponent<SparkGunSight>();
+            SparkGunSight.Ensure(ship.GetComponent<SparkShipWeapons>());
+            SparkGunSight.Ensure(null);
+            Play.Frames(1);
+            Assert.True(sight == null);
+            Assert.All(leftovers, go => Assert.True(go == null));
+
+            // Front sight: an old sight under the HUD or loose in the scene goes; the version is stored.
+            var hud = (RectTransform)GameObject.Find("SparkPilotHud").transform;
+            var old = new GameObject("Spark_FrontSight", typeof(RectTransform));
+            old.transform.SetParent(hud, false);
+            SparkFrontSight.Ensure(hud);
+            Play.Frames(1);
+            var loose = new GameObject("Spark_FrontSight");
+            SparkFrontSight.Ensure(hud);
+            Play.Frames(1);
+            Assert.True(old == null && loose == null);
+            Assert.Equal(2, PlayerPrefs.GetInt("spark.hud.frontSight.v", 0));
+
+            // Rocket seek: flies straight for its delay, then turns onto the target at its turn rate.
+            var target = new GameObject("Seek_Target");
+            target.transform.position = new Vector3(500f, 0f, 0f);
+            var rocket = new GameObject("Seek_Rocket");
+            rocket.transform.position = new Vector3(0f, 0f, 0f);
+            Rigidbody body = rocket.AddComponent<Rigidbody>();
+            body.useGravity = false;
+            body.linearVelocity = new Vector3(0f, 0f, 50f);
+            SparkRocketSeek seek = rocket.AddComponent<SparkRocketSeek>();
+            seek.target = target.transform;
+            seek.delay = 0.3f;
+            seek.turnRateDeg = 90f;
+            seek.speed = 120f;
+            Play.Run("run 0.2");
+            Assert.Equal(new Vector3(0f, 0f, 50f), body.linearVelocity);
+            Play.Run("run 0.6");
+            Assert.Equal(120f, body.linearVelocity.magnitude, 1);
+            Assert.InRange(Vector3.Angle(Vector3.forward, body.linearVelocity), 35f, 55f);
+            Play.Run("run 2");
+            Vector3 to = target.transform.position - rocket.transform.position;
+            Assert.True(Vector3.Angle(to, body.linearVelocity) < 5f);
+        }
     }
 }
