@@ -187,5 +187,52 @@ namespace Spark.Tests
             Vector3 to = target.transform.position - rocket.transform.position;
             Assert.True(Vector3.Angle(to, body.linearVelocity) < 5f);
         }
+    
+
+        static SparkProjectileHit Shot(Vector3 from, Vector3 velocity, bool mob)
+        {
+            var go = new GameObject("Test_Shot");
+            go.transform.position = from;
+            SparkProjectileHit hit = go.AddComponent<SparkProjectileHit>();
+            hit.damage = 10f;
+            hit.life = 1.5f;
+            hit.playerHullOnly = mob;
+            go.GetComponent<Rigidbody>().linearVelocity = velocity;
+            return hit;
+        }
+
+        [Fact]
+        public void ShotsHitOnlyWhatTheirSideMayDamageAndExpire()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            GameObject.Find("Spark_ScaleRefs").SetActive(false);
+            SparkShipHull hull = GameObject.Find("Spark_Shuttle").GetComponent<SparkShipHull>();
+            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(0f, 0f, 150f), 20f, 100f);
+            GameObject rock = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            rock.transform.position = new Vector3(40f, 0f, 95f);
+            rock.transform.localScale = Vector3.one * 10f;
+
+            // A mob shot flies through a gun-sight target and hits the player's hull.
+            SparkProjectileHit mobShot = Shot(new Vector3(0f, 0f, 260f), new Vector3(0f, 0f, -300f), true);
+            Play.Run("run 1");
+            Assert.True(mobShot == null);
+            Assert.Equal(100f, raider.hp);
+            Assert.Equal(290f, hull.Hp);
+
+            // The player's shot passes a plain rock and hits the target behind it.
+            SparkProjectileHit own = Shot(new Vector3(80f, 0f, 40f), new Vector3(-80f, 0f, 110f) * 3f, false);
+            Play.Run("run 0.6");
+            Assert.True(own == null);
+            Assert.Equal(90f, raider.hp);
+
+            // A shot into empty space ends after its life.
+            SparkProjectileHit stray = Shot(new Vector3(0f, 300f, 0f), new Vector3(0f, 50f, 0f), false);
+            Play.Run("run 1.4");
+            Assert.False(stray == null);
+            Play.Run("run 0.2");
+            Assert.True(stray == null);
+            Assert.Equal(290f, hull.Hp);
+        }
     }
 }
