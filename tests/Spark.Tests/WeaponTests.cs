@@ -234,5 +234,37 @@ namespace Spark.Tests
             Assert.True(stray == null);
             Assert.Equal(290f, hull.Hp);
         }
+    
+
+        [Fact]
+        public void AimPointPrefersTheHullUnderTheSightThenTheHostileLockThenEmptySpaceAhead()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            GameObject.Find("Spark_ScaleRefs").SetActive(false);
+            GameObject.Find("Spark_TargetDrifters").SetActive(false);
+            Transform ship = GameObject.Find("Spark_Shuttle").transform;
+            Transform cam = Camera.main.transform;
+            SparkGunSightTarget front = PlaceTarget("Raider_Front", new Vector3(0f, 0f, 300f), 20f, 100f);
+            SparkGunSightTarget locked = PlaceTarget("Raider_Locked", new Vector3(200f, 0f, 500f), 20f, 100f);
+            SparkTargetLock.ForceLock(locked.GetComponent<SparkTargetable>());
+            // The sight looks straight down the ship's nose from behind it.
+            cam.SetPositionAndRotation(new Vector3(0f, 0f, -50f), Quaternion.identity);
+
+            Assert.Equal(new Vector3(0f, 0f, 290f), SparkAim.CombatAimPoint(ship));
+            // A dead hull under the sight does not count: the locked hull is aimed at along the sight's depth.
+            front.hp = 0f;
+            Vector3 aim = SparkAim.CombatAimPoint(ship);
+            Assert.True(Vector3.Distance(aim, locked.transform.position) < 15f);
+            // A neutral lock is no aim: empty space 400 units out along the sight.
+            SparkGunSightTarget buoy = PlaceTarget("Neutral_Buoy", new Vector3(200f, 0f, 500f), 20f, 100f);
+            SparkTargetLock.ForceLock(buoy.GetComponent<SparkTargetable>());
+            Vector3 mushka = SparkAim.MushkaWorld(ship);
+            Assert.True(Vector3.Distance(mushka + Vector3.forward * 400f, SparkAim.CombatAimPoint(ship)) < 0.01f);
+            // Looking astern, the empty aim is held to the nose.
+            cam.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Vector3 astern = SparkAim.CombatAimPoint(ship) - SparkAim.MushkaWorld(ship);
+            Assert.True(Vector3.Distance(Vector3.forward * 400f, astern) < 0.01f);
+        }
     }
 }
