@@ -289,5 +289,28 @@ namespace Spark.Tests
             Assert.Equal(300f, max);
             Assert.Equal(0.8f, body.HullFrac, 3);
         }
+    
+
+        [Fact]
+        public void RadarBeamNarrowsWithRange()
+        {
+            Play.Start("room");
+            Assert.Equal(38f, SparkRadar.HalfAngleDeg(-5f), 3);
+            Assert.Equal(38f, SparkRadar.HalfAngleDeg(40f), 3);
+            Assert.Equal(20.75f, SparkRadar.HalfAngleDeg(40020f), 2);
+            Assert.Equal(3.5f, SparkRadar.HalfAngleDeg(200000f), 3);
+            Assert.Equal(Mathf.Cos(38f * Mathf.Deg2Rad), SparkRadar.MinDot(10f), 4);
+            Assert.Equal(2f * 1000f * Mathf.Tan(SparkRadar.HalfAngleDeg(1000f) * Mathf.Deg2Rad), SparkRadar.CrossRangeMeters(1000f), 2);
+
+            var ship = new GameObject("Beam_Ship").transform;
+            ship.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Assert.True(SparkRadar.InBeam(ship, Vector3.zero));
+            // 30° off the nose: inside the wide near beam, outside the narrow far one (units, not metres).
+            Vector3 off30 = Quaternion.Euler(0f, 30f, 0f) * ship.forward;
+            Assert.True(SparkRadar.InBeam(ship, off30 * 100f));
+            Assert.False(SparkRadar.InBeam(ship, off30 * 30000f));
+            Assert.False(SparkRadar.InBeam(null, Vector3.one));
+            Assert.False(SparkRadar.InBeamToLock(ship));
+        }
     }
 }
