@@ -220,6 +220,9 @@ namespace Spark.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("spark.iff.allHostile", 0));
             // The neutral buoy is now the nearest hostile in view: the auto lock takes it.
             Assert.Same(buoyT, SparkTargetLock.Current);
+            // Allies are marked red too while the override is on.
+            var ally = PlaceTarget("Ally_Tender", new Vector3(0f, 0f, 900f), 20f).GetComponent<SparkTargetable>();
+            Assert.Equal(new Color(1f, 0.22f, 0.18f, 0.9f), SparkIff.MarkerColor(ally));
 
             // A new player folder starts with the override off; the saved one brings it back.
             Play.Start("flight");

@@ -266,5 +266,36 @@ namespace Spark.Tests
             Vector3 astern = SparkAim.CombatAimPoint(ship) - SparkAim.MushkaWorld(ship);
             Assert.True(Vector3.Distance(Vector3.forward * 400f, astern) < 0.01f);
         }
+    
+
+        [Fact]
+        public void GunBearingsListTurretsFirstThenFixedGunsInTheirArc()
+        {
+            Play.Start("flight");
+            Play.Frames(1);
+            SparkShipWeapons weapons = GameObject.Find("Spark_Shuttle").GetComponent<SparkShipWeapons>();
+            var lays = new SparkShipWeapons.GunLay[8];
+            // Dead ahead: both turrets, then both fixed guns, each from its own muzzle.
+            Assert.Equal(4, weapons.CopyBearings(new Vector3(0f, 0f, 500f), lays));
+            Assert.Equal("FirePoint", NearestNamed(weapons.transform, lays[0].From));
+            Assert.Equal("Spark_MG_Left", NearestNamed(weapons.transform, lays[2].From));
+            // A short buffer keeps the turrets.
+            var one = new SparkShipWeapons.GunLay[1];
+            Assert.Equal(1, weapons.CopyBearings(new Vector3(0f, 0f, 500f), one));
+            Assert.Equal("FirePoint", NearestNamed(weapons.transform, one[0].From));
+            // Astern or straight above, nothing bears; an empty buffer takes nothing.
+            Assert.Equal(0, weapons.CopyBearings(new Vector3(0f, 0f, -500f), lays));
+            Assert.Equal(0, weapons.CopyBearings(new Vector3(0f, 500f, 10f), lays));
+            Assert.Equal(0, weapons.CopyBearings(Vector3.forward, new SparkShipWeapons.GunLay[0]));
+        }
+
+        static string NearestNamed(Transform root, Vector3 p)
+        {
+            Transform best = root;
+            foreach (Transform t in root.GetComponentsInChildren<Transform>())
+                if (Vector3.Distance(t.position, p) < Vector3.Distance(best.position, p) - 1e-4f)
+                    best = t;
+            return best.name;
+        }
     }
 }
