@@ -114,8 +114,8 @@ namespace Spark.Host
         }
 
         // The player shuttle as its prefab carries it: rigidbody without gravity, a hull sphere, the flight
-        // controller, weapons with their projectile prefabs and clips, the mounts, the cabin props and the
-        // engine loop.
+        // controller, the engine nozzles, weapons with their projectile prefabs and clips, the mounts, the cabin
+        // props and the engine loop.
         static GameObject BuildShuttle()
         {
             var ship = new GameObject("Spark_Shuttle");
@@ -127,6 +127,8 @@ namespace Spark.Host
             GameObject body = Box(s, "Spaceship_Constellation_Body", Vector3.zero, new Vector3(16f, 6f, 40f));
             UnityEngine.Object.Destroy(body.GetComponent<Collider>());
             Child(s, "Cockpit_Cam_Anchor", new Vector3(0f, 2.5f, 14f));
+            foreach (float x in new[] { -4f, 4f })
+                Child(s, x < 0f ? "Afterburner_Left" : "Afterburner_Right", new Vector3(x, 0f, -20f)).AddComponent<ParticleSystem>();
             GameObject props = Child(s, "_Props", new Vector3(0f, 0f, 12f));
             Child(props.transform, "P_Cockpit_Tech_02", new Vector3(0f, 1f, 3f));
             Child(props.transform, "P_Chair_07", new Vector3(-1f, 0f, 0f));
@@ -169,6 +171,16 @@ namespace Spark.Host
             cam.AddComponent<SparkHangarRoomCamera>();
             cam.transform.position = new Vector3(0f, 6f, -20f);
 
+            // The build's Resources copy of the kit drone the tour flies (blank art: a ball with its kit parts).
+            GameObject drone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            drone.name = "HangarDrone";
+            drone.AddComponent<Rigidbody>();
+            drone.AddComponent<AudioSource>();
+            drone.AddComponent<Walkyrie_SwitchEngine_01>();
+            new GameObject("Drone_Light").AddComponent<Light>().transform.SetParent(drone.transform, false);
+            EngineHost.MakeAsset(drone);
+            Resources.Add("HangarDrone", drone);
+
             new GameObject("SparkHangarStage").AddComponent<SparkHangarStage>();
             new GameObject("VoidWhale_01");
             new GameObject("SparkHangarShell");
@@ -209,6 +221,10 @@ namespace Spark.Host
             monitor.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
             monitor.transform.localScale = new Vector3(0.3f, 1f, 0.2f);
             monitor.AddComponent<CreateWallMonitor>();
+
+            var events = new GameObject("EventSystem");
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            events.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
 
             var canvasGo = new GameObject("Dropdown_Canvas", typeof(RectTransform));
             canvasGo.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
