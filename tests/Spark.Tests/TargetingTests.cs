@@ -1,6 +1,7 @@
 // F8 target lock, F9 locked-target readout, F10 contact marks, F11 ship radar, F12 IFF toggle, F31 target
 // identity: what the pilot picks, sees and reads about targets on the flight page.
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
@@ -44,7 +45,8 @@ namespace Spark.Tests
             Assert.True(SparkTargetLock.IsPinned);
 
             // Holding the right button is a look, not a pick.
-            Play.Run("mouse " + OnScreen(raider).x + " " + OnScreen(raider).y, "button right down", "run 0.5", "button right up", "frames 1");
+            Mouse.current.SetPosition(OnScreen(raider));
+            Play.Run("button right down", "run 0.5", "button right up", "frames 1");
             Assert.Same(hauler.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
 
             // A click on empty sky drops the pin; the auto lock takes the nearest hostile again.
