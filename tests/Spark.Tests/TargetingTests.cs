@@ -59,7 +59,6 @@ namespace Spark.Tests
             Play.Frames(1);
             Assert.NotSame(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
         }
-    
 
         [Fact]
         public void LockedTargetReadoutShowsNameRangeLightTimeAndHull()
@@ -86,7 +85,6 @@ namespace Spark.Tests
         {
             return Object.FindAnyObjectByType<SparkTargetHud>().transform.Find("Spark_Target_HUD");
         }
-    
 
         // The scene's own hostiles (scale references, drifters) set aside, so only the placed targets count.
         static void OnlyPlacedTargets()
@@ -150,7 +148,6 @@ namespace Spark.Tests
             Assert.False(brackets.enabled);
             Assert.Single(ActiveMarkEdges());
         }
-    
 
         static Renderer[] ActiveBlips(Transform radar)
         {
@@ -201,7 +198,6 @@ namespace Spark.Tests
             Assert.True(radar.Find("Radar_Part_Disc").gameObject.activeSelf);
             Assert.True(lockBlip.gameObject.activeSelf);
         }
-    
 
         [Fact]
         public void IffButtonMakesEveryTargetHostileAndTheChoiceIsKeptAcrossPageLoads()
@@ -240,7 +236,6 @@ namespace Spark.Tests
             Assert.False(SparkIff.AllHostile);
             Assert.Equal(0, PlayerPrefs.GetInt("spark.iff.allHostile", 1));
         }
-    
 
         [Fact]
         public void TargetsCarryNameKindFactionBoundsAndHull()
@@ -294,7 +289,6 @@ namespace Spark.Tests
             Assert.Equal(300f, max);
             Assert.Equal(0.8f, body.HullFrac, 3);
         }
-    
 
         [Fact]
         public void RadarBeamNarrowsWithRange()

@@ -50,7 +50,6 @@ namespace Spark.Tests
             Assert.True(target.hp < afterMouse);
             Assert.Empty(Shots(false));
         }
-    
 
         [Fact]
         public void RocketSalvoFliesTorpedoAndDropArcProfilesAndHits()
@@ -91,7 +90,6 @@ namespace Spark.Tests
             Play.Run("key Space down", "frames 2", "key Space up");
             Assert.Equal(3, Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None).Length);
         }
-    
 
         static int Missiles()
         {
@@ -135,7 +133,6 @@ namespace Spark.Tests
             Assert.Equal(4, Missiles());
             Assert.Equal(3, OwnRockets());
         }
-    
 
         [Fact]
         public void RetiredSightsCleanUpAndRocketSeekHomesWhenCalled()
@@ -187,7 +184,6 @@ namespace Spark.Tests
             Vector3 to = target.transform.position - rocket.transform.position;
             Assert.True(Vector3.Angle(to, body.linearVelocity) < 5f);
         }
-    
 
         static SparkProjectileHit Shot(Vector3 from, Vector3 velocity, bool mob)
         {
@@ -234,7 +230,6 @@ namespace Spark.Tests
             Assert.True(stray == null);
             Assert.Equal(290f, hull.Hp);
         }
-    
 
         [Fact]
         public void AimPointPrefersTheHullUnderTheSightThenTheHostileLockThenEmptySpaceAhead()
@@ -266,7 +261,6 @@ namespace Spark.Tests
             Vector3 astern = SparkAim.CombatAimPoint(ship) - SparkAim.MushkaWorld(ship);
             Assert.True(Vector3.Distance(Vector3.forward * 400f, astern) < 0.01f);
         }
-    
 
         [Fact]
         public void GunBearingsListTurretsFirstThenFixedGunsInTheirArc()
