@@ -13,9 +13,10 @@ namespace Spark.Tests
             return Object.FindAnyObjectByType<ShuttleFlightController>();
         }
 
+        // A short right click on the slot (a left click would fire the guns too, which these tests don't count).
         static void ClickSlot(string name)
         {
-            Play.Click(Play.ScreenCentre(GameObject.Find(name).GetComponent<SparkSpecSlot>()));
+            Play.Click(Play.ScreenCentre(GameObject.Find(name).GetComponent<SparkSpecSlot>()), 1);
         }
 
         // A hostile box ahead of the ship; the target lock takes it as the nearest hostile in view.
