@@ -51,9 +51,9 @@ public class SparkRectOutlineGraphic : MaskableGraphic
 
     /// <summary>
     /// Closed band between two loops of the same length: vertex 2i is outer point i, 2i+1 the inner
-    /// one, and each side is one quad.
+    /// one, and each side is one quad. The sight frame and ring draw with it too.
     /// </summary>
-    static void AddBand(VertexHelper vh, Vector2[] outer, Vector2[] inner, Color32 c)
+    internal static void AddBand(VertexHelper vh, Vector2[] outer, Vector2[] inner, Color32 c)
     {
         int n = outer.Length;
         for (int i = 0; i < n; i++)

@@ -49,26 +49,6 @@ public class SparkSightRingGraphic : MaskableGraphic
             outer[i] = center + dir * outerR;
             inner[i] = center + dir * innerR;
         }
-        AddBand(vh, outer, inner, color);
-    }
-
-    /// <summary>
-    /// Closed band between two loops of the same length: vertex 2i is outer point i, 2i+1 the inner
-    /// one, and each segment is one quad.
-    /// </summary>
-    static void AddBand(VertexHelper vh, Vector2[] outer, Vector2[] inner, Color32 c)
-    {
-        int n = outer.Length;
-        for (int i = 0; i < n; i++)
-        {
-            vh.AddVert(new Vector3(outer[i].x, outer[i].y, 0f), c, Vector4.zero);
-            vh.AddVert(new Vector3(inner[i].x, inner[i].y, 0f), c, Vector4.zero);
-        }
-        for (int i = 0; i < n; i++)
-        {
-            int j = (i + 1) % n;
-            vh.AddTriangle(2 * i, 2 * j, 2 * j + 1);
-            vh.AddTriangle(2 * j + 1, 2 * i + 1, 2 * i);
-        }
+        SparkRectOutlineGraphic.AddBand(vh, outer, inner, color);
     }
 }

@@ -19,24 +19,11 @@ namespace Spark.Tests
             Play.Click(Play.ScreenCentre(GameObject.Find(name).GetComponent<SparkSpecSlot>()), 1);
         }
 
-        // A hostile box ahead of the ship; the target lock takes it as the nearest hostile in view.
-        static SparkGunSightTarget Bogey(Vector3 at, float hp)
-        {
-            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            box.name = "Bogey";
-            box.transform.position = at;
-            box.transform.localScale = Vector3.one * 10f;
-            var target = box.AddComponent<SparkGunSightTarget>();
-            target.maxHp = hp;
-            target.hp = hp;
-            return target;
-        }
-
         [Fact]
         public void DroneSwarmStrikesTheLockedTargetAndLeaves()
         {
             Play.Start("flight");
-            SparkGunSightTarget bogey = Bogey(new Vector3(0f, 0f, 200f), 500f);
+            SparkGunSightTarget bogey = Play.Target("Bogey", new Vector3(0f, 0f, 200f), 10f, 500f);
             EngineHost.Run(2f);
             Assert.Equal(bogey.transform, SparkAim.LockedTarget(Ship().transform));
 
@@ -64,8 +51,8 @@ namespace Spark.Tests
         public void DroneSwarmRetargetsTheNearestWhenItsTargetIsLostElseDetonates()
         {
             Play.Start("flight");
-            SparkGunSightTarget near = Bogey(new Vector3(0f, 0f, 120f), 500f);
-            SparkGunSightTarget next = Bogey(new Vector3(40f, 0f, 150f), 500f);
+            SparkGunSightTarget near = Play.Target("Bogey", new Vector3(0f, 0f, 120f), 10f, 500f);
+            SparkGunSightTarget next = Play.Target("Bogey", new Vector3(40f, 0f, 150f), 10f, 500f);
             EngineHost.Run(2f);
             ClickSlot("Spec_Drone");
             var swarm = Object.FindAnyObjectByType<SparkDroneSwarmController>();
@@ -114,7 +101,7 @@ namespace Spark.Tests
         public void VlsSalvoOfTwelveRisesTurnsAndHitsThenTheControllerIsGone()
         {
             Play.Start("flight");
-            SparkGunSightTarget bogey = Bogey(new Vector3(150f, 0f, 500f), 500f);
+            SparkGunSightTarget bogey = Play.Target("Bogey", new Vector3(150f, 0f, 500f), 10f, 500f);
             EngineHost.Run(2f);
             Assert.Equal(bogey.transform, SparkAim.LockedTarget(Ship().transform));
 

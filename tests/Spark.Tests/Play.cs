@@ -97,6 +97,19 @@ namespace Spark.Tests
             EngineHost.Frame();
         }
 
+        // A shootable hull placed in the scene, as the drifters and scale references are.
+        public static SparkGunSightTarget Target(string name, Vector3 pos, float size, float hp = 100f)
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = name;
+            go.transform.position = pos;
+            go.transform.localScale = Vector3.one * size;
+            var t = go.AddComponent<SparkGunSightTarget>();
+            t.maxHp = hp;
+            t.hp = hp;
+            return t;
+        }
+
         // The screen point at the centre of a UI element on an overlay canvas.
         public static Vector2 ScreenCentre(Component ui)
         {

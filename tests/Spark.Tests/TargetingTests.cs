@@ -9,19 +9,6 @@ namespace Spark.Tests
 {
     public class TargetingTests
     {
-        // A shootable hull placed in the scene, as the drifters and scale references are.
-        static SparkGunSightTarget PlaceTarget(string name, Vector3 pos, float size, float hp = 100f)
-        {
-            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.name = name;
-            go.transform.position = pos;
-            go.transform.localScale = Vector3.one * size;
-            var t = go.AddComponent<SparkGunSightTarget>();
-            t.maxHp = hp;
-            t.hp = hp;
-            return t;
-        }
-
         static Vector2 OnScreen(Component c)
         {
             Vector3 p = Camera.main.WorldToScreenPoint(c.transform.position);
@@ -32,9 +19,9 @@ namespace Spark.Tests
         public void LockPicksByShortRightClickAutoLocksTheNearestHostileInViewAndClearsOnEmptyClick()
         {
             Play.Start("flight");
-            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(40f, 0f, 300f), 20f);
-            PlaceTarget("Raider_Astern", new Vector3(0f, 0f, -200f), 20f);
-            SparkGunSightTarget hauler = PlaceTarget("Neutral_Hauler", new Vector3(-120f, 30f, 400f), 20f);
+            SparkGunSightTarget raider = Play.Target("Raider", new Vector3(40f, 0f, 300f), 20f);
+            Play.Target("Raider_Astern", new Vector3(0f, 0f, -200f), 20f);
+            SparkGunSightTarget hauler = Play.Target("Neutral_Hauler", new Vector3(-120f, 30f, 400f), 20f);
             Play.Frames(2);
             // Nearest hostile the guns can see: not the nearer one astern, not the neutral.
             Assert.Same(raider.GetComponent<SparkTargetable>(), SparkTargetLock.Current);
@@ -64,7 +51,7 @@ namespace Spark.Tests
         public void LockedTargetReadoutShowsNameRangeLightTimeAndHull()
         {
             Play.Start("flight");
-            SparkGunSightTarget raider = PlaceTarget("Spark_Raider", new Vector3(0f, 0f, 500f), 20f, 200f);
+            SparkGunSightTarget raider = Play.Target("Spark_Raider", new Vector3(0f, 0f, 500f), 20f, 200f);
             GameObject beacon = GameObject.CreatePrimitive(PrimitiveType.Cube);
             beacon.name = "Beacon";
             beacon.transform.position = new Vector3(-150f, 40f, 800f);
@@ -115,10 +102,10 @@ namespace Spark.Tests
             Play.Start("flight");
             Play.Frames(1);
             OnlyPlacedTargets();
-            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(150f, 0f, 500f), 20f);
-            SparkGunSightTarget ally = PlaceTarget("Ally_Tender", new Vector3(-150f, 0f, 500f), 20f);
-            PlaceTarget("Raider_Astern", new Vector3(0f, 0f, -300f), 20f);
-            PlaceTarget("Raider_Far", new Vector3(100f, 0f, 2300f), 20f);
+            SparkGunSightTarget raider = Play.Target("Raider", new Vector3(150f, 0f, 500f), 20f);
+            SparkGunSightTarget ally = Play.Target("Ally_Tender", new Vector3(-150f, 0f, 500f), 20f);
+            Play.Target("Raider_Astern", new Vector3(0f, 0f, -300f), 20f);
+            Play.Target("Raider_Far", new Vector3(100f, 0f, 2300f), 20f);
             Play.Frames(2);
             MeshRenderer brackets = GameObject.Find("Spark_BraceWorld").GetComponent<MeshRenderer>();
 
@@ -164,10 +151,10 @@ namespace Spark.Tests
             Play.Start("flight");
             Play.Frames(1);
             OnlyPlacedTargets();
-            PlaceTarget("Raider", new Vector3(100f, 0f, 500f), 20f);
-            PlaceTarget("Ally_Tender", new Vector3(-100f, 0f, 400f), 20f);
-            PlaceTarget("Neutral_Buoy", new Vector3(400f, 0f, 100f), 20f);
-            SparkGunSightTarget wide = PlaceTarget("Raider_Wide", new Vector3(250f, 0f, 250f), 20f);
+            Play.Target("Raider", new Vector3(100f, 0f, 500f), 20f);
+            Play.Target("Ally_Tender", new Vector3(-100f, 0f, 400f), 20f);
+            Play.Target("Neutral_Buoy", new Vector3(400f, 0f, 100f), 20f);
+            SparkGunSightTarget wide = Play.Target("Raider_Wide", new Vector3(250f, 0f, 250f), 20f);
             Play.Frames(2);
             Transform ship = GameObject.Find("Spark_Shuttle").transform;
             Transform radar = ship.Find("Spark_ShipRadar");
@@ -203,7 +190,7 @@ namespace Spark.Tests
         public void IffButtonMakesEveryTargetHostileAndTheChoiceIsKeptAcrossPageLoads()
         {
             string saved = Play.Start("flight");
-            SparkGunSightTarget buoy = PlaceTarget("Neutral_Buoy", new Vector3(0f, 0f, 300f), 20f);
+            SparkGunSightTarget buoy = Play.Target("Neutral_Buoy", new Vector3(0f, 0f, 300f), 20f);
             Play.Frames(2);
             var buoyT = buoy.GetComponent<SparkTargetable>();
             Assert.False(buoyT.CountsAsHostile);
@@ -219,7 +206,7 @@ namespace Spark.Tests
             // The neutral buoy is now the nearest hostile in view: the auto lock takes it.
             Assert.Same(buoyT, SparkTargetLock.Current);
             // Allies are marked red too while the override is on.
-            var ally = PlaceTarget("Ally_Tender", new Vector3(0f, 0f, 900f), 20f).GetComponent<SparkTargetable>();
+            var ally = Play.Target("Ally_Tender", new Vector3(0f, 0f, 900f), 20f).GetComponent<SparkTargetable>();
             Assert.Equal(new Color(1f, 0.22f, 0.18f, 0.9f), SparkIff.MarkerColor(ally));
 
             // A new player folder starts with the override off; the saved one brings it back.
@@ -241,7 +228,7 @@ namespace Spark.Tests
         public void TargetsCarryNameKindFactionBoundsAndHull()
         {
             Play.Start("flight");
-            SparkGunSightTarget rock = PlaceTarget("Neutral_Asteroid_07", new Vector3(0f, 0f, 200f), 20f, 400f);
+            SparkGunSightTarget rock = Play.Target("Neutral_Asteroid_07", new Vector3(0f, 0f, 200f), 20f, 400f);
             var fire = GameObject.CreatePrimitive(PrimitiveType.Cube);
             fire.name = "HullFire_Plume";
             fire.transform.SetParent(rock.transform, false);

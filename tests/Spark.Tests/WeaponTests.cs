@@ -9,19 +9,6 @@ namespace Spark.Tests
 {
     public class WeaponTests
     {
-        // A shootable hull placed in the scene, as the drifters and scale references are.
-        static SparkGunSightTarget PlaceTarget(string name, Vector3 pos, float size, float hp)
-        {
-            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.name = name;
-            go.transform.position = pos;
-            go.transform.localScale = Vector3.one * size;
-            var t = go.AddComponent<SparkGunSightTarget>();
-            t.maxHp = hp;
-            t.hp = hp;
-            return t;
-        }
-
         static SparkProjectileHit[] Shots(bool rockets)
         {
             return Object.FindObjectsByType<SparkProjectileHit>(FindObjectsSortMode.None).Where(h => h.rocketHit == rockets).ToArray();
@@ -31,7 +18,7 @@ namespace Spark.Tests
         public void GunsFireOneMuzzleAtATimeAtTheTargetAndDamageIt()
         {
             Play.Start("flight");
-            SparkGunSightTarget target = PlaceTarget("Drone_Target", new Vector3(0f, 0f, 260f), 30f, 500f);
+            SparkGunSightTarget target = Play.Target("Drone_Target", new Vector3(0f, 0f, 260f), 30f, 500f);
             Play.Frames(3);
             Mouse.current.SetPosition(new Vector2(960f, 540f));
             Mouse.current.SetButton(0, true);
@@ -55,7 +42,7 @@ namespace Spark.Tests
         public void RocketSalvoFliesTorpedoAndDropArcProfilesAndHits()
         {
             Play.Start("flight");
-            SparkGunSightTarget target = PlaceTarget("Drone_Target", new Vector3(0f, -40f, 420f), 80f, 500f);
+            SparkGunSightTarget target = Play.Target("Drone_Target", new Vector3(0f, -40f, 420f), 80f, 500f);
             Play.Frames(3);
             Play.Tap(Key.V);
             SparkRocketLaunch[] rockets = Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None);
@@ -204,7 +191,7 @@ namespace Spark.Tests
             Play.Frames(1);
             GameObject.Find("Spark_ScaleRefs").SetActive(false);
             SparkShipHull hull = GameObject.Find("Spark_Shuttle").GetComponent<SparkShipHull>();
-            SparkGunSightTarget raider = PlaceTarget("Raider", new Vector3(0f, 0f, 150f), 20f, 100f);
+            SparkGunSightTarget raider = Play.Target("Raider", new Vector3(0f, 0f, 150f), 20f, 100f);
             GameObject rock = GameObject.CreatePrimitive(PrimitiveType.Cube);
             rock.transform.position = new Vector3(40f, 0f, 95f);
             rock.transform.localScale = Vector3.one * 10f;
@@ -240,8 +227,8 @@ namespace Spark.Tests
             GameObject.Find("Spark_TargetDrifters").SetActive(false);
             Transform ship = GameObject.Find("Spark_Shuttle").transform;
             Transform cam = Camera.main.transform;
-            SparkGunSightTarget front = PlaceTarget("Raider_Front", new Vector3(0f, 0f, 300f), 20f, 100f);
-            SparkGunSightTarget locked = PlaceTarget("Raider_Locked", new Vector3(200f, 0f, 500f), 20f, 100f);
+            SparkGunSightTarget front = Play.Target("Raider_Front", new Vector3(0f, 0f, 300f), 20f, 100f);
+            SparkGunSightTarget locked = Play.Target("Raider_Locked", new Vector3(200f, 0f, 500f), 20f, 100f);
             SparkTargetLock.ForceLock(locked.GetComponent<SparkTargetable>());
             // The sight looks straight down the ship's nose from behind it.
             cam.SetPositionAndRotation(new Vector3(0f, 0f, -50f), Quaternion.identity);
@@ -252,7 +239,7 @@ namespace Spark.Tests
             Vector3 aim = SparkAim.CombatAimPoint(ship);
             Assert.True(Vector3.Distance(aim, locked.transform.position) < 15f);
             // A neutral lock is no aim: empty space 400 units out along the sight.
-            SparkGunSightTarget buoy = PlaceTarget("Neutral_Buoy", new Vector3(200f, 0f, 500f), 20f, 100f);
+            SparkGunSightTarget buoy = Play.Target("Neutral_Buoy", new Vector3(200f, 0f, 500f), 20f, 100f);
             SparkTargetLock.ForceLock(buoy.GetComponent<SparkTargetable>());
             Vector3 mushka = SparkAim.MushkaWorld(ship);
             Assert.True(Vector3.Distance(mushka + Vector3.forward * 400f, SparkAim.CombatAimPoint(ship)) < 0.01f);
