@@ -63,6 +63,21 @@ namespace Spark.Tests
         }
 
         [Fact]
+        public void AWallBehindTheShipPullsTheInspectBoomIn()
+        {
+            // The chase view itself is placed without collision; the chase inspect orbit (G) casts its boom.
+            Transform cam = Fly();
+            Assert.Equal(95f, ship.position.z - cam.position.z, 0);
+            GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.name = "Wall";
+            wall.transform.position = ship.position - ship.forward * 60f;
+            wall.transform.localScale = new Vector3(400f, 400f, 4f);
+            Key("G");
+            Play.Run("run 0.5");
+            Assert.InRange(ship.position.z - cam.position.z, 18f, 58f);
+        }
+
+        [Fact]
         public void HoldRightMouseLooksAndCSnapsOrLocksOnTheNose()
         {
             Transform cam = Fly();

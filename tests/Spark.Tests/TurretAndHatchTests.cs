@@ -1,4 +1,5 @@
-// The turret's arc rules and the silo hatch's doors, which the guns (F6) and the VLS and repair silos rest on.
+// The turret's arc rules, the silo hatch's doors and the atom bay's doors, which the guns (F6), the VLS and
+// repair silos and the atom bomb (F19) rest on.
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +49,30 @@ namespace Spark.Tests
 
             var bare = new GameObject("Bare").AddComponent<SparkVlsSiloHatch>();
             Assert.False(bare.OpenRoutine(1f).MoveNext());
+        }
+
+        [Fact]
+        public void AtomBayHangsUnderTheShipInMetresAndItsDoorsOpenAndClose()
+        {
+            Play.Start("room");
+            var ship = new GameObject("Ship");
+            ship.transform.localScale = Vector3.one * 2f;
+            SparkAtomBay bay = SparkAtomBay.Ensure(ship.transform);
+            Assert.Equal(new Vector3(0f, -1.15f, -0.35f), bay.transform.position);
+            Assert.Equal(Vector3.one, bay.transform.lossyScale);
+            Transform door = bay.transform.Find("Door_L");
+            Quaternion closed = door.localRotation;
+            bay.BeginOpen(0.5f);
+            EngineHost.Run(0.25f);
+            float half = Quaternion.Angle(closed, door.localRotation);
+            Assert.InRange(half, 20f, 92f);
+            EngineHost.Run(0.4f);
+            Assert.Equal(112f, Quaternion.Angle(closed, door.localRotation), 1);
+            bay.BeginClose(0.3f);
+            EngineHost.Run(0.4f);
+            Assert.Equal(0f, Quaternion.Angle(closed, door.localRotation), 1);
+            Assert.Same(bay, SparkAtomBay.Ensure(ship.transform));
+            Assert.Equal(1, ship.transform.childCount);
         }
     }
 }
