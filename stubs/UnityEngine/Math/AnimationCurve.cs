@@ -24,19 +24,11 @@ namespace UnityEngine
             m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent;
             m_InWeight = 1f / 3f; m_OutWeight = 1f / 3f;
         }
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-        {
-            m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent;
-            m_InWeight = inWeight; m_OutWeight = outWeight;
-        }
 
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
         public float inTangent { get => m_InTangent; set => m_InTangent = value; }
         public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        // Weights are stored but not used by Evaluate (which is plain Hermite, as Unity's unweighted mode).
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
     }
 
     [Serializable]
@@ -64,9 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public Keyframe this[int index] => m_Keys[index];
-        public int length => m_Keys.Count;
-
         public float Evaluate(float time)
         {
             int n = m_Keys.Count;
@@ -90,28 +79,6 @@ namespace UnityEngine
             return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
         }
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Keys.Count; i++)
-                if (m_Keys[i].time == key.time) return -1;
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
-
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void ClearKeys() => m_Keys.Clear();
-        public void CopyFrom(AnimationCurve other) { keys = other.keys; }
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
@@ -119,17 +86,6 @@ namespace UnityEngine
             return new AnimationCurve(
                 new Keyframe(timeStart, valueStart, 0f, tangent),
                 new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(
-                new Keyframe(timeStart, valueStart, 0f, 0f),
-                new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
 
         public override bool Equals(object o) => o is AnimationCurve c && Equals(c);

@@ -40,7 +40,6 @@ namespace UnityEngine
             amount *= 0.5f;
             extents += new Vector3(amount, amount, amount);
         }
-        public void Expand(Vector3 amount) { extents += amount * 0.5f; }
 
         public bool Intersects(Bounds bounds)
             => min.x <= bounds.max.x && max.x >= bounds.min.x
@@ -98,7 +97,6 @@ namespace UnityEngine
         public override int GetHashCode() => center.GetHashCode() ^ (extents.GetHashCode() << 2);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";
