@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
-        public static event Action quitting;
-
         public static string absoluteURL { get; set; } = "";
 
         public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Spark_Data");
@@ -30,32 +28,6 @@ namespace UnityEngine
             get { return false; }
         }
 
-        public static bool isFocused
-        {
-            get { return true; }
-        }
-
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.WebGLPlayer;
-
-        public static int targetFrameRate { get; set; } = -1;
-
-        public static bool runInBackground { get; set; }
-
-        public static string productName { get; set; } = "Spark";
-
-        public static string version { get; set; } = "1.0";
-
-        public static void Quit()
-        {
-            quitting?.Invoke();
-            EngineHost.Quit();
-        }
-
-        public static void OpenURL(string url)
-        {
-            Debug.Log("OpenURL " + url);
-        }
-
         internal static void Raise(string condition, string trace, LogType type)
         {
             logMessageReceived?.Invoke(condition, trace, type);
@@ -67,19 +39,5 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
 
         public static int height { get; private set; } = 1080;
-
-        public static float dpi
-        {
-            get { return 96f; }
-        }
-
-        public static bool fullScreen { get; set; }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
     }
 }

@@ -37,11 +37,6 @@ namespace UnityEngine
             set { go.tag = value; }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return go.CompareTag(tag);
-        }
-
         // Called once right after the component is created on its GameObject, before any Awake.
         internal virtual void OnAttach()
         {
@@ -60,16 +55,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return go.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return go.GetComponent(type);
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            return go.TryGetComponent(out component);
         }
 
         public T[] GetComponents<T>()
@@ -102,11 +87,6 @@ namespace UnityEngine
             return go.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            go.GetComponentsInChildren(includeInactive, results);
-        }
-
         public T GetComponentInParent<T>()
         {
             return go.GetComponentInParent<T>(false);
@@ -115,26 +95,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             return go.GetComponentInParent<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            return go.GetComponentsInParent<T>(includeInactive);
-        }
-
-        public void SendMessage(string methodName)
-        {
-            go.SendMessage(methodName);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            go.SendMessage(methodName, value);
-        }
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            go.SendMessage(methodName, value, options);
         }
     }
 
@@ -178,37 +138,6 @@ namespace UnityEngine
         {
             return EngineHost.StartCoroutine(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            EngineHost.StopCoroutine(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            EngineHost.StopCoroutine(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            EngineHost.StopAllCoroutines(this);
-        }
-
-        public void Invoke(string methodName, float time)
-        {
-            StartCoroutine(InvokeLater(methodName, time));
-        }
-
-        IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            EngineHost.Call(this, methodName, null);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
     }
 
     public class YieldInstruction
@@ -228,11 +157,6 @@ namespace UnityEngine
     public sealed class WaitForSecondsRealtime : YieldInstruction
     {
         internal readonly float seconds;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            seconds = time;
-        }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction
@@ -253,55 +177,6 @@ namespace UnityEngine
         public virtual float progress
         {
             get { return isDone ? 1f : 0f; }
-        }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current
-        {
-            get { return null; }
-        }
-
-        public bool MoveNext()
-        {
-            return keepWaiting;
-        }
-
-        public void Reset()
-        {
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            _predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return !_predicate(); }
-        }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            _predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return _predicate(); }
         }
     }
 

@@ -20,17 +20,7 @@ namespace UnityEngine
             Write(LogType.Log, message, null);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write(LogType.Log, message, null);
-        }
-
         public static void LogWarning(object message)
-        {
-            Write(LogType.Warning, message, null);
-        }
-
-        public static void LogWarning(object message, Object context)
         {
             Write(LogType.Warning, message, null);
         }
@@ -40,27 +30,9 @@ namespace UnityEngine
             Write(LogType.Error, message, null);
         }
 
-        public static void LogError(object message, Object context)
-        {
-            Write(LogType.Error, message, null);
-        }
-
         public static void LogException(Exception exception)
         {
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
-        }
-
-        public static void LogException(Exception exception, Object context)
-        {
-            LogException(exception);
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default(Color), float duration = 0f)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default(Color), float duration = 0f)
-        {
         }
     }
 }

@@ -756,21 +756,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(Coroutine c)
-        {
-            if (c != null && !c.done)
-                Finish(c);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-            {
-                if (c.owner == owner && c.root == routine)
-                    Finish(c);
-            }
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             if (ReferenceEquals(owner, null))

@@ -43,11 +43,6 @@ namespace UnityEngine
             get { return (Transform)components[0]; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public bool activeSelf
         {
             get { return _activeSelf; }
@@ -66,19 +61,12 @@ namespace UnityEngine
             }
         }
 
-        public bool isStatic { get; set; }
-
         public int layer { get; set; }
 
         public string tag
         {
             get { return _tag; }
             set { _tag = value; }
-        }
-
-        public UnityEngine.SceneManagement.Scene scene
-        {
-            get { return UnityEngine.SceneManagement.SceneManager.GetActiveScene(); }
         }
 
         public bool CompareTag(string tag)
@@ -128,12 +116,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && o == null);
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -173,12 +155,6 @@ namespace UnityEngine
             return new List<T>(EngineHost.InChildren<T>(this, includeInactive)).ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(EngineHost.InChildren<T>(this, includeInactive));
-        }
-
         public T GetComponentInParent<T>()
         {
             return GetComponentInParent<T>(false);
@@ -197,33 +173,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parentInternal)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy)
-                    continue;
-                list.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return list.ToArray();
-        }
-
-        public void SendMessage(string methodName)
-        {
-            SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, options);
-        }
-
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!EngineHost.SendMessage(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
@@ -233,21 +182,6 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             return EngineHost.FindByName(name);
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (Transform t in EngineHost.Find<Transform>(false))
-            {
-                if (t.gameObject.CompareTag(tag))
-                    return t.gameObject;
-            }
-            return null;
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            return FindWithTag(tag);
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

@@ -11,11 +11,6 @@ namespace UnityEngine
             return new JsonSerializerOptions { IncludeFields = true, WriteIndented = pretty };
         }
 
-        public static string ToJson(object obj)
-        {
-            return ToJson(obj, false);
-        }
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null)

@@ -127,16 +127,6 @@ namespace UnityEngine
             return (T)EngineHost.Clone(original, null, true, position, rotation, true);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)EngineHost.Clone(original, parent, true, position, rotation, true);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            return EngineHost.Clone(original, null, false, Vector3.zero, Quaternion.identity, false);
-        }
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -165,19 +155,9 @@ namespace UnityEngine
             return EngineHost.Find<T>(false).FirstOrDefault();
         }
 
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return EngineHost.Find<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        }
-
         public static T FindFirstObjectByType<T>() where T : Object
         {
             return EngineHost.Find<T>(false).OrderBy(o => o.GetInstanceID()).FirstOrDefault();
-        }
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return EngineHost.Find<T>(findObjectsInactive == FindObjectsInactive.Include).OrderBy(o => o.GetInstanceID()).FirstOrDefault();
         }
     }
 }

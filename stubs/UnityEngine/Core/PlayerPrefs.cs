@@ -45,11 +45,6 @@ namespace UnityEngine
             Values[key] = "i:" + value.ToString(CultureInfo.InvariantCulture);
         }
 
-        public static void SetFloat(string key, float value)
-        {
-            Values[key] = "f:" + value.ToString("R", CultureInfo.InvariantCulture);
-        }
-
         static bool TryGet(string key, char kind, out string value)
         {
             value = null;
@@ -67,26 +62,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0)
         {
             return TryGet(key, 'i', out string v) ? int.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
-        }
-
-        public static float GetFloat(string key, float defaultValue = 0f)
-        {
-            return TryGet(key, 'f', out string v) ? float.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
-        }
-
-        public static bool HasKey(string key)
-        {
-            return Values.ContainsKey(key);
-        }
-
-        public static void DeleteKey(string key)
-        {
-            Values.Remove(key);
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
         }
 
         public static void Save()

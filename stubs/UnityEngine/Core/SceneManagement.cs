@@ -5,21 +5,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name
-        {
-            get { return "Main"; }
-        }
-
-        public bool isLoaded
-        {
-            get { return true; }
-        }
-
-        public bool IsValid()
-        {
-            return true;
-        }
-
         public GameObject[] GetRootGameObjects()
         {
             var list = new List<GameObject>();

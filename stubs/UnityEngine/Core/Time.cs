@@ -21,21 +21,6 @@ namespace UnityEngine
             internal set { _deltaTime = value; }
         }
 
-        public static float smoothDeltaTime
-        {
-            get { return _deltaTime; }
-        }
-
-        public static float realtimeSinceStartup
-        {
-            get { return unscaledTime; }
-        }
-
-        public static float timeSinceLevelLoad
-        {
-            get { return time; }
-        }
-
         internal static void Reset()
         {
             time = unscaledTime = unscaledDeltaTime = fixedTime = 0f;

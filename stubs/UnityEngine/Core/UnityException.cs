@@ -8,9 +8,5 @@ namespace UnityEngine
         public UnityException()
         {
         }
-
-        public UnityException(string message) : base(message)
-        {
-        }
     }
 }
