@@ -31,11 +31,6 @@ namespace UnityEngine
             set { _aspect = value; }
         }
 
-        public void ResetAspect()
-        {
-            _aspect = -1f;
-        }
-
         public int pixelWidth
         {
             get { return Screen.width; }

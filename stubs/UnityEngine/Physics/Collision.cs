@@ -19,22 +19,6 @@ namespace UnityEngine
         {
             get { return m_Normal; }
         }
-
-        // Negative while the colliders overlap.
-        public float separation
-        {
-            get { return m_Separation; }
-        }
-
-        public Collider thisCollider
-        {
-            get { return m_ThisCollider; }
-        }
-
-        public Collider otherCollider
-        {
-            get { return m_OtherCollider; }
-        }
     }
 
     public class Collision
@@ -49,34 +33,9 @@ namespace UnityEngine
             get { return m_Collider; }
         }
 
-        public GameObject gameObject
-        {
-            get { return m_Collider != null ? m_Collider.gameObject : null; }
-        }
-
-        public Transform transform
-        {
-            get { return m_Collider != null ? m_Collider.transform : null; }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
-        }
-
-        public Vector3 relativeVelocity
-        {
-            get { return m_RelativeVelocity; }
-        }
-
         public int contactCount
         {
             get { return m_Contacts.Length; }
-        }
-
-        public ContactPoint[] contacts
-        {
-            get { return (ContactPoint[])m_Contacts.Clone(); }
         }
 
         public ContactPoint GetContact(int index)
@@ -113,16 +72,6 @@ namespace UnityEngine
         {
             get { return m_Distance; }
             set { m_Distance = value; }
-        }
-
-        public Transform transform
-        {
-            get { return m_Collider != null ? m_Collider.transform : null; }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
         }
     }
 }

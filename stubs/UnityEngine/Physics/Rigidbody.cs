@@ -102,12 +102,6 @@ namespace UnityEngine
             }
         }
 
-        public void MovePosition(Vector3 position)
-        {
-            _hasMovePosition = true;
-            _movePosition = position;
-        }
-
         public void MoveRotation(Quaternion rot)
         {
             _hasMoveRotation = true;
