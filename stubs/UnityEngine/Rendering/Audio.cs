@@ -6,16 +6,6 @@ namespace UnityEngine.Audio
     public class AudioResource : Object
     {
     }
-
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; internal set; }
-    }
-
-    public class AudioMixer : Object
-    {
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-    }
 }
 
 namespace UnityEngine
@@ -73,51 +63,6 @@ namespace UnityEngine
         {
             get { return frequency > 0 ? (float)samples / frequency : 0f; }
         }
-
-        public bool ambisonic
-        {
-            get { return false; }
-        }
-
-        public bool preloadAudioData
-        {
-            get { return true; }
-        }
-
-        public AudioDataLoadState loadState
-        {
-            get { return AudioDataLoadState.Loaded; }
-        }
-
-        public bool LoadAudioData()
-        {
-            return true;
-        }
-
-        public bool UnloadAudioData()
-        {
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null)
-                return false;
-            int start = Mathf.Max(0, offsetSamples) * channels;
-            for (int i = 0; i < data.Length && start + i < m_Data.Length; i++)
-                m_Data[start + i] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null)
-                return false;
-            int start = Mathf.Max(0, offsetSamples) * channels;
-            for (int i = 0; i < data.Length; i++)
-                data[i] = start + i < m_Data.Length ? m_Data[start + i] : 0f;
-            return true;
-        }
     }
 
     public class AudioBehaviour : Behaviour
@@ -141,8 +86,6 @@ namespace UnityEngine
             get { return resource as AudioClip; }
             set { resource = value; }
         }
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public float volume { get; set; } = 1f;
 
@@ -236,56 +179,6 @@ namespace UnityEngine
             m_PlayStart = Time.time;
         }
 
-        public void Play(ulong delay)
-        {
-            Play();
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            if (m_Playing)
-                m_PlayStart = Time.time + Mathf.Max(0f, delay);
-        }
-
-        public void PlayScheduled(double time)
-        {
-            Play();
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null || !isActiveAndEnabled)
-                return;
-            float end = Time.time + clip.length / Mathf.Max(0.0001f, Mathf.Abs(pitch));
-            if (end > m_OneShotEnd)
-                m_OneShotEnd = end;
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
-        {
-            PlayClipAtPoint(clip, position, 1f);
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null)
-                return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            AudioSource s = go.AddComponent<AudioSource>();
-            s.clip = clip;
-            s.spatialBlend = 1f;
-            s.volume = volume;
-            s.Play();
-            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
-        }
-
         public void Stop()
         {
             m_Playing = false;
@@ -359,10 +252,6 @@ namespace UnityEngine
 
     public sealed class AudioListener : AudioBehaviour
     {
-        public static float volume { get; set; } = 1f;
-
-        public static bool pause { get; set; }
-
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; } = AudioVelocityUpdateMode.Auto;
     }
 
@@ -371,15 +260,6 @@ namespace UnityEngine
         public float cutoffFrequency { get; set; } = 5000f;
 
         public float lowpassResonanceQ { get; set; } = 1f;
-
-        public AnimationCurve customCutoffCurve { get; set; }
-    }
-
-    public sealed class AudioHighPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-
-        public float highpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class AudioDistortionFilter : Behaviour

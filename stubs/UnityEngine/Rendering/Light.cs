@@ -37,15 +37,7 @@ namespace UnityEngine
 
         public int renderingLayerMask { get; set; } = 1;
 
-        public Texture cookie { get; set; }
-
         public float cookieSize { get; set; } = 10f;
-
-        public Flare flare { get; set; }
-    }
-
-    public sealed class Flare : Object
-    {
     }
 
     public sealed class RenderSettings : Object
@@ -54,37 +46,7 @@ namespace UnityEngine
 
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
 
-        public static Color ambientSkyColor
-        {
-            get { return ambientLight; }
-            set { ambientLight = value; }
-        }
-
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-
         public static float ambientIntensity { get; set; } = 1f;
-
-        public static float reflectionIntensity { get; set; } = 1f;
-
-        public static bool fog { get; set; }
-
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-
-        public static float fogDensity { get; set; } = 0.01f;
-
-        public static float fogStartDistance { get; set; }
-
-        public static float fogEndDistance { get; set; } = 300f;
-
-        public static Material skybox { get; set; }
-
-        public static Light sun { get; set; }
-
-        public static Color subtractiveShadowColor { get; set; } = new Color(0.42f, 0.478f, 0.627f, 1f);
     }
 
     public enum FogMode
@@ -137,9 +99,5 @@ namespace UnityEngine.Rendering.Universal
         public bool requiresDepthTexture { get; set; }
 
         public bool requiresColorTexture { get; set; }
-
-        public LayerMask volumeLayerMask { get; set; } = 1;
-
-        public Transform volumeTrigger { get; set; }
     }
 }

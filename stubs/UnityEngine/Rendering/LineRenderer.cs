@@ -78,36 +78,6 @@ namespace UnityEngine
             m_Positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= m_Positions.Count)
-                throw new System.ArgumentOutOfRangeException(nameof(index), "GetPosition index out of bounds.");
-            return m_Positions[index];
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null)
-                return;
-            int n = Mathf.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++)
-                m_Positions[i] = positions[i];
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null)
-                return 0;
-            int n = Mathf.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++)
-                positions[i] = m_Positions[i];
-            return n;
-        }
-
-        public void Simplify(float tolerance)
-        {
-        }
-
         internal override bool TryGetGeometryBounds(out Bounds local)
         {
             return LineParts.PointBounds(m_Positions, Mathf.Max(startWidth, endWidth), out local);
@@ -149,12 +119,6 @@ namespace UnityEngine
 
         public float widthMultiplier { get; set; } = 1f;
 
-        public AnimationCurve widthCurve
-        {
-            get { return LineParts.CopyCurve(m_WidthCurve); }
-            set { m_WidthCurve = value != null ? LineParts.CopyCurve(value) : AnimationCurve.Linear(0f, 1f, 1f, 1f); }
-        }
-
         public float startWidth
         {
             get { return m_WidthCurve.Evaluate(0f) * widthMultiplier; }
@@ -189,48 +153,6 @@ namespace UnityEngine
         public int positionCount
         {
             get { return m_Positions.Count; }
-        }
-
-        public void SetPosition(int index, Vector3 position)
-        {
-            if (index < 0 || index >= m_Positions.Count)
-                throw new System.ArgumentOutOfRangeException(nameof(index), "SetPosition index out of bounds.");
-            m_Positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= m_Positions.Count)
-                throw new System.ArgumentOutOfRangeException(nameof(index), "GetPosition index out of bounds.");
-            return m_Positions[index];
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            m_Positions.Clear();
-            if (positions != null)
-                m_Positions.AddRange(positions);
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null)
-                return 0;
-            int n = Mathf.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++)
-                positions[i] = m_Positions[i];
-            return n;
-        }
-
-        public void AddPosition(Vector3 position)
-        {
-            m_Positions.Add(position);
-        }
-
-        public void AddPositions(Vector3[] positions)
-        {
-            if (positions != null)
-                m_Positions.AddRange(positions);
         }
 
         public void Clear()

@@ -20,11 +20,6 @@ namespace UnityEngine
             return shader;
         }
 
-        public bool isSupported
-        {
-            get { return true; }
-        }
-
         // Transparent-looking shaders default to the transparent queue, the rest to geometry.
         public int renderQueue
         {
@@ -105,21 +100,11 @@ namespace UnityEngine
             set { m_RenderQueue = value; }
         }
 
-        public int rawRenderQueue
-        {
-            get { return m_RenderQueue; }
-        }
-
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
         public bool enableInstancing { get; set; }
 
         public bool doubleSidedGI { get; set; }
-
-        public int passCount
-        {
-            get { return 1; }
-        }
 
         // URP shaders mark _BaseColor/_BaseMap as the main ones; other shaders use _Color/_MainTex.
         string MainColorName
@@ -168,41 +153,8 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset(MainTextureName); }
-            set { SetTextureOffset(MainTextureName, value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale(MainTextureName); }
-            set { SetTextureScale(MainTextureName, value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get
-            {
-                var list = new List<string>(m_Keywords);
-                list.Sort(System.StringComparer.Ordinal);
-                return list.ToArray();
-            }
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null)
-                    m_Keywords.UnionWith(value);
-            }
-        }
-
         // The stand-in's shaders offer every property.
         public bool HasProperty(string name)
-        {
-            return true;
-        }
-
-        public bool HasProperty(int nameID)
         {
             return true;
         }
@@ -230,46 +182,9 @@ namespace UnityEngine
             m_Floats[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            float f;
-            return m_Floats.TryGetValue(name, out f) ? f : 0f;
-        }
-
         public void SetInt(string name, int value)
         {
             m_Floats[name] = value;
-        }
-
-        public int GetInt(string name)
-        {
-            return (int)GetFloat(name);
-        }
-
-        public void SetInteger(string name, int value)
-        {
-            SetInt(name, value);
-        }
-
-        public int GetInteger(string name)
-        {
-            return GetInt(name);
-        }
-
-        public void SetVector(string name, Vector4 value)
-        {
-            m_Vectors[name] = value;
-        }
-
-        public Vector4 GetVector(string name)
-        {
-            Vector4 v;
-            if (m_Vectors.TryGetValue(name, out v))
-                return v;
-            Color c;
-            if (m_Colors.TryGetValue(name, out c))
-                return c;
-            return new Vector4(0f, 0f, 0f, 0f);
         }
 
         public void SetTexture(string name, Texture value)
@@ -283,28 +198,6 @@ namespace UnityEngine
             return m_Textures.TryGetValue(name, out t) ? t : null;
         }
 
-        public void SetTextureOffset(string name, Vector2 value)
-        {
-            m_TextureOffsets[name] = value;
-        }
-
-        public Vector2 GetTextureOffset(string name)
-        {
-            Vector2 v;
-            return m_TextureOffsets.TryGetValue(name, out v) ? v : new Vector2(0f, 0f);
-        }
-
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            m_TextureScales[name] = value;
-        }
-
-        public Vector2 GetTextureScale(string name)
-        {
-            Vector2 v;
-            return m_TextureScales.TryGetValue(name, out v) ? v : new Vector2(1f, 1f);
-        }
-
         public void EnableKeyword(string keyword)
         {
             m_Keywords.Add(keyword);
@@ -315,11 +208,6 @@ namespace UnityEngine
             m_Keywords.Remove(keyword);
         }
 
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return m_Keywords.Contains(keyword);
-        }
-
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val))
@@ -328,40 +216,12 @@ namespace UnityEngine
                 m_Tags[tag] = val;
         }
 
-        public string GetTag(string tag, bool searchFallbacks)
-        {
-            return GetTag(tag, searchFallbacks, string.Empty);
-        }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
-        {
-            string v;
-            return m_Tags.TryGetValue(tag, out v) ? v : defaultValue;
-        }
-
         public void SetShaderPassEnabled(string passName, bool enabled)
         {
             if (enabled)
                 m_DisabledPasses.Remove(passName);
             else
                 m_DisabledPasses.Add(passName);
-        }
-
-        public bool GetShaderPassEnabled(string passName)
-        {
-            return !m_DisabledPasses.Contains(passName);
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null)
-                return;
-            foreach (var p in mat.m_Colors) m_Colors[p.Key] = p.Value;
-            foreach (var p in mat.m_Floats) m_Floats[p.Key] = p.Value;
-            foreach (var p in mat.m_Vectors) m_Vectors[p.Key] = p.Value;
-            foreach (var p in mat.m_Textures) m_Textures[p.Key] = p.Value;
-            m_Keywords.Clear();
-            m_Keywords.UnionWith(mat.m_Keywords);
         }
     }
 }

@@ -7,15 +7,10 @@ namespace UnityEngine
     {
         Vector3[] m_Vertices = new Vector3[0];
         Vector3[] m_Normals = new Vector3[0];
-        Vector4[] m_Tangents = new Vector4[0];
         Color[] m_Colors = new Color[0];
         Vector2[] m_Uv = new Vector2[0];
-        Vector2[] m_Uv2 = new Vector2[0];
         readonly List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         Bounds m_Bounds;
-
-        // The MeshFilter that made this mesh as its own copy (MeshFilter.mesh), if any.
-        internal MeshFilter instanceOwner;
 
         public Mesh()
         {
@@ -25,11 +20,6 @@ namespace UnityEngine
         public bool isReadable
         {
             get { return true; }
-        }
-
-        public int vertexCount
-        {
-            get { return m_Vertices.Length; }
         }
 
         public Bounds bounds
@@ -44,56 +34,10 @@ namespace UnityEngine
             set { m_Vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         }
 
-        public Vector3[] normals
-        {
-            get { return (Vector3[])m_Normals.Clone(); }
-            set { m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        }
-
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])m_Tangents.Clone(); }
-            set { m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
-        }
-
         public Color[] colors
         {
             get { return (Color[])m_Colors.Clone(); }
             set { m_Colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-        }
-
-        public Color32[] colors32
-        {
-            get
-            {
-                var result = new Color32[m_Colors.Length];
-                for (int i = 0; i < m_Colors.Length; i++)
-                    result[i] = m_Colors[i];
-                return result;
-            }
-            set
-            {
-                if (value == null)
-                {
-                    m_Colors = new Color[0];
-                    return;
-                }
-                m_Colors = new Color[value.Length];
-                for (int i = 0; i < value.Length; i++)
-                    m_Colors[i] = value[i];
-            }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])m_Uv.Clone(); }
-            set { m_Uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return (Vector2[])m_Uv2.Clone(); }
-            set { m_Uv2 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         }
 
         // All submeshes' indices together; setting it makes a single submesh (and recalculates the bounds).
@@ -127,29 +71,7 @@ namespace UnityEngine
             }
         }
 
-        public void Clear()
-        {
-            Clear(true);
-        }
-
-        public void Clear(bool keepVertexLayout)
-        {
-            m_Vertices = new Vector3[0];
-            m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
-            m_Colors = new Color[0];
-            m_Uv = new Vector2[0];
-            m_Uv2 = new Vector2[0];
-            m_SubMeshes.Clear();
-            m_SubMeshes.Add(new int[0]);
-            m_Bounds = new Bounds();
-        }
-
         public void MarkDynamic()
-        {
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable)
         {
         }
 
@@ -171,32 +93,6 @@ namespace UnityEngine
             m_Bounds = b;
         }
 
-        // Area-weighted face normals (Unity's clockwise-front winding), summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (int[] sub in m_SubMeshes)
-            {
-                for (int i = 0; i + 2 < sub.Length; i += 3)
-                {
-                    int a = sub[i], b = sub[i + 1], c = sub[i + 2];
-                    if (a >= n.Length || b >= n.Length || c >= n.Length)
-                        continue;
-                    Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    n[a] += face;
-                    n[b] += face;
-                    n[c] += face;
-                }
-            }
-            for (int i = 0; i < n.Length; i++)
-                n[i] = n[i].normalized;
-            m_Normals = n;
-        }
-
-        public void RecalculateTangents()
-        {
-        }
-
         public void GetVertices(List<Vector3> vertices)
         {
             vertices.Clear();
@@ -209,27 +105,6 @@ namespace UnityEngine
             normals.AddRange(m_Normals);
         }
 
-        public void GetColors(List<Color> colors)
-        {
-            colors.Clear();
-            colors.AddRange(m_Colors);
-        }
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (channel == 0)
-                uvs.AddRange(m_Uv);
-            else if (channel == 1)
-                uvs.AddRange(m_Uv2);
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            CheckSubmesh(submesh);
-            return (int[])m_SubMeshes[submesh].Clone();
-        }
-
         public void GetTriangles(List<int> triangles, int submesh)
         {
             CheckSubmesh(submesh);
@@ -237,116 +112,10 @@ namespace UnityEngine
             triangles.AddRange(m_SubMeshes[submesh]);
         }
 
-        public int[] GetIndices(int submesh)
-        {
-            return GetTriangles(submesh);
-        }
-
-        public uint GetIndexCount(int submesh)
-        {
-            CheckSubmesh(submesh);
-            return (uint)m_SubMeshes[submesh].Length;
-        }
-
-        public void SetVertices(List<Vector3> inVertices)
-        {
-            m_Vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0];
-        }
-
-        public void SetVertices(Vector3[] inVertices)
-        {
-            vertices = inVertices;
-        }
-
-        public void SetNormals(List<Vector3> inNormals)
-        {
-            m_Normals = inNormals != null ? inNormals.ToArray() : new Vector3[0];
-        }
-
-        public void SetNormals(Vector3[] inNormals)
-        {
-            normals = inNormals;
-        }
-
-        public void SetColors(List<Color> inColors)
-        {
-            m_Colors = inColors != null ? inColors.ToArray() : new Color[0];
-        }
-
-        public void SetColors(Color[] inColors)
-        {
-            colors = inColors;
-        }
-
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            Vector2[] arr = uvs != null ? uvs.ToArray() : new Vector2[0];
-            if (channel == 0)
-                m_Uv = arr;
-            else if (channel == 1)
-                m_Uv2 = arr;
-        }
-
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            SetUVs(channel, uvs != null ? new List<Vector2>(uvs) : null);
-        }
-
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            SetTriangles(triangles, submesh, true);
-        }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
-        {
-            if (submesh < 0)
-                throw new System.IndexOutOfRangeException("Submesh index is out of bounds.");
-            if (submesh >= m_SubMeshes.Count)
-                subMeshCount = submesh + 1;
-            m_SubMeshes[submesh] = triangles != null ? (int[])triangles.Clone() : new int[0];
-            if (calculateBounds)
-                RecalculateBounds();
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh)
-        {
-            SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, true);
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
-        {
-            SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, calculateBounds);
-        }
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
-        {
-            SetTriangles(indices, submesh, true);
-        }
-
         void CheckSubmesh(int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count)
                 throw new System.IndexOutOfRangeException("Submesh index is out of bounds.");
-        }
-
-        // A copy with every array duplicated (Instantiate of a mesh, MeshFilter.mesh).
-        internal Mesh Copy()
-        {
-            var m = new Mesh
-            {
-                m_Vertices = (Vector3[])m_Vertices.Clone(),
-                m_Normals = (Vector3[])m_Normals.Clone(),
-                m_Tangents = (Vector4[])m_Tangents.Clone(),
-                m_Colors = (Color[])m_Colors.Clone(),
-                m_Uv = (Vector2[])m_Uv.Clone(),
-                m_Uv2 = (Vector2[])m_Uv2.Clone(),
-                m_Bounds = m_Bounds
-            };
-            m.m_SubMeshes.Clear();
-            foreach (int[] sub in m_SubMeshes)
-                m.m_SubMeshes.Add((int[])sub.Clone());
-            m.name = name;
-            return m;
         }
 
         // ---- Built-in primitives ------------------------------------------------------------

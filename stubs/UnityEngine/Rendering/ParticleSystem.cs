@@ -19,18 +19,14 @@ namespace UnityEngine
         // ---- Main module ----
         float m_Duration = 5f;
         bool m_Loop = true;
-        bool m_Prewarm;
         MinMaxCurve m_StartDelay = 0f;
         MinMaxCurve m_StartLifetime = 5f;
         MinMaxCurve m_StartSpeed = 5f;
-        bool m_StartSize3D;
         MinMaxCurve m_StartSize = 1f;
         MinMaxCurve m_StartRotation = 0f;
-        float m_FlipRotation;
         MinMaxGradient m_StartColor = Color.white;
         MinMaxCurve m_GravityModifier = 0f;
         ParticleSystemSimulationSpace m_SimulationSpace = ParticleSystemSimulationSpace.Local;
-        Transform m_CustomSimulationSpace;
         float m_SimulationSpeed = 1f;
         bool m_UseUnscaledTime;
         ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
@@ -52,43 +48,24 @@ namespace UnityEngine
         float m_ShapeRadius = 1f;
         float m_ShapeRadiusThickness = 1f;
         float m_ShapeLength = 5f;
-        float m_ShapeArc = 360f;
-        Vector3 m_ShapePosition;
-        Vector3 m_ShapeRotation;
         Vector3 m_ShapeScale = new Vector3(1f, 1f, 1f);
         bool m_ShapeAlignToDirection;
-        float m_ShapeRandomDirection;
-        float m_ShapeSphericalDirection;
 
         // ---- Colour and size over lifetime ----
         bool m_ColorOverLifetimeEnabled;
         MinMaxGradient m_ColorOverLifetime = new Gradient();
         bool m_SizeOverLifetimeEnabled;
         MinMaxCurve m_SizeOverLifetime = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
-        bool m_SizeOverLifetimeSeparateAxes;
 
         // ---- Velocity, limit, force, inherit ----
         bool m_VelocityEnabled;
-        MinMaxCurve m_VelocityX = 0f;
-        MinMaxCurve m_VelocityY = 0f;
-        MinMaxCurve m_VelocityZ = 0f;
-        ParticleSystemSimulationSpace m_VelocitySpace = ParticleSystemSimulationSpace.Local;
-        MinMaxCurve m_VelocitySpeedModifier = 1f;
         bool m_LimitEnabled;
         MinMaxCurve m_Limit = 1f;
         float m_LimitDampen;
         MinMaxCurve m_LimitDrag = 0f;
         bool m_LimitSeparateAxes;
-        ParticleSystemSimulationSpace m_LimitSpace = ParticleSystemSimulationSpace.Local;
         bool m_ForceEnabled;
-        MinMaxCurve m_ForceX = 0f;
-        MinMaxCurve m_ForceY = 0f;
-        MinMaxCurve m_ForceZ = 0f;
-        ParticleSystemSimulationSpace m_ForceSpace = ParticleSystemSimulationSpace.Local;
-        bool m_ForceRandomized;
         bool m_InheritEnabled;
-        ParticleSystemInheritVelocityMode m_InheritMode = ParticleSystemInheritVelocityMode.Initial;
-        MinMaxCurve m_InheritCurve = 0f;
 
         // ---- Noise ----
         bool m_NoiseEnabled;
@@ -96,26 +73,10 @@ namespace UnityEngine
         float m_NoiseFrequency = 0.5f;
         MinMaxCurve m_NoiseScrollSpeed = 0f;
         bool m_NoiseDamping = true;
-        int m_NoiseOctaves = 1;
-        ParticleSystemNoiseQuality m_NoiseQuality = ParticleSystemNoiseQuality.High;
 
         // ---- Trails and lights ----
         bool m_TrailsEnabled;
-        ParticleSystemTrailMode m_TrailsMode = ParticleSystemTrailMode.PerParticle;
-        float m_TrailsRatio = 1f;
-        MinMaxCurve m_TrailsLifetime = 1f;
-        float m_TrailsMinVertexDistance = 0.2f;
-        bool m_TrailsWorldSpace;
-        bool m_TrailsDieWithParticles = true;
-        bool m_TrailsInheritColor = true;
-        MinMaxCurve m_TrailsWidth = 1f;
-        MinMaxGradient m_TrailsColor = Color.white;
         bool m_LightsEnabled;
-        Light m_LightsLight;
-        float m_LightsRatio;
-        MinMaxCurve m_LightsIntensity = 1f;
-        MinMaxCurve m_LightsRange = 1f;
-        int m_LightsMax = 20;
 
         // ---- Modules (structs holding the system: a property set on a copy writes through) ----
 
@@ -215,25 +176,10 @@ namespace UnityEngine
             }
         }
 
-        public void Play()
-        {
-            Play(true);
-        }
-
         public void Play(bool withChildren)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
                 ps.PlaySelf();
-        }
-
-        public void Stop()
-        {
-            Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        }
-
-        public void Stop(bool withChildren)
-        {
-            Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
@@ -242,80 +188,10 @@ namespace UnityEngine
                 ps.StopSelf(stopBehavior);
         }
 
-        public void Pause()
-        {
-            Pause(true);
-        }
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-                ps.PauseSelf();
-        }
-
-        public void Clear()
-        {
-            Clear(true);
-        }
-
         public void Clear(bool withChildren)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
                 ps.ClearSelf();
-        }
-
-        public bool IsAlive()
-        {
-            return IsAlive(true);
-        }
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-            {
-                if (ps.isPlaying || ps.m_Paused)
-                    return true;
-            }
-            return false;
-        }
-
-        public void Emit(int count)
-        {
-            Sync();
-            if (count > 0 && gameObject != null && gameObject.activeInHierarchy)
-            {
-                m_Emitted += count;
-                if (!m_Playing && !m_Paused)
-                {
-                    // Emitted particles live for their lifetime even when the system is not playing.
-                    m_Playing = true;
-                    m_Emitting = false;
-                    m_PlayStart = Now();
-                    m_StopStart = Now();
-                }
-            }
-        }
-
-        public void Simulate(float t)
-        {
-            Simulate(t, true, true);
-        }
-
-        public void Simulate(float t, bool withChildren)
-        {
-            Simulate(t, withChildren, true);
-        }
-
-        public void Simulate(float t, bool withChildren, bool restart)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-            {
-                if (restart)
-                    ps.ClearSelf();
-                ps.m_Playing = false;
-                ps.m_Paused = true;
-                ps.m_PausedElapsed = (restart ? 0f : ps.m_PausedElapsed) + Mathf.Max(0f, t);
-            }
         }
 
         // ---- Internals ----
@@ -379,16 +255,6 @@ namespace UnityEngine
                 m_Emitting = false;
                 m_StopStart = Now();
             }
-        }
-
-        void PauseSelf()
-        {
-            Sync();
-            if (!m_Playing)
-                return;
-            m_PausedElapsed = Elapsed();
-            m_Playing = false;
-            m_Paused = true;
         }
 
         void ClearSelf()

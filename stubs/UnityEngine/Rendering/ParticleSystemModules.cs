@@ -24,22 +24,10 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_Loop = value;
             }
 
-            public bool prewarm
-            {
-                get => m_ParticleSystem.m_Prewarm;
-                set => m_ParticleSystem.m_Prewarm = value;
-            }
-
             public MinMaxCurve startDelay
             {
                 get => m_ParticleSystem.m_StartDelay;
                 set => m_ParticleSystem.m_StartDelay = value;
-            }
-
-            public float startDelayMultiplier
-            {
-                get => m_ParticleSystem.m_StartDelay.Multiplier;
-                set => m_ParticleSystem.m_StartDelay = m_ParticleSystem.m_StartDelay.WithMultiplier(value);
             }
 
             public MinMaxCurve startLifetime
@@ -66,12 +54,6 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_StartSpeed = m_ParticleSystem.m_StartSpeed.WithMultiplier(value);
             }
 
-            public bool startSize3D
-            {
-                get => m_ParticleSystem.m_StartSize3D;
-                set => m_ParticleSystem.m_StartSize3D = value;
-            }
-
             public MinMaxCurve startSize
             {
                 get => m_ParticleSystem.m_StartSize;
@@ -90,18 +72,6 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_StartRotation = value;
             }
 
-            public float startRotationMultiplier
-            {
-                get => m_ParticleSystem.m_StartRotation.Multiplier;
-                set => m_ParticleSystem.m_StartRotation = m_ParticleSystem.m_StartRotation.WithMultiplier(value);
-            }
-
-            public float flipRotation
-            {
-                get => m_ParticleSystem.m_FlipRotation;
-                set => m_ParticleSystem.m_FlipRotation = value;
-            }
-
             public MinMaxGradient startColor
             {
                 get => m_ParticleSystem.m_StartColor;
@@ -114,34 +84,16 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_GravityModifier = value;
             }
 
-            public float gravityModifierMultiplier
-            {
-                get => m_ParticleSystem.m_GravityModifier.Multiplier;
-                set => m_ParticleSystem.m_GravityModifier = m_ParticleSystem.m_GravityModifier.WithMultiplier(value);
-            }
-
             public ParticleSystemSimulationSpace simulationSpace
             {
                 get => m_ParticleSystem.m_SimulationSpace;
                 set => m_ParticleSystem.m_SimulationSpace = value;
             }
 
-            public Transform customSimulationSpace
-            {
-                get => m_ParticleSystem.m_CustomSimulationSpace;
-                set => m_ParticleSystem.m_CustomSimulationSpace = value;
-            }
-
             public float simulationSpeed
             {
                 get => m_ParticleSystem.m_SimulationSpeed;
                 set => m_ParticleSystem.m_SimulationSpeed = value;
-            }
-
-            public bool useUnscaledTime
-            {
-                get => m_ParticleSystem.m_UseUnscaledTime;
-                set => m_ParticleSystem.m_UseUnscaledTime = value;
             }
 
             public ParticleSystemScalingMode scalingMode
@@ -219,12 +171,6 @@ namespace UnityEngine
                 get => m_ParticleSystem.m_RateOverDistance.Multiplier;
                 set => m_ParticleSystem.m_RateOverDistance = m_ParticleSystem.m_RateOverDistance.WithMultiplier(value);
             }
-
-            public int burstCount
-            {
-                get => 0;
-                set { }
-            }
         }
 
         public struct ShapeModule
@@ -272,24 +218,6 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_ShapeLength = value;
             }
 
-            public float arc
-            {
-                get => m_ParticleSystem.m_ShapeArc;
-                set => m_ParticleSystem.m_ShapeArc = value;
-            }
-
-            public Vector3 position
-            {
-                get => m_ParticleSystem.m_ShapePosition;
-                set => m_ParticleSystem.m_ShapePosition = value;
-            }
-
-            public Vector3 rotation
-            {
-                get => m_ParticleSystem.m_ShapeRotation;
-                set => m_ParticleSystem.m_ShapeRotation = value;
-            }
-
             public Vector3 scale
             {
                 get => m_ParticleSystem.m_ShapeScale;
@@ -300,18 +228,6 @@ namespace UnityEngine
             {
                 get => m_ParticleSystem.m_ShapeAlignToDirection;
                 set => m_ParticleSystem.m_ShapeAlignToDirection = value;
-            }
-
-            public float randomDirectionAmount
-            {
-                get => m_ParticleSystem.m_ShapeRandomDirection;
-                set => m_ParticleSystem.m_ShapeRandomDirection = value;
-            }
-
-            public float sphericalDirectionAmount
-            {
-                get => m_ParticleSystem.m_ShapeSphericalDirection;
-                set => m_ParticleSystem.m_ShapeSphericalDirection = value;
             }
         }
 
@@ -357,18 +273,6 @@ namespace UnityEngine
                 get => m_ParticleSystem.m_SizeOverLifetime;
                 set => m_ParticleSystem.m_SizeOverLifetime = value;
             }
-
-            public float sizeMultiplier
-            {
-                get => m_ParticleSystem.m_SizeOverLifetime.Multiplier;
-                set => m_ParticleSystem.m_SizeOverLifetime = m_ParticleSystem.m_SizeOverLifetime.WithMultiplier(value);
-            }
-
-            public bool separateAxes
-            {
-                get => m_ParticleSystem.m_SizeOverLifetimeSeparateAxes;
-                set => m_ParticleSystem.m_SizeOverLifetimeSeparateAxes = value;
-            }
         }
 
         public struct VelocityOverLifetimeModule
@@ -384,36 +288,6 @@ namespace UnityEngine
             {
                 get => m_ParticleSystem.m_VelocityEnabled;
                 set => m_ParticleSystem.m_VelocityEnabled = value;
-            }
-
-            public MinMaxCurve x
-            {
-                get => m_ParticleSystem.m_VelocityX;
-                set => m_ParticleSystem.m_VelocityX = value;
-            }
-
-            public MinMaxCurve y
-            {
-                get => m_ParticleSystem.m_VelocityY;
-                set => m_ParticleSystem.m_VelocityY = value;
-            }
-
-            public MinMaxCurve z
-            {
-                get => m_ParticleSystem.m_VelocityZ;
-                set => m_ParticleSystem.m_VelocityZ = value;
-            }
-
-            public ParticleSystemSimulationSpace space
-            {
-                get => m_ParticleSystem.m_VelocitySpace;
-                set => m_ParticleSystem.m_VelocitySpace = value;
-            }
-
-            public MinMaxCurve speedModifier
-            {
-                get => m_ParticleSystem.m_VelocitySpeedModifier;
-                set => m_ParticleSystem.m_VelocitySpeedModifier = value;
             }
         }
 
@@ -438,12 +312,6 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_Limit = value;
             }
 
-            public float limitMultiplier
-            {
-                get => m_ParticleSystem.m_Limit.Multiplier;
-                set => m_ParticleSystem.m_Limit = m_ParticleSystem.m_Limit.WithMultiplier(value);
-            }
-
             public float dampen
             {
                 get => m_ParticleSystem.m_LimitDampen;
@@ -456,22 +324,10 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_LimitDrag = value;
             }
 
-            public float dragMultiplier
-            {
-                get => m_ParticleSystem.m_LimitDrag.Multiplier;
-                set => m_ParticleSystem.m_LimitDrag = m_ParticleSystem.m_LimitDrag.WithMultiplier(value);
-            }
-
             public bool separateAxes
             {
                 get => m_ParticleSystem.m_LimitSeparateAxes;
                 set => m_ParticleSystem.m_LimitSeparateAxes = value;
-            }
-
-            public ParticleSystemSimulationSpace space
-            {
-                get => m_ParticleSystem.m_LimitSpace;
-                set => m_ParticleSystem.m_LimitSpace = value;
             }
         }
 
@@ -489,36 +345,6 @@ namespace UnityEngine
                 get => m_ParticleSystem.m_ForceEnabled;
                 set => m_ParticleSystem.m_ForceEnabled = value;
             }
-
-            public MinMaxCurve x
-            {
-                get => m_ParticleSystem.m_ForceX;
-                set => m_ParticleSystem.m_ForceX = value;
-            }
-
-            public MinMaxCurve y
-            {
-                get => m_ParticleSystem.m_ForceY;
-                set => m_ParticleSystem.m_ForceY = value;
-            }
-
-            public MinMaxCurve z
-            {
-                get => m_ParticleSystem.m_ForceZ;
-                set => m_ParticleSystem.m_ForceZ = value;
-            }
-
-            public ParticleSystemSimulationSpace space
-            {
-                get => m_ParticleSystem.m_ForceSpace;
-                set => m_ParticleSystem.m_ForceSpace = value;
-            }
-
-            public bool randomized
-            {
-                get => m_ParticleSystem.m_ForceRandomized;
-                set => m_ParticleSystem.m_ForceRandomized = value;
-            }
         }
 
         public struct InheritVelocityModule
@@ -534,24 +360,6 @@ namespace UnityEngine
             {
                 get => m_ParticleSystem.m_InheritEnabled;
                 set => m_ParticleSystem.m_InheritEnabled = value;
-            }
-
-            public ParticleSystemInheritVelocityMode mode
-            {
-                get => m_ParticleSystem.m_InheritMode;
-                set => m_ParticleSystem.m_InheritMode = value;
-            }
-
-            public MinMaxCurve curve
-            {
-                get => m_ParticleSystem.m_InheritCurve;
-                set => m_ParticleSystem.m_InheritCurve = value;
-            }
-
-            public float curveMultiplier
-            {
-                get => m_ParticleSystem.m_InheritCurve.Multiplier;
-                set => m_ParticleSystem.m_InheritCurve = m_ParticleSystem.m_InheritCurve.WithMultiplier(value);
             }
         }
 
@@ -576,12 +384,6 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_NoiseStrength = value;
             }
 
-            public float strengthMultiplier
-            {
-                get => m_ParticleSystem.m_NoiseStrength.Multiplier;
-                set => m_ParticleSystem.m_NoiseStrength = m_ParticleSystem.m_NoiseStrength.WithMultiplier(value);
-            }
-
             public float frequency
             {
                 get => m_ParticleSystem.m_NoiseFrequency;
@@ -594,28 +396,10 @@ namespace UnityEngine
                 set => m_ParticleSystem.m_NoiseScrollSpeed = value;
             }
 
-            public float scrollSpeedMultiplier
-            {
-                get => m_ParticleSystem.m_NoiseScrollSpeed.Multiplier;
-                set => m_ParticleSystem.m_NoiseScrollSpeed = m_ParticleSystem.m_NoiseScrollSpeed.WithMultiplier(value);
-            }
-
             public bool damping
             {
                 get => m_ParticleSystem.m_NoiseDamping;
                 set => m_ParticleSystem.m_NoiseDamping = value;
-            }
-
-            public int octaveCount
-            {
-                get => m_ParticleSystem.m_NoiseOctaves;
-                set => m_ParticleSystem.m_NoiseOctaves = Mathf.Clamp(value, 1, 4);
-            }
-
-            public ParticleSystemNoiseQuality quality
-            {
-                get => m_ParticleSystem.m_NoiseQuality;
-                set => m_ParticleSystem.m_NoiseQuality = value;
             }
         }
 
@@ -633,66 +417,6 @@ namespace UnityEngine
                 get => m_ParticleSystem.m_TrailsEnabled;
                 set => m_ParticleSystem.m_TrailsEnabled = value;
             }
-
-            public ParticleSystemTrailMode mode
-            {
-                get => m_ParticleSystem.m_TrailsMode;
-                set => m_ParticleSystem.m_TrailsMode = value;
-            }
-
-            public float ratio
-            {
-                get => m_ParticleSystem.m_TrailsRatio;
-                set => m_ParticleSystem.m_TrailsRatio = value;
-            }
-
-            public MinMaxCurve lifetime
-            {
-                get => m_ParticleSystem.m_TrailsLifetime;
-                set => m_ParticleSystem.m_TrailsLifetime = value;
-            }
-
-            public float lifetimeMultiplier
-            {
-                get => m_ParticleSystem.m_TrailsLifetime.Multiplier;
-                set => m_ParticleSystem.m_TrailsLifetime = m_ParticleSystem.m_TrailsLifetime.WithMultiplier(value);
-            }
-
-            public float minVertexDistance
-            {
-                get => m_ParticleSystem.m_TrailsMinVertexDistance;
-                set => m_ParticleSystem.m_TrailsMinVertexDistance = value;
-            }
-
-            public bool worldSpace
-            {
-                get => m_ParticleSystem.m_TrailsWorldSpace;
-                set => m_ParticleSystem.m_TrailsWorldSpace = value;
-            }
-
-            public bool dieWithParticles
-            {
-                get => m_ParticleSystem.m_TrailsDieWithParticles;
-                set => m_ParticleSystem.m_TrailsDieWithParticles = value;
-            }
-
-            public bool inheritParticleColor
-            {
-                get => m_ParticleSystem.m_TrailsInheritColor;
-                set => m_ParticleSystem.m_TrailsInheritColor = value;
-            }
-
-            public MinMaxCurve widthOverTrail
-            {
-                get => m_ParticleSystem.m_TrailsWidth;
-                set => m_ParticleSystem.m_TrailsWidth = value;
-            }
-
-            public MinMaxGradient colorOverLifetime
-            {
-                get => m_ParticleSystem.m_TrailsColor;
-                set => m_ParticleSystem.m_TrailsColor = value;
-            }
         }
 
         public struct LightsModule
@@ -708,36 +432,6 @@ namespace UnityEngine
             {
                 get => m_ParticleSystem.m_LightsEnabled;
                 set => m_ParticleSystem.m_LightsEnabled = value;
-            }
-
-            public Light light
-            {
-                get => m_ParticleSystem.m_LightsLight;
-                set => m_ParticleSystem.m_LightsLight = value;
-            }
-
-            public float ratio
-            {
-                get => m_ParticleSystem.m_LightsRatio;
-                set => m_ParticleSystem.m_LightsRatio = value;
-            }
-
-            public MinMaxCurve intensity
-            {
-                get => m_ParticleSystem.m_LightsIntensity;
-                set => m_ParticleSystem.m_LightsIntensity = value;
-            }
-
-            public MinMaxCurve range
-            {
-                get => m_ParticleSystem.m_LightsRange;
-                set => m_ParticleSystem.m_LightsRange = value;
-            }
-
-            public int maxLights
-            {
-                get => m_ParticleSystem.m_LightsMax;
-                set => m_ParticleSystem.m_LightsMax = value;
             }
         }
     }

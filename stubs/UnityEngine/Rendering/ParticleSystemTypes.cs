@@ -193,21 +193,7 @@ namespace UnityEngine
 
         public float length { get; set; }
 
-        public ParticleSystem.MinMaxCurve directionX { get; set; }
-
-        public ParticleSystem.MinMaxCurve directionY { get; set; }
-
-        public ParticleSystem.MinMaxCurve directionZ { get; set; }
-
-        public ParticleSystem.MinMaxCurve gravity { get; set; }
-
         public float gravityFocus { get; set; }
-
-        public ParticleSystem.MinMaxCurve rotationSpeed { get; set; }
-
-        public ParticleSystem.MinMaxCurve rotationAttraction { get; set; }
-
-        public ParticleSystem.MinMaxCurve drag { get; set; }
 
         public bool multiplyDragByParticleSize { get; set; } = true;
 
@@ -246,16 +232,6 @@ namespace UnityEngine
                 m_ConstantMax = 0f;
             }
 
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoCurves;
-                m_CurveMultiplier = multiplier;
-                m_CurveMin = min;
-                m_CurveMax = max;
-                m_ConstantMin = 0f;
-                m_ConstantMax = 0f;
-            }
-
             public MinMaxCurve(float min, float max)
             {
                 m_Mode = ParticleSystemCurveMode.TwoConstants;
@@ -278,24 +254,6 @@ namespace UnityEngine
                 set => m_CurveMultiplier = value;
             }
 
-            public AnimationCurve curve
-            {
-                get => m_Mode != ParticleSystemCurveMode.Constant && m_Mode != ParticleSystemCurveMode.TwoConstants ? m_CurveMax : null;
-                set => m_CurveMax = value;
-            }
-
-            public AnimationCurve curveMax
-            {
-                get => m_Mode != ParticleSystemCurveMode.Constant && m_Mode != ParticleSystemCurveMode.TwoConstants ? m_CurveMax : null;
-                set => m_CurveMax = value;
-            }
-
-            public AnimationCurve curveMin
-            {
-                get => m_Mode == ParticleSystemCurveMode.TwoCurves ? m_CurveMin : null;
-                set => m_CurveMin = value;
-            }
-
             public float constant
             {
                 get => m_ConstantMax;
@@ -312,28 +270,6 @@ namespace UnityEngine
             {
                 get => m_ConstantMin;
                 set => m_ConstantMin = value;
-            }
-
-            public float Evaluate(float time)
-            {
-                return Evaluate(time, 1f);
-            }
-
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemCurveMode.Constant:
-                        return m_ConstantMax;
-                    case ParticleSystemCurveMode.TwoConstants:
-                        return Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve:
-                        return m_CurveMax != null ? m_CurveMax.Evaluate(time) * m_CurveMultiplier : 0f;
-                    default:
-                        float lo = m_CurveMin != null ? m_CurveMin.Evaluate(time) : 0f;
-                        float hi = m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f;
-                        return Mathf.Lerp(lo, hi, lerpFactor) * m_CurveMultiplier;
-                }
             }
 
             // The largest value the curve can give (used for lifetimes).
@@ -415,24 +351,6 @@ namespace UnityEngine
                 m_ColorMax = new Color(0f, 0f, 0f, 0f);
             }
 
-            public MinMaxGradient(Color min, Color max)
-            {
-                m_Mode = ParticleSystemGradientMode.TwoColors;
-                m_GradientMin = null;
-                m_GradientMax = null;
-                m_ColorMin = min;
-                m_ColorMax = max;
-            }
-
-            public MinMaxGradient(Gradient min, Gradient max)
-            {
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min;
-                m_GradientMax = max;
-                m_ColorMin = new Color(0f, 0f, 0f, 0f);
-                m_ColorMax = new Color(0f, 0f, 0f, 0f);
-            }
-
             public ParticleSystemGradientMode mode
             {
                 get => m_Mode;
@@ -443,59 +361,6 @@ namespace UnityEngine
             {
                 get => m_ColorMax;
                 set => m_ColorMax = value;
-            }
-
-            public Color colorMax
-            {
-                get => m_ColorMax;
-                set => m_ColorMax = value;
-            }
-
-            public Color colorMin
-            {
-                get => m_ColorMin;
-                set => m_ColorMin = value;
-            }
-
-            public Gradient gradient
-            {
-                get => m_GradientMax;
-                set => m_GradientMax = value;
-            }
-
-            public Gradient gradientMax
-            {
-                get => m_GradientMax;
-                set => m_GradientMax = value;
-            }
-
-            public Gradient gradientMin
-            {
-                get => m_GradientMin;
-                set => m_GradientMin = value;
-            }
-
-            public Color Evaluate(float time)
-            {
-                return Evaluate(time, 1f);
-            }
-
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemGradientMode.Color:
-                        return m_ColorMax;
-                    case ParticleSystemGradientMode.TwoColors:
-                        return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient:
-                    case ParticleSystemGradientMode.RandomColor:
-                        return m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                    default:
-                        Color lo = m_GradientMin != null ? m_GradientMin.Evaluate(time) : Color.white;
-                        Color hi = m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                        return Color.Lerp(lo, hi, lerpFactor);
-                }
             }
 
             public static implicit operator MinMaxGradient(Color color)

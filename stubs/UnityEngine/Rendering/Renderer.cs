@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public bool forceRenderingOff { get; set; }
 
-        public Transform probeAnchor { get; set; }
-
         public int sortingOrder { get; set; }
 
         public int sortingLayerID { get; set; }
@@ -96,18 +94,6 @@ namespace UnityEngine
                 return (Material[])m_Materials.Clone();
             }
             set { sharedMaterials = value; }
-        }
-
-        public void GetSharedMaterials(System.Collections.Generic.List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(m_Materials);
-        }
-
-        public void GetMaterials(System.Collections.Generic.List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
         }
 
         Material OwnCopy(Material shared)
@@ -187,16 +173,6 @@ namespace UnityEngine
             }
         }
 
-        public void ResetBounds()
-        {
-            m_HasWorldBoundsOverride = false;
-        }
-
-        public void ResetLocalBounds()
-        {
-            m_HasLocalBoundsOverride = false;
-        }
-
         internal static Bounds TransformBounds(Matrix4x4 m, Bounds b)
         {
             Vector3 c = b.center, e = b.extents;
@@ -220,8 +196,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-
         internal override bool TryGetGeometryBounds(out Bounds local)
         {
             MeshFilter mf = GetComponent<MeshFilter>();
@@ -245,17 +219,7 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        Transform[] m_Bones = new Transform[0];
-
         public Mesh sharedMesh { get; set; }
-
-        public Transform rootBone { get; set; }
-
-        public Transform[] bones
-        {
-            get { return (Transform[])m_Bones.Clone(); }
-            set { m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
-        }
 
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
 
@@ -273,47 +237,10 @@ namespace UnityEngine
             local = new Bounds();
             return false;
         }
-
-        public void BakeMesh(Mesh mesh)
-        {
-            if (mesh == null || sharedMesh == null)
-                return;
-            Mesh copy = sharedMesh.Copy();
-            mesh.Clear();
-            mesh.vertices = copy.vertices;
-            mesh.normals = copy.normals;
-            mesh.uv = copy.uv;
-            mesh.colors = copy.colors;
-            mesh.subMeshCount = copy.subMeshCount;
-            for (int i = 0; i < copy.subMeshCount; i++)
-                mesh.SetTriangles(copy.GetTriangles(i), i);
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // Unity semantics: the first get makes this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null)
-                {
-                    sharedMesh = new Mesh { instanceOwner = this };
-                    return sharedMesh;
-                }
-                if (!ReferenceEquals(sharedMesh.instanceOwner, this))
-                {
-                    Mesh copy = sharedMesh.Copy();
-                    copy.name = sharedMesh.name + " Instance";
-                    copy.instanceOwner = this;
-                    sharedMesh = copy;
-                }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; }
-        }
     }
 }
