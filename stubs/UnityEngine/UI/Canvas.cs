@@ -72,11 +72,6 @@ namespace UnityEngine
                 return root;
             }
         }
-
-        public static void ForceUpdateCanvases()
-        {
-            UnityEngine.UI.CanvasUpdateRegistry.PerformUpdate();
-        }
     }
 
     public sealed class CanvasGroup : Behaviour, ICanvasRaycastFilter
@@ -98,7 +93,6 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         Color _color = Color.white;
-        float _alpha = 1f;
 
         public bool cull { get; set; }
 
@@ -107,25 +101,6 @@ namespace UnityEngine
         public void SetColor(Color color)
         {
             _color = color;
-        }
-
-        public Color GetColor()
-        {
-            return _color;
-        }
-
-        public void SetAlpha(float alpha)
-        {
-            _alpha = alpha;
-        }
-
-        public float GetAlpha()
-        {
-            return _alpha;
-        }
-
-        public void Clear()
-        {
         }
     }
 }

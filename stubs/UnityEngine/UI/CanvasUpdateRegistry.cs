@@ -8,16 +8,6 @@ namespace UnityEngine.UI
     {
         static bool s_Updating;
 
-        public static bool IsRebuildingLayout()
-        {
-            return s_Updating;
-        }
-
-        public static bool IsRebuildingGraphics()
-        {
-            return s_Updating;
-        }
-
         // Called by the player loop after LateUpdate: scale factors first, then layout, then every dirty
         // graphic rebuilds its mesh (OnPopulateMesh, then its mesh modifiers).
         internal static void PerformUpdate()

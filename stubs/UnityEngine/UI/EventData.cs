@@ -12,11 +12,6 @@ namespace UnityEngine.EventSystems
             m_Used = false;
         }
 
-        public virtual void Use()
-        {
-            m_Used = true;
-        }
-
         public virtual bool used
         {
             get { return m_Used; }
@@ -31,21 +26,6 @@ namespace UnityEngine.EventSystems
         {
             m_EventSystem = eventSystem;
         }
-
-        public BaseInputModule currentInputModule
-        {
-            get { return m_EventSystem != null ? m_EventSystem.GetComponent<BaseInputModule>() : null; }
-        }
-
-        public GameObject selectedObject
-        {
-            get { return m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; }
-            set
-            {
-                if (m_EventSystem != null)
-                    m_EventSystem.SetSelectedGameObject(value, this);
-            }
-        }
     }
 
     public struct RaycastResult
@@ -56,12 +36,10 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
         public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
 
         public GameObject gameObject
         {
@@ -72,20 +50,6 @@ namespace UnityEngine.EventSystems
         public bool isValid
         {
             get { return m_GameObject != null; }
-        }
-
-        public void Clear()
-        {
-            m_GameObject = null;
-            module = null;
-            distance = 0f;
-            index = 0f;
-            depth = 0;
-            sortingLayer = 0;
-            sortingOrder = 0;
-            worldNormal = Vector3.up;
-            worldPosition = Vector3.zero;
-            screenPosition = Vector2.zero;
         }
 
         public override string ToString()
@@ -152,10 +116,6 @@ namespace UnityEngine.EventSystems
 
         public Vector2 pressPosition { get; set; }
 
-        public Vector3 worldPosition { get; set; }
-
-        public Vector3 worldNormal { get; set; }
-
         public float clickTime { get; set; }
 
         public int clickCount { get; set; }
@@ -167,11 +127,6 @@ namespace UnityEngine.EventSystems
         public bool dragging { get; set; }
 
         public InputButton button { get; set; }
-
-        public Camera enterEventCamera
-        {
-            get { return pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null; }
-        }
 
         public Camera pressEventCamera
         {
@@ -191,16 +146,6 @@ namespace UnityEngine.EventSystems
                 lastPress = m_PointerPress;
                 m_PointerPress = value;
             }
-        }
-
-        public bool IsPointerMoving()
-        {
-            return delta.sqrMagnitude > 0f;
-        }
-
-        public bool IsScrolling()
-        {
-            return scrollDelta.sqrMagnitude > 0f;
         }
 
         public override string ToString()

@@ -24,8 +24,6 @@ namespace UnityEngine.EventSystems
 
         public int pixelDragThreshold { get; set; } = 10;
 
-        public GameObject firstSelectedGameObject { get; set; }
-
         public GameObject currentSelectedGameObject
         {
             get { return _selected; }
@@ -34,11 +32,6 @@ namespace UnityEngine.EventSystems
         public bool alreadySelecting
         {
             get { return _selecting; }
-        }
-
-        public BaseInputModule currentInputModule
-        {
-            get { return GetComponent<BaseInputModule>(); }
         }
 
         // The most recently enabled EventSystem is the current one.
@@ -85,11 +78,6 @@ namespace UnityEngine.EventSystems
             base.OnDetach();
         }
 
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            SetSelectedGameObject(selected, new BaseEventData(this));
-        }
-
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {
             if (_selecting || selected == _selected)
@@ -99,29 +87,6 @@ namespace UnityEngine.EventSystems
             _selected = selected;
             ExecuteEvents.Execute(_selected, pointer, ExecuteEvents.selectHandler);
             _selecting = false;
-        }
-
-        public bool IsPointerOverGameObject()
-        {
-            return IsPointerOverGameObject(-1);
-        }
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            Vector2 pos;
-            if (!TryReadPointer(out pos))
-            {
-                if (!_havePosition)
-                    return false;
-                pos = _lastPosition;
-            }
-            return RaycastTop(pos).gameObject != null;
-        }
-
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            raycastResults.AddRange(UiRaycast.All(eventData.position));
         }
 
         protected virtual void Update()
@@ -137,18 +102,6 @@ namespace UnityEngine.EventSystems
                 mouse.leftButton.wasPressedThisFrame, mouse.leftButton.wasReleasedThisFrame,
                 mouse.rightButton.wasPressedThisFrame, mouse.rightButton.wasReleasedThisFrame,
                 mouse.middleButton.wasPressedThisFrame, mouse.middleButton.wasReleasedThisFrame);
-        }
-
-        static bool TryReadPointer(out Vector2 pos)
-        {
-            InputSystem.Mouse mouse = InputSystem.Mouse.current;
-            if (mouse == null)
-            {
-                pos = Vector2.zero;
-                return false;
-            }
-            pos = mouse.position.ReadValue();
-            return true;
         }
 
         PointerEventData Pointer(PointerEventData.InputButton button)
@@ -369,15 +322,6 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : UIBehaviour
     {
-        public virtual void Process()
-        {
-        }
-
-        public virtual bool IsPointerOverGameObject(int pointerId)
-        {
-            EventSystem es = GetComponent<EventSystem>();
-            return es != null && es.IsPointerOverGameObject(pointerId);
-        }
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -392,10 +336,6 @@ namespace UnityEngine.EventSystems
         public virtual int renderOrderPriority
         {
             get { return int.MinValue; }
-        }
-
-        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
         }
     }
 }

@@ -10,16 +10,10 @@ namespace UnityEngine.UI
         void ModifyMesh(VertexHelper verts);
     }
 
-    public interface IMaterialModifier
-    {
-        Material GetModifiedMaterial(Material baseMaterial);
-    }
-
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour, ICanvasElement
     {
-        [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
 
@@ -36,13 +30,6 @@ namespace UnityEngine.UI
         public int[] LastMeshIndices { get; private set; } = new int[0];
 
         public int MeshRebuildCount { get; private set; }
-
-        protected static Material s_DefaultUI;
-
-        public static Material defaultGraphicMaterial
-        {
-            get { return s_DefaultUI; }
-        }
 
         public virtual Color color
         {
@@ -61,8 +48,6 @@ namespace UnityEngine.UI
             get { return m_RaycastTarget; }
             set { m_RaycastTarget = value; }
         }
-
-        public Vector4 raycastPadding { get; set; }
 
         public RectTransform rectTransform
         {
@@ -103,38 +88,6 @@ namespace UnityEngine.UI
         public int depth
         {
             get { return canvasRenderer.absoluteDepth; }
-        }
-
-        public virtual Material defaultMaterial
-        {
-            get { return defaultGraphicMaterial; }
-        }
-
-        public virtual Material material
-        {
-            get { return m_Material != null ? m_Material : defaultMaterial; }
-            set
-            {
-                if (m_Material == value)
-                    return;
-                m_Material = value;
-                SetMaterialDirty();
-            }
-        }
-
-        public virtual Material materialForRendering
-        {
-            get { return material; }
-        }
-
-        public virtual Texture mainTexture
-        {
-            get { return null; }
-        }
-
-        internal bool VerticesDirty
-        {
-            get { return m_VertsDirty; }
         }
 
         public virtual void SetAllDirty()
@@ -283,23 +236,9 @@ namespace UnityEngine.UI
             return rectTransform != null ? rectTransform.rect : Rect.zero;
         }
 
-        public Vector2 PixelAdjustPoint(Vector2 point)
-        {
-            return point;
-        }
-
-        public virtual void SetNativeSize()
-        {
-        }
-
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
             canvasRenderer.SetColor(targetColor);
-        }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-        {
-            canvasRenderer.SetAlpha(alpha);
         }
 
         // True when no raycast filter above (canvas groups, masks, filters on the graphic) rejects the point.
@@ -353,25 +292,11 @@ namespace UnityEngine.UI
 
         public bool isMaskingGraphic { get; set; }
 
-        public MaskableGraphic.CullStateChangedEvent onCullStateChanged { get; set; } = new MaskableGraphic.CullStateChangedEvent();
-
-        public class CullStateChangedEvent : UnityEngine.Events.UnityEvent<bool>
-        {
-        }
-
         public virtual void RecalculateMasking()
         {
         }
 
         public virtual void RecalculateClipping()
-        {
-        }
-
-        public virtual void Cull(Rect clipRect, bool validRect)
-        {
-        }
-
-        public virtual void SetClipRect(Rect clipRect, bool validRect)
         {
         }
     }

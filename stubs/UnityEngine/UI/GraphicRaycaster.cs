@@ -19,8 +19,6 @@ namespace UnityEngine.UI
 
         public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
 
-        public LayerMask blockingMask { get; set; } = -1;
-
         public override Camera eventCamera
         {
             get
@@ -36,17 +34,6 @@ namespace UnityEngine.UI
             {
                 Canvas c = GetComponent<Canvas>();
                 return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority;
-            }
-        }
-
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            Canvas c = GetComponent<Canvas>();
-            foreach (RaycastResult r in UiRaycast.All(eventData.position))
-            {
-                Canvas rc = r.gameObject.GetComponentInParent<Canvas>();
-                if (rc != null && rc.rootCanvas == c)
-                    resultAppendList.Add(r);
             }
         }
     }

@@ -59,7 +59,6 @@ namespace UnityEngine.UI
         }
 
         Sprite m_Sprite;
-        Sprite m_OverrideSprite;
         Type m_Type = Type.Simple;
         FillMethod m_FillMethod = FillMethod.Radial360;
         float m_FillAmount = 1f;
@@ -76,16 +75,6 @@ namespace UnityEngine.UI
                 if (m_Sprite == value)
                     return;
                 m_Sprite = value;
-                SetAllDirty();
-            }
-        }
-
-        public Sprite overrideSprite
-        {
-            get { return m_OverrideSprite != null ? m_OverrideSprite : sprite; }
-            set
-            {
-                m_OverrideSprite = value;
                 SetAllDirty();
             }
         }

@@ -47,11 +47,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool MaskEnabled()
-        {
-            return IsActive() && graphic != null;
-        }
-
         // Points outside the mask's rect do not reach the graphics under it.
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
         {
@@ -70,8 +65,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public Vector4 padding { get; set; }
-
         public RectTransform rectTransform
         {
             get
@@ -80,11 +73,6 @@ namespace UnityEngine.UI
                     m_RectTransform = GetComponent<RectTransform>();
                 return m_RectTransform;
             }
-        }
-
-        public Rect canvasRect
-        {
-            get { return rectTransform.rect; }
         }
 
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)

@@ -21,21 +21,6 @@ namespace UnityEngine
             return path != null && built.TryGetValue(path, out asset) && asset != null ? asset as T : null;
         }
 
-        public static Object Load(string path)
-        {
-            return Load<Object>(path);
-        }
-
-        public static Object Load(string path, Type systemTypeInstance)
-        {
-            return null;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            return new T[0];
-        }
-
         // The engine's built-in font is there (a named placeholder); other built-in resources are not.
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -46,15 +31,6 @@ namespace UnityEngine
                 return f as T;
             }
             return null;
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            return new AsyncOperation();
         }
     }
 }

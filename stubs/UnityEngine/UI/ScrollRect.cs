@@ -255,10 +255,5 @@ namespace UnityEngine.UI
             content.anchoredPosition = pos;
             onValueChanged.Invoke(normalizedPosition);
         }
-
-        public virtual void StopMovement()
-        {
-            velocity = Vector2.zero;
-        }
     }
 }

@@ -139,12 +139,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public Image image
-        {
-            get { return m_TargetGraphic as Image; }
-            set { m_TargetGraphic = value; }
-        }
-
         protected SelectionState currentSelectionState
         {
             get
@@ -225,14 +219,6 @@ namespace UnityEngine.UI
                     break;
             }
             m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, m_Colors.fadeDuration, true, true);
-        }
-
-        public virtual void Select()
-        {
-            EventSystem es = EventSystem.current;
-            if (es == null || es.alreadySelecting)
-                return;
-            es.SetSelectedGameObject(gameObject);
         }
 
         public virtual void OnPointerDown(PointerEventData eventData)

@@ -180,11 +180,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public override Texture mainTexture
-        {
-            get { return null; }
-        }
-
         // Rich-text tags take no room.
         string PlainText()
         {

@@ -96,11 +96,6 @@ namespace TMPro
         {
             get { return null; }
         }
-
-        public static float defaultFontSize
-        {
-            get { return 36f; }
-        }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -179,11 +174,6 @@ namespace TMPro
 
         public bool richText { get; set; } = true;
 
-        public void SetText(string sourceText)
-        {
-            text = sourceText;
-        }
-
         // No glyph atlas: the mesh is left empty; the text stays readable through `text`.
         protected override void OnPopulateMesh(VertexHelper toFill)
         {
@@ -209,20 +199,7 @@ namespace TMPro
                 this.text = text;
             }
 
-            public OptionData(Sprite image)
-            {
-                this.image = image;
-            }
-
-            public OptionData(string text, Sprite image)
-            {
-                this.text = text;
-                this.image = image;
-            }
-
             public string text { get; set; }
-
-            public Sprite image { get; set; }
         }
 
         [Serializable]
@@ -237,40 +214,17 @@ namespace TMPro
         {
         }
 
-        public RectTransform template { get; set; }
-
         public TMP_Text captionText { get; set; }
-
-        public Image captionImage { get; set; }
 
         public Graphic placeholder { get; set; }
 
-        public TMP_Text itemText { get; set; }
-
-        public Image itemImage { get; set; }
-
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-
-        public List<OptionData> options
-        {
-            get { return m_Options; }
-            set
-            {
-                m_Options = value ?? new List<OptionData>();
-                RefreshShownValue();
-            }
-        }
 
         // -1 (nothing picked) is allowed when the dropdown has a placeholder.
         public int value
         {
             get { return m_Value; }
             set { SetValue(value, true); }
-        }
-
-        public void SetValueWithoutNotify(int input)
-        {
-            SetValue(input, false);
         }
 
         void SetValue(int v, bool notify)
@@ -292,23 +246,10 @@ namespace TMPro
             captionText.text = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value].text ?? "" : "";
         }
 
-        public void AddOptions(List<OptionData> options)
-        {
-            m_Options.AddRange(options);
-            RefreshShownValue();
-        }
-
         public void AddOptions(List<string> options)
         {
             foreach (string s in options)
                 m_Options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void ClearOptions()
-        {
-            m_Options.Clear();
-            m_Value = 0;
             RefreshShownValue();
         }
     }

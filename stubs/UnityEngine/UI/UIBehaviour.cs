@@ -36,26 +36,6 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        protected virtual void OnBeforeTransformParentChanged()
-        {
-        }
-
-        protected virtual void OnTransformParentChanged()
-        {
-        }
-
-        protected virtual void OnDidApplyAnimationProperties()
-        {
-        }
-
-        protected virtual void OnCanvasGroupChanged()
-        {
-        }
-
-        protected virtual void OnCanvasHierarchyChanged()
-        {
-        }
-
         public bool IsDestroyed()
         {
             return this == null;

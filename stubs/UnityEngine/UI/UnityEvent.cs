@@ -8,21 +8,8 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
     public abstract class UnityEventBase
     {
-        internal abstract void ClearListeners();
-
-        public void RemoveAllListeners()
-        {
-            ClearListeners();
-        }
-
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
     }
 
     [Serializable]
@@ -38,21 +25,6 @@ namespace UnityEngine.Events
         {
             if (call != null)
                 _listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            _listeners.Remove(call);
-        }
-
-        internal override void ClearListeners()
-        {
-            _listeners.Clear();
-        }
-
-        internal int ListenerCount
-        {
-            get { return _listeners.Count; }
         }
 
         public void Invoke()
@@ -73,60 +45,11 @@ namespace UnityEngine.Events
         {
         }
 
-        public void AddListener(UnityAction<T0> call)
-        {
-            if (call != null)
-                _listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            _listeners.Remove(call);
-        }
-
-        internal override void ClearListeners()
-        {
-            _listeners.Clear();
-        }
-
         public void Invoke(T0 arg0)
         {
             UnityAction<T0>[] calls = _listeners.ToArray();
             for (int i = 0; i < calls.Length; i++)
                 calls[i](arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _listeners = new List<UnityAction<T0, T1>>();
-
-        public UnityEvent()
-        {
-        }
-
-        public void AddListener(UnityAction<T0, T1> call)
-        {
-            if (call != null)
-                _listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0, T1> call)
-        {
-            _listeners.Remove(call);
-        }
-
-        internal override void ClearListeners()
-        {
-            _listeners.Clear();
-        }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            UnityAction<T0, T1>[] calls = _listeners.ToArray();
-            for (int i = 0; i < calls.Length; i++)
-                calls[i](arg0, arg1);
         }
     }
 }

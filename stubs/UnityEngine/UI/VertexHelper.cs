@@ -18,11 +18,6 @@ namespace UnityEngine.UI
             get { return _verts.Count; }
         }
 
-        public int currentIndexCount
-        {
-            get { return _indices.Count; }
-        }
-
         public void Clear()
         {
             _verts.Clear();
@@ -32,16 +27,6 @@ namespace UnityEngine.UI
         public void Dispose()
         {
             Clear();
-        }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i)
-        {
-            vertex = _verts[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            _verts[i] = vertex;
         }
 
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3,
@@ -69,37 +54,11 @@ namespace UnityEngine.UI
             AddVert(position, color, uv0, Vector4.zero, UIVertex.simpleVert.normal, UIVertex.simpleVert.tangent);
         }
 
-        public void AddVert(UIVertex v)
-        {
-            _verts.Add(v);
-        }
-
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
             _indices.Add(idx0);
             _indices.Add(idx1);
             _indices.Add(idx2);
-        }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++)
-                AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            int start = currentVertCount;
-            if (verts != null)
-                _verts.AddRange(verts);
-            if (indices != null)
-            {
-                for (int i = 0; i < indices.Count; i++)
-                    _indices.Add(indices[i] + start);
-            }
         }
 
         public void AddUIVertexTriangleStream(List<UIVertex> verts)
