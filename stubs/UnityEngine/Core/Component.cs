@@ -173,11 +173,6 @@ namespace UnityEngine
         {
             get { return true; }
         }
-
-        public virtual float progress
-        {
-            get { return isDone ? 1f : 0f; }
-        }
     }
 
     public sealed class Coroutine : YieldInstruction

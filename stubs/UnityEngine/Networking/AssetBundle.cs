@@ -28,16 +28,6 @@ namespace UnityEngine
             return b;
         }
 
-        public bool isStreamedSceneAssetBundle
-        {
-            get { return false; }
-        }
-
-        public string[] GetAllAssetNames()
-        {
-            return m_Names.ToArray();
-        }
-
         // Asset names match without regard to case, as Unity's bundle lookups do.
         string Listed(string assetName)
         {
@@ -49,11 +39,6 @@ namespace UnityEngine
                     return n;
             }
             return null;
-        }
-
-        public bool Contains(string name)
-        {
-            return Listed(name) != null;
         }
 
         // A listed name gives the same asset each time: for a GameObject, a blank placeholder object of
@@ -78,16 +63,6 @@ namespace UnityEngine
             return Load(Listed(name), typeof(T)) as T;
         }
 
-        public Object LoadAsset(string name)
-        {
-            return Load(Listed(name), typeof(Object));
-        }
-
-        public Object LoadAsset(string name, Type type)
-        {
-            return Load(Listed(name), type);
-        }
-
         public T[] LoadAllAssets<T>() where T : Object
         {
             List<T> all = new List<T>();
@@ -98,26 +73,6 @@ namespace UnityEngine
                     all.Add(a);
             }
             return all.ToArray();
-        }
-
-        public Object[] LoadAllAssets()
-        {
-            return LoadAllAssets<Object>();
-        }
-
-        // Unloading with true also destroys the assets loaded from it.
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (Object o in m_Loaded.Values)
-                {
-                    if (o != null)
-                        DestroyImmediate(o, true);
-                }
-            }
-            m_Loaded.Clear();
-            m_Unloaded = true;
         }
     }
 }

@@ -17,11 +17,6 @@ namespace UnityEngine.Networking
         {
             get { return webRequest.isDone; }
         }
-
-        public override float progress
-        {
-            get { return webRequest.isDone ? 1f : 0f; }
-        }
     }
 
     public class UnityWebRequest : IDisposable
@@ -36,10 +31,6 @@ namespace UnityEngine.Networking
         }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         // The folder that plays the page's web server (its root holds `public/...`).
         public const string WebRootVariable = "SPARK_WEB_ROOT";
@@ -74,12 +65,6 @@ namespace UnityEngine.Networking
 
         public string url { get; set; }
 
-        public Uri uri
-        {
-            get { return new Uri(url, UriKind.RelativeOrAbsolute); }
-            set { url = value.OriginalString; }
-        }
-
         public string method { get; set; }
 
         public DownloadHandler downloadHandler { get; set; }
@@ -87,8 +72,6 @@ namespace UnityEngine.Networking
         public UploadHandler uploadHandler { get; set; }
 
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-
-        public int timeout { get; set; }
 
         public Result result { get; private set; } = Result.InProgress;
 
@@ -111,26 +94,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public float downloadProgress
-        {
-            get { return isDone ? 1f : (m_Sent ? 0f : -1f); }
-        }
-
-        public bool isModifiable
-        {
-            get { return !m_Sent; }
-        }
-
-        public static UnityWebRequest Get(string uri)
-        {
-            return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        }
-
-        public static UnityWebRequest Head(string uri)
-        {
-            return new UnityWebRequest(uri, kHttpVerbHEAD);
-        }
-
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (m_Disposed)
@@ -141,24 +104,6 @@ namespace UnityEngine.Networking
             m_SentFrame = Time.frameCount;
             m_Operation = new UnityWebRequestAsyncOperation(this);
             return m_Operation;
-        }
-
-        public void Abort()
-        {
-            if (!m_Sent || m_Done)
-                return;
-            m_Done = true;
-            result = Result.ConnectionError;
-            error = "Request aborted";
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            return null;
-        }
-
-        public void SetRequestHeader(string name, string value)
-        {
         }
 
         public void Dispose()
@@ -242,10 +187,6 @@ namespace UnityEngine.Networking
 
     public class UploadHandler : IDisposable
     {
-        public byte[] data { get; protected set; }
-
-        public string contentType { get; set; }
-
         public void Dispose()
         {
         }
@@ -258,27 +199,6 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
 
         public string error { get; protected set; }
-
-        public byte[] data
-        {
-            get { return GetData(); }
-        }
-
-        public string text
-        {
-            get { return GetText(); }
-        }
-
-        protected virtual byte[] GetData()
-        {
-            return m_Data;
-        }
-
-        protected virtual string GetText()
-        {
-            byte[] d = GetData();
-            return d != null ? System.Text.Encoding.UTF8.GetString(d) : null;
-        }
 
         // Takes the whole body at once; false marks a data processing error.
         internal virtual bool Receive(byte[] body, string fileName)
@@ -293,14 +213,6 @@ namespace UnityEngine.Networking
         }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www)
-        {
-            return www != null && www.downloadHandler != null ? www.downloadHandler.text : null;
-        }
-    }
-
     public sealed class DownloadHandlerAssetBundle : DownloadHandler
     {
         AssetBundle m_Bundle;
@@ -309,16 +221,10 @@ namespace UnityEngine.Networking
         {
         }
 
-        public DownloadHandlerAssetBundle(string url, uint version, uint crc)
-        {
-        }
-
         public AssetBundle assetBundle
         {
             get { return m_Bundle; }
         }
-
-        public bool autoLoadAssetBundle { get; set; } = true;
 
         internal override bool Receive(byte[] body, string fileName)
         {
@@ -346,11 +252,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAssetBundle(string uri, uint crc)
         {
             return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, crc), null);
-        }
-
-        public static UnityWebRequest GetAssetBundle(string uri, uint version, uint crc)
-        {
-            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, version, crc), null);
         }
     }
 }
