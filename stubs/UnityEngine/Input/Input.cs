@@ -36,12 +36,6 @@ namespace UnityEngine
             return b != null && b.wasPressedThisFrame;
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            ButtonControl b = Control(key);
-            return b != null && b.wasReleasedThisFrame;
-        }
-
         public static bool GetMouseButton(int button)
         {
             ButtonControl b = Mouse.current.Button(button);
@@ -58,12 +52,6 @@ namespace UnityEngine
         {
             ButtonControl b = Mouse.current.Button(button);
             return b != null && b.wasReleasedThisFrame;
-        }
-
-        /// <summary>No smoothing here: the same value as GetAxisRaw.</summary>
-        public static float GetAxis(string axisName)
-        {
-            return GetAxisRaw(axisName);
         }
 
         public static float GetAxisRaw(string axisName)

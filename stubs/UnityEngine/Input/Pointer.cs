@@ -15,8 +15,6 @@ namespace UnityEngine.InputSystem
             delta = new Vector2Control("delta", () => _position - _positionAtFrameEnd);
         }
 
-        public static Pointer current => Mouse.current;
-
         public Vector2Control position { get; }
 
         /// <summary>Position now minus position at the end of the previous frame.</summary>
