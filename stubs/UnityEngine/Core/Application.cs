@@ -4,8 +4,6 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WebGLPlayer = 17 }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);

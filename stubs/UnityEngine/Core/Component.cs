@@ -154,11 +154,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }

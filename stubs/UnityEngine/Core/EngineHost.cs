@@ -699,10 +699,6 @@ namespace UnityEngine
                         c.resumeTime = Time.time + w.seconds;
                         c.waitingOn = w;
                         return;
-                    case WaitForSecondsRealtime wr:
-                        c.resumeTime = Time.unscaledTime + wr.seconds;
-                        c.waitingOn = wr;
-                        return;
                     case IEnumerator nested:
                         c.stack.Push(nested);
                         continue;
@@ -729,8 +725,6 @@ namespace UnityEngine
                     return c.stepFrame < Time.frameCount;
                 case WaitForSeconds _:
                     return Time.time >= c.resumeTime - 1e-6f;
-                case WaitForSecondsRealtime _:
-                    return Time.unscaledTime >= c.resumeTime - 1e-6f;
                 case Coroutine other:
                     return other.done;
                 case AsyncOperation op:

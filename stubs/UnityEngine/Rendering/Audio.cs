@@ -24,14 +24,6 @@ namespace UnityEngine
         Dynamic = 2
     }
 
-    public enum AudioDataLoadState
-    {
-        Unloaded = 0,
-        Loading = 1,
-        Loaded = 2,
-        Failed = 3
-    }
-
     public sealed class AudioClip : AudioResource
     {
         float[] m_Data = new float[0];

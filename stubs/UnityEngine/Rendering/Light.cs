@@ -48,13 +48,6 @@ namespace UnityEngine
 
         public static float ambientIntensity { get; set; } = 1f;
     }
-
-    public enum FogMode
-    {
-        Linear = 1,
-        Exponential = 2,
-        ExponentialSquared = 3
-    }
 }
 
 namespace UnityEngine.Rendering.Universal

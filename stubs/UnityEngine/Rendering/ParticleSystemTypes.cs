@@ -114,25 +114,6 @@ namespace UnityEngine
         Depth = 4
     }
 
-    public enum ParticleSystemInheritVelocityMode
-    {
-        Initial = 0,
-        Current = 1
-    }
-
-    public enum ParticleSystemNoiseQuality
-    {
-        Low = 0,
-        Medium = 1,
-        High = 2
-    }
-
-    public enum ParticleSystemTrailMode
-    {
-        PerParticle = 0,
-        Ribbon = 1
-    }
-
     public enum ParticleSystemForceFieldShape
     {
         Sphere = 0,

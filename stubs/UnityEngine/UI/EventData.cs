@@ -67,14 +67,6 @@ namespace UnityEngine.EventSystems
             Middle = 2
         }
 
-        public enum FramePressState
-        {
-            Pressed = 0,
-            Released = 1,
-            PressedAndReleased = 2,
-            NotChanged = 3
-        }
-
         public List<GameObject> hovered = new List<GameObject>();
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
