@@ -59,6 +59,13 @@ namespace Spark.Host
             return go;
         }
 
+        // The build's Resources copy of a kit asset: an asset outside the scene that Resources.Load finds.
+        static void Resource(string path, GameObject asset)
+        {
+            EngineHost.MakeAsset(asset);
+            Resources.Add(path, asset);
+        }
+
         static AudioClip Clip(string name)
         {
             return AudioClip.Create(name, 44100, 1, 44100, false);
@@ -108,15 +115,13 @@ namespace Spark.Host
             // The build's Resources copy of the kit drone both swarms fly (blank art: a capsule).
             GameObject drone = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             drone.name = "P_Oblivion_Drone_01";
-            EngineHost.MakeAsset(drone);
-            Resources.Add("SPARK/P_Oblivion_Drone_01", drone);
+            Resource("SPARK/P_Oblivion_Drone_01", drone);
 
             // The build's Resources copy of the kit hull crawler (blank art with its kit scripts).
             var crawler = new GameObject("Mimic");
             crawler.AddComponent<MimicSpace.Mimic>();
             crawler.AddComponent<MimicSpace.Movement>();
-            EngineHost.MakeAsset(crawler);
-            Resources.Add("SPARK/Mimic", crawler);
+            Resource("SPARK/Mimic", crawler);
 
             var pad = new GameObject("Spark_LandingPad");
             pad.transform.position = new Vector3(0f, -40f, -300f);
@@ -192,8 +197,7 @@ namespace Spark.Host
             drone.AddComponent<AudioSource>();
             drone.AddComponent<Walkyrie_SwitchEngine_01>();
             new GameObject("Drone_Light").AddComponent<Light>().transform.SetParent(drone.transform, false);
-            EngineHost.MakeAsset(drone);
-            Resources.Add("HangarDrone", drone);
+            Resource("HangarDrone", drone);
 
             new GameObject("SparkHangarStage").AddComponent<SparkHangarStage>();
             new GameObject("VoidWhale_01");
