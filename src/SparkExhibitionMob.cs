@@ -141,6 +141,16 @@ public class SparkExhibitionMob : MonoBehaviour
 
     void LoadFx()
     {
+        // Mobs fire the kit shots and clips wired on the player shuttle's weapons. Until the shuttle
+        // exists the fields stay null, and TryGun and TryRocket ask again.
+        var ship = _player != null ? _player : Object.FindFirstObjectByType<ShuttleFlightController>();
+        var weapons = ship != null ? ship.GetComponent<SparkShipWeapons>() : null;
+        if (weapons == null) return;
+        _gunFx = weapons.gunProjectile;
+        _rocketFx = weapons.wingRocketProjectile;
+        _heavyRocketFx = weapons.rocketProjectile;
+        _gunClip = weapons.gunShootClip;
+        _rocketClip = weapons.rocketLaunchClip;
     }
 
     void Update()
@@ -177,6 +187,9 @@ public class SparkExhibitionMob : MonoBehaviour
     }
 
     void LateUpdate() => _fleetTick = false;
+
+    // A disabled mob (a wreck) drops its aggro, so it holds no ally in combat and no fleet order.
+    void OnDisable() => _aggro = false;
 
     static bool _fleetTick;
 

@@ -76,6 +76,7 @@ namespace Spark.Tests
         {
             Play.Start("flight");
             EngineHost.Frames(5);
+            GameObject.Find("Spark_TargetDrifters").SetActive(false);   // no mob fire on the hull these 30 s
             Transform ship = Ship().transform;
             SparkShipHull hull = ship.GetComponent<SparkShipHull>();
             hull.ApplyDamageAmount(120f);
@@ -159,6 +160,7 @@ namespace Spark.Tests
         {
             Play.Start("flight");
             EngineHost.Frames(5);
+            GameObject.Find("Spark_TargetDrifters").SetActive(false);   // no mob fire on the hull these 28 s
             Transform ship = Ship().transform;
             SparkShipHull hull = ship.GetComponent<SparkShipHull>();
 

@@ -15,14 +15,12 @@ namespace Spark.Tests
             return Object.FindAnyObjectByType<ShuttleFlightController>().transform;
         }
 
-        // A shot flying at the ship from 60 units ahead, as SparkExhibitionMob fires them.
-        static void Shoot(Transform ship, float damage, bool playerHullOnly = true)
+        // One of the player's own rounds flying at the ship from 60 units ahead.
+        static void ShootOwnRound(Transform ship)
         {
-            var go = new GameObject("MobShot");
+            var go = new GameObject("OwnShot");
             go.transform.position = ship.position + ship.forward * 60f;
-            var hit = go.AddComponent<SparkProjectileHit>();
-            hit.damage = damage;
-            hit.playerHullOnly = playerHullOnly;
+            go.AddComponent<SparkProjectileHit>().damage = 100f;
             go.GetComponent<Rigidbody>().linearVelocity = -ship.forward * 200f;
             EngineHost.Run(1f);
         }
@@ -32,22 +30,29 @@ namespace Spark.Tests
         {
             Transform ship = StartShip();
             SparkShipHull hull = ship.GetComponent<SparkShipHull>();
+            // The player's own rounds pass through its hull.
+            ShootOwnRound(ship);
             Assert.False(SparkShipHull.ShipNeedsRepair(ship));
 
-            Shoot(ship, 100f);
-            Assert.Equal(200f, hull.Hp);
+            // The shuttle held 300 m ahead of the lightest mob once its spawn grace is over.
+            EngineHost.Run(2.5f);
+            SparkExhibitionMob mob = Object.FindObjectsByType<SparkExhibitionMob>(FindObjectsSortMode.None).Single(m => m.ClassIndex == 0);
+            Vector3 at = mob.transform.position + mob.transform.forward * SparkWorldScale.MetersToUnits(300f);
+            ship.GetComponent<Rigidbody>().position = at;
+            ship.position = at;
+            EngineHost.Run(2f);
+            Assert.True(mob.IsAggro);
+            Assert.True(hull.Hp < 300f);
             Assert.True(SparkShipHull.ShipNeedsRepair(ship));
-            // The player's own rounds (not playerHullOnly) pass through its hull.
-            Shoot(ship, 100f, false);
-            Assert.Equal(200f, hull.Hp);
 
-            Shoot(ship, 150f);
-            Shoot(ship, 150f);
+            hull.ApplyDamageAmount(400f);
             Assert.Equal(0f, hull.Hp);
             Assert.True(hull.IsDead);
             Assert.False(SparkShipHull.ShipNeedsRepair(ship));
             Assert.False(hull.TryRepairStep(50f));
             Assert.Equal(0f, hull.Hp);
+            EngineHost.Frames(1);
+            Assert.False(mob.IsAggro);   // with the player dead the mob stands down
         }
 
         [Fact]
@@ -55,6 +60,7 @@ namespace Spark.Tests
         {
             Transform ship = StartShip();
             SparkShipHull hull = ship.GetComponent<SparkShipHull>();
+            GameObject.Find("Spark_TargetDrifters").SetActive(false);   // no mob fire on the hull these 12 s
             hull.ApplyDamageAmount(40f);
             Assert.True(hull.TryRepairStep(10f));
             Assert.Equal(270f, hull.Hp);

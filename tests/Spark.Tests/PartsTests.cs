@@ -66,6 +66,31 @@ namespace Spark.Tests
         }
 
         [Fact]
+        public void AMobKilledInCombatNoLongerHoldsAnAllyInCombat()
+        {
+            Play.Start("flight");
+            Play.Run("run 2.6");   // past the spawn grace
+            var mobs = Object.FindObjectsByType<SparkExhibitionMob>(FindObjectsSortMode.None).OrderBy(m => m.ClassIndex).ToArray();
+            SparkExhibitionMob heavy = mobs[5], ally = mobs[0];
+            // The player is beyond the ally's leash and sight, 2000 m above the heavy mob's nose; the ally
+            // flies 300 m beside the heavy mob, so it fights only through it.
+            Vector3 player = ally.Home + Vector3.up * SparkWorldScale.MetersToUnits(4000f);
+            heavy.transform.SetPositionAndRotation(player - Vector3.up * SparkWorldScale.MetersToUnits(2000f),
+                Quaternion.LookRotation(Vector3.up, Vector3.forward));
+            ally.transform.position = heavy.transform.position + Vector3.right * SparkWorldScale.MetersToUnits(300f);
+            PutPlayer(player);
+            Play.Run("frames 2");
+            Assert.True(heavy.IsAggro);
+            Assert.True(ally.IsAggro);
+
+            SparkGunSightTarget hp = heavy.GetComponent<SparkGunSightTarget>();
+            hp.ApplyDamage(hp.hp);
+            Play.Run("frames 2");
+            Assert.False(heavy.IsAggro);
+            Assert.False(ally.IsAggro);
+        }
+
+        [Fact]
         public void AnApproachingMobStopsClosingOnItsFormationPointWithin40Metres()
         {
             Play.Start("flight");
