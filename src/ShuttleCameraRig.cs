@@ -177,6 +177,8 @@ public class ShuttleCameraRig : MonoBehaviour
         else
         {
         SparkHoloPlaceable.EnsureCabinFurniture(shipRoot);
+        // A saved cockpit frame comes back with the layout and replaces the seat.
+        _hasFramedView = SparkHoloPlaceable.TryGetCameraFrame(out _framedLocalPos, out _framedLocalRot);
         SparkSceneSensorPanels.Ensure(GetComponent<Camera>(), shipRoot);
         SparkHoloPlaceable.ApplySceneSensorLayout();
         ApplyInteriorVisibility();
@@ -658,7 +660,10 @@ public class ShuttleCameraRig : MonoBehaviour
     {
         _holdWorldLook = true;
         _suppressPilotLookFrames = 0;
-        _pilotLookWorld = StabiliseWorldUp(transform.rotation);
+        // In chase the camera points down at the ship, so the hold starts from the look the boom uses.
+        _pilotLookWorld = _mode == ViewMode.Chase
+            ? StabiliseWorldUp(GetHorizonShipRotation() * _pilotLookLocal)
+            : StabiliseWorldUp(transform.rotation);
         ReadMouseDelta();
     }
 

@@ -81,6 +81,13 @@ namespace Spark.Tests
         public void HoldRightMouseLooksAndCSnapsOrLocksOnTheNose()
         {
             Transform cam = Fly();
+            // A hold without mouse motion leaves the chase pose as it was.
+            Vector3 pos = cam.position;
+            Quaternion rot = cam.rotation;
+            HoldLook();
+            Play.Run("button right up", "frames 2");
+            Assert.True(Vector3.Distance(pos, cam.position) < 0.01f);
+            Assert.True(Quaternion.Angle(rot, cam.rotation) < 0.1f);
             HoldLook();
             Drag(20, 0, 5);
             Play.Run("button right up", "frames 2");
@@ -99,7 +106,7 @@ namespace Spark.Tests
         }
 
         [Fact]
-        public void InspectMovesTheCameraAndHResetsTheHelm()
+        public void InspectFramesTheCockpitViewWhichComesBackAfterARestartAndHResetsTheHelm()
         {
             Transform cam = Fly();
             var rig = cam.GetComponent<ShuttleCameraRig>();
@@ -109,6 +116,15 @@ namespace Spark.Tests
             Play.Run("key W down", "run 1", "key W up");
             Key("G");
             Assert.False(rig.IsInspecting);
+            Assert.InRange(cam.position.z - Anchor().position.z, 1f, 1.4f);
+
+            // The framed cockpit view is saved and comes back at the next start; H still returns to the seat.
+            Play.Run("quit");
+            Play.Restart("flight");
+            Play.Frames(2);
+            ship = Object.FindAnyObjectByType<ShuttleFlightController>().transform;
+            cam = Camera.main.transform;
+            Key("T");
             Assert.InRange(cam.position.z - Anchor().position.z, 1f, 1.4f);
             Key("H");
             Play.Frames(1);
