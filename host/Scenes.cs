@@ -28,9 +28,10 @@ namespace Spark.Host
             return builders.ContainsKey(name);
         }
 
-        public static void Start(string name)
+        // extra places more objects as the scene loads (the tests' own scene additions).
+        public static void Start(string name, Action extra = null)
         {
-            EngineHost.Start(builders[name], typeof(SparkWorldScale).Assembly);
+            EngineHost.Start(builders[name] + extra, typeof(SparkWorldScale).Assembly);
         }
 
         static GameObject Child(Transform parent, string name, Vector3 localPos)

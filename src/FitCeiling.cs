@@ -91,7 +91,8 @@ public class FitCeiling : MonoBehaviour
         for (int i = 0; i < room.childCount; i++)
         {
             Transform child = room.GetChild(i);
-            if (!IsPlaneName(child.name) || child == floor || IsLikelyWall(child))
+            bool ceilingName = child.name.Equals("Ceiling", System.StringComparison.OrdinalIgnoreCase);
+            if ((!IsPlaneName(child.name) && !ceilingName) || child == floor || IsLikelyWall(child))
                 continue;
 
             // Priority: a name match, then a plane flipped about 180 degrees on X (facing down),
@@ -99,7 +100,8 @@ public class FitCeiling : MonoBehaviour
             if (child.name == "PlanE" || child.name.Equals("Ceiling", System.StringComparison.OrdinalIgnoreCase))
                 named = child;
 
-            if (Mathf.Abs(Mathf.DeltaAngle(child.localEulerAngles.x, 180f)) < 5f)
+            // Flipped means the plane's up points within 5 degrees of straight down.
+            if ((child.localRotation * Vector3.up).y < -0.996f)
                 horizontal = child;
 
             if (child.localPosition.y > highestY)

@@ -130,7 +130,7 @@ public class ShuttleEngineAudio : MonoBehaviour
         MuteNamedRoot("P_Station UNC Ptolemy");
         MuteNamedRoot("Spark_ScaleRefs");
 
-        Transform[] all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include);
+        Transform[] all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < all.Length; i++)
         {
             Transform t = all[i];

@@ -250,13 +250,14 @@ public class ShuttleFlightController : MonoBehaviour
         _rb.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
         _rb.constraints = RigidbodyConstraints.FreezeRotation;
         // A restored pose is pushed into the Rigidbody too, since moving only the transform would
-        // be overwritten by physics. Both steps are skipped in hangar mode.
+        // be overwritten by physics. Both steps are skipped in hangar mode, and the placement beside
+        // the dock only stands in for a pose that was never saved.
         if (!HangarTourActive && SparkHoloPlaceable.TryRestoreShipPose(transform))
         {
             _rb.position = transform.position;
             _rb.rotation = transform.rotation;
         }
-        if (!HangarTourActive)
+        else if (!HangarTourActive)
         {
             PlaceBesideStation();
         }
@@ -577,7 +578,7 @@ public class ShuttleFlightController : MonoBehaviour
     private void PlaceBesideStation()
     {
         Transform bay = null;
-        Transform[] all = FindObjectsByType<Transform>(FindObjectsInactive.Exclude);
+        Transform[] all = FindObjectsByType<Transform>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         for (int i = 0; i < all.Length; i++)
         {
             if (all[i].name == "HangarBay_00")
@@ -652,7 +653,7 @@ public class ShuttleFlightController : MonoBehaviour
         // Marked as cached before the scan, so a scene with no hangars is scanned only once and
         // _hangars stays null.
         _hangarsCached = true;
-        Transform[] all = FindObjectsByType<Transform>(FindObjectsInactive.Exclude);
+        Transform[] all = FindObjectsByType<Transform>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         int cnt = 0;
         for (int i = 0; i < all.Length; i++)
         {

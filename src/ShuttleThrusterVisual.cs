@@ -414,7 +414,8 @@ public class ShuttleThrusterVisual : MonoBehaviour
 
         if (_coneMat.HasProperty("_Blend"))
         {
-            _coneMat.SetFloat("_Blend", 0f);
+            // 2 is the particle shader's additive blend mode (0 would be alpha).
+            _coneMat.SetFloat("_Blend", 2f);
         }
 
         if (_coneMat.HasProperty("_Cull"))

@@ -103,7 +103,7 @@ public static class SparkAquilaWeaponLink
 
         // GameObject.Find skips inactive objects, so a full scan including inactive ones is the
         // fallback.
-        var all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include);
+        var all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < all.Length; i++)
         {
             if (all[i] != null && all[i].name == AquilaRootName)
@@ -140,7 +140,7 @@ public static class SparkAquilaWeaponLink
     {
         // Newly spawned missiles bring their own audio, so every active one is silenced after each
         // salvo.
-        GuidedMissile[] missiles = UnityEngine.Object.FindObjectsByType<GuidedMissile>(FindObjectsInactive.Exclude);
+        GuidedMissile[] missiles = UnityEngine.Object.FindObjectsByType<GuidedMissile>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         for (int i = 0; i < missiles.Length; i++)
         {
             GuidedMissile m = missiles[i];

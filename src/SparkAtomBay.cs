@@ -41,7 +41,11 @@ public class SparkAtomBay : MonoBehaviour
             for (int i = existing.childCount - 1; i >= 0; i--)
             {
                 var c = existing.GetChild(i);
-                if (c != null) DestroyImmediate(c.gameObject);
+                if (c == null) continue;
+                // Tint made each child's material, so it goes with the child.
+                var r = c.GetComponent<Renderer>();
+                if (r != null && r.sharedMaterial != null) DestroyImmediate(r.sharedMaterial);
+                DestroyImmediate(c.gameObject);
             }
             var reuse = existing.GetComponent<SparkAtomBay>();
             if (reuse == null) reuse = existing.gameObject.AddComponent<SparkAtomBay>();
@@ -209,7 +213,7 @@ public class SparkAtomBay : MonoBehaviour
         if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0.35f);
         if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", 0.45f);
         // Each call makes a new material; sharedMaterial assigns that one directly rather than
-        // cloning it.
+        // cloning it, and Ensure destroys it with the part on a rebuild.
         r.sharedMaterial = mat;
     }
 }

@@ -221,6 +221,12 @@ public class SparkAtomNukeDriver : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        // The hot bubble's material is made at runtime, so it goes with the rig.
+        if (_hotMat != null) Destroy(_hotMat);
+    }
+
     private static void MakeHotBubble(Transform parent, float scale, out Transform shell, out Material mat)
     {
         var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);

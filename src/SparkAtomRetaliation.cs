@@ -125,7 +125,13 @@ public class SparkAtomRetaliationDriver : MonoBehaviour
             if (hull != null) hull.SetTierAtLeast(_tier);
             if (_ship != null) SparkCombatFx.PlayExplosion(_ship.position, 0.7f);
             for (int i = 0; i < _count; i++)
-                if (_missiles[i] != null) Destroy(_missiles[i].gameObject);
+            {
+                if (_missiles[i] == null) continue;
+                // Each missile's material was made for it, so it goes with the missile.
+                var r = _missiles[i].GetComponent<Renderer>();
+                if (r != null && r.sharedMaterial != null) Destroy(r.sharedMaterial);
+                Destroy(_missiles[i].gameObject);
+            }
             Destroy(gameObject);
         }
     }

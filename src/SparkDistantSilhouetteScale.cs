@@ -7,9 +7,10 @@ using UnityEngine;
 /// from the main camera. Close range stays true scale.
 ///
 /// Hit detection compensation: the uniform world scale multiplies the
-/// hull's box / capsule / sphere colliders too, so those sizes are
-/// compensated by 1/s on the same frame - bolts keep registering against
-/// the physical hull at its true size.
+/// hull's box / capsule / sphere colliders too, so those sizes, and their
+/// centres' offsets from the hull root, are compensated by 1/s on the same
+/// frame - bolts keep registering against the physical hull at its true size
+/// and place.
 ///
 /// Attach via <see cref="Ensure"/> (code-built targets, after the prefab
 /// does its own scaling) or directly in the inspector on a scene hull
@@ -41,9 +42,9 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
     CapsuleSnap[] _capsules = Array.Empty<CapsuleSnap>();
     SphereSnap[] _spheres = Array.Empty<SphereSnap>();
 
-    struct BoxSnap { public BoxCollider Col; public Vector3 Size; }
-    struct CapsuleSnap { public CapsuleCollider Col; public float Radius; public float Height; }
-    struct SphereSnap { public SphereCollider Col; public float Radius; }
+    struct BoxSnap { public BoxCollider Col; public Vector3 Size; public Vector3 Centre; }
+    struct CapsuleSnap { public CapsuleCollider Col; public float Radius; public float Height; public Vector3 Centre; }
+    struct SphereSnap { public SphereCollider Col; public float Radius; public Vector3 Centre; }
 
     /// <summary>Adds the component to a target root unless it sits under a
     /// shuttle or a small-hull yard. Idempotent.</summary>
@@ -136,6 +137,7 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
         {
             _boxes[i].Col = boxes[i];
             _boxes[i].Size = boxes[i] != null ? boxes[i].size : Vector3.one;
+            if (boxes[i] != null) _boxes[i].Centre = boxes[i].center;
         }
 
         var caps = GetComponentsInChildren<CapsuleCollider>(true);
@@ -147,6 +149,7 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
             {
                 _capsules[i].Radius = caps[i].radius;
                 _capsules[i].Height = caps[i].height;
+                _capsules[i].Centre = caps[i].center;
             }
         }
 
@@ -156,7 +159,16 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
         {
             _spheres[i].Col = spheres[i];
             _spheres[i].Radius = spheres[i] != null ? spheres[i].radius : 0.5f;
+            if (spheres[i] != null) _spheres[i].Centre = spheres[i].center;
         }
+    }
+
+    // The centre that keeps the collider at its true place while the root is drawn s times larger:
+    // its offset in the root's own space is pulled in by 1/s.
+    Vector3 CompensatedCentre(Transform col, Vector3 centre, float inv)
+    {
+        Vector3 root = transform.InverseTransformPoint(col.TransformPoint(centre));
+        return col.InverseTransformPoint(transform.TransformPoint(root * inv));
     }
 
     void ApplyColliderCompensation(float s)
@@ -166,7 +178,9 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
         for (int i = 0; i < _boxes.Length; i++)
         {
             var c = _boxes[i].Col;
-            if (c != null) c.size = _boxes[i].Size * inv;
+            if (c == null) continue;
+            c.size = _boxes[i].Size * inv;
+            c.center = CompensatedCentre(c.transform, _boxes[i].Centre, inv);
         }
         for (int i = 0; i < _capsules.Length; i++)
         {
@@ -174,11 +188,14 @@ public class SparkDistantSilhouetteScale : MonoBehaviour
             if (c == null) continue;
             c.radius = _capsules[i].Radius * inv;
             c.height = _capsules[i].Height * inv;
+            c.center = CompensatedCentre(c.transform, _capsules[i].Centre, inv);
         }
         for (int i = 0; i < _spheres.Length; i++)
         {
             var c = _spheres[i].Col;
-            if (c != null) c.radius = _spheres[i].Radius * inv;
+            if (c == null) continue;
+            c.radius = _spheres[i].Radius * inv;
+            c.center = CompensatedCentre(c.transform, _spheres[i].Centre, inv);
         }
     }
 }

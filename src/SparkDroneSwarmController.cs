@@ -64,7 +64,7 @@ public class SparkDroneSwarmController : MonoBehaviour
 
         SparkGunSightTarget best = null;
         float bestScore = float.MaxValue;
-        var candidates = Object.FindObjectsByType<SparkGunSightTarget>();
+        var candidates = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsSortMode.None);
         Vector3 origin = ship.position;
         Vector3 fwd = ship.forward;
         for (int i = 0; i < candidates.Length; i++)
@@ -294,7 +294,7 @@ public class SparkDroneSwarmController : MonoBehaviour
         // The search radius starts at 160 m and shrinks to each closer hit, so the nearest target
         // within range wins.
         float bestDist = RetargetRange;
-        var candidates = Object.FindObjectsByType<SparkGunSightTarget>();
+        var candidates = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsSortMode.None);
         for (int i = 0; i < candidates.Length; i++)
         {
             var c = candidates[i];

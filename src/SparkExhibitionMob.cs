@@ -596,6 +596,8 @@ public class SparkExhibitionMob : MonoBehaviour
         Object.Destroy(go, Mathf.Max(0.5f, life));
     }
 
+    static Material _trailMat;
+
     static void EnsureMissileTrail(GameObject go, float scale)
     {
         var trail = go.GetComponent<TrailRenderer>();
@@ -606,7 +608,9 @@ public class SparkExhibitionMob : MonoBehaviour
         trail.minVertexDistance = 0.8f;
         trail.emitting = true;
         var sh = Shader.Find("Sprites/Default");
-        if (sh != null) trail.material = new Material(sh);
+        // One material serves every mob rocket trail; the colours are the trail's own.
+        if (sh != null && _trailMat == null) _trailMat = new Material(sh);
+        if (_trailMat != null) trail.sharedMaterial = _trailMat;
         trail.startColor = new Color(1f, 0.55f, 0.15f, 0.95f);
         trail.endColor = new Color(1f, 0.2f, 0.05f, 0f);
     }

@@ -82,7 +82,7 @@ public class SparkExplosionExhibit : MonoBehaviour
     {
         // Finds inactive copies too, so a disabled duplicate cannot survive.
         var existing = Object.FindObjectsByType<SparkExplosionExhibit>(
-            FindObjectsInactive.Include);
+            FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < existing.Length; i++)
         {
             if (existing[i] == null) continue;
@@ -223,6 +223,17 @@ public class SparkExplosionExhibit : MonoBehaviour
     }
 
     // ------------------------------------------------------- replay helpers
+    static readonly System.Collections.Generic.Dictionary<ParticleSystem, float> _smokeRates =
+        new System.Collections.Generic.Dictionary<ParticleSystem, float>();
+
+    /// <summary>The smoke system's own rate, read before its first quarter is applied.</summary>
+    static float SmokeBaseRate(ParticleSystem ps)
+    {
+        if (!_smokeRates.TryGetValue(ps, out float rate))
+            _smokeRates[ps] = rate = ps.emission.rateOverTimeMultiplier;
+        return rate;
+    }
+
     static void Replay(ParticleSystem[] systems)
     {
         if (systems == null) return;
@@ -244,9 +255,9 @@ public class SparkExplosionExhibit : MonoBehaviour
             if (ps.gameObject.name.IndexOf("Smoke", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 var emission = ps.emission;
-                // These settings are applied again on every replay. The rate multiplier is set,
-                // not multiplied, so repeating it never compounds.
-                emission.rateOverTimeMultiplier = 0.25f;
+                // These settings are applied again on every replay. The rate is taken from the
+                // prefab once, so repeating the quarter never compounds.
+                emission.rateOverTimeMultiplier = SmokeBaseRate(ps) * 0.25f;
                 main.startDelay = 2f;
             }
 

@@ -108,7 +108,7 @@ public class SparkFireExhibit : MonoBehaviour
 
     public static void DestroyExhibit()
     {
-        var existing = Object.FindObjectsByType<SparkFireExhibit>(FindObjectsInactive.Include);
+        var existing = Object.FindObjectsByType<SparkFireExhibit>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < existing.Length; i++)
         {
             if (existing[i] == null) continue;

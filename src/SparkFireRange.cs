@@ -39,7 +39,7 @@ public class SparkFireRange : MonoBehaviour
 
     public static void DestroyRange()
     {
-        foreach (var r in FindObjectsByType<SparkFireRange>(FindObjectsInactive.Include))
+        foreach (var r in FindObjectsByType<SparkFireRange>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (r == null) continue;
             if (Application.isPlaying) Destroy(r.gameObject);

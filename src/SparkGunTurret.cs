@@ -140,7 +140,8 @@ public class SparkGunTurret : MonoBehaviour
             for (int i = mount.childCount - 1; i >= 0; i--)
             {
                 var c = mount.GetChild(i);
-                if (c == yawTf || c.name == "FirePoint" || c.name == "TurretBase") continue;
+                // A child holding the pitch bone (the Turret itself, or a parent of a nested one) stays.
+                if (c == yawTf || pitchTf.IsChildOf(c) || c.name == "FirePoint" || c.name == "TurretBase") continue;
                 // World position is kept so regrouped meshes stay put under the new pitch bone.
                 c.SetParent(pitchTf, true);
             }

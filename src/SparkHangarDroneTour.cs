@@ -47,6 +47,9 @@ public static class SparkHangarDroneTour
         {
             Debug.LogError("[SPARK] Hangar drone prefab missing");
             ShuttleFlightController.HangarTourActive = false;
+            // Without the tour the camera goes back to the controllers it had.
+            if (tour != null) tour.enabled = true;
+            if (rig != null) rig.enabled = true;
             return;
         }
 

@@ -351,8 +351,11 @@ public class SparkHangarRoomCamera : MonoBehaviour
             _bounds = new Bounds(room.position, new Vector3(80f, 40f, 80f));
             return;
         }
-        var b = r[0].bounds;
-        for (int i = 1; i < r.Length; i++)
+        // The box starts from the first enabled renderer, so a hidden one adds no space.
+        int first = 0;
+        while (first < r.Length - 1 && !(r[first] != null && r[first].enabled)) first++;
+        var b = r[first].bounds;
+        for (int i = first + 1; i < r.Length; i++)
         {
             if (r[i] != null && r[i].enabled)
                 b.Encapsulate(r[i].bounds);

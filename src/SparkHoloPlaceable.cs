@@ -836,9 +836,10 @@ public class SparkHoloPlaceable : MonoBehaviour
         if (ship == null) return;
         string json = ReadLayoutJson();
         if (string.IsNullOrEmpty(json)) return;
-        // Unlike ReadLayoutObject this parse is not wrapped, so malformed JSON throws out of
-        // EnsureCabinFurniture.
-        var wrap = JsonUtility.FromJson<SparkCabinLayout>(json);
+        // A damaged file is skipped like a missing one, so the rest of EnsureCabinFurniture still runs.
+        SparkCabinLayout wrap;
+        try { wrap = JsonUtility.FromJson<SparkCabinLayout>(json); }
+        catch (Exception) { return; }
         if (wrap == null) return;
         if (wrap.items != null)
         for (int i = 0; i < wrap.items.Length; i++)

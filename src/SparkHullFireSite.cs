@@ -496,7 +496,7 @@ public class SparkHullFireSite : MonoBehaviour
                 continue;
             ParticleSystem.MainModule main = rec.Ps.main;
             // Heavier soot shifts colour up to 40% toward grey and alpha toward 0.4.
-            float desat = Mathf.SmoothStep(0.15f, 0.75f, soot01) * 0.4f;
+            float desat = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 0.75f, soot01)) * 0.4f;
             Color c = Color.Lerp(rec.Color, grey, desat);
             c.a = Mathf.Lerp(Mathf.Clamp(rec.Color.a, 0.22f, 0.45f), 0.4f, soot01 * 0.45f);
             main.startColor = c;

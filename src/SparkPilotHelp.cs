@@ -473,6 +473,10 @@ public class SparkPilotHelp : MonoBehaviour
     static bool WasI()
     {
         if (Keyboard.current != null && Keyboard.current.iKey.wasPressedThisFrame) return true;
+#if ENABLE_LEGACY_INPUT_MANAGER
         return Input.GetKeyDown(KeyCode.I);
+#else
+        return false;
+#endif
     }
 }

@@ -134,9 +134,9 @@ public class SparkProjectileHit : MonoBehaviour
             if (hull == null || hull.IsDead) return false;
             // Hulls under a SparkExhibitionMob are ignored and let the shot pass.
             if (hull.GetComponentInParent<SparkExhibitionMob>() != null) return false;
-            // Backs off 3 units against travel before resolving the surface, so the probe starts
-            // outside the hull.
-            Vector3 origin = transform.position - inbound * 3f;
+            // Backs off 3 units against travel from the hit point before resolving the surface, so
+            // the probe starts outside the hull even when the shot has flown past it.
+            Vector3 origin = hitPos - inbound * 3f;
             SparkCombatFx.ResolveHullSurface(hull.transform, origin, inbound,
                 out Vector3 hullImpactPos, out Vector3 hullImpactNrm);
             float hullSize = SparkCombatFx.EstimateHullSize(hull.transform);

@@ -1610,12 +1610,17 @@ public class SparkRepairSwarmController : MonoBehaviour
         return root;
     }
 
+    // The fallback drones' parts are all one colour and share one material, so sessions do not
+    // pile materials up.
+    private static Material _fallbackMat;
+
     private static void ApplyColor(GameObject go, Color c)
     {
         var mr = go.GetComponent<MeshRenderer>();
         if (mr == null) return;
         var sh = Shader.Find("Universal Render Pipeline/Lit") ?? Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default");
-        var mat = new Material(sh);
+        if (_fallbackMat == null) _fallbackMat = new Material(sh);
+        var mat = _fallbackMat;
         if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", c);
         if (mat.HasProperty("_Color")) mat.SetColor("_Color", c);
         mr.sharedMaterial = mat;

@@ -99,9 +99,10 @@ public class SparkRocketLaunch : MonoBehaviour
         if (age < dropDuration)
         {
             Vector3 v = _rb.linearVelocity;
-            // Drop pulls along the rocket's local down plus 35% of dropAccel toward cruise, so it
-            // sinks while already drifting forward. With 18 m/s² that is 6.3 m/s² along cruiseDir.
-            v += (-transform.up * dropAccel + cruiseDir * (dropAccel * 0.35f)) * Time.fixedDeltaTime;
+            // Drop pulls toward world down, whatever the nose does, plus 35% of dropAccel toward
+            // cruise, so it sinks while already drifting forward. With 18 m/s² that is 6.3 m/s²
+            // along cruiseDir.
+            v += (Vector3.down * dropAccel + cruiseDir * (dropAccel * 0.35f)) * Time.fixedDeltaTime;
             _rb.linearVelocity = v;
             if (v.sqrMagnitude > 0.01f)
             {

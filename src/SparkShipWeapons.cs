@@ -425,9 +425,11 @@ public class SparkShipWeapons : MonoBehaviour {
             // forward gives 240 + 25 along a forward dir.
             launchVelocity = dir * rocketMuzzleSpeed + inherited * 0.25f;
         } else {
-            float side = Mathf.Sign(transform.InverseTransformPoint(muzzle.position).x);
+            float side = transform.InverseTransformPoint(muzzle.position).x;
             if (Mathf.Abs(side) < 0.05f) {
                 side = 0f;
+            } else {
+                side = Mathf.Sign(side);
             }
             // Drop-arc launch velocity is the ship's velocity, plus 22 down, plus 14 toward the
             // muzzle's side of the hull, plus 28 along the aim. Example: a ship at rest with a
@@ -464,7 +466,8 @@ public class SparkShipWeapons : MonoBehaviour {
     static void ClearKitTrails(GameObject go) {
         TrailRenderer[] trails = go.GetComponentsInChildren<TrailRenderer>(true);
         for (int i = 0; i < trails.Length; i++) {
-            if (trails[i] != null) Destroy(trails[i].gameObject);
+            // A trail on the rocket's own root goes alone; on a child it takes its object along.
+            if (trails[i] != null) Destroy(trails[i].gameObject == go ? (Object)trails[i] : trails[i].gameObject);
         }
     }
 
@@ -488,6 +491,8 @@ public class SparkShipWeapons : MonoBehaviour {
         boost.emitting = profile == SparkRocketProfile.Torpedo;
     }
 
+    static Material _trailMat;
+
     static TrailRenderer MakeTrail(GameObject go, string name, Vector3 localPos, float time, float width, Shader shader) {
         GameObject child = new GameObject(name);
         child.transform.SetParent(go.transform, false);
@@ -500,8 +505,9 @@ public class SparkShipWeapons : MonoBehaviour {
         tr.emitting = false;
         tr.numCapVertices = 2;
         tr.numCornerVertices = 2;
-        // A new material is made for each trail, and each one belongs to that trail's projectile.
-        if (shader != null) tr.material = new Material(shader);
+        // One material serves every rocket trail; the colours come from each trail's gradient.
+        if (shader != null && _trailMat == null) _trailMat = new Material(shader);
+        if (_trailMat != null) tr.sharedMaterial = _trailMat;
         return tr;
     }
 

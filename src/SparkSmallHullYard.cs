@@ -88,7 +88,7 @@ public class SparkSmallHullYard : MonoBehaviour
         // The cached shuttle length is cleared so that a later build measures it again.
         _shuttleBaseM = 0f;
 
-        foreach (var yard in Object.FindObjectsByType<SparkSmallHullYard>(FindObjectsInactive.Include))
+        foreach (var yard in Object.FindObjectsByType<SparkSmallHullYard>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (yard == null) continue;
             if (Application.isPlaying)
@@ -257,7 +257,7 @@ public class SparkSmallHullYard : MonoBehaviour
     {
         Transform inYard = null;
         Transform any = null;
-        foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include))
+        foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (t == null || t.name != hullName)
                 continue;

@@ -76,9 +76,10 @@ public class SparkTargetable : MonoBehaviour
         if (kind == SparkTargetKind.Unknown)
             kind = InferKind(gameObject.name);
 
-        // Faction is always re-derived from the object name, overwriting any value set in the
-        // inspector or before Ensure was called.
-        faction = InferFaction(gameObject.name);
+        // Faction is derived from the object name only while it is the default Enemy, so an Ally or
+        // Neutral set in the inspector or by a spawner is kept.
+        if (faction == SparkTargetFaction.Enemy)
+            faction = InferFaction(gameObject.name);
     }
 
     private static SparkTargetFaction InferFaction(string name)

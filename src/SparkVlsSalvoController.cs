@@ -111,8 +111,9 @@ public class SparkVlsSalvoController : MonoBehaviour
         }
         if (existing != null)
         {
-            // Destroy is deferred to the end of the frame, so the old root still exists while the
-            // new one is built. The two are told apart only by reference, not by name.
+            // Destroy is deferred to the end of the frame, so the old root is taken off the ship
+            // first: a lookup by name this frame finds only the new one.
+            existing.SetParent(null, false);
             if (Application.isPlaying)
                 Destroy(existing.gameObject);
             else
@@ -235,7 +236,7 @@ public class SparkVlsSalvoController : MonoBehaviour
     static void SuppressSmallDecoyTargets()
     {
         // 旧訓練標的・ドローン等の小標的を無効化する(スケール参照標的は除く)。
-        var targets = Object.FindObjectsByType<SparkGunSightTarget>();
+        var targets = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsSortMode.None);
         for (int i = 0; i < targets.Length; i++)
         {
             var t = targets[i];
@@ -684,8 +685,14 @@ public class SparkVlsSalvoController : MonoBehaviour
         return go;
     }
 
+    // One glow and one smoke material serve every missile.
+    static Material _exhaustGlowMat, _exhaustSmokeMat;
+
     static Material MakeExhaustPsMat(bool additive)
     {
+        Material made = additive ? _exhaustGlowMat : _exhaustSmokeMat;
+        if (made != null)
+            return made;
         Shader sh = Shader.Find("Universal Render Pipeline/Particles/Unlit");
         if (sh == null)
             sh = Shader.Find("Particles/Standard Unlit");
@@ -698,7 +705,7 @@ public class SparkVlsSalvoController : MonoBehaviour
         if (mat.HasProperty("_Surface"))
             mat.SetFloat("_Surface", 1f); // transparent
         if (mat.HasProperty("_Blend"))
-            mat.SetFloat("_Blend", additive ? 1f : 0f);
+            mat.SetFloat("_Blend", additive ? 2f : 0f); // 2 additive, 0 alpha
         if (mat.HasProperty("_SoftParticlesEnabled"))
             mat.SetFloat("_SoftParticlesEnabled", 0f);
         mat.DisableKeyword("_SOFTPARTICLES_ON");
@@ -719,6 +726,8 @@ public class SparkVlsSalvoController : MonoBehaviour
             if (mat.HasProperty("_MainTex"))
                 mat.SetTexture("_MainTex", tex);
         }
+        if (additive) _exhaustGlowMat = mat;
+        else _exhaustSmokeMat = mat;
         return mat;
     }
 

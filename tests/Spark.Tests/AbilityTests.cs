@@ -30,20 +30,20 @@ namespace Spark.Tests
             ClickSlot("Spec_Drone");
             var swarm = Object.FindAnyObjectByType<SparkDroneSwarmController>();
             Assert.Same(bogey.transform, swarm.Target);
-            SparkDroneAgent[] drones = Object.FindObjectsByType<SparkDroneAgent>();
+            SparkDroneAgent[] drones = Object.FindObjectsByType<SparkDroneAgent>(FindObjectsSortMode.None);
             Assert.Equal(10, drones.Length);
             float before = Vector3.Distance(drones[0].transform.position, bogey.transform.position);
 
             // A second click while the swarm is out is refused: still one swarm.
             EngineHost.Run(5f);
             ClickSlot("Spec_Drone");
-            Assert.Single(Object.FindObjectsByType<SparkDroneSwarmController>());
+            Assert.Single(Object.FindObjectsByType<SparkDroneSwarmController>(FindObjectsSortMode.None));
             Assert.True(Vector3.Distance(drones[0].transform.position, bogey.transform.position) < before - 60f);
 
             // Every drone dives in once (12 each) and the swarm ends with its last drone.
             EngineHost.Run(13f);
             Assert.Equal(500f - 10 * 12f, bogey.hp);
-            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>());
+            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>(FindObjectsSortMode.None));
             Assert.Null(Object.FindAnyObjectByType<SparkDroneSwarmController>());
         }
 
@@ -62,12 +62,12 @@ namespace Spark.Tests
             Object.Destroy(near.gameObject);
             EngineHost.Frames(2);
             Assert.Same(next.transform, swarm.Target);
-            Assert.Equal(10, Object.FindObjectsByType<SparkDroneAgent>().Length);
+            Assert.Equal(10, Object.FindObjectsByType<SparkDroneAgent>(FindObjectsSortMode.None).Length);
 
             // Nothing else within 160 m: every drone blows where it is and the swarm ends.
             Object.Destroy(next.gameObject);
             EngineHost.Frames(3);
-            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>());
+            Assert.Empty(Object.FindObjectsByType<SparkDroneAgent>(FindObjectsSortMode.None));
             Assert.Null(Object.FindAnyObjectByType<SparkDroneSwarmController>());
         }
 
@@ -112,7 +112,7 @@ namespace Spark.Tests
             for (int i = 0; i < 600 && Object.FindAnyObjectByType<SparkVlsSalvoController>() != null; i++)
             {
                 EngineHost.Run(0.1f);
-                foreach (SparkVlsMissile m in Object.FindObjectsByType<SparkVlsMissile>())
+                foreach (SparkVlsMissile m in Object.FindObjectsByType<SparkVlsMissile>(FindObjectsSortMode.None))
                 {
                     topY[m] = Mathf.Max(topY.TryGetValue(m, out float y) ? y : float.MinValue, m.transform.position.y);
                     float d = Vector3.Distance(m.transform.position, bogey.transform.position);
@@ -132,9 +132,9 @@ namespace Spark.Tests
             EngineHost.Run(3f);
             Object.Destroy(bogey.gameObject);
             EngineHost.Run(30f);
-            Assert.Equal(12, Object.FindObjectsByType<SparkVlsMissile>().Length);
+            Assert.Equal(12, Object.FindObjectsByType<SparkVlsMissile>(FindObjectsSortMode.None).Length);
             EngineHost.Run(35f);
-            Assert.Empty(Object.FindObjectsByType<SparkVlsMissile>());
+            Assert.Empty(Object.FindObjectsByType<SparkVlsMissile>(FindObjectsSortMode.None));
             Assert.Null(Object.FindAnyObjectByType<SparkVlsSalvoController>());
         }
 
@@ -149,8 +149,8 @@ namespace Spark.Tests
             ClickSlot("Spec_Silo");
             EngineHost.Run(12f);
             ClickSlot("Spec_Silo");
-            Assert.Equal(2, Object.FindObjectsByType<SparkVlsSalvoController>().Length);
-            SparkGunSightTarget[] practice = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsInactive.Include)
+            Assert.Equal(2, Object.FindObjectsByType<SparkVlsSalvoController>(FindObjectsSortMode.None).Length);
+            SparkGunSightTarget[] practice = Object.FindObjectsByType<SparkGunSightTarget>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => t.name == "Spark_Vls_PracticeShip").ToArray();
             Assert.Single(practice);
             Assert.True(practice[0].gameObject.activeSelf);

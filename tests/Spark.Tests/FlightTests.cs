@@ -221,6 +221,19 @@ namespace Spark.Tests
             aquila.GetComponent<SparkDistantSilhouetteScale>().enabled = false;
             Assert.Equal(1f, aquila.localScale.x, 3);
             Assert.Equal(1f, hull.size.x, 3);
+
+            // A far hull whose collider sits off its root keeps the collider where the hull truly is.
+            var far = new GameObject("Far_Hull");
+            far.transform.position = cam + Vector3.forward * 2000f;
+            GameObject wing = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wing.transform.SetParent(far.transform, false);
+            wing.transform.localPosition = new Vector3(100f, 0f, 0f);
+            wing.GetComponent<BoxCollider>().center = new Vector3(0f, 0f, 0.25f);
+            Vector3 truePlace = wing.GetComponent<Collider>().bounds.center;
+            SparkDistantSilhouetteScale.Ensure(far);
+            Play.Frames(1);
+            Assert.Equal(1.1f, far.transform.localScale.x, 3);
+            Assert.True(Vector3.Distance(truePlace, wing.GetComponent<Collider>().bounds.center) < 0.01f);
         }
 
         static void MoveTo(ShuttleFlightController ship, Vector3 position)

@@ -148,6 +148,21 @@ namespace Spark.Tests
             Assert.True(Vector3.Distance(shipAt, ship.position) < 0.01f);
             Play.Tap(Key.T);
             Assert.Equal(moved, GameObject.Find("P_Cockpit_Tech_02").transform.localPosition);
+
+            // A dock bay in the scene places only a ship that has no saved pose.
+            Play.Run("quit");
+            Play.Restart("flight", "", () => new GameObject("HangarBay_00").transform.position = new Vector3(0f, 0f, 900f));
+            Play.Frames(3);
+            ship = Object.FindFirstObjectByType<ShuttleFlightController>().transform;
+            Assert.True(Vector3.Distance(shipAt, ship.position) < 0.01f);
+
+            // A damaged layout file is passed over like a missing one: the cabin still starts hidden
+            // in the chase view.
+            foreach (string copy in new[] { file, Path.Combine(Application.dataPath, "SPARK", "Flight", "spark_cabin_layout.json") })
+                File.WriteAllText(copy, "{\"items\":[{\"path\":\"_Props");
+            Play.Restart("flight");
+            Play.Frames(3);
+            Assert.False(GameObject.Find("Spark_Shuttle").transform.Find("_Props").gameObject.activeSelf);
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Spark.Tests
 
         // A new page load in the same player folder (saved prefs and layouts stay; the game's statics
         // start over, as in a new player).
-        public static void Restart(string scene, string url = "")
+        public static void Restart(string scene, string url = "", Action extra = null)
         {
             FreshStatics();
             if (!hooked)
@@ -47,7 +47,7 @@ namespace Spark.Tests
             }
             log.Clear();
             Application.absoluteURL = url;
-            Scenes.Start(scene);
+            Scenes.Start(scene, extra);
         }
 
         static void FreshStatics()

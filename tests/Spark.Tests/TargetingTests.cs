@@ -238,6 +238,8 @@ namespace Spark.Tests
             hauled.transform.SetParent(rock.transform, false);
             hauled.transform.localPosition = new Vector3(0f, 0f, 1f);
             var pod = new GameObject("Ally_Loot_Pod").AddComponent<SparkTargetable>();
+            SparkGunSightTarget range = Play.Target("Range_Hull_2", new Vector3(60f, 0f, 300f), 20f);
+            SparkTargetable.Ensure(range).faction = SparkTargetFaction.Neutral;   // as the exhibits set it
             Play.Frames(2);
 
             SparkTargetable aquila = GameObject.Find("Spark_ScaleRef_Aquila").GetComponent<SparkTargetable>();
@@ -255,6 +257,8 @@ namespace Spark.Tests
             Assert.False(rockT.CountsAsHostile);
             Assert.Equal(SparkTargetKind.Loot, pod.kind);
             Assert.Equal(SparkTargetFaction.Ally, pod.faction);
+            Play.Run("run 2");   // the lock's target scan ensures every hull again
+            Assert.Equal(SparkTargetFaction.Neutral, range.GetComponent<SparkTargetable>().faction);
 
             // Bounds hold the hull and its cargo, not the fire on it; the aim point is the hull box centre.
             Assert.True(rockT.TryGetWorldBounds(out Bounds b));

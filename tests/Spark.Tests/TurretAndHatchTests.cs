@@ -27,6 +27,19 @@ namespace Spark.Tests
                 turret.AimAt(new Vector3(100f, 0f, 1f));
             }
             Assert.Equal(42f, turret.yaw.localEulerAngles.y, 1);
+
+            // A Turret nested under the mount's base: the base holding it stays, the barrel goes under pitch.
+            var kit = new GameObject("Spark_Turret_Right");
+            var baseTf = new GameObject("Base").transform;
+            baseTf.SetParent(kit.transform, false);
+            new GameObject("Turret").transform.SetParent(baseTf, false);
+            var barrel = new GameObject("Barrel").transform;
+            barrel.SetParent(kit.transform, false);
+            SparkGunTurret nested = SparkGunTurret.EnsureHierarchy(kit.transform, false);
+            Assert.Same(baseTf, nested.yaw.parent);
+            Assert.Same(nested.pitch, barrel.parent);
+            Assert.Same(kit.transform, baseTf.parent);
+            Assert.DoesNotContain(Play.Log, l => l.StartsWith("Cannot parent"));
         }
 
         [Fact]

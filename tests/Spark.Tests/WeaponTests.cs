@@ -43,10 +43,13 @@ namespace Spark.Tests
         {
             Play.Start("flight");
             SparkGunSightTarget target = Play.Target("Drone_Target", new Vector3(0f, -40f, 420f), 80f, 500f);
+            // The torpedo's kit art carries its own trail on its root: the trail goes, the torpedo stays.
+            Object.FindFirstObjectByType<SparkShipWeapons>().rocketProjectile.AddComponent<TrailRenderer>();
             Play.Frames(3);
             Play.Tap(Key.V);
             SparkRocketLaunch[] rockets = Object.FindObjectsByType<SparkRocketLaunch>(FindObjectsSortMode.None);
             SparkRocketLaunch torpedo = rockets.Single(r => r.profile == SparkRocketProfile.Torpedo);
+            Assert.Single(torpedo.GetComponentsInChildren<TrailRenderer>());
             SparkRocketLaunch[] wings = rockets.Where(r => r.profile == SparkRocketProfile.DropArc).ToArray();
             Assert.Equal(2, wings.Length);
             Assert.Empty(Shots(false));

@@ -127,16 +127,6 @@ namespace UnityEngine
             return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
-        }
-
-        public static T[] FindObjectsByType<T>() where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        }
-
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             IEnumerable<T> found = EngineHost.Find<T>(findObjectsInactive == FindObjectsInactive.Include);

@@ -140,6 +140,12 @@ namespace UnityEngine
         {
             if (p == parentInternal)
                 return;
+            if (p != null && p.IsChildOf(this))
+            {
+                // A transform cannot go under itself or its own child: refused with an error.
+                Debug.LogError("Cannot parent " + name + " under " + p.name + ", which is inside it.");
+                return;
+            }
             Vector3 pos = position;
             Quaternion rot = rotation;
             Vector3 scl = lossyScale;
