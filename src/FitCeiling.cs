@@ -97,7 +97,7 @@ public class FitCeiling : MonoBehaviour
 
             // Priority: a name match, then a plane flipped about 180 degrees on X (facing down),
             // then the highest remaining plane.
-            if (child.name == "PlanE" || child.name.Equals("Ceiling", System.StringComparison.OrdinalIgnoreCase))
+            if (child.name == "PlanE" || ceilingName)
                 named = child;
 
             // Flipped means the plane's up points within 5 degrees of straight down.
