@@ -84,7 +84,7 @@ public class FitCeiling : MonoBehaviour
     static Transform ResolveCeiling(Transform room, Transform floor)
     {
         Transform named = null;
-        Transform horizontal = null;
+        Transform flipped = null;
         Transform highest = null;
         float highestY = float.NegativeInfinity;
 
@@ -102,7 +102,7 @@ public class FitCeiling : MonoBehaviour
 
             // Flipped means the plane's up points within 5 degrees of straight down.
             if ((child.localRotation * Vector3.up).y < -0.996f)
-                horizontal = child;
+                flipped = child;
 
             if (child.localPosition.y > highestY)
             {
@@ -113,8 +113,8 @@ public class FitCeiling : MonoBehaviour
 
         if (named != null)
             return named;
-        if (horizontal != null)
-            return horizontal;
+        if (flipped != null)
+            return flipped;
         return highest;
     }
 
@@ -131,8 +131,8 @@ public class FitCeiling : MonoBehaviour
 
             hasWalls = true;
             // Plane mesh is 10×10 local; half the wall height is 5 × scale.z (after X rotation).
-            float wallHeight = DefaultCeilingY * Mathf.Abs(child.localScale.z);
-            wallTopY = Mathf.Max(wallTopY, child.localPosition.y + wallHeight);
+            float halfWallHeight = DefaultCeilingY * Mathf.Abs(child.localScale.z);
+            wallTopY = Mathf.Max(wallTopY, child.localPosition.y + halfWallHeight);
         }
 
         // If there are no walls, or their top is not above the floor, the ceiling goes at a fixed
