@@ -30,18 +30,16 @@ public class RoomResizer : MonoBehaviour
         // Unity's Plane mesh is 10 units wide, so a scale of 5 gives 50 × 50, i.e. ±FloorHalf.
         SetLocal(floor, new Vector3(0f, 0f, 0f), Quaternion.identity,
             new Vector3(5f, 1f, 5f));
-        SetLocal(ceiling, new Vector3(0f, 8f, 0f), Quaternion.identity,
+        SetLocal(ceiling, new Vector3(0f, RoomHeight, 0f), Quaternion.identity,
             new Vector3(5f, 1f, 5f));
 
         var walls = new List<Transform>();
         for (int i = 1; i < planes.Count - 1; i++)
             walls.Add(planes[i]);
 
-        float centerX = 5f;
-        float centerZ = 0.8f;
         // After the 90° X rotation, the x scale of 5 gives a 50-wide wall and the z scale of 0.8
         // gives 8 units, matching RoomHeight. The wall is centred at half height.
-        var wallScale = new Vector3(centerX, 1f, centerZ);
+        var wallScale = new Vector3(5f, 1f, 0.8f);
         float wallY = RoomHeight * 0.5f;
 
         if (walls.Count < 4)
@@ -50,11 +48,11 @@ public class RoomResizer : MonoBehaviour
         if (walls.Count >= 1)
             SetLocal(walls[0], new Vector3(0f, wallY, FloorHalf), Quaternion.Euler(90f, 0f, 0f), wallScale);
         if (walls.Count >= 2)
-            SetLocal(walls[1], new Vector3(0f, wallY, -25f), Quaternion.Euler(90f, 180f, 0f), wallScale);
+            SetLocal(walls[1], new Vector3(0f, wallY, -FloorHalf), Quaternion.Euler(90f, 180f, 0f), wallScale);
         if (walls.Count >= 3)
             SetLocal(walls[2], new Vector3(FloorHalf, wallY, 0f), Quaternion.Euler(90f, 90f, 0f), wallScale);
         if (walls.Count >= 4)
-            SetLocal(walls[3], new Vector3(-25f, wallY, 0f), Quaternion.Euler(90f, -90f, 0f), wallScale);
+            SetLocal(walls[3], new Vector3(-FloorHalf, wallY, 0f), Quaternion.Euler(90f, -90f, 0f), wallScale);
 
         if (walls.Count > 4)
             Debug.LogWarning($"[RoomResizer] Extra Planes ({walls.Count - 4}) left untouched.");
