@@ -86,10 +86,10 @@ public class SparkHangarDronePilot : MonoBehaviour
                 rig.enabled = false;
             }
 
-            var tour = _cam.GetComponent<SparkHangarRoomCamera>();
-            if (tour != null)
+            var roomCam = _cam.GetComponent<SparkHangarRoomCamera>();
+            if (roomCam != null)
             {
-                tour.enabled = false;
+                roomCam.enabled = false;
             }
 
             _cam.nearClipPlane = 0.05f;
@@ -241,10 +241,10 @@ public class SparkHangarDronePilot : MonoBehaviour
     {
         // Throttle persists between frames; strafe and vertical input only act while their keys
         // are held.
-        var velocity = transform.forward * (_throttle * maxSpeed * dt)
-                       + transform.right * (_strafe * maxSpeed * strafeMul * dt)
-                       + Vector3.up * (_vert * verticalSpeed * dt);
-        transform.position += velocity;
+        var displacement = transform.forward * (_throttle * maxSpeed * dt)
+                           + transform.right * (_strafe * maxSpeed * strafeMul * dt)
+                           + Vector3.up * (_vert * verticalSpeed * dt);
+        transform.position += displacement;
     }
 
     private void ApplyCamera(float dt)
@@ -256,18 +256,18 @@ public class SparkHangarDronePilot : MonoBehaviour
 
         // The chase offset uses only the horizontal facing, so pitching does not swing the camera
         // over the drone.
-        var back = transform.forward;
-        back.y = 0f;
-        if (back.sqrMagnitude < 0.000001f)
+        var heading = transform.forward;
+        heading.y = 0f;
+        if (heading.sqrMagnitude < 0.000001f)
         {
-            back = Vector3.back;
+            heading = Vector3.back;
         }
         else
         {
-            back.Normalize();
+            heading.Normalize();
         }
 
-        var desired = transform.position - back * camDistance + Vector3.up * camHeight;
+        var desired = transform.position - heading * camDistance + Vector3.up * camHeight;
         // Frame-rate independent smoothing: with camLerp 0.28 at 60 fps, blend is about 0.24 per
         // frame.
         var blend = 1f - Mathf.Exp(-camLerp * 60f * dt);
