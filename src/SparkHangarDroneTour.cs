@@ -28,10 +28,10 @@ public static class SparkHangarDroneTour
 
         ShuttleFlightController.HangarTourActive = true;
 
-        var tour = cam.GetComponent<SparkHangarRoomCamera>();
-        if (tour != null)
+        var roomCam = cam.GetComponent<SparkHangarRoomCamera>();
+        if (roomCam != null)
         {
-            tour.enabled = false;
+            roomCam.enabled = false;
         }
 
         var rig = cam.GetComponent<ShuttleCameraRig>();
@@ -48,7 +48,7 @@ public static class SparkHangarDroneTour
             Debug.LogError("[SPARK] Hangar drone prefab missing");
             ShuttleFlightController.HangarTourActive = false;
             // Without the tour the camera goes back to the controllers it had.
-            if (tour != null) tour.enabled = true;
+            if (roomCam != null) roomCam.enabled = true;
             if (rig != null) rig.enabled = true;
             return;
         }
@@ -117,8 +117,7 @@ public static class SparkHangarDroneTour
             span = 1f;
         }
 
-        var desired = TargetWorldDiameter / span;
-        drone.transform.localScale = Vector3.one * desired;
+        drone.transform.localScale = Vector3.one * (TargetWorldDiameter / span);
     }
 
     private static void PlaceInOpenBay(GameObject drone, GameObject room)
