@@ -156,16 +156,15 @@ public class SparkHangarRoomCamera : MonoBehaviour
     {
         var roomOrigin = room != null ? room.TransformPoint(new Vector3(-6f, 2f, -6f)) : transform.position;
         var start = roomOrigin;
-        var cam = transform.position;
+        var camPos = transform.position;
         // The current camera position is reused only if it is within 1000 units of the room origin
         // and inside the bounds; otherwise the start is (-6, 2, -6) in room space.
-        if ((cam - roomOrigin).sqrMagnitude < 1000f * 1000f && _bounds.Contains(cam))
-            start = cam;
+        if ((camPos - roomOrigin).sqrMagnitude < 1000f * 1000f && _bounds.Contains(camPos))
+            start = camPos;
         start.y = Mathf.Max(start.y, _bounds.min.y + floorClearance);
         _point.position = start;
 
-        var e = transform.eulerAngles;
-        _bodyYaw = e.y;
+        _bodyYaw = transform.eulerAngles.y;
         _lookYaw = 0f;
         _lookPitch = 0f;
         _lookYawSmooth = 0f;
