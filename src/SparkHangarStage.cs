@@ -50,8 +50,7 @@ public class SparkHangarStage : MonoBehaviour
             return;
         // Bumping the ticket makes any load still in flight drop its result when it resumes.
         ticket++;
-        var mine = ticket;
-        StartCoroutine(LoadRemote(name, mine));
+        StartCoroutine(LoadRemote(name, ticket));
     }
 
     IEnumerator LoadRemote(string name, int mine)
@@ -137,16 +136,15 @@ public class SparkHangarStage : MonoBehaviour
         cam.backgroundColor = new Color(0.02f, 0.02f, 0.025f, 1f);
 
         // The free room camera on this same cam would fight the tour.
-        var content = cam.GetComponent<SparkHangarRoomCamera>();
-        if (content != null) content.enabled = false;
+        var roomCam = cam.GetComponent<SparkHangarRoomCamera>();
+        if (roomCam != null) roomCam.enabled = false;
         SparkHangarDroneTour.Boot(cam, room);
     }
 
     // Yard props that would stand around the pad on the flight page: drop them.
     void HideYardProps()
     {
-        var scene = SceneManager.GetActiveScene();
-        var roots = scene.GetRootGameObjects();
+        var roots = SceneManager.GetActiveScene().GetRootGameObjects();
         for (int i = 0; i < roots.Length; i++)
         {
             var name = roots[i].name;
