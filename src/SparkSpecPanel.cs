@@ -396,7 +396,7 @@ public class SparkSpecPanel : MonoBehaviour
     // 進捗・押下演出
     // ---------------------------------------------------------------
 
-    SparkSpecPanel.Phase _phase;
+    Phase _phase;
     float _phaseLeft;
     float _phaseTotal;
     float _pressAmt;
@@ -431,13 +431,13 @@ public class SparkSpecPanel : MonoBehaviour
 
             // If the controller reports Ready while the panel is still in Active or Cooldown, the
             // panel is snapped to Ready so the click can launch at once.
-            if (SparkAtomBombController.Ui == SparkAtomBombController.UiStage.Ready && _phase != SparkSpecPanel.Phase.Ready && _phase != SparkSpecPanel.Phase.ReadyPulse)
+            if (SparkAtomBombController.Ui == SparkAtomBombController.UiStage.Ready && _phase != Phase.Ready && _phase != Phase.ReadyPulse)
             {
-                _phase = SparkSpecPanel.Phase.Ready;
+                _phase = Phase.Ready;
                 _phaseLeft = 0f;
             }
 
-            if (_phase != SparkSpecPanel.Phase.Ready || SparkAtomBombController.IsBusy)
+            if (_phase != Phase.Ready || SparkAtomBombController.IsBusy)
             {
                 return;
             }
@@ -455,7 +455,7 @@ public class SparkSpecPanel : MonoBehaviour
 
             // The Active phase here is only a start marker; TickAtomPhase replaces its timing with
             // the controller's fill the next frame.
-            BeginPhase(SparkSpecPanel.Phase.Active, Mathf.Max(0.1f, activeSeconds));
+            BeginPhase(Phase.Active, Mathf.Max(0.1f, activeSeconds));
             return;
         }
 
@@ -466,27 +466,27 @@ public class SparkSpecPanel : MonoBehaviour
 
             // The Linked check lets a click switch the link off even when the panel phase has
             // drifted out of Active.
-            if (_phase == SparkSpecPanel.Phase.Active || SparkAquilaWeaponLink.Linked)
+            if (_phase == Phase.Active || SparkAquilaWeaponLink.Linked)
             {
                 // 連動中なら再クリックで解除
                 SparkAquilaWeaponLink.SetLinked(false);
-                _phase = SparkSpecPanel.Phase.Ready;
+                _phase = Phase.Ready;
                 _phaseLeft = 0f;
                 ApplyVisual();
                 return;
             }
 
-            if (_phase != SparkSpecPanel.Phase.Ready)
+            if (_phase != Phase.Ready)
             {
                 return;
             }
 
             SparkAquilaWeaponLink.SetLinked(true);
-            BeginPhase(SparkSpecPanel.Phase.Active, Mathf.Max(0.1f, activeSeconds));
+            BeginPhase(Phase.Active, Mathf.Max(0.1f, activeSeconds));
             return;
         }
 
-        if (_phase != SparkSpecPanel.Phase.Ready)
+        if (_phase != Phase.Ready)
         {
             return;
         }
@@ -552,10 +552,10 @@ public class SparkSpecPanel : MonoBehaviour
             return;
         }
 
-        BeginPhase(SparkSpecPanel.Phase.Active, active);
+        BeginPhase(Phase.Active, active);
     }
 
-    void BeginPhase(SparkSpecPanel.Phase phase, float seconds)
+    void BeginPhase(Phase phase, float seconds)
     {
         _phase = phase;
         // The 0.01 floor keeps _phaseTotal above zero, since ApplyVisual divides by it.
@@ -577,22 +577,22 @@ public class SparkSpecPanel : MonoBehaviour
         {
             if (SparkAquilaWeaponLink.Linked)
             {
-                if (_phase != SparkSpecPanel.Phase.Active)
+                if (_phase != Phase.Active)
                 {
-                    BeginPhase(SparkSpecPanel.Phase.Active, Mathf.Max(0.1f, activeSeconds));
+                    BeginPhase(Phase.Active, Mathf.Max(0.1f, activeSeconds));
                 }
                 return;
             }
 
-            if (_phase == SparkSpecPanel.Phase.Active)
+            if (_phase == Phase.Active)
             {
-                _phase = SparkSpecPanel.Phase.Ready;
+                _phase = Phase.Ready;
                 _phaseLeft = 0f;
             }
             return;
         }
 
-        if (_phase == SparkSpecPanel.Phase.Ready)
+        if (_phase == Phase.Ready)
         {
             return;
         }
@@ -605,17 +605,17 @@ public class SparkSpecPanel : MonoBehaviour
             return;
         }
 
-        if (_phase == SparkSpecPanel.Phase.Active)
+        if (_phase == Phase.Active)
         {
-            BeginPhase(SparkSpecPanel.Phase.Cooldown, Mathf.Max(0.1f, cooldownSeconds));
+            BeginPhase(Phase.Cooldown, Mathf.Max(0.1f, cooldownSeconds));
         }
-        else if (_phase == SparkSpecPanel.Phase.Cooldown)
+        else if (_phase == Phase.Cooldown)
         {
-            BeginPhase(SparkSpecPanel.Phase.ReadyPulse, Mathf.Max(0.05f, readyPulseSeconds));
+            BeginPhase(Phase.ReadyPulse, Mathf.Max(0.05f, readyPulseSeconds));
         }
-        else if (_phase == SparkSpecPanel.Phase.ReadyPulse)
+        else if (_phase == Phase.ReadyPulse)
         {
-            _phase = SparkSpecPanel.Phase.Ready;
+            _phase = Phase.Ready;
         }
     }
 
@@ -628,9 +628,9 @@ public class SparkSpecPanel : MonoBehaviour
         // the fill equals the controller's value.
         if (ui == SparkAtomBombController.UiStage.Ascent || ui == SparkAtomBombController.UiStage.Dive)
         {
-            if (_phase != SparkSpecPanel.Phase.Active)
+            if (_phase != Phase.Active)
             {
-                BeginPhase(SparkSpecPanel.Phase.Active, 1f);
+                BeginPhase(Phase.Active, 1f);
             }
             _phaseLeft = SparkAtomBombController.UiFillRemaining;
             _phaseTotal = 1f;
@@ -639,9 +639,9 @@ public class SparkSpecPanel : MonoBehaviour
 
         if (ui == SparkAtomBombController.UiStage.Cooldown)
         {
-            if (_phase != SparkSpecPanel.Phase.Cooldown)
+            if (_phase != Phase.Cooldown)
             {
-                BeginPhase(SparkSpecPanel.Phase.Cooldown, SparkAtomBombController.CooldownDuration);
+                BeginPhase(Phase.Cooldown, SparkAtomBombController.CooldownDuration);
             }
             // Cooldown scales the controller's normalized remainder by the stored total. Example:
             // remainder 0.25 with a 12 s total gives _phaseLeft 3, and fill 3/12 = 0.25.
@@ -650,18 +650,18 @@ public class SparkSpecPanel : MonoBehaviour
         }
 
         // Ready（稼働終了）
-        if (_phase == SparkSpecPanel.Phase.Active || _phase == SparkSpecPanel.Phase.Cooldown)
+        if (_phase == Phase.Active || _phase == Phase.Cooldown)
         {
-            BeginPhase(SparkSpecPanel.Phase.ReadyPulse, Mathf.Max(0.05f, readyPulseSeconds));
+            BeginPhase(Phase.ReadyPulse, Mathf.Max(0.05f, readyPulseSeconds));
         }
-        else if (_phase == SparkSpecPanel.Phase.ReadyPulse)
+        else if (_phase == Phase.ReadyPulse)
         {
             // TickAtomPhase receives no dt, so it reads Time.deltaTime directly; LateUpdate passes
             // the same value.
             _phaseLeft -= Time.deltaTime;
             if (_phaseLeft <= 0f)
             {
-                _phase = SparkSpecPanel.Phase.Ready;
+                _phase = Phase.Ready;
             }
         }
     }
@@ -675,7 +675,7 @@ public class SparkSpecPanel : MonoBehaviour
 
         // The face stays pushed down for the whole Active phase, not just while the button is
         // held.
-        bool down = _phase == SparkSpecPanel.Phase.Active;
+        bool down = _phase == Phase.Active;
         if (specId == SparkSpecId.Atom)
         {
             var ui = SparkAtomBombController.Ui;
@@ -736,13 +736,13 @@ public class SparkSpecPanel : MonoBehaviour
         Color iconCol = Color.white;
         Color shadeCol = new Color(0f, 0f, 0f, Mathf.Lerp(0f, 0.4f, _pressAmt));
 
-        if (_phase == SparkSpecPanel.Phase.Active)
+        if (_phase == Phase.Active)
         {
             amount = Mathf.Clamp01(_phaseLeft / _phaseTotal);
             fillCol = new Color(0.15f, 0.95f, 0.75f, 0.38f);
             iconCol = new Color(0.92f, 1f, 0.98f, 1f);
         }
-        else if (_phase == SparkSpecPanel.Phase.Cooldown)
+        else if (_phase == Phase.Cooldown)
         {
             amount = Mathf.Clamp01(_phaseLeft / _phaseTotal);
             // Silo's cooldown sweep is yellow while every other spec uses red.
@@ -752,7 +752,7 @@ public class SparkSpecPanel : MonoBehaviour
             iconCol = Color.white;
             shadeCol = new Color(0f, 0f, 0f, Mathf.Lerp(0f, 0.2f, _pressAmt));
         }
-        else if (_phase == SparkSpecPanel.Phase.ReadyPulse)
+        else if (_phase == Phase.ReadyPulse)
         {
             // The pulse rises from 0 to 1 and back across ReadyPulse, peaking halfway; tt is 1
             // when half the pulse time remains.
@@ -790,21 +790,21 @@ public class SparkSpecPanel : MonoBehaviour
         // off.
         bool needRepair = ship != null && SparkShipHull.ShipNeedsRepair(ship.transform);
 
-        if (_phase == SparkSpecPanel.Phase.Active)
+        if (_phase == Phase.Active)
         {
             amount = Mathf.Clamp01(_phaseLeft / _phaseTotal);
             fillCol = new Color(0.15f, 0.95f, 0.75f, 0.38f);
             iconCol = new Color(0.92f, 1f, 0.98f, 1f);
             ringCol = Color.Lerp(RepairRingColor, Color.white, 0.25f);
         }
-        else if (_phase == SparkSpecPanel.Phase.Cooldown)
+        else if (_phase == Phase.Cooldown)
         {
             amount = Mathf.Clamp01(_phaseLeft / _phaseTotal);
             fillCol = new Color(1f, 0.06f, 0.02f, 0.72f);
             iconCol = Color.white;
             shadeCol = new Color(0f, 0f, 0f, Mathf.Lerp(0f, 0.2f, _pressAmt));
         }
-        else if (needRepair && (_phase == SparkSpecPanel.Phase.Ready || _phase == SparkSpecPanel.Phase.ReadyPulse))
+        else if (needRepair && (_phase == Phase.Ready || _phase == Phase.ReadyPulse))
         {
             float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 5.5f);
             iconCol = Color.white;
@@ -858,7 +858,7 @@ public class SparkSpecPanel : MonoBehaviour
             ringCol = new Color(1f, 0.4f, 0.08f, 0.4f);
             shadeCol = new Color(0f, 0f, 0f, 0.25f);
         }
-        else if (_phase == SparkSpecPanel.Phase.ReadyPulse)
+        else if (_phase == Phase.ReadyPulse)
         {
             var t = Mathf.Sin((1f - Mathf.Clamp01(_phaseLeft / _phaseTotal)) * Mathf.PI);
             fill = 0f;
@@ -1018,7 +1018,7 @@ public class SparkSpecPanel : MonoBehaviour
         _shade.raycastTarget = false;
 
         // 初期状態は READY
-        _phase = SparkSpecPanel.Phase.Ready;
+        _phase = Phase.Ready;
         _pressAmt = 0f;
         ApplyPressPose(0f);
         ApplyVisual();
