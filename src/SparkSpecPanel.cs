@@ -196,11 +196,11 @@ public class SparkSpecPanel : MonoBehaviour
     {
         var go = new GameObject(CellName(id), typeof(RectTransform));
         go.transform.SetParent(parent, false);
-        var ort = go.GetComponent<RectTransform>();
-        ort.anchorMin = new Vector2(0.5f, 0.5f);
-        ort.anchorMax = new Vector2(0.5f, 0.5f);
-        ort.pivot     = new Vector2(0.5f, 0.5f);
-        ort.sizeDelta = new Vector2(SpecRectW, SpecRectH);
+        var cellRt = go.GetComponent<RectTransform>();
+        cellRt.anchorMin = new Vector2(0.5f, 0.5f);
+        cellRt.anchorMax = new Vector2(0.5f, 0.5f);
+        cellRt.pivot     = new Vector2(0.5f, 0.5f);
+        cellRt.sizeDelta = new Vector2(SpecRectW, SpecRectH);
 
         var panel = go.AddComponent<SparkSpecPanel>();
         panel.specId = id;
@@ -254,8 +254,8 @@ public class SparkSpecPanel : MonoBehaviour
         }
         // Build runs before Attach, so the drag helper receives a root that already has its hit
         // image and slot component.
-        panel.Build(ort);
-        SparkHudDrag.Attach(ort, prefKey, defaultNorm);
+        panel.Build(cellRt);
+        SparkHudDrag.Attach(cellRt, prefKey, defaultNorm);
     }
 
     static string CellName(SparkSpecId id)
@@ -496,8 +496,8 @@ public class SparkSpecPanel : MonoBehaviour
 
         // Ready is checked before the ship lookup, so clicks during Active or Cooldown never
         // search the scene.
-        var s = Object.FindAnyObjectByType<ShuttleFlightController>();
-        if (s == null)
+        var flight = Object.FindAnyObjectByType<ShuttleFlightController>();
+        if (flight == null)
         {
             return;
         }
@@ -509,27 +509,27 @@ public class SparkSpecPanel : MonoBehaviour
 
         if (specId == SparkSpecId.Slide)
         {
-            launched = s.TryStartSlide();
+            launched = flight.TryStartSlide();
             if (launched)
             {
-                active = Mathf.Max(0.1f, s.slideDuration);
+                active = Mathf.Max(0.1f, flight.slideDuration);
             }
         }
         else if (specId == SparkSpecId.Drone)
         {
-            launched = SparkDroneSwarmController.TryLaunch(s.transform);
+            launched = SparkDroneSwarmController.TryLaunch(flight.transform);
         }
         else if (specId == SparkSpecId.Boost)
         {
-            launched = s.TryStartBoost();
+            launched = flight.TryStartBoost();
             if (launched)
             {
-                active = Mathf.Max(0.1f, s.BoostActiveTotal);
+                active = Mathf.Max(0.1f, flight.BoostActiveTotal);
             }
         }
         else if (specId == SparkSpecId.Silo)
         {
-            launched = SparkVlsSalvoController.TryLaunch(s.transform);
+            launched = SparkVlsSalvoController.TryLaunch(flight.transform);
             if (launched)
             {
                 active = Mathf.Max(0.1f, SparkVlsSalvoController.LaunchWindowSeconds);
@@ -537,7 +537,7 @@ public class SparkSpecPanel : MonoBehaviour
         }
         else if (specId == SparkSpecId.Repair)
         {
-            launched = SparkRepairSwarmController.TryLaunch(s.transform);
+            launched = SparkRepairSwarmController.TryLaunch(flight.transform);
             if (launched)
             {
                 // Repair's active time is fixed at 15 and ignores activeSeconds, though the two
@@ -1172,13 +1172,13 @@ public class SparkSpecPanel : MonoBehaviour
         // Pixel centres run 0 to 127, so the centre sits between the two middle pixels.
         const float center = (s - 1) * 0.5f;       // 63.5f
         const float radius = s * 0.5f - 1f;         // 63f
-        Vector2 uv = new Vector2(center, center);
+        Vector2 centerPoint = new Vector2(center, center);
         var px = new Color32[s * s];
         for (int y = 0; y < s; y++)
         {
             for (int x = 0; x < s; x++)
             {
-                float d = Vector2.Distance(new Vector2(x, y), uv);
+                float d = Vector2.Distance(new Vector2(x, y), centerPoint);
                 byte a;
                 if (d <= radius - 1f)
                 {
