@@ -36,8 +36,8 @@ public class SparkSensorOpticsDemo : MonoBehaviour
     private bool _aimedOnce;
     private float _hullMeters;
     private float _savedFov = NakedFov;
-    private float _savedNear = 0.5f;
-    private float _savedFar = 50000f;
+    private float _savedNear = NakedNear;
+    private float _savedFar = NakedFar;
     private const float NakedNear = 0.5f;
     private const float NakedFar = 50000f;
 
@@ -49,11 +49,11 @@ public class SparkSensorOpticsDemo : MonoBehaviour
     public static void Retire()
     {
         HideLockChrome = false;
-        SparkSensorOpticsDemo[] iv = FindObjectsByType<SparkSensorOpticsDemo>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        for (int k = 0; k < iv.Length; k++)
+        SparkSensorOpticsDemo[] demos = FindObjectsByType<SparkSensorOpticsDemo>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        for (int k = 0; k < demos.Length; k++)
         {
-            if (iv[k] != null)
-                Destroy(iv[k].gameObject);
+            if (demos[k] != null)
+                Destroy(demos[k].gameObject);
         }
         GameObject target = GameObject.Find(TargetName);
         if (target != null)
@@ -315,9 +315,9 @@ public class SparkSensorOpticsDemo : MonoBehaviour
         if (SparkHullFit.TryMeshWorldBounds(_target, out merged))
             aim = merged.center;
 
-        Vector3 vp = _cam.WorldToScreenPoint(aim);
-        bool inFront = vp.z > 0.05f;
-        bool onScreen = inFront && vp.x >= 0f && vp.x <= Screen.width && vp.y >= 0f && vp.y <= Screen.height;
+        Vector3 screenPt = _cam.WorldToScreenPoint(aim);
+        bool inFront = screenPt.z > 0.05f;
+        bool onScreen = inFront && screenPt.x >= 0f && screenPt.x <= Screen.width && screenPt.y >= 0f && screenPt.y <= Screen.height;
 
         Color lockCol = SparkLockStyle.ChosenColor;
         if (_markerTint != null)
@@ -333,16 +333,16 @@ public class SparkSensorOpticsDemo : MonoBehaviour
         {
             _pointer.gameObject.SetActive(false);
             _marker.gameObject.SetActive(true);
-            _marker.position = new Vector3(vp.x, vp.y, 0f);
+            _marker.position = new Vector3(screenPt.x, screenPt.y, 0f);
             _marker.localScale = Vector3.one;
             return;
         }
 
         _marker.gameObject.SetActive(false);
         Vector2 center = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
-        Vector2 aimPt = new Vector2(vp.x, vp.y);
+        Vector2 aimPt = new Vector2(screenPt.x, screenPt.y);
         Vector2 dir = aimPt - center;
-        if (!inFront || vp.z <= 0.05f)
+        if (!inFront || screenPt.z <= 0.05f)
             dir = -dir;
         if (dir.sqrMagnitude < 0.0001f)
             dir = Vector2.up;
