@@ -48,7 +48,7 @@ public class SparkHoloPlaceable : MonoBehaviour
         // runs after the load so a bad saved dash position is still corrected.
         LoadLayout(ship);
         RescueDash(ship);
-        EnsureSideMonitorMarkers(ship);
+        DestroySideMonitors(ship);
         HideHoloRadarDecor(ship);
     }
 
@@ -75,7 +75,7 @@ public class SparkHoloPlaceable : MonoBehaviour
 
     private const string SceneSensorPrefix = "@cam/";
 
-    private static void EnsureSideMonitorMarkers(Transform ship)
+    private static void DestroySideMonitors(Transform ship)
     {
         SparkSceneSensorPanels.DestroySensors(Camera.main, ship);
     }
@@ -139,8 +139,8 @@ public class SparkHoloPlaceable : MonoBehaviour
         WirePlaceable(pivot);
         EnsureMonitorRim(pivot);
         var col = pivot.GetComponent<BoxCollider>();
-        var home = pivot.GetComponent<SparkHoloPlaceable>();
-        if (col != null && home != null) home.FitBoxToRenderers(col);
+        var placeable = pivot.GetComponent<SparkHoloPlaceable>();
+        if (col != null && placeable != null) placeable.FitBoxToRenderers(col);
     }
 
     /// <summary>Cyan corner bracket on the outer corner of each side monitor so it reads as a screen.</summary>
@@ -505,8 +505,8 @@ public class SparkHoloPlaceable : MonoBehaviour
             // Score favours small colliders over near ones: squared bounds size weighs 8 times the
             // hit distance, so a 1x1x1 box (size² 3, score 24 + d) beats a 3x3x3 box (size² 27,
             // score 216 + d) even when the larger one is nearer.
-            float sx = Hits[i].collider.bounds.size.sqrMagnitude;
-            float score = sx * 8f + Hits[i].distance;
+            float sizeSq = Hits[i].collider.bounds.size.sqrMagnitude;
+            float score = sizeSq * 8f + Hits[i].distance;
             if (score < bestScore) { bestScore = score; best = p; }
         }
         // With no ray hit, fall back to the fixture whose projected screen box contains the
@@ -781,8 +781,8 @@ public class SparkHoloPlaceable : MonoBehaviour
             child.localPosition = new Vector3(it.px, it.py, it.pz);
             child.localRotation = new Quaternion(it.rx, it.ry, it.rz, it.rw);
             child.localScale = new Vector3(it.sx, it.sy, it.sz);
-            var home = child.GetComponent<SparkHoloPlaceable>();
-            if (home != null) home._baseScale = child.localScale;
+            var placeable = child.GetComponent<SparkHoloPlaceable>();
+            if (placeable != null) placeable._baseScale = child.localScale;
             SparkSceneSensorPanels.MarkPlaced(name);
         }
     }
@@ -855,10 +855,10 @@ public class SparkHoloPlaceable : MonoBehaviour
             t.localPosition = new Vector3(it.px, it.py, it.pz);
             t.localRotation = new Quaternion(it.rx, it.ry, it.rz, it.rw);
             t.localScale = new Vector3(it.sx, it.sy, it.sz);
-            var home = t.GetComponent<SparkHoloPlaceable>();
+            var placeable = t.GetComponent<SparkHoloPlaceable>();
             // The loaded scale becomes the base scale so a later highlight restores to the saved
             // size rather than the prefab's.
-            if (home != null) home._baseScale = t.localScale;
+            if (placeable != null) placeable._baseScale = t.localScale;
         }
         if (wrap.hasCam)
             SetCameraFrame(new Vector3(wrap.cx, wrap.cy, wrap.cz),
