@@ -18,7 +18,7 @@ public class SparkHudDrag : MonoBehaviour
     RectTransform _rt;
     Canvas _canvas;
     Vector2 _norm = new Vector2(0.5f, 0.5f);
-    bool _live;
+    bool _dragging;
 
     public static bool AnyDragging { get; private set; }
 
@@ -68,9 +68,9 @@ public class SparkHudDrag : MonoBehaviour
     void OnDisable()
     {
         Alive.Remove(this);
-        if (_live)
+        if (_dragging)
         {
-            _live = false;
+            _dragging = false;
             AnyDragging = false;
         }
     }
@@ -88,10 +88,10 @@ public class SparkHudDrag : MonoBehaviour
         // Letting go of Ctrl ends the drag and saves, even while the button is still held.
         if (!ctrl)
         {
-            if (_live)
+            if (_dragging)
             {
                 SaveNorm(_prefKey, _norm);
-                _live = false;
+                _dragging = false;
                 AnyDragging = false;
             }
             return;
@@ -101,11 +101,11 @@ public class SparkHudDrag : MonoBehaviour
         // frame takes it.
         if (lmbDown && !AnyDragging && ContainsScreen(mp))
         {
-            _live = true;
+            _dragging = true;
             AnyDragging = true;
         }
 
-        if (_live && lmb)
+        if (_dragging && lmb)
         {
             // Mathf.Max guards against a zero screen size. Example: mouse x 480 on a 1920 wide
             // screen gives 0.25, stored as -0.5.
@@ -117,10 +117,10 @@ public class SparkHudDrag : MonoBehaviour
 
         // Checking !lmb as well as lmbUp ends the drag when the release falls in a frame that was
         // missed.
-        if (_live && (lmbUp || !lmb))
+        if (_dragging && (lmbUp || !lmb))
         {
             SaveNorm(_prefKey, _norm);
-            _live = false;
+            _dragging = false;
             AnyDragging = false;
         }
     }
