@@ -36,8 +36,7 @@ public class SparkPilotHud : MonoBehaviour
         // it is null.
         if (_instance._canvasGroup == null)
         {
-            CanvasGroup cg = _instance.gameObject.GetComponent<CanvasGroup>();
-            _instance._canvasGroup = cg ?? _instance.gameObject.AddComponent<CanvasGroup>();
+            _instance._canvasGroup = _instance.gameObject.GetComponent<CanvasGroup>() ?? _instance.gameObject.AddComponent<CanvasGroup>();
         }
         _instance._empBlindUntil = Mathf.Max(_instance._empBlindUntil, Time.time + seconds);
     }
