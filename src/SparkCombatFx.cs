@@ -76,8 +76,7 @@ public static class SparkCombatFx
     private const float ExplosionAudioVol = 0.14f;
 
     /// <summary>
-    /// Damage fractions (0–1 HP lost) for hull smoke, flames, growing fire and big fire. Several
-    /// are also reused as plain scalars elsewhere in this class.
+    /// Damage fractions (0–1 HP lost) for hull smoke, flames, growing fire and big fire.
     /// </summary>
     public const float SmokeHullFrac = 0.05f;
     public const float FlameHullFrac = 0.25f;
@@ -236,7 +235,7 @@ public static class SparkCombatFx
         // Stand-off from the hull is 0.25% of hull size, clamped to 0.25–1.2 units, so effects sit
         // just clear of the surface without being buried or floating. Example: a 200-unit hull
         // gives 0.5 units.
-        float stand = Mathf.Clamp(hullSize * 0.0025f, FlameHullFrac, 1.2f);
+        float stand = Mathf.Clamp(hullSize * 0.0025f, 0.25f, 1.2f);
         Vector3 c = root.position;
         // The approach direction is the supplied inbound direction when it is non-zero. Otherwise
         // it points from nearPos toward the root; if nearPos sits on the root, root.forward is
@@ -341,7 +340,7 @@ public static class SparkCombatFx
             p = _impactA != null ? _impactA : _impactB;
             sc = UnityEngine.Random.Range(0.85f, 1.25f);
         }
-        SpawnOriented(p, worldPos + normal * 0.4f, rot, sc, 1.4f, SmokeHullFrac);
+        SpawnOriented(p, worldPos + normal * 0.4f, rot, sc, 1.4f, 0.05f);
     }
 
     /// <summary>Player missile / torpedo hit — visible 10–16 m fireball on any hull size.</summary>
@@ -434,7 +433,7 @@ public static class SparkCombatFx
         float sc = core
             ? Mathf.Clamp(sz * UnityEngine.Random.Range(0.22f, 0.32f), 28f, 95f)
             : Mathf.Clamp(sz * UnityEngine.Random.Range(0.14f, 0.22f), 18f, 70f);
-        SpawnOriented(p, worldPos + normal * Mathf.Max(1f, sc * SmokeHullFrac),
+        SpawnOriented(p, worldPos + normal * Mathf.Max(1f, sc * 0.05f),
             rot, sc, 5.5f, core ? 0.7f : 0.48f);
     }
 
@@ -887,7 +886,7 @@ public static class SparkCombatFx
                 SpawnOriented(_deathFlames, pos + normal * 1.2f,
                     rot, sc, 3.8f, 0.35f);
             if (_deathSparks != null && (i & 1) == 0)
-                SpawnOriented(_deathSparks, pos, rot, sc * 0.85f, 2.8f, FlameHullFrac);
+                SpawnOriented(_deathSparks, pos, rot, sc * 0.85f, 2.8f, 0.25f);
             if ((i & 1) == 0)
                 PlayDeathHullBlast(pos, normal, sz * 0.55f, false);
         }
@@ -900,7 +899,7 @@ public static class SparkCombatFx
         if (_deathFlames != null)
             SpawnOriented(_deathFlames, center, Quaternion.identity, sc, 3.8f, 0.35f);
         if (_deathSparks != null)
-            SpawnOriented(_deathSparks, center, UnityEngine.Random.rotationUniform, sc * 0.9f, 2.8f, FlameHullFrac);
+            SpawnOriented(_deathSparks, center, UnityEngine.Random.rotationUniform, sc * 0.9f, 2.8f, 0.25f);
     }
 
     /// <summary>Big flame when any weapon drops a ship Die/Exposed (continuous while controller drives).</summary>
