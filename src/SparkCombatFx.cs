@@ -145,8 +145,7 @@ public static class SparkCombatFx
     /// <summary>Cinematic blast on player torpedo/missile hit.</summary>
     public static void PlayPlayerHullRocketHit(Vector3 worldPos)
     {
-        Vector3 n = Vector3.up;
-        PlayRocketHullBlast(worldPos, n);
+        PlayRocketHullBlast(worldPos, Vector3.up);
     }
 
     public static float ResolveHullLengthMeters(Transform root)
@@ -570,7 +569,7 @@ public static class SparkCombatFx
         for (int i = 0; i < forceFields.Length; i++)
         {
             if (forceFields[i] != null)
-                ((Behaviour)forceFields[i]).enabled = false;
+                forceFields[i].enabled = false;
         }
 
         var scripts = go.GetComponentsInChildren<MonoBehaviour>(true);
@@ -578,7 +577,7 @@ public static class SparkCombatFx
         {
             if (scripts[i] == null) continue;
             if (scripts[i].GetType().Name == "CustomImpulse")
-                ((Behaviour)scripts[i]).enabled = false;
+                scripts[i].enabled = false;
         }
 
         var parts = go.GetComponentsInChildren<ParticleSystem>(true);
@@ -1005,7 +1004,7 @@ public static class SparkCombatFx
         {
             if (mbs[i] == null) continue;
             if (mbs[i] is SparkExhibitionMob || mbs[i] is SparkGunSightTarget)
-                ((Behaviour)mbs[i]).enabled = false;
+                mbs[i].enabled = false;
         }
 
         GameObject fx = new GameObject("Spark_AquilaDeathFx");
