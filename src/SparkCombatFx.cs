@@ -407,8 +407,8 @@ public static class SparkCombatFx
         {
             // The secondary blast sits 2.5% of the hull size (at least 2 units) outward, at 72%
             // size, so it reads as a separate billow.
-            Vector3 centerNear = surfacePos + faceOut * Mathf.Max(2f, sz * 0.025f);
-            PlayDeathHullBlast(centerNear, faceOut, sz * 0.72f, false);
+            Vector3 billowPos = surfacePos + faceOut * Mathf.Max(2f, sz * 0.025f);
+            PlayDeathHullBlast(billowPos, faceOut, sz * 0.72f, false);
         }
     }
 
