@@ -224,9 +224,9 @@ public class SparkShipWeapons : MonoBehaviour {
         CollectGunMount(weapons.Find(GunLeftName), gunProjectile);
         CollectGunMount(weapons.Find(GunRightName), gunProjectile);
         // Turrets fire the turret projectile when one is set, otherwise the gun projectile.
-        GameObject rocketSourceGun = turretProjectile != null ? turretProjectile : gunProjectile;
-        CollectGunMount(weapons.Find(TurretLeftName), rocketSourceGun);
-        CollectGunMount(weapons.Find(TurretRightName), rocketSourceGun);
+        GameObject turretPrefab = turretProjectile != null ? turretProjectile : gunProjectile;
+        CollectGunMount(weapons.Find(TurretLeftName), turretPrefab);
+        CollectGunMount(weapons.Find(TurretRightName), turretPrefab);
         CollectRocketMount(weapons.Find(RocketName), _bellyRocketMuzzles);
         CollectRocketMount(weapons.Find(RocketLeftName), _wingRocketMuzzles);
         CollectRocketMount(weapons.Find(RocketRightName), _wingRocketMuzzles);
