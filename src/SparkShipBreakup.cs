@@ -577,7 +577,7 @@ public static class SparkShipBreakup
     {
         float maxExtent = Mathf.Max(4f, hullSize * LootPartMaxHullFrac);
         float minExtent = Mathf.Max(1.2f, hullSize * 0.04f);
-        var scored = new List<(Transform t, float vol)>(32);
+        var scored = new List<(Transform t, float area)>(32);
         for (int s = 0; s < sources.Count; s++)
         {
             if (sources[s] == null) continue;
@@ -596,11 +596,11 @@ public static class SparkShipBreakup
                 // The score is the sum of three face areas of the bounds box, which is half its
                 // surface area. For a 2×3×4 box it is 6+12+8 = 26. Flat plates rank well under
                 // this score even though their volume is small.
-                float vol = size.x * size.y + size.y * size.z + size.z * size.x;
-                scored.Add((t, vol));
+                float area = size.x * size.y + size.y * size.z + size.z * size.x;
+                scored.Add((t, area));
             }
         }
-        scored.Sort((a, b) => b.vol.CompareTo(a.vol));
+        scored.Sort((a, b) => b.area.CompareTo(a.area));
 
         var picked = new List<Transform>(count);
         // Minimum spacing between picks, so the loot parts come from different areas of the ship.
