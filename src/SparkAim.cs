@@ -1,14 +1,14 @@
 using UnityEngine;
 
 /// <summary>
-/// Spark arcade aim — shared by Mushka beam (MP Extended) and Aquila missiles (vanilla host).
+/// Spark arcade aim — shared by the front-sight beam and Aquila missiles.
 ///
-/// • Empty space — Mushka origin + camera forward (with forward-cone floor).
+/// • Empty space — front-sight origin + camera forward (with forward-cone floor).
 /// </summary>
 public static class SparkAim
 {
-    /// <summary>Meters (Mushka-step scale) in front of hull where the Mushka sits along the look direction.</summary>
-    const float MushkaNearMeters = 12f;
+    /// <summary>Meters in front of hull where the front sight sits along the look direction.</summary>
+    const float FrontSightNearMeters = 12f;
     /// <summary>How far ahead the beam endpoint sits when staring at empty space.</summary>
     const float EmptyAimDepthUnits = 400f;
     /// <summary>Acceptable cos(angle) between camera forward and ship forward for empty-space aim.</summary>
@@ -20,13 +20,13 @@ public static class SparkAim
     /// </summary>
     static readonly RaycastHit[] Hits = new RaycastHit[48];
 
-    public static Vector3 MushkaWorld(Transform ship)
+    public static Vector3 FrontSightWorld(Transform ship)
     {
         Vector3 look = LookDir(ship);
         Vector3 p = ship != null ? ship.position : Vector3.zero;
-        // Mushka sits ahead along the camera look, not the hull nose, so it swings with the view;
+        // Front sight sits ahead along the camera look, not the hull nose, so it swings with the view;
         // a null ship places it relative to the world origin.
-        return p + look * SparkWorldScale.MetersToUnits(MushkaNearMeters);
+        return p + look * SparkWorldScale.MetersToUnits(FrontSightNearMeters);
     }
 
     /// <summary>True when world point is within allowed forward cone from ship.</summary>
@@ -88,21 +88,21 @@ public static class SparkAim
 
     public static Vector3 AimDirHull(Transform ship, Vector3 from) => AimDirFree(ship, from);
 
-    /// <summary>Resolve Mushka + aim in one call (beam path).</summary>
-    public static bool TryResolve(Transform ship, out Vector3 mushka, out Vector3 aimPoint, out Vector3 aimDir)
+    /// <summary>Resolve front sight + aim in one call (beam path).</summary>
+    public static bool TryResolve(Transform ship, out Vector3 frontSight, out Vector3 aimPoint, out Vector3 aimDir)
     {
-        mushka = MushkaWorld(ship);
+        frontSight = FrontSightWorld(ship);
         aimPoint = CombatAimPoint(ship);
-        Vector3 d = aimPoint - mushka;
+        Vector3 d = aimPoint - frontSight;
         if (d.sqrMagnitude > 0.0001f)
         {
             aimDir = d.normalized;
             return true;
         }
 
-        // Degenerate case overwrites mushka too, so callers always receive a consistent origin,
+        // Degenerate case overwrites frontSight too, so callers always receive a consistent origin,
         // point and direction; this path always returns true.
-        return TryResolveEmpty(ship, out mushka, out aimPoint, out aimDir);
+        return TryResolveEmpty(ship, out frontSight, out aimPoint, out aimDir);
     }
 
     /// <summary>Camera ray — any collider hull beats air/planet (tan can sit inside terrain).</summary>
@@ -113,9 +113,9 @@ public static class SparkAim
 
         Vector3 look = LookDir(ship);
         Camera cam = Camera.main;
-        // Without a main camera the ray starts from the Mushka and follows the ship forward, since
+        // Without a main camera the ray starts from the front sight and follows the ship forward, since
         // LookDir falls back the same way.
-        Vector3 origin = cam != null ? cam.transform.position : MushkaWorld(ship);
+        Vector3 origin = cam != null ? cam.transform.position : FrontSightWorld(ship);
         // Max march to first collider.
         const float lookMaxUnits = 1600f;
 
@@ -170,7 +170,7 @@ public static class SparkAim
 
         Vector3 look = LookDir(ship);
         Camera cam = Camera.main;
-        Vector3 origin = cam != null ? cam.transform.position : MushkaWorld(ship);
+        Vector3 origin = cam != null ? cam.transform.position : FrontSightWorld(ship);
         const float lookMaxUnits = 1600f;
 
         int n = Physics.RaycastNonAlloc(origin, look, Hits, lookMaxUnits, ~0, QueryTriggerInteraction.Ignore);
@@ -216,11 +216,11 @@ public static class SparkAim
         return true;
     }
 
-    static bool TryResolveEmpty(Transform ship, out Vector3 mushka, out Vector3 aimPoint, out Vector3 aimDir)
+    static bool TryResolveEmpty(Transform ship, out Vector3 frontSight, out Vector3 aimPoint, out Vector3 aimDir)
     {
         Vector3 look = LookDir(ship);
         Vector3 forward = ShipFwd(ship);
-        mushka = MushkaWorld(ship);
+        frontSight = FrontSightWorld(ship);
 
         aimDir = look;
         // Looking outside the forward cone clamps the empty aim to the ship's nose instead of
@@ -228,7 +228,7 @@ public static class SparkAim
         if (Vector3.Dot(aimDir, forward) < ForwardConeDot)
             aimDir = forward;
 
-        aimPoint = mushka + aimDir * EmptyAimDepthUnits;
+        aimPoint = frontSight + aimDir * EmptyAimDepthUnits;
         return true;
     }
 

@@ -244,11 +244,11 @@ namespace Spark.Tests
             // A neutral lock is no aim: empty space 400 units out along the sight.
             SparkGunSightTarget buoy = Play.Target("Neutral_Buoy", new Vector3(200f, 0f, 500f), 20f, 100f);
             SparkTargetLock.ForceLock(buoy.GetComponent<SparkTargetable>());
-            Vector3 mushka = SparkAim.MushkaWorld(ship);
-            Assert.True(Vector3.Distance(mushka + Vector3.forward * 400f, SparkAim.CombatAimPoint(ship)) < 0.01f);
+            Vector3 frontSight = SparkAim.FrontSightWorld(ship);
+            Assert.True(Vector3.Distance(frontSight + Vector3.forward * 400f, SparkAim.CombatAimPoint(ship)) < 0.01f);
             // Looking astern, the empty aim is held to the nose.
             cam.rotation = Quaternion.Euler(0f, 180f, 0f);
-            Vector3 astern = SparkAim.CombatAimPoint(ship) - SparkAim.MushkaWorld(ship);
+            Vector3 astern = SparkAim.CombatAimPoint(ship) - SparkAim.FrontSightWorld(ship);
             Assert.True(Vector3.Distance(Vector3.forward * 400f, astern) < 0.01f);
         }
 
