@@ -42,7 +42,7 @@ public static class SparkAim
         return Vector3.Dot(toPoint.normalized, ShipFwd(ship)) >= ForwardConeDot;
     }
 
-    /// <summary>True when current hull/MP lock is in the forward cone.</summary>
+    /// <summary>True when the current hull lock is in the forward cone.</summary>
     public static bool LockInForwardCone(Transform ship)
     {
         Transform lockTf = LockedTarget(ship);
@@ -105,7 +105,7 @@ public static class SparkAim
         return TryResolveEmpty(ship, out frontSight, out aimPoint, out aimDir);
     }
 
-    /// <summary>Camera ray — any collider hull beats air/planet (tan can sit inside terrain).</summary>
+    /// <summary>Camera ray — any collider hull beats air/planet (a target can sit inside terrain).</summary>
     static bool TryLookHullSurface(Transform ship, out Vector3 surface, out Transform hitRoot)
     {
         surface = default;
@@ -124,7 +124,7 @@ public static class SparkAim
         if (n <= 0)
             return false;
 
-        // Closest hull along the camera ray; planet/wall beyond does not override an anchored tän.
+        // Closest hull along the camera ray; planet/wall beyond does not override an anchored target.
         float bestDist = float.MaxValue;
         bool have = false;
         for (int i = 0; i < n; i++)
@@ -199,7 +199,7 @@ public static class SparkAim
         if (have)
             return true;
 
-        // Ray missed tan collider slightly — still ride camera at hull distance.
+        // Ray missed the target collider slightly — still ride camera at hull distance.
         var tgt = lockTf.GetComponent<SparkTargetable>();
         Vector3 aim = tgt != null ? tgt.AimWorld : lockTf.position;
         // Projects the target onto the camera ray, e.g. a target 100 ahead and 5 sideways gives a
