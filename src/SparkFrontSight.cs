@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Fixed split free-aim sight (two brackets, gap down the middle).
-/// Color matches LCROSS cockpit muska grey.
+/// Color matches LCROSS cockpit front-sight grey.
 /// </summary>
 public static class SparkFrontSight
 {
@@ -11,7 +11,7 @@ public static class SparkFrontSight
     const int VisualVersion = 2;
     const string PrefVersion = "spark.hud.frontSight.v";
 
-    readonly static Color Muska = new Color(0.5803922f, 0.6392157f, 0.72156864f, 0.88f);
+    readonly static Color SightGrey = new Color(0.5803922f, 0.6392157f, 0.72156864f, 0.88f);
     const float HalfGap = 16f;
     const float BracketH = 20f;
     const float WingLen = 78f;
@@ -85,7 +85,7 @@ public static class SparkFrontSight
         rt.sizeDelta = size;
         rt.anchoredPosition = pos;
         var img = go.AddComponent<Image>();
-        img.color = Muska;
+        img.color = SightGrey;
         // The bars take no raycasts, so they never block clicks on UI beneath them.
         img.raycastTarget = false;
         return rt;
