@@ -22,7 +22,7 @@ public class SparkTargetable : MonoBehaviour
         }
     }
 
-    // ── NL-25: IFF ────────────────────────────────────────────────
+    // ── IFF ───────────────────────────────────────────────────────
     public SparkTargetFaction faction = SparkTargetFaction.Enemy;
 
     /// <summary>
@@ -32,7 +32,7 @@ public class SparkTargetable : MonoBehaviour
     /// </summary>
     public bool CountsAsHostile => SparkIff.AllHostile || faction == SparkTargetFaction.Enemy;
 
-    // ── NL-21b: aim/lock point on mesh AABB (not pivot) ───────────
+    // ── aim/lock point on mesh AABB (not pivot) ───────────────────
     private Bounds _localBounds;
     private bool _localBoundsReady;
 
@@ -111,7 +111,7 @@ public class SparkTargetable : MonoBehaviour
     private static bool LooksLikeInternalName(string name) =>
         name.StartsWith("Spark_", StringComparison.Ordinal);
 
-    /// <summary>Local-space AABB on mesh bounds (lock + P6 crosshair), falling back to colliders.</summary>
+    /// <summary>Local-space AABB on mesh bounds (lock + crosshair), falling back to colliders.</summary>
     public bool TryGetLocalBounds(out Bounds localBounds)
     {
         // The first successful result is cached for the component's lifetime, so meshes or
