@@ -322,7 +322,7 @@ public class SparkTargetable : MonoBehaviour
             current = hull.Hp;
             // A hull found on a ship uses a fixed maximum of 300. An Hp of 150 then reads as a
             // HullFrac of 0.5.
-            max = 300f;
+            max = SparkCombatCanon.PlayerMaxHp;
             return true;
         }
 
