@@ -385,7 +385,7 @@ public class SparkGunSight : MonoBehaviour
             squareGo.AddComponent<CanvasRenderer>();
         _frame.raycastTarget = false;
         _frame.Chamfer   = chamferPx;
-        _frame.Thickness = 2.5f;
+        _frame.Thickness = FrameThickIdle;
         _frame.color     = FrameIdle;
         _frame.SetAllDirty();
 
@@ -401,7 +401,7 @@ public class SparkGunSight : MonoBehaviour
         if (pipGo.GetComponent<CanvasRenderer>() == null)
             pipGo.AddComponent<CanvasRenderer>();
         _pip.raycastTarget = false;
-        _pip.Thickness     = 2.5f;
+        _pip.Thickness     = PipThickIdle;
         _pip.color         = PipIdle;
         _pip.SetAllDirty();
 
