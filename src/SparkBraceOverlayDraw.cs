@@ -109,18 +109,18 @@ public static class SparkBraceOverlayDraw
     {
         // Runs setup again if any piece was lost, for example after the host object was destroyed.
         if (_mesh != null && _rend != null && _mat != null) return;
-        var goName = GameObject.Find(HostName);
-        if (goName == null)
+        var host = GameObject.Find(HostName);
+        if (host == null)
         {
-            goName = new GameObject(HostName);
-            Object.DontDestroyOnLoad(goName);
+            host = new GameObject(HostName);
+            Object.DontDestroyOnLoad(host);
         }
         // The host must stay at the origin with unit scale, since the vertices are already world
         // positions.
-        goName.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-        goName.transform.localScale = Vector3.one;
-        _filter = goName.GetComponent<MeshFilter>(); if (_filter == null) _filter = goName.AddComponent<MeshFilter>();
-        _rend = goName.GetComponent<MeshRenderer>(); if (_rend == null) _rend = goName.AddComponent<MeshRenderer>();
+        host.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+        host.transform.localScale = Vector3.one;
+        _filter = host.GetComponent<MeshFilter>(); if (_filter == null) _filter = host.AddComponent<MeshFilter>();
+        _rend = host.GetComponent<MeshRenderer>(); if (_rend == null) _rend = host.AddComponent<MeshRenderer>();
         if (_mesh == null)
         {
             _mesh = new Mesh { name = "SparkBraceWorld", hideFlags = HideFlags.DontSave };
