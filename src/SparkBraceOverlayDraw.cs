@@ -50,7 +50,7 @@ public static class SparkBraceOverlayDraw
         if (cam == null) return;
         Ensure();
         float t = 0.5f, x0 = box.xMin, x1 = box.xMax, y0 = box.yMin, y1 = box.yMax;
-        float cy = box.center.y, cx = box.center.x, cyc = box.center.y;
+        float cy = box.center.y, cx = box.center.x;
         float m = Mathf.Max(1f, Mathf.Max(x1 - x0, y1 - y0));
         float armH = Mathf.Clamp(m * 0.38f, 5f, 14f);
         // Horizontal arms are capped at 45% of each side so opposite corners never meet, then
@@ -75,7 +75,7 @@ public static class SparkBraceOverlayDraw
         // The tick straddles the right edge, reaching tickOut inward and tickIn outward at the
         // vertical centre.
         Put(qi++, cam, zCam, x1 - tickOut, cy - t * 0.5f, x1 + tickIn, cy + t * 0.5f, Tick);
-        Put(qi, cam, zCam, cx - Pip * 0.5f, cyc - Pip * 0.5f, cx + Pip * 0.5f, cyc + Pip * 0.5f, PipCol);
+        Put(qi, cam, zCam, cx - Pip * 0.5f, cy - Pip * 0.5f, cx + Pip * 0.5f, cy + Pip * 0.5f, PipCol);
 
         // Vertices are reassigned every call because Put writes into the shared arrays, not the
         // mesh; bounds must follow or the quads may be culled.
