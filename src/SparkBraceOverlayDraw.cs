@@ -50,7 +50,7 @@ public static class SparkBraceOverlayDraw
         if (cam == null) return;
         Ensure();
         float t = 0.5f, x0 = box.xMin, x1 = box.xMax, y0 = box.yMin, y1 = box.yMax;
-        float cy = box.center.y, cx = box.center.x, cyc = box.center.y;
+        float cy = box.center.y, cx = box.center.x;
         float m = Mathf.Max(1f, Mathf.Max(x1 - x0, y1 - y0));
         float armH = Mathf.Clamp(m * 0.38f, 5f, 14f);
         // Horizontal arms are capped at 45% of each side so opposite corners never meet, then
@@ -75,7 +75,7 @@ public static class SparkBraceOverlayDraw
         // The tick straddles the right edge, reaching tickOut inward and tickIn outward at the
         // vertical centre.
         Put(qi++, cam, zCam, x1 - tickOut, cy - t * 0.5f, x1 + tickIn, cy + t * 0.5f, Tick);
-        Put(qi, cam, zCam, cx - Pip * 0.5f, cyc - Pip * 0.5f, cx + Pip * 0.5f, cyc + Pip * 0.5f, PipCol);
+        Put(qi, cam, zCam, cx - Pip * 0.5f, cy - Pip * 0.5f, cx + Pip * 0.5f, cy + Pip * 0.5f, PipCol);
 
         // Vertices are reassigned every call because Put writes into the shared arrays, not the
         // mesh; bounds must follow or the quads may be culled.
@@ -109,18 +109,18 @@ public static class SparkBraceOverlayDraw
     {
         // Runs setup again if any piece was lost, for example after the host object was destroyed.
         if (_mesh != null && _rend != null && _mat != null) return;
-        var goName = GameObject.Find(HostName);
-        if (goName == null)
+        var host = GameObject.Find(HostName);
+        if (host == null)
         {
-            goName = new GameObject(HostName);
-            Object.DontDestroyOnLoad(goName);
+            host = new GameObject(HostName);
+            Object.DontDestroyOnLoad(host);
         }
         // The host must stay at the origin with unit scale, since the vertices are already world
         // positions.
-        goName.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-        goName.transform.localScale = Vector3.one;
-        _filter = goName.GetComponent<MeshFilter>(); if (_filter == null) _filter = goName.AddComponent<MeshFilter>();
-        _rend = goName.GetComponent<MeshRenderer>(); if (_rend == null) _rend = goName.AddComponent<MeshRenderer>();
+        host.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+        host.transform.localScale = Vector3.one;
+        _filter = host.GetComponent<MeshFilter>(); if (_filter == null) _filter = host.AddComponent<MeshFilter>();
+        _rend = host.GetComponent<MeshRenderer>(); if (_rend == null) _rend = host.AddComponent<MeshRenderer>();
         if (_mesh == null)
         {
             _mesh = new Mesh { name = "SparkBraceWorld", hideFlags = HideFlags.DontSave };
