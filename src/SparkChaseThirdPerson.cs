@@ -114,7 +114,7 @@ public class SparkChaseThirdPerson : MonoBehaviour
         // The pivot rises at most 4 units, while the wanted camera height keeps the full shoulder
         // height, e.g. 70 times 0.15 gives 10.5.
         float pivotUp = Mathf.Min(wantShoulder, 4f);
-        float aheadAdim = distance * Mathf.Clamp(frameLookAboveFactor, 0.15f, 0.70f);
+        float lookAbove = distance * Mathf.Clamp(frameLookAboveFactor, 0.15f, 0.70f);
 
         Vector3 hullUp = _followRot * Vector3.up;
         Vector3 pivot = _ship.position + hullUp * pivotUp;
@@ -139,8 +139,8 @@ public class SparkChaseThirdPerson : MonoBehaviour
         }
         else if (boomHit < _boomLen - 1e-3f)
         {
-            float dumpT = Mathf.Max(0.01f, dampInto);
-            _boomLen = Mathf.SmoothDamp(_boomLen, boomHit, ref _boomVel, dumpT);
+            float dampT = Mathf.Max(0.01f, dampInto);
+            _boomLen = Mathf.SmoothDamp(_boomLen, boomHit, ref _boomVel, dampT);
             if (_boomLen > boomHit) _boomLen = boomHit;
         }
         else
@@ -155,11 +155,11 @@ public class SparkChaseThirdPerson : MonoBehaviour
         // Smoothing can still leave the sphere overlapping, so the position is pushed in again,
         // then the boom is re-derived from that result.
         desiredPos = PullOutIfOverlapping(desiredPos, pivot, dir, minB, boomWant);
-        float along2 = Vector3.Dot(desiredPos - pivot, dir);
-        _boomLen = Mathf.Clamp(along2, minB, boomWant);
+        float along = Vector3.Dot(desiredPos - pivot, dir);
+        _boomLen = Mathf.Clamp(along, minB, boomWant);
         desiredPos = pivot + dir * _boomLen;
 
-        Vector3 toLook = _ship.position + hullUp * aheadAdim - desiredPos;
+        Vector3 toLook = _ship.position + hullUp * lookAbove - desiredPos;
         // When the look target sits on the camera, fall back to the ship's forward so LookRotation
         // gets a nonzero vector.
         if (toLook.sqrMagnitude < 1e-4f) toLook = _followRot * Vector3.forward;
