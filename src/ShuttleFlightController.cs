@@ -106,14 +106,14 @@ public class ShuttleFlightController : MonoBehaviour
         // Boost profile: full boostMul for the burst, then a linear ramp back to 1 over the fade.
         // With defaults 3 s at x2, then 2 s down to x1.
         float t = Time.time - _boostStartedAt;
-        float tbb = Mathf.Max(0.05f, boostBurstSeconds);
-        float fd = Mathf.Max(0.01f, boostFadeSeconds);
-        if (t < tbb)
+        float burst = Mathf.Max(0.05f, boostBurstSeconds);
+        float fade = Mathf.Max(0.01f, boostFadeSeconds);
+        if (t < burst)
         {
             return Mathf.Max(1f, boostMul);
         }
 
-        float u = (t - tbb) / fd;
+        float u = (t - burst) / fade;
         if (u >= 1f)
         {
             _boosting = false;
@@ -490,15 +490,15 @@ public class ShuttleFlightController : MonoBehaviour
         }
 
         // Тяга учитывает буст; в режиме ангара — без буста.
-        float z = ThrottleSigned;
-        float z0 = Mathf.Abs(z);
+        float signedThrottle = ThrottleSigned;
+        float absThrottle = Mathf.Abs(signedThrottle);
         // Boost only multiplies when some throttle is set, and never in hangar mode.
-        float b2 = HangarTourActive ? 1f : (z0 > 0.001f ? CurrentBoostMul() : 1f);
-        float steerSpeed = maxSpeed * z * b2;
+        float boost = HangarTourActive ? 1f : (absThrottle > 0.001f ? CurrentBoostMul() : 1f);
+        float steerSpeed = maxSpeed * signedThrottle * boost;
         Vector3 local = transform.InverseTransformDirection(_rb.linearVelocity);
         float speedError = steerSpeed - local.z;
-        float accel = thrust * Mathf.Max(1f, b2);
-        float forward = Mathf.Clamp(speedError * cruiseAccel * Mathf.Max(1f, b2), -accel, accel);
+        float accel = thrust * Mathf.Max(1f, boost);
+        float forward = Mathf.Clamp(speedError * cruiseAccel * Mathf.Max(1f, boost), -accel, accel);
         float verticalAxis = _vertical * verticalThrust;
         // In hangar mode, once R/F is released the decaying vertical input pushes at 35%, so the
         // drone stops climbing sooner.
@@ -507,7 +507,7 @@ public class ShuttleFlightController : MonoBehaviour
             verticalAxis *= 0.35f;
         }
         Vector3 input = new Vector3(_strafe * strafeThrust, verticalAxis, forward);
-        if (input.sqrMagnitude > 0.0001f || z0 > 0.001f)
+        if (input.sqrMagnitude > 0.0001f || absThrottle > 0.001f)
         {
             _rb.WakeUp();
         }
@@ -518,10 +518,10 @@ public class ShuttleFlightController : MonoBehaviour
         }
 
         // Предел скорости по положению тяги.
-        float maxAllowed = maxSpeed * Mathf.Max(z0, 0.15f) * (z0 > 0.001f ? b2 : 1f);
+        float maxAllowed = maxSpeed * Mathf.Max(absThrottle, 0.15f) * (absThrottle > 0.001f ? boost : 1f);
         // In neutral the cap reads 35% of maxSpeed (22% in hangar), but outside the hangar the
         // clamp below only runs with throttle set, so neutral speed is left to damping.
-        if (z0 < 0.001f)
+        if (absThrottle < 0.001f)
         {
             maxAllowed = maxSpeed * (HangarTourActive ? 0.22f : 0.35f);
         }
@@ -540,7 +540,7 @@ public class ShuttleFlightController : MonoBehaviour
 
             _rb.linearVelocity = v;
         }
-        else if (maxAllowed > 0.5f && v.magnitude > maxAllowed + 0.01f && z0 > 0.001f)
+        else if (maxAllowed > 0.5f && v.magnitude > maxAllowed + 0.01f && absThrottle > 0.001f)
         {
             _rb.linearVelocity = v.normalized * maxAllowed;
         }
