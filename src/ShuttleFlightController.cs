@@ -327,10 +327,10 @@ public class ShuttleFlightController : MonoBehaviour
         // thruster components are added.
         if (HangarTourActive)
         {
-            SparkLookCursor lid = GetComponent<SparkLookCursor>();
-            if (lid != null)
+            SparkLookCursor lookCursor = GetComponent<SparkLookCursor>();
+            if (lookCursor != null)
             {
-                lid.enabled = false;
+                lookCursor.enabled = false;
             }
             thrust = 16f;
             verticalThrust = 6.5f;
@@ -667,7 +667,7 @@ public class ShuttleFlightController : MonoBehaviour
         {
             return;
         }
-        Bounds[] t = new Bounds[cnt];
+        Bounds[] found = new Bounds[cnt];
         int j = 0;
         for (int i = 0; i < all.Length; i++)
         {
@@ -697,7 +697,7 @@ public class ShuttleFlightController : MonoBehaviour
             }
             if (any)
             {
-                t[j++] = b;
+                found[j++] = b;
             }
         }
         if (j == 0)
@@ -705,15 +705,15 @@ public class ShuttleFlightController : MonoBehaviour
             return;
         }
         // Hangars without renderers are dropped, and the array is shrunk to the filled count.
-        if (j == t.Length)
+        if (j == found.Length)
         {
-            _hangars = t;
+            _hangars = found;
             return;
         }
         _hangars = new Bounds[j];
         for (int i = 0; i < j; i++)
         {
-            _hangars[i] = t[i];
+            _hangars[i] = found[i];
         }
     }
 
@@ -1164,20 +1164,20 @@ public class ShuttleFlightController : MonoBehaviour
 
     private float ConsumeScrollY()
     {
-        float a = _pageScroll;
+        float queued = _pageScroll;
         _pageScroll = 0f;
-        float b = ReadScrollY();
+        float wheel = ReadScrollY();
         // Queued page scroll takes priority, and this frame's mouse scroll is then discarded.
-        if (Mathf.Abs(a) > 0.01f)
+        if (Mathf.Abs(queued) > 0.01f)
         {
-            return a;
+            return queued;
         }
 
-        if (HangarTourActive && Mathf.Abs(b) > 0.01f)
+        if (HangarTourActive && Mathf.Abs(wheel) > 0.01f)
         {
-            return Mathf.Sign(b) * 120f;
+            return Mathf.Sign(wheel) * 120f;
         }
-        return b;
+        return wheel;
     }
 
     private static Vector2 ReadMousePosition()
