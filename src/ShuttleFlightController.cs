@@ -910,9 +910,8 @@ public class ShuttleFlightController : MonoBehaviour
 
         // Holding Space keeps requesting salvos, limited by the cooldown, while V needs a fresh
         // press. The cooldown is never less than 0.2 s.
-        bool spaceKeyDown = space;
         bool vKeyDown = WasKeyDown(Key.V, KeyCode.V);
-        if ((spaceKeyDown || vKeyDown) && Time.time >= _nextRocketTime)
+        if ((space || vKeyDown) && Time.time >= _nextRocketTime)
         {
             _nextRocketTime = Time.time + Mathf.Max(0.2f, rocketSalvoCooldown);
             RocketSalvoRequested = true;
