@@ -917,8 +917,8 @@ public class ShuttleCameraRig : MonoBehaviour
     void TickBsgoChaseInspect()
     {
         Vector3 pivot = GetBsgoPivot();
-        Vector3 shipPos = shipRoot.TransformPoint(_inspectLocalPos);
-        Vector3 local = shipPos - pivot;
+        Vector3 inspectPos = shipRoot.TransformPoint(_inspectLocalPos);
+        Vector3 local = inspectPos - pivot;
 
         if (_suppressInspectLookFrames > 0)
         {
@@ -1041,11 +1041,11 @@ public class ShuttleCameraRig : MonoBehaviour
         if (shipRoot == null) return;
 
         float dist = Mathf.Clamp(chaseDistance, chaseMinDistance, chaseMaxDistance);
-        bool heading = ShuttleFlightController.HangarTourActive;
+        bool hangarTour = ShuttleFlightController.HangarTourActive;
         // In the hangar tour the height is a fixed chaseHeight, at least 0.08. Otherwise it scales
         // with distance. Example: 95 × 0.18 = 17.1. The lower clamp reuses InspectNearClip's 0.05,
         // matching the 0.05 inspector minimum.
-        float lift = heading
+        float lift = hangarTour
             ? Mathf.Max(0.08f, chaseHeight)
             : dist * Mathf.Clamp(chaseFrameLiftFactor, InspectNearClip, 0.35f);
 
@@ -1057,9 +1057,9 @@ public class ShuttleCameraRig : MonoBehaviour
             : StabiliseWorldUp(shipRot * _pilotLookLocal);
         // The boom offset is behind and above in the levelled look frame, so looking around swings
         // the camera around the ship.
-        Vector3 boomDir = pilotWorld * (Vector3.back * dist + Vector3.up * lift);
+        Vector3 boomOffset = pilotWorld * (Vector3.back * dist + Vector3.up * lift);
 
-        Vector3 wantPos = shipRoot.position + boomDir;
+        Vector3 wantPos = shipRoot.position + boomOffset;
         // The position is set directly each frame; the smoothing and collision fields are not
         // applied on this path.
         transform.position = wantPos;
@@ -1067,13 +1067,13 @@ public class ShuttleCameraRig : MonoBehaviour
 
         // In the hangar tour the aim height is clamped to -0.35..0.8, so the default -12 becomes
         // -0.35. Otherwise the aim is a fixed 4 units up.
-        Vector3 aim = heading
+        Vector3 aim = hangarTour
             ? shipRoot.position + pilotWorld * (Vector3.up * Mathf.Clamp(lookAtHeight, -0.35f, 0.8f))
             : shipRoot.position + pilotWorld * (Vector3.up * 4f);
         Vector3 toShip = aim - transform.position;
         if (toShip.sqrMagnitude > 0.0001f)
             transform.rotation = Quaternion.LookRotation(toShip.normalized, Vector3.up);
-        ApplyNearClip(heading ? InspectNearClip : SeatNearClip);
+        ApplyNearClip(hangarTour ? InspectNearClip : SeatNearClip);
     }
 
     // Hull pitch/bank must not leak into the chase boom or pilot-look base orientation.
