@@ -238,7 +238,7 @@ public class ShuttleCameraRig : MonoBehaviour
             _pilotLookWorld = Quaternion.identity;
             _pilotLookLocked = false;
         }
-        else if ((orbitLook || cockpitLook))
+        else if (orbitLook || cockpitLook)
         {
             bool holdLook = IsPilotLookActive();
             if (holdLook && !_holdWorldLook) EnterHoldWorldLook();
