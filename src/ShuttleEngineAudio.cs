@@ -197,8 +197,8 @@ public class ShuttleEngineAudio : MonoBehaviour
     static string ResolveClipName(AudioSource a)
     {
         if (a.clip != null) return a.clip.name;
-        AudioClip cached = a.resource as AudioClip;
-        return cached != null ? cached.name : string.Empty;
+        AudioClip resourceClip = a.resource as AudioClip;
+        return resourceClip != null ? resourceClip.name : string.Empty;
     }
 
     /// <summary>
@@ -216,8 +216,8 @@ public class ShuttleEngineAudio : MonoBehaviour
     {
         if (a == null) return false;
         if (a.clip != null && a.clip.name == FanVentClipName) return true;
-        AudioClip cached = a.resource as AudioClip;
-        if (cached != null && cached.name == FanVentClipName) return true;
+        AudioClip resourceClip = a.resource as AudioClip;
+        if (resourceClip != null && resourceClip.name == FanVentClipName) return true;
         string selfName = a.gameObject.name;
         if (selfName.IndexOf("Air_Grid", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
         // Cabin prefabs under kit _Props.
