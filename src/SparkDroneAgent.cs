@@ -307,32 +307,31 @@ public class SparkDroneAgent : MonoBehaviour
         // Squared distance, so contact counts within about 1.34 units even if no trigger fires.
         if (aim.sqrMagnitude < 1.8f)
         {
-            var t = _swarm.Target.GetComponent<SparkGunSightTarget>();
-            OnHitTarget(t);
+            OnHitTarget(_swarm.Target.GetComponent<SparkGunSightTarget>());
             return;
         }
 
         float peel = _swarm.PeelSecondsValue;
-        float dt = Time.time - _diveT0;
-        Vector3 towardCube = aim.normalized;
+        float sinceDive = Time.time - _diveT0;
+        Vector3 towardTarget = aim.normalized;
 
-        if (dt < peel)
+        if (sinceDive < peel)
         {
             // Smoothstep over the peel time; the 0.05 floor keeps a zero peel setting from
             // dividing by zero.
-            float u = Mathf.Clamp01(dt / Mathf.Max(0.05f, peel));
+            float u = Mathf.Clamp01(sinceDive / Mathf.Max(0.05f, peel));
             u = u * u * (3f - 2f * u);
             Vector3 outward = (_rb.position - _swarm.Target.position);
             outward = outward.normalized + Vector3.up * 0.8f;
-            Vector3 dir = Vector3.Slerp(outward.normalized, towardCube, u);
+            Vector3 dir = Vector3.Slerp(outward.normalized, towardTarget, u);
             float spd = Mathf.Lerp(_swarm.OrbitSpeedValue * 0.7f, _swarm.DiveSpeedValue, u);
             _rb.linearVelocity = dir * spd;
             _rb.MoveRotation(Quaternion.LookRotation(dir, Vector3.up));
         }
         else
         {
-            _rb.linearVelocity = towardCube * _swarm.DiveSpeedValue;
-            _rb.MoveRotation(Quaternion.LookRotation(towardCube, Vector3.up));
+            _rb.linearVelocity = towardTarget * _swarm.DiveSpeedValue;
+            _rb.MoveRotation(Quaternion.LookRotation(towardTarget, Vector3.up));
         }
     }
 
