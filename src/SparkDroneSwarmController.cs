@@ -98,9 +98,9 @@ public class SparkDroneSwarmController : MonoBehaviour
         var existing = GameObject.Find("Spark_Swarm_PracticeTarget");
         if (existing != null)
         {
-            var sx = existing.GetComponent<SparkGunSightTarget>();
-            if (sx == null) sx = existing.AddComponent<SparkGunSightTarget>();
-            sx.hp = Mathf.Max(sx.hp, 40f);
+            var sight = existing.GetComponent<SparkGunSightTarget>();
+            if (sight == null) sight = existing.AddComponent<SparkGunSightTarget>();
+            sight.hp = Mathf.Max(sight.hp, 40f);
             // A reused dummy is snapped back in front of the ship so every no-lock launch has
             // something to fly at.
             existing.transform.position = ship.position + ship.forward * PracticeRange + ship.up * 6f;
@@ -149,11 +149,10 @@ public class SparkDroneSwarmController : MonoBehaviour
             // Below-and-behind so the drop reads row 1 -> row 2.
             float back    = 14f + (i / 5) * 3.5f + Random.Range(0f, 2f);
             float below   = 1.2f + Random.Range(0f, OrbitHoldMin);
-            Vector3 localT = new Vector3(lateral, -below, -back);
-            Vector3 shipPos = ship.TransformPoint(localT);
+            Vector3 spawnPos = ship.TransformPoint(new Vector3(lateral, -below, -back));
 
             Quaternion lookRot = Quaternion.LookRotation(-ship.forward + ship.up * 0.2f, ship.up);
-            var go = Object.Instantiate(prefab, shipPos, lookRot);
+            var go = Object.Instantiate(prefab, spawnPos, lookRot);
             go.name = "Spark_SwarmDrone_" + i;
             go.transform.localScale = Vector3.one * DroneScale;
 
@@ -172,11 +171,11 @@ public class SparkDroneSwarmController : MonoBehaviour
             float orbitHold = OrbitHoldMin + i * StrikeStagger + Random.Range(0f, 0.2f);
             // Inheriting 85% of the ship's velocity keeps the drones from lagging instantly behind
             // a moving ship as they drop away.
-            Vector3 prior = shipVel * 0.85f
+            Vector3 ejectVel = shipVel * 0.85f
                 + (-ship.forward) * Random.Range(6f, 14f)
                 + (-ship.up) * Random.Range(3f, 8f)
                 + ship.right * Random.Range(-5f, 5f);
-            agent.Configure(this, i, prior, orbitHold);
+            agent.Configure(this, i, ejectVel, orbitHold);
 
             _drones.Add(agent);
         }
