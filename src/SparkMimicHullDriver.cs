@@ -101,8 +101,7 @@ public class SparkMimicHullDriver : MonoBehaviour
 
         prefab.name = "Spark_Mimic_Crawl";
         prefab.transform.SetParent(transform, true);
-        float sc = Mathf.Clamp(span / 55f, 0.35f, 1.1f);
-        prefab.transform.localScale = Vector3.one * sc;
+        prefab.transform.localScale = Vector3.one * Mathf.Clamp(span / 55f, 0.35f, 1.1f);
         var m = prefab.GetComponent<Mimic>();
         if (m == null) m = prefab.AddComponent<Mimic>();
         return m;
@@ -128,10 +127,9 @@ public class SparkMimicHullDriver : MonoBehaviour
             var go = new GameObject("Mimic_Anchor_" + i);
             go.transform.SetParent(anchorsRoot.transform, false);
             Vector3 dir = dirs[i];
-            Vector3 p = b.center + dir * (dir.magnitude < 0.01f
+            go.transform.position = b.center + dir * (dir.magnitude < 0.01f
                 ? 1f
                 : Vector3.Scale(dir.normalized, ext).magnitude + inset);
-            go.transform.position = p;
             _anchors[i] = go.transform;
         }
     }
@@ -166,17 +164,17 @@ public class SparkMimicHullDriver : MonoBehaviour
     {
         var rends = ship.GetComponentsInChildren<Renderer>(true);
         Bounds b = new Bounds(ship.position, Vector3.one * 2f);
-        bool first = false;
+        bool has = false;
         for (int i = 0; i < rends.Length; i++)
         {
             var r = rends[i];
             if (r == null || !r.enabled) continue;
             string n = r.name;
             if (n.StartsWith("Spark_Repair") || n.StartsWith("HullScorch") || n.StartsWith("Spark_Mimic")) continue;
-            if (!first)
+            if (!has)
             {
                 b = r.bounds;
-                first = true;
+                has = true;
             }
             else
                 b.Encapsulate(r.bounds);
