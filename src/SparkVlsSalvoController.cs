@@ -226,9 +226,9 @@ public class SparkVlsSalvoController : MonoBehaviour
         // picked up as lock targets or reused as the practice target.
         SuppressSmallDecoyTargets();
         // ロック中の目標を優先する。
-        Transform gun = SparkAim.LockedTarget(ship);
-        if (gun != null)
-            return gun;
+        Transform locked = SparkAim.LockedTarget(ship);
+        if (locked != null)
+            return locked;
         // ロック目標が無い時だけ訓練標的。
         return EnsurePracticeShip(ship);
     }
@@ -356,26 +356,26 @@ public class SparkVlsSalvoController : MonoBehaviour
         }
 
         ComputePracticePlace(ship, out Vector3 place, out Vector3 aimFlat, out Vector3 up);
-        // go2 is always null at this point, so a cube primitive is always created.
-        GameObject go2 = null;
-        if (go2 == null)
-            go2 = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        // practice is always null at this point, so a cube primitive is always created.
+        GameObject practice = null;
+        if (practice == null)
+            practice = GameObject.CreatePrimitive(PrimitiveType.Cube);
 
-        go2.name = PracticeName;
-        go2.transform.position = place;
+        practice.name = PracticeName;
+        practice.transform.position = place;
         // 発射艇の方へ向ける
-        go2.transform.rotation = Quaternion.LookRotation(-aimFlat, up);
-        go2.transform.localScale = Vector3.one * 1.8f;
-        var rb = go2.GetComponent<Rigidbody>();
+        practice.transform.rotation = Quaternion.LookRotation(-aimFlat, up);
+        practice.transform.localScale = Vector3.one * 1.8f;
+        var rb = practice.GetComponent<Rigidbody>();
         if (rb == null)
-            rb = go2.AddComponent<Rigidbody>();
+            rb = practice.AddComponent<Rigidbody>();
         // The kinematic body without gravity keeps the practice target fixed in place while still
         // giving trigger and collision events a rigidbody to report against.
         rb.isKinematic = true;
         rb.useGravity = false;
 
-        BindPracticeTarget(go2, fresh: true);
-        return go2.transform;
+        BindPracticeTarget(practice, fresh: true);
+        return practice.transform;
     }
 
     static void EnsureSolidColliders(GameObject go)
@@ -447,8 +447,8 @@ public class SparkVlsSalvoController : MonoBehaviour
                     continue;
                 roots[i] = siloRoot;
                 EnsureHatch(siloRoot.gameObject);
-                Transform go = siloRoot.Find("P_Guided_Launcher");
-                muzzles[i] = go != null ? go : siloRoot;
+                Transform launcher = siloRoot.Find("P_Guided_Launcher");
+                muzzles[i] = launcher != null ? launcher : siloRoot;
             }
         }
         return muzzles;
