@@ -89,7 +89,7 @@ public class SparkVlsSalvoController : MonoBehaviour
         if (target == null)
             return false;
 
-        var go = new GameObject($"Spark_VlsSalvo");
+        var go = new GameObject("Spark_VlsSalvo");
         var ctrl = go.AddComponent<SparkVlsSalvoController>();
         ctrl.Begin(ship, target);
         return true;
@@ -300,7 +300,7 @@ public class SparkVlsSalvoController : MonoBehaviour
             sight = go.AddComponent<SparkGunSightTarget>();
             fresh = true;
         }
-        const float firingServiceHp = 9600f;
+        const float firingServiceHp = PracticeHp;
         const float firingServiceStale = 40f;
         const float firingDamageScale = 0.9f;
         // The floor of 0.01 keeps the later division by oldMax finite when a target was created
@@ -627,7 +627,6 @@ public class SparkVlsSalvoController : MonoBehaviour
         }
 
         // 最大寸法が MissileWorldLen になるよう拡縮する。
-        const float missileLen = MissileWorldLen;
         Renderer[] bodies = go.GetComponentsInChildren<Renderer>(true);
         Bounds bodyBounds = default;
         bool boundsReady = false;
@@ -650,7 +649,7 @@ public class SparkVlsSalvoController : MonoBehaviour
             : 1f;
         // The floor of 0.05 guards against dividing by a near-zero bounds size. The default
         // capsule is 2 units tall, so the scale comes out as 3.8 / 2 = 1.9.
-        float bodyScale = missileLen / Mathf.Max(0.05f, originalMax);
+        float bodyScale = MissileWorldLen / Mathf.Max(0.05f, originalMax);
         go.transform.localScale = Vector3.one * bodyScale;
 
         var bodyCols = go.GetComponentsInChildren<Collider>(true);
@@ -670,7 +669,7 @@ public class SparkVlsSalvoController : MonoBehaviour
         // probe is roughly 2.3 world units across.
         probe.radius = 1.2f;
 
-        AttachExhaustFx(go, missileLen);
+        AttachExhaustFx(go, MissileWorldLen);
 
         // 既存のTrailRendererは外し、パーティクルに任せる。
         var legacyTrails = go.GetComponentsInChildren<TrailRenderer>(true);
