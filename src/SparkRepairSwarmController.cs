@@ -284,12 +284,12 @@ public class SparkRepairSwarmController : MonoBehaviour
     {
         top = float.NegativeInfinity;
         var meshes = ship.GetComponentsInChildren<MeshFilter>(true);
-        var tris = new List<Vector3>();
-        var tris2 = new List<int>();
-        var worldTris = new List<Vector3>();
-        // Despite its name, this is the world-to-ship-local matrix. Combined with each mesh's
+        var verts = new List<Vector3>();
+        var indices = new List<int>();
+        var localVerts = new List<Vector3>();
+        // This is the world-to-ship-local matrix. Combined with each mesh's
         // local-to-world matrix, it puts every vertex in ship-local space.
-        var l2w = ship.worldToLocalMatrix;
+        var w2l = ship.worldToLocalMatrix;
         for (int m = 0; m < meshes.Length; m++)
         {
             var mf = meshes[m];
@@ -300,21 +300,21 @@ public class SparkRepairSwarmController : MonoBehaviour
             Mesh mesh = mf.sharedMesh;
             if (mesh == null) continue;
             if (!mesh.isReadable && !Application.isEditor) continue;
-            try { mesh.GetVertices(tris); }
+            try { mesh.GetVertices(verts); }
             catch (Exception) { continue; }
-            var m2l = l2w * mf.transform.localToWorldMatrix;
-            worldTris.Clear();
-            for (int i = 0; i < tris.Count; i++) worldTris.Add(m2l.MultiplyPoint3x4(tris[i]));
+            var m2l = w2l * mf.transform.localToWorldMatrix;
+            localVerts.Clear();
+            for (int i = 0; i < verts.Count; i++) localVerts.Add(m2l.MultiplyPoint3x4(verts[i]));
             for (int sub = 0; sub < mesh.subMeshCount; sub++)
             {
-                try { mesh.GetTriangles(tris2, sub); }
+                try { mesh.GetTriangles(indices, sub); }
                 catch (Exception) { continue; }
-                for (int t = 0; t + 2 < tris2.Count; t += 3)
+                for (int t = 0; t + 2 < indices.Count; t += 3)
                 {
-                    int ia = tris2[t], ib = tris2[t + 1], ic = tris2[t + 2];
-                    if (ia < 0 || ib < 0 || ic < 0 || ia >= worldTris.Count || ib >= worldTris.Count || ic >= worldTris.Count)
+                    int ia = indices[t], ib = indices[t + 1], ic = indices[t + 2];
+                    if (ia < 0 || ib < 0 || ic < 0 || ia >= localVerts.Count || ib >= localVerts.Count || ic >= localVerts.Count)
                         continue;
-                    Vector3 a = worldTris[ia], b = worldTris[ib], c = worldTris[ic];
+                    Vector3 a = localVerts[ia], b = localVerts[ib], c = localVerts[ic];
                     // Barycentric weights of (x, z) in the triangle projected onto the XZ plane.
                     // den near zero means the triangle is edge-on from above and has no usable XZ
                     // area.
