@@ -1390,7 +1390,7 @@ public class SparkRepairSwarmController : MonoBehaviour
 
     private void UpdateWeld(Pod p, float t)
     {
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
 
         Vector3 aimApprox;
         if (p.Working)
@@ -1415,7 +1415,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         // Beam pod → aim point; its width flickers on each refresh.
         var beam = p.Lines[0];
         beam.enabled = true;
-        beam.SetPosition(0, drone);
+        beam.SetPosition(0, podPos);
         beam.SetPosition(1, aimWorld);
 
         if (_fxRefresh)
@@ -1473,7 +1473,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         // Bolts are rebuilt only on refresh frames, so each arc holds still for 50 ms before
         // jumping. The previous shape stays visible in between.
         if (!_fxRefresh) return;
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
         Vector3 shipN = _ship.TransformDirection(p.Normal);
         // The ship-local side axis of the surface frame. It is used to spread bolt directions
         // across the tangent plane.
@@ -1492,7 +1492,7 @@ public class SparkRepairSwarmController : MonoBehaviour
             // direction.
             SurfaceNear(p.Surface + dirT * L(reach), out targetSurf, out targetN);
             Vector3 end = _ship.TransformPoint(targetSurf + targetN * L(_podWorldR * 0.1f));
-            Vector3 start = drone + shipN * (_podWorldR * 0.2f);
+            Vector3 start = podPos + shipN * (_podWorldR * 0.2f);
             Vector3 flat = end - start;
             if (flat.sqrMagnitude < 1e-6f) flat = shipN;
             flat.Normalize();
@@ -1516,7 +1516,7 @@ public class SparkRepairSwarmController : MonoBehaviour
 
     private void UpdateTherm(Pod p, float t, float pulse)
     {
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
         Vector3 shipS = Vector3.Cross(p.Normal, p.Tangent);
         float lift = L(_podWorldR * 0.12f);
 
@@ -1559,7 +1559,7 @@ public class SparkRepairSwarmController : MonoBehaviour
             SurfaceNear(p.Surface + dirT * L(maxL * 0.5f), out airS, out airN);
             Vector3 farS; Vector3 farN;
             SurfaceNear(p.Surface + dirT * L(maxL), out farS, out farN);
-            vein.SetPosition(0, drone);
+            vein.SetPosition(0, podPos);
             vein.SetPosition(1, _ship.TransformPoint(airS + airN * (lift * 1.25f)));
             vein.SetPosition(2, _ship.TransformPoint(farS + farN * lift));
         }
