@@ -810,7 +810,7 @@ public class SparkRepairSwarmController : MonoBehaviour
                 ? Vector3.Lerp(bottom.FullScale, _hatchScale, 0.55f)
                 : bottom.FullScale * 0.55f;
             yield return LerpLocalPath(bottom.Root, bellyWaypoints, bottom.Root.localRotation,
-                Quaternion.Euler(32f, 0f, 0f), bottom.Root.localScale, bellyScale, 1.35f);
+                Quaternion.Euler(32f, 0f, 0f), bottom.Root.localScale, bellyScale, DroneReturnSeconds);
             Destroy(bottom.Root.gameObject);
             bottom.Root = null;
         }
@@ -826,12 +826,12 @@ public class SparkRepairSwarmController : MonoBehaviour
         var liftL = muzzleL + Vector3.up * L(_droneWorldR * 2.2f);
         yield return LerpLocal(top.Root, top.Root.localPosition, liftL,
             top.Root.localRotation, Quaternion.identity,
-            top.Root.localScale, Vector3.Lerp(top.FullScale, _hatchScale, 0.65f), 1.35f);
+            top.Root.localScale, Vector3.Lerp(top.FullScale, _hatchScale, 0.65f), DroneReturnSeconds);
 
         // slow sink back into the shaft
         var recessL = muzzleL - Vector3.up * L(_u * 2f);
         yield return LerpLocal(top.Root, top.Root.localPosition, recessL, Quaternion.identity,
-            Quaternion.identity, top.Root.localScale, _hatchScale, 0.9f);
+            Quaternion.identity, top.Root.localScale, _hatchScale, DroneSinkSeconds);
         if (_hatch != null)
             yield return _hatch.CloseAfterRoutine(FxRefreshSeconds, HatchCloseSeconds);
 
