@@ -53,7 +53,7 @@ public class SparkRepairSwarmController : MonoBehaviour
     private const int BoltCount = 4;
     private const int WeldSparkCount = 5;
 
-    // ---------------------------------------------- innovative pod sectors
+    // ---------------------------------------------------------- pod sectors
     // Each kind owns its own hull sector so kinds don't interleave:
     //   Weld: forward hull         Elec: flanks         Therm: rear
     private static readonly Color WeldColor = new Color(0.10f, 1.00f, 0.40f, 1f);   // ≈ #1AFF66
@@ -566,7 +566,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         Destroy(gameObject);
     }
 
-    //--- phase 1: bay emerge + drone deploy down to hover out by the hull
+    //--- bay emerge + drone deploy down to hover out by the hull
     private IEnumerator EmergeRoutine()
     {
         if (_hatch != null)
@@ -731,7 +731,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         p.Landed = true;
     }
 
-    //--- phase 3: recall pods back into the linked drone's belly
+    //--- recall pods back into the linked drone's belly
     private IEnumerator RecallPodsRoutine()
     {
         // Clearing the flag first stops healing and crawling, so pods do not slide under the
@@ -790,7 +790,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         p.Root = null;
     }
 
-    //--- phase 5: both drones dock back in their bays, then doors shut
+    //--- both drones dock back in their bays, then doors shut
     private IEnumerator RetractRoutine()
     {
         // Parked must be cleared before the return lerps move the drones, or the LateUpdate bob
@@ -976,7 +976,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         return p;
     }
 
-    //--- innovative pod FX (one signature effect per kind) -------------------
+    //--- pod FX (one signature effect per kind) -------------------
 
     private void BuildPodFx(Pod p)
     {
