@@ -53,7 +53,7 @@ public class SparkRepairSwarmController : MonoBehaviour
     private const int BoltCount = 4;
     private const int WeldSparkCount = 5;
 
-    // ---------------------------------------------- innovative pod sectors
+    // ---------------------------------------------------------- pod sectors
     // Each kind owns its own hull sector so kinds don't interleave:
     //   Weld: forward hull         Elec: flanks         Therm: rear
     private static readonly Color WeldColor = new Color(0.10f, 1.00f, 0.40f, 1f);   // ≈ #1AFF66
@@ -284,12 +284,12 @@ public class SparkRepairSwarmController : MonoBehaviour
     {
         top = float.NegativeInfinity;
         var meshes = ship.GetComponentsInChildren<MeshFilter>(true);
-        var tris = new List<Vector3>();
-        var tris2 = new List<int>();
-        var worldTris = new List<Vector3>();
-        // Despite its name, this is the world-to-ship-local matrix. Combined with each mesh's
+        var verts = new List<Vector3>();
+        var indices = new List<int>();
+        var localVerts = new List<Vector3>();
+        // This is the world-to-ship-local matrix. Combined with each mesh's
         // local-to-world matrix, it puts every vertex in ship-local space.
-        var l2w = ship.worldToLocalMatrix;
+        var w2l = ship.worldToLocalMatrix;
         for (int m = 0; m < meshes.Length; m++)
         {
             var mf = meshes[m];
@@ -300,21 +300,21 @@ public class SparkRepairSwarmController : MonoBehaviour
             Mesh mesh = mf.sharedMesh;
             if (mesh == null) continue;
             if (!mesh.isReadable && !Application.isEditor) continue;
-            try { mesh.GetVertices(tris); }
+            try { mesh.GetVertices(verts); }
             catch (Exception) { continue; }
-            var m2l = l2w * mf.transform.localToWorldMatrix;
-            worldTris.Clear();
-            for (int i = 0; i < tris.Count; i++) worldTris.Add(m2l.MultiplyPoint3x4(tris[i]));
+            var m2l = w2l * mf.transform.localToWorldMatrix;
+            localVerts.Clear();
+            for (int i = 0; i < verts.Count; i++) localVerts.Add(m2l.MultiplyPoint3x4(verts[i]));
             for (int sub = 0; sub < mesh.subMeshCount; sub++)
             {
-                try { mesh.GetTriangles(tris2, sub); }
+                try { mesh.GetTriangles(indices, sub); }
                 catch (Exception) { continue; }
-                for (int t = 0; t + 2 < tris2.Count; t += 3)
+                for (int t = 0; t + 2 < indices.Count; t += 3)
                 {
-                    int ia = tris2[t], ib = tris2[t + 1], ic = tris2[t + 2];
-                    if (ia < 0 || ib < 0 || ic < 0 || ia >= worldTris.Count || ib >= worldTris.Count || ic >= worldTris.Count)
+                    int ia = indices[t], ib = indices[t + 1], ic = indices[t + 2];
+                    if (ia < 0 || ib < 0 || ic < 0 || ia >= localVerts.Count || ib >= localVerts.Count || ic >= localVerts.Count)
                         continue;
-                    Vector3 a = worldTris[ia], b = worldTris[ib], c = worldTris[ic];
+                    Vector3 a = localVerts[ia], b = localVerts[ib], c = localVerts[ic];
                     // Barycentric weights of (x, z) in the triangle projected onto the XZ plane.
                     // den near zero means the triangle is edge-on from above and has no usable XZ
                     // area.
@@ -566,7 +566,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         Destroy(gameObject);
     }
 
-    //--- phase 1: bay emerge + drone deploy down to hover out by the hull
+    //--- bay emerge + drone deploy down to hover out by the hull
     private IEnumerator EmergeRoutine()
     {
         if (_hatch != null)
@@ -731,7 +731,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         p.Landed = true;
     }
 
-    //--- phase 3: recall pods back into the linked drone's belly
+    //--- recall pods back into the linked drone's belly
     private IEnumerator RecallPodsRoutine()
     {
         // Clearing the flag first stops healing and crawling, so pods do not slide under the
@@ -790,7 +790,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         p.Root = null;
     }
 
-    //--- phase 5: both drones dock back in their bays, then doors shut
+    //--- both drones dock back in their bays, then doors shut
     private IEnumerator RetractRoutine()
     {
         // Parked must be cleared before the return lerps move the drones, or the LateUpdate bob
@@ -810,7 +810,7 @@ public class SparkRepairSwarmController : MonoBehaviour
                 ? Vector3.Lerp(bottom.FullScale, _hatchScale, 0.55f)
                 : bottom.FullScale * 0.55f;
             yield return LerpLocalPath(bottom.Root, bellyWaypoints, bottom.Root.localRotation,
-                Quaternion.Euler(32f, 0f, 0f), bottom.Root.localScale, bellyScale, 1.35f);
+                Quaternion.Euler(32f, 0f, 0f), bottom.Root.localScale, bellyScale, DroneReturnSeconds);
             Destroy(bottom.Root.gameObject);
             bottom.Root = null;
         }
@@ -826,12 +826,12 @@ public class SparkRepairSwarmController : MonoBehaviour
         var liftL = muzzleL + Vector3.up * L(_droneWorldR * 2.2f);
         yield return LerpLocal(top.Root, top.Root.localPosition, liftL,
             top.Root.localRotation, Quaternion.identity,
-            top.Root.localScale, Vector3.Lerp(top.FullScale, _hatchScale, 0.65f), 1.35f);
+            top.Root.localScale, Vector3.Lerp(top.FullScale, _hatchScale, 0.65f), DroneReturnSeconds);
 
         // slow sink back into the shaft
         var recessL = muzzleL - Vector3.up * L(_u * 2f);
         yield return LerpLocal(top.Root, top.Root.localPosition, recessL, Quaternion.identity,
-            Quaternion.identity, top.Root.localScale, _hatchScale, 0.9f);
+            Quaternion.identity, top.Root.localScale, _hatchScale, DroneSinkSeconds);
         if (_hatch != null)
             yield return _hatch.CloseAfterRoutine(FxRefreshSeconds, HatchCloseSeconds);
 
@@ -976,7 +976,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         return p;
     }
 
-    //--- innovative pod FX (one signature effect per kind) -------------------
+    //--- pod FX (one signature effect per kind) -------------------
 
     private void BuildPodFx(Pod p)
     {
@@ -1390,7 +1390,7 @@ public class SparkRepairSwarmController : MonoBehaviour
 
     private void UpdateWeld(Pod p, float t)
     {
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
 
         Vector3 aimApprox;
         if (p.Working)
@@ -1415,7 +1415,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         // Beam pod → aim point; its width flickers on each refresh.
         var beam = p.Lines[0];
         beam.enabled = true;
-        beam.SetPosition(0, drone);
+        beam.SetPosition(0, podPos);
         beam.SetPosition(1, aimWorld);
 
         if (_fxRefresh)
@@ -1473,7 +1473,7 @@ public class SparkRepairSwarmController : MonoBehaviour
         // Bolts are rebuilt only on refresh frames, so each arc holds still for 50 ms before
         // jumping. The previous shape stays visible in between.
         if (!_fxRefresh) return;
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
         Vector3 shipN = _ship.TransformDirection(p.Normal);
         // The ship-local side axis of the surface frame. It is used to spread bolt directions
         // across the tangent plane.
@@ -1492,7 +1492,7 @@ public class SparkRepairSwarmController : MonoBehaviour
             // direction.
             SurfaceNear(p.Surface + dirT * L(reach), out targetSurf, out targetN);
             Vector3 end = _ship.TransformPoint(targetSurf + targetN * L(_podWorldR * 0.1f));
-            Vector3 start = drone + shipN * (_podWorldR * 0.2f);
+            Vector3 start = podPos + shipN * (_podWorldR * 0.2f);
             Vector3 flat = end - start;
             if (flat.sqrMagnitude < 1e-6f) flat = shipN;
             flat.Normalize();
@@ -1516,7 +1516,7 @@ public class SparkRepairSwarmController : MonoBehaviour
 
     private void UpdateTherm(Pod p, float t, float pulse)
     {
-        Vector3 drone = p.Root.position;
+        Vector3 podPos = p.Root.position;
         Vector3 shipS = Vector3.Cross(p.Normal, p.Tangent);
         float lift = L(_podWorldR * 0.12f);
 
@@ -1559,7 +1559,7 @@ public class SparkRepairSwarmController : MonoBehaviour
             SurfaceNear(p.Surface + dirT * L(maxL * 0.5f), out airS, out airN);
             Vector3 farS; Vector3 farN;
             SurfaceNear(p.Surface + dirT * L(maxL), out farS, out farN);
-            vein.SetPosition(0, drone);
+            vein.SetPosition(0, podPos);
             vein.SetPosition(1, _ship.TransformPoint(airS + airN * (lift * 1.25f)));
             vein.SetPosition(2, _ship.TransformPoint(farS + farN * lift));
         }

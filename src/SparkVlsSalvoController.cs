@@ -89,7 +89,7 @@ public class SparkVlsSalvoController : MonoBehaviour
         if (target == null)
             return false;
 
-        var go = new GameObject($"Spark_VlsSalvo");
+        var go = new GameObject("Spark_VlsSalvo");
         var ctrl = go.AddComponent<SparkVlsSalvoController>();
         ctrl.Begin(ship, target);
         return true;
@@ -226,9 +226,9 @@ public class SparkVlsSalvoController : MonoBehaviour
         // picked up as lock targets or reused as the practice target.
         SuppressSmallDecoyTargets();
         // ロック中の目標を優先する。
-        Transform gun = SparkAim.LockedTarget(ship);
-        if (gun != null)
-            return gun;
+        Transform locked = SparkAim.LockedTarget(ship);
+        if (locked != null)
+            return locked;
         // ロック目標が無い時だけ訓練標的。
         return EnsurePracticeShip(ship);
     }
@@ -300,7 +300,7 @@ public class SparkVlsSalvoController : MonoBehaviour
             sight = go.AddComponent<SparkGunSightTarget>();
             fresh = true;
         }
-        const float firingServiceHp = 9600f;
+        const float firingServiceHp = PracticeHp;
         const float firingServiceStale = 40f;
         const float firingDamageScale = 0.9f;
         // The floor of 0.01 keeps the later division by oldMax finite when a target was created
@@ -356,26 +356,26 @@ public class SparkVlsSalvoController : MonoBehaviour
         }
 
         ComputePracticePlace(ship, out Vector3 place, out Vector3 aimFlat, out Vector3 up);
-        // go2 is always null at this point, so a cube primitive is always created.
-        GameObject go2 = null;
-        if (go2 == null)
-            go2 = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        // practice is always null at this point, so a cube primitive is always created.
+        GameObject practice = null;
+        if (practice == null)
+            practice = GameObject.CreatePrimitive(PrimitiveType.Cube);
 
-        go2.name = PracticeName;
-        go2.transform.position = place;
+        practice.name = PracticeName;
+        practice.transform.position = place;
         // 発射艇の方へ向ける
-        go2.transform.rotation = Quaternion.LookRotation(-aimFlat, up);
-        go2.transform.localScale = Vector3.one * 1.8f;
-        var rb = go2.GetComponent<Rigidbody>();
+        practice.transform.rotation = Quaternion.LookRotation(-aimFlat, up);
+        practice.transform.localScale = Vector3.one * 1.8f;
+        var rb = practice.GetComponent<Rigidbody>();
         if (rb == null)
-            rb = go2.AddComponent<Rigidbody>();
+            rb = practice.AddComponent<Rigidbody>();
         // The kinematic body without gravity keeps the practice target fixed in place while still
         // giving trigger and collision events a rigidbody to report against.
         rb.isKinematic = true;
         rb.useGravity = false;
 
-        BindPracticeTarget(go2, fresh: true);
-        return go2.transform;
+        BindPracticeTarget(practice, fresh: true);
+        return practice.transform;
     }
 
     static void EnsureSolidColliders(GameObject go)
@@ -447,8 +447,8 @@ public class SparkVlsSalvoController : MonoBehaviour
                     continue;
                 roots[i] = siloRoot;
                 EnsureHatch(siloRoot.gameObject);
-                Transform go = siloRoot.Find("P_Guided_Launcher");
-                muzzles[i] = go != null ? go : siloRoot;
+                Transform launcher = siloRoot.Find("P_Guided_Launcher");
+                muzzles[i] = launcher != null ? launcher : siloRoot;
             }
         }
         return muzzles;
@@ -627,7 +627,6 @@ public class SparkVlsSalvoController : MonoBehaviour
         }
 
         // 最大寸法が MissileWorldLen になるよう拡縮する。
-        const float missileLen = MissileWorldLen;
         Renderer[] bodies = go.GetComponentsInChildren<Renderer>(true);
         Bounds bodyBounds = default;
         bool boundsReady = false;
@@ -650,7 +649,7 @@ public class SparkVlsSalvoController : MonoBehaviour
             : 1f;
         // The floor of 0.05 guards against dividing by a near-zero bounds size. The default
         // capsule is 2 units tall, so the scale comes out as 3.8 / 2 = 1.9.
-        float bodyScale = missileLen / Mathf.Max(0.05f, originalMax);
+        float bodyScale = MissileWorldLen / Mathf.Max(0.05f, originalMax);
         go.transform.localScale = Vector3.one * bodyScale;
 
         var bodyCols = go.GetComponentsInChildren<Collider>(true);
@@ -670,7 +669,7 @@ public class SparkVlsSalvoController : MonoBehaviour
         // probe is roughly 2.3 world units across.
         probe.radius = 1.2f;
 
-        AttachExhaustFx(go, missileLen);
+        AttachExhaustFx(go, MissileWorldLen);
 
         // 既存のTrailRendererは外し、パーティクルに任せる。
         var legacyTrails = go.GetComponentsInChildren<TrailRenderer>(true);
