@@ -70,7 +70,7 @@ public class SparkFireRange : MonoBehaviour
     void Build()
     {
         var station = ResolveStation();
-        Vector3 anchor = station != null ? station.position : new Vector3(0f, PairGapMeters, 0f);
+        Vector3 anchor = station != null ? station.position : new Vector3(0f, 200f, 0f);
         Vector3 along = station != null ? station.forward.normalized : -Vector3.forward;
         if (along.sqrMagnitude < 0.01f)
             along = -Vector3.forward;
@@ -108,16 +108,16 @@ public class SparkFireRange : MonoBehaviour
             return;
         }
 
-        Vector3 bigSpawn2 = anchor
+        Vector3 fallbackCenter = anchor
             + side * SparkWorldScale.MetersToUnits(SideOffsetMeters)
             + along * SparkWorldScale.MetersToUnits(AlongStationMeters)
             + up * SparkWorldScale.MetersToUnits(clearAbove);
         Vector3 away = -side;
         SpawnShip(transform, ShipBigPrefab, "B",
-            bigSpawn2 - along * SparkWorldScale.MetersToUnits(100f),
+            fallbackCenter - along * SparkWorldScale.MetersToUnits(100f),
             away, up, BigLenM, 5);
         SpawnShip(transform, ShipSmallPrefab, "S",
-            bigSpawn2 + along * SparkWorldScale.MetersToUnits(100f),
+            fallbackCenter + along * SparkWorldScale.MetersToUnits(100f),
             away, up, SmallLenM, 0);
     }
 
