@@ -241,7 +241,7 @@ public class SparkHullFireSite : MonoBehaviour
 
     /// <summary>
     /// Desired stage: 1 for flame, 2 when growth is allowed and the host permits it, 3 when
-    /// escalated or damage reaches the 0.9 threshold held in CrossfadeSec; stages never go down.
+    /// escalated or damage reaches 0.9; stages never go down.
     /// </summary>
     private void PromoteByHeat()
     {
@@ -256,7 +256,7 @@ public class SparkHullFireSite : MonoBehaviour
             if (host == null || host.CanPromoteToMedium(this))
                 want = Mathf.Max(want, 2);
         }
-        if (_escalated || _damageFrac >= CrossfadeSec)
+        if (_escalated || _damageFrac >= 0.9f)
             want = 3;
         if (want > _stage)
             BeginStage(want);
@@ -432,8 +432,7 @@ public class SparkHullFireSite : MonoBehaviour
                 main.startLifetime = new ParticleSystem.MinMaxCurve(1.4f, 2.4f);
                 if (main.startSize.mode == ParticleSystemCurveMode.Constant)
                     main.startSize = Mathf.Min(Mathf.Max(main.startSize.constant, 0.7f), 1.2f);
-                // The start size multiplier range ends at 0.9, the value of CrossfadeSec.
-                main.startSizeMultiplier = Mathf.Clamp(main.startSizeMultiplier, 0.55f, CrossfadeSec);
+                main.startSizeMultiplier = Mathf.Clamp(main.startSizeMultiplier, 0.55f, 0.9f);
             }
             if (!ps.isPlaying)
                 ps.Play(true);
