@@ -616,8 +616,7 @@ public static class SparkHullFit
             SkinnedMeshRenderer sm = skinned[i];
             if (sm == null || !sm.enabled || sm.sharedMesh == null)
                 continue;
-            Bounds localB = sm.localBounds;
-            EncapsulateMesh(sm.transform, localB, ref bounds, ref has);
+            EncapsulateMesh(sm.transform, sm.localBounds, ref bounds, ref has);
         }
 
         return has;
@@ -629,12 +628,12 @@ public static class SparkHullFit
         Vector3 ext = localMeshBounds.extents;
         // All eight corners of the local box are transformed, so rotated children give correct
         // world bounds.
-        for (int cz = 0; cz < 8; cz++)
+        for (int corner = 0; corner < 8; corner++)
         {
             Vector3 local = center + new Vector3(
-                (cz & 1) == 0 ? -ext.x : ext.x,
-                (cz & 2) == 0 ? -ext.y : ext.y,
-                (cz & 4) == 0 ? -ext.z : ext.z);
+                (corner & 1) == 0 ? -ext.x : ext.x,
+                (corner & 2) == 0 ? -ext.y : ext.y,
+                (corner & 4) == 0 ? -ext.z : ext.z);
             Vector3 wp = t.TransformPoint(local);
             if (!has)
             {
