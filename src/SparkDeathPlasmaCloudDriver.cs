@@ -412,12 +412,11 @@ public class SparkAquilaDeathFxRunner : MonoBehaviour
         // On the first pass, only renderers no larger than 0.35 of the largest extent count as
         // hull points. If fewer than 4 pass, the limit widens to 0.62. Points come from bounds
         // centres, sorted along the keel.
-        float limit = maxExtent * OpenFireAt;
         List<Vector3> filtered = new List<Vector3>(valid);
         for (int pass = 0; pass < 2 && filtered.Count < 4; pass++)
         {
             filtered.Clear();
-            float take = pass == 0 ? limit : maxExtent * 0.62f;
+            float take = pass == 0 ? maxExtent * 0.35f : maxExtent * 0.62f;
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer r = renderers[i];
