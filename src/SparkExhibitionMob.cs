@@ -531,7 +531,7 @@ public class SparkExhibitionMob : MonoBehaviour
             // degrees.
             Vector3 rAim = Quaternion.AngleAxis((r - (salvo - 1) * 0.5f) * 7f, _sectorUp) * aim;
             Vector3 rPos = transform.position
-                + transform.forward * SparkWorldScale.MetersToUnits(RocketLife + r * 3f)
+                + transform.forward * SparkWorldScale.MetersToUnits(12f + r * 3f)
                 + _sectorRight * SparkWorldScale.MetersToUnits((r - (salvo - 1) * 0.5f) * 6f);
             SpawnShot(rocketFx, rPos, rAim, RocketSpeed, SparkCombatCanon.MobRocketDamage[_classIndex],
                 RocketLife, SparkCombatCanon.MobRocketScale[_classIndex], true, seek);
