@@ -274,10 +274,10 @@ public class SparkExhibitionMob : MonoBehaviour
         // TickCombat. A mob pulled home can therefore stay in combat.
         float leash = SparkWorldScale.MetersToUnits(PatrolSpanM[_classIndex] * 1.15f);
         float homeDist = Vector3.Distance(_player.transform.position, _home);
-        float timeout = Time.time - _lostSightAt;
+        float unseenFor = Time.time - _lostSightAt;
         // Aggro ends after 10 seconds without sight, or at once if the player is beyond the leash
         // from home.
-        if (timeout > AggroHoldSeconds || homeDist > leash)
+        if (unseenFor > AggroHoldSeconds || homeDist > leash)
         {
             _aggro = false;
             PickPatrolWaypoint(true);
@@ -343,13 +343,12 @@ public class SparkExhibitionMob : MonoBehaviour
                 break;
             case CombatMode.Strafe:
                 // Fleet-ordered orbit around the player.
-                Vector3 toRoleA = (roleAnchor - transform.position).normalized;
-                Vector3 toTargetA = toPlayer.normalized;
+                Vector3 toAnchor = (roleAnchor - transform.position).normalized;
                 // The cross product with up gives an orbit direction. When the player is straight
                 // above or below, the sector right axis is used instead.
-                Vector3 tangent = Vector3.Cross(toTargetA, _sectorUp);
+                Vector3 tangent = Vector3.Cross(toPlayer.normalized, _sectorUp);
                 if (tangent.sqrMagnitude < 0.01f) tangent = _sectorRight;
-                desired = toRoleA * 0.55f + tangent.normalized * _strafeSign * 0.45f;
+                desired = toAnchor * 0.55f + tangent.normalized * _strafeSign * 0.45f;
                 desired = desired.normalized;
                 // During an orbit, the mob is pulled inward when beyond the preferred range and
                 // pushed outward when inside it.
@@ -379,10 +378,10 @@ public class SparkExhibitionMob : MonoBehaviour
             desired = (_home - transform.position).normalized;
 
         FaceAndBank(desired, dt);
-        float spd = _combatMode == CombatMode.Retreat ? 0.98f
+        float speedFrac = _combatMode == CombatMode.Retreat ? 0.98f
             : _combatMode == CombatMode.Break ? 0.92f
             : _role == FleetRole.Flanker ? 0.88f : 0.78f;
-        MoveForward(MaxSpeed[_classIndex] * spd, dt);
+        MoveForward(MaxSpeed[_classIndex] * speedFrac, dt);
 
         Vector3 toTarget = (LeadPoint(targetPos) - transform.position).normalized;
         // A dot product of 0.62 means the lead point lies within about 52 degrees of the nose.
