@@ -159,10 +159,9 @@ public class SparkSmallHullYard : MonoBehaviour
         float fieldMetersX = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfWest * 2f));
         float fieldMetersZ = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfNorth * 2f));
 
-        float refGap = ClassGapMeters;
         float etalonAwayStart = yardAway + halfNorth;
         float etalonSideMeters = SparkWorldScale.UnitsToMeters(yardSide - halfWest);
-        float etalonAwayMeters = SparkWorldScale.UnitsToMeters(etalonAwayStart) + refGap;
+        float etalonAwayMeters = SparkWorldScale.UnitsToMeters(etalonAwayStart) + ClassGapMeters;
 
         float stage = 40f;
         // Stage height is the reference hull's half-height, at least 12 m. It is 40 m when no
@@ -222,7 +221,7 @@ public class SparkSmallHullYard : MonoBehaviour
         var beacon = GameObject.CreatePrimitive(PrimitiveType.Sphere);
         beacon.name = "SparkRefBeacon_LightFox18";
         beacon.transform.SetParent(etalonGo.transform, true);
-        beacon.transform.position = hull.position + up * SparkWorldScale.MetersToUnits(stage + GroupGapMeters);
+        beacon.transform.position = hull.position + up * SparkWorldScale.MetersToUnits(stage + 160f);
         beacon.transform.localScale = Vector3.one * SparkWorldScale.MetersToUnits(180f);
         // The beacon's collider is removed so the sphere is only visual.
         var bc = beacon.GetComponent<Collider>();
