@@ -152,15 +152,15 @@ public class SparkSmallHullYard : MonoBehaviour
 
         float yardSide = Vector3.Dot(yardBounds.center - origin, side);
         float yardAway = Vector3.Dot(yardBounds.center - origin, away);
-        float halfWest = ExtentAlong(yardBounds, side);
-        float halfNorth = ExtentAlong(yardBounds, away);
+        float halfSide = ExtentAlong(yardBounds, side);
+        float halfAway = ExtentAlong(yardBounds, away);
 
         // The field is as wide and as deep as the whole yard, with a floor of 400 m on each axis.
-        float fieldMetersX = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfWest * 2f));
-        float fieldMetersZ = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfNorth * 2f));
+        float fieldMetersX = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfSide * 2f));
+        float fieldMetersZ = Mathf.Max(400f, SparkWorldScale.UnitsToMeters(halfAway * 2f));
 
-        float etalonAwayStart = yardAway + halfNorth;
-        float etalonSideMeters = SparkWorldScale.UnitsToMeters(yardSide - halfWest);
+        float etalonAwayStart = yardAway + halfAway;
+        float etalonSideMeters = SparkWorldScale.UnitsToMeters(yardSide - halfSide);
         float etalonAwayMeters = SparkWorldScale.UnitsToMeters(etalonAwayStart) + ClassGapMeters;
 
         float stage = 40f;
@@ -195,15 +195,15 @@ public class SparkSmallHullYard : MonoBehaviour
         }
 
         float refSideMeters = SparkWorldScale.UnitsToMeters(Vector3.Dot(refBounds.center - origin, side));
-        float refHalfWest = SparkWorldScale.UnitsToMeters(ExtentAlong(refBounds, side));
-        float refHalfNorth = SparkWorldScale.UnitsToMeters(ExtentAlong(refBounds, away));
+        float refHalfSide = SparkWorldScale.UnitsToMeters(ExtentAlong(refBounds, side));
+        float refHalfAway = SparkWorldScale.UnitsToMeters(ExtentAlong(refBounds, away));
 
         // The hull center is clamped so the hull stays inside the field's side span. If the field
         // is narrower than the hull, Mathf.Clamp gives priority to its upper bound.
         float clampedSideMeters = Mathf.Clamp(refSideMeters,
-            etalonSideMeters + refHalfWest,
-            etalonSideMeters + fieldMetersX - refHalfWest);
-        float refAwayMeters = etalonAwayMeters + refHalfNorth + 24f;
+            etalonSideMeters + refHalfSide,
+            etalonSideMeters + fieldMetersX - refHalfSide);
+        float refAwayMeters = etalonAwayMeters + refHalfAway + 24f;
 
         Vector3 targetCenter = origin
             + side * SparkWorldScale.MetersToUnits(clampedSideMeters)
@@ -489,9 +489,9 @@ public class SparkSmallHullYard : MonoBehaviour
         // order, so the layout does not change between rebuilds.
         bucket.Sort(CompareHullSize);
         string title = SparkHullYardIntel.BandTitle(combatClass);
-        float land = PlaceBand(bucket, 0, bucket.Count, origin, away, side, up, upM, sideMeters, forwardMeters, title, out float w);
+        float depth = PlaceBand(bucket, 0, bucket.Count, origin, away, side, up, upM, sideMeters, forwardMeters, title, out float w);
         width = Mathf.Max(width, w);
-        return forwardMeters + land + GroupGapMeters;
+        return forwardMeters + depth + GroupGapMeters;
     }
 
     static int CompareHullSize(MeasuredHull a, MeasuredHull b)
@@ -509,8 +509,8 @@ public class SparkSmallHullYard : MonoBehaviour
     {
         Vector3 block = origin + side * SparkWorldScale.MetersToUnits(sideMeters) + up * SparkWorldScale.MetersToUnits(upM) + away * SparkWorldScale.MetersToUnits(alongForward);
 
-        var shotsGo = new GameObject(title);
-        shotsGo.transform.SetParent(transform, false);
+        var bandGo = new GameObject(title);
+        bandGo.transform.SetParent(transform, false);
 
         float lineSide = 0f;
         float lineFwd = 0f;
@@ -537,7 +537,7 @@ public class SparkSmallHullYard : MonoBehaviour
                 rowFwd = 0f;
             }
 
-            hull.Go.transform.SetParent(shotsGo.transform, true);
+            hull.Go.transform.SetParent(bandGo.transform, true);
             if (hull.Measured)
             {
                 Vector3 cell = block
@@ -562,7 +562,7 @@ public class SparkSmallHullYard : MonoBehaviour
         width = Mathf.Max(anySide, 40f);
         float depth = Mathf.Max(anyFwd, 40f);
 
-        PlacePad(shotsGo.transform, block, side, away, up, width, depth, maxHeight, title);
+        PlacePad(bandGo.transform, block, side, away, up, width, depth, maxHeight, title);
         return depth;
     }
 
