@@ -133,24 +133,24 @@ public class SparkExplosionExhibit : MonoBehaviour
         Vector3 stackUp = Vector3.up;
 
         float farMeters = 590f;
-        float hostClearUp = ClearAboveDeckMeters;
+        float clearAbove = ClearAboveDeckMeters;
         // Pushes the row past the mesh's real depth. For example, 300 m of extent along away gives
         // 300 + 450 + 140 = 890 m.
         if (station != null && SparkHullFit.TryMeshWorldBounds(station, out var sb))
         {
             center = sb.center;
-            float extA = ExtentAlong(sb, away);
-            float extU = ExtentAlong(sb, stackUp);
-            farMeters = SparkWorldScale.UnitsToMeters(extA)
+            float awayExtUnits = ExtentAlong(sb, away);
+            float upExtUnits = ExtentAlong(sb, stackUp);
+            farMeters = SparkWorldScale.UnitsToMeters(awayExtUnits)
                       + ClearPastStationMeters + 140f;
             // Lifts the row by 15% of the station's vertical half-extent plus a fixed 180 m.
-            hostClearUp = SparkWorldScale.UnitsToMeters(extU) * 0.15f
+            clearAbove = SparkWorldScale.UnitsToMeters(upExtUnits) * 0.15f
                         + ClearAboveDeckMeters;
         }
 
         var origin = center
                    + away * SparkWorldScale.MetersToUnits(farMeters)
-                   + stackUp * SparkWorldScale.MetersToUnits(hostClearUp);
+                   + stackUp * SparkWorldScale.MetersToUnits(clearAbove);
 
         // Centres the row on the origin. With 7 prefabs: -(6)*0.5*300 = -900 m, so slots sit at
         // -900, -600, ..., +900 m.

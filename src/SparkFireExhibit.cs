@@ -147,21 +147,21 @@ public class SparkFireExhibit : MonoBehaviour
         Vector3 stackUp = Vector3.up;
 
         float farMeters = 590f;
-        float hostClearUp = ClearAboveDeckMeters;
+        float clearAbove = ClearAboveDeckMeters;
         if (station != null && SparkHullFit.TryMeshWorldBounds(station, out var sb))
         {
             center = sb.center;
-            float extA = ExtentAlong(sb, away);
-            float extU = ExtentAlong(sb, stackUp);
-            farMeters = SparkWorldScale.UnitsToMeters(extA)
+            float awayExtUnits = ExtentAlong(sb, away);
+            float upExtUnits = ExtentAlong(sb, stackUp);
+            farMeters = SparkWorldScale.UnitsToMeters(awayExtUnits)
                       + ClearPastStationMeters + 140f;
-            hostClearUp = SparkWorldScale.UnitsToMeters(extU) * 0.15f
+            clearAbove = SparkWorldScale.UnitsToMeters(upExtUnits) * 0.15f
                         + ClearAboveDeckMeters;
         }
 
         var origin = center
                    + away * SparkWorldScale.MetersToUnits(farMeters)
-                   + stackUp * SparkWorldScale.MetersToUnits(hostClearUp);
+                   + stackUp * SparkWorldScale.MetersToUnits(clearAbove);
 
         // Six ships 220 m apart are centred on the origin: -550, -330, ..., +550 m.
         float rowStartMeters = -(Keep.Length - 1) * 0.5f * LaneGapMeters;
