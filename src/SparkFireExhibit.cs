@@ -170,12 +170,12 @@ public class SparkFireExhibit : MonoBehaviour
             var spec   = Keep[i];
             float lenM = spec.BigHull ? BigLenM : SmallLenM;
             // The hull class picks the hit points: 5 for big hulls, 0 for small ones.
-            int klass  = spec.BigHull ? 5 : 0;
+            int classIndex = spec.BigHull ? 5 : 0;
             var prefab = spec.BigHull ? ShipBigPrefab : ShipSmallPrefab;
             var pos = origin + lane * SparkWorldScale.MetersToUnits(
                          rowStartMeters + i * LaneGapMeters);
             var ship = SpawnShip(transform, prefab, spec.Number, pos, away,
-                                 stackUp, lenM, klass);
+                                 stackUp, lenM, classIndex);
             // SpawnShip can return null, and MountStockFires handles that by returning at once.
             MountStockFires(ship, spec, lenM);
         }
@@ -213,12 +213,12 @@ public class SparkFireExhibit : MonoBehaviour
             var surfaceNear = ship.transform.position + offset;
             // This points from the sample point back toward the ship's centre. It is the direction
             // passed to the surface lookup.
-            var outFetch = (ship.transform.position - surfaceNear);
+            var inbound = (ship.transform.position - surfaceNear);
             // A near-zero offset has no usable direction, so the ship's back is used instead.
-            if (outFetch.sqrMagnitude <= 0.01f)
-                outFetch = -ship.transform.forward;
+            if (inbound.sqrMagnitude <= 0.01f)
+                inbound = -ship.transform.forward;
             else
-                outFetch.Normalize();
+                inbound.Normalize();
 
             var firePos = ship.transform.position
                         + ship.transform.up * (halfU * 0.12f)
@@ -227,7 +227,7 @@ public class SparkFireExhibit : MonoBehaviour
 
             // Project onto outer hull.
             SparkCombatFx.ResolveHullSurface(
-                ship.transform, surfaceNear, outFetch,
+                ship.transform, surfaceNear, inbound,
                 out firePos, out fireNormal);
 
             var fire = Object.Instantiate(firePrefab);
