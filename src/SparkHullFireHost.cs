@@ -153,16 +153,16 @@ public class SparkHullFireHost : MonoBehaviour
         {
             return true;
         }
-        int big = 0;
+        int atMedium = 0;
         for (int i = 0; i < _sites.Count; i++)
         {
             var s = _sites[i];
             if (s != null && s != site && s.Stage >= 2)
             {
-                big++;
+                atMedium++;
             }
         }
-        return big < MaxMediumSites;
+        return atMedium < MaxMediumSites;
     }
 
     void Light(Vector3 pos, Vector3 normal, float damageFrac, GameObject smokePrefab, GameObject small,
