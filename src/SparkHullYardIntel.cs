@@ -110,11 +110,11 @@ public static class SparkHullYardIntel
 
     public static string LoadoutTitleRu(in Signals sig)
     {
-        int sc = LoadoutScore(sig);
+        int score = LoadoutScore(sig);
         // Score 0-1 is minimal, 2-4 medium, 5 and up full.
-        if (sc <= 1)
+        if (score <= 1)
             return "обвес минимальный";
-        if (sc <= 4)
+        if (score <= 4)
             return "обвес средний";
         return "обвес полный";
     }
