@@ -6,8 +6,8 @@ public class SparkGunTurret : MonoBehaviour
     public Transform yaw;
     public Transform pitch;
     public Transform firePoint;
-    public float maxYawDeg   = 42f;
-    public float maxPitchDeg = 28f;
+    public float maxYawDeg   = DefaultMaxYawDeg;
+    public float maxPitchDeg = DefaultMaxPitchDeg;
     public float turnSpeedDeg = 220f;
     public const float DefaultMaxYawDeg   = 42f;
     public const float DefaultMaxPitchDeg = 28f;
