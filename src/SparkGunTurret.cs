@@ -55,15 +55,15 @@ public class SparkGunTurret : MonoBehaviour
         // A point at the bore counts as on target at zero angle.
         if (to.sqrMagnitude < 1e-4f) { angleDeg = 0f; return true; }
 
-        Vector3 l = bore.InverseTransformPoint(worldPoint);
+        Vector3 localPoint = bore.InverseTransformPoint(worldPoint);
         // Yaw is the bearing in the local XZ plane; positive is to the bore's right.
-        yaw = Mathf.Atan2(l.x, l.z) * Mathf.Rad2Deg;
+        yaw = Mathf.Atan2(localPoint.x, localPoint.z) * Mathf.Rad2Deg;
         if (mirror) yaw = -yaw;
 
-        float horiz = new Vector2(l.x, l.z).magnitude;
+        float horiz = new Vector2(localPoint.x, localPoint.z).magnitude;
         // Negated because a positive X rotation in Unity pitches the nose down; horiz floor avoids
         // divide by zero straight overhead.
-        pitch = -Mathf.Atan2(l.y, Mathf.Max(0.001f, horiz)) * Mathf.Rad2Deg;
+        pitch = -Mathf.Atan2(localPoint.y, Mathf.Max(0.001f, horiz)) * Mathf.Rad2Deg;
         angleDeg = Vector3.Angle(bore.forward, to);
         return true;
     }
