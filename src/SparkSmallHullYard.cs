@@ -515,8 +515,8 @@ public class SparkSmallHullYard : MonoBehaviour
         float lineSide = 0f;
         float lineFwd = 0f;
         float rowFwd = 0f;
-        float anyFwd = 0f;
-        float anySide = 0f;
+        float maxFwd = 0f;
+        float maxSide = 0f;
         float maxHeight = 12f;
         int col = 0;
 
@@ -530,7 +530,7 @@ public class SparkSmallHullYard : MonoBehaviour
             // previous row plus GapMeters, so rows of mixed length never overlap.
             if (col >= Columns)
             {
-                anySide = Mathf.Max(anySide, lineSide);
+                maxSide = Mathf.Max(maxSide, lineSide);
                 col = 0;
                 lineSide = 0f;
                 lineFwd += rowFwd + GapMeters;
@@ -550,17 +550,17 @@ public class SparkSmallHullYard : MonoBehaviour
 
             lineSide += hull.SpanSide + GapMeters;
             rowFwd = Mathf.Max(rowFwd, hull.SpanForward);
-            anyFwd = Mathf.Max(anyFwd, lineFwd + hull.SpanForward);
+            maxFwd = Mathf.Max(maxFwd, lineFwd + hull.SpanForward);
             if (hull.Measured)
                 maxHeight = Mathf.Max(maxHeight, SparkWorldScale.UnitsToMeters(hull.Bounds.extents.y));
             col++;
         }
 
-        anySide = Mathf.Max(anySide, lineSide);
+        maxSide = Mathf.Max(maxSide, lineSide);
         // The pad is at least 40 m each way, so a band with one small hull still gets a readable
         // pad.
-        width = Mathf.Max(anySide, 40f);
-        float depth = Mathf.Max(anyFwd, 40f);
+        width = Mathf.Max(maxSide, 40f);
+        float depth = Mathf.Max(maxFwd, 40f);
 
         PlacePad(bandGo.transform, block, side, away, up, width, depth, maxHeight, title);
         return depth;
