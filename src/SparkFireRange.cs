@@ -10,7 +10,6 @@ public class SparkFireRange : MonoBehaviour
     const float SideOffsetMeters = 1400f;
     const float AlongStationMeters = 80f;
     const float ClearAboveDeckMeters = 120f;
-    const float PairGapMeters = 200f;
     const float BigLenM = 280f;
     const float SmallLenM = 55f;
 
